@@ -1,0 +1,18 @@
+using Business.BusinessModel;
+using System.Windows.Ink;
+using System.Windows.Controls;
+using System.Windows;
+using MindNetForWPF.UI.Page;
+
+namespace MindNetForWPF.Data
+{
+    /// <summary>
+    /// 用户小保鲜地图成功加载回调
+    /// </summary>
+    public delegate void LocalLoadSucceedCallback(WorkSpaceModel workSpaceModel);
+
+    /// <summary>
+    /// 用户小保鲜地图加载失败回调
+    /// </summary>
+    public delegate void LocalLoadFailedCallback(WorkSpaceModel workSpaceModel);
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace MindNetForWPF.Enum
+{
+    /// <summary>
+    /// States for loading progress.
+    /// </summary>
+    public enum LoadState
+    {
+        Loading,
+        Done,
+        Error
+    }
+}

@@ -1,0 +1,27 @@
+using Business;
+using Business.Class;
+using Business.Entity;
+using HandyControl.Controls;
+using HandyControl.Data;
+using Infrastucture;
+using Infrastucture.EventNames;
+using Microsoft.Practices.Prism.Events;
+using MindNetForWPF.Class;
+using System.Windows;
+using System.Windows.Forms;
+using System.Windows.Threading;
+using Application = System.Windows.Application;
+using MessageBox = System.Windows.MessageBox;
+
+namespace MindNetForWPF.UC
+{
+    /// <summary>
+    /// Has no members yet; the constructor does nothing.
+    /// </summary>
+    public class NotifyTipManager
+    {
+        public NotifyTipManager()
+        {
+        }
+    }
+}
