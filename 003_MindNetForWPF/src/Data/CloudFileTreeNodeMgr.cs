@@ -230,7 +230,7 @@ namespace MindNetForWPF.Data
                 });
                 // Errors raised while starting the request are published as tracked messages
                 // rather than shown directly.
-                TrackedMessage trackedMessage = new TrackedMessage("下载文件出错", MessageType.EROR_MESSAGE, e1);
+                TrackedMessage trackedMessage = new TrackedMessage("下载文件出错", MessageType.Error, e1);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
             }
         }

@@ -159,7 +159,7 @@ namespace MindNetForWPF.Data
                 // Errors are published as messages rather than rethrown, so construction still
                 // completes.
                 TrackedMessage trackedMessage = new TrackedMessage("解析公式符号MoveFor资源时出错:！",
-                        MessageType.ERROR, e);
+                        MessageType.Error, e);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
             }
         }
@@ -209,7 +209,7 @@ namespace MindNetForWPF.Data
             catch (Exception e)
             {
                 TrackedMessage trackedMessage = new TrackedMessage("初始化公式符号数据时出错！",
-                                                MessageType.ERROR, e);
+                                                MessageType.Error, e);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
             }
 

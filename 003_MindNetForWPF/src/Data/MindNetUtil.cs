@@ -301,7 +301,7 @@ namespace MindNetForWPF.Data
             try
             {
                 Business.Enum.UpdateInformation upInfo = null;
-                string msg = "http://10.10.100.94/config.txt";
+                string msg = ConfigurationManager.AppSettings["UpdateConfigUrl"];
                 TrackedMessage inM = new TrackedMessage($"开始从安装包分发主机{msg}获取更新信息...");
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(inM);
                 System.Net.WebClient webClient = new System.Net.WebClient();
@@ -360,7 +360,9 @@ namespace MindNetForWPF.Data
         public enum AppType
         {
             Student,
-            External
+            External,
+            Internal,
+            Knowledge
         }
         public static bool IsMainThread()
         {

@@ -1,7 +1,7 @@
 using Business.BusinessController;
 using DAL.Http.Client;
 using DAL.Http.Manager;
-using MindNetCommon.Util.Util;
+using MindNetCommon;
 using System.Windows;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;

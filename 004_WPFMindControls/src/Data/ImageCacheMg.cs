@@ -8,7 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static Infrastucture.EventNames;
+using Infrastucture.EventNames;
 
 namespace WPFMindControls.Data
 {
@@ -98,7 +98,7 @@ namespace WPFMindControls.Data
             }
             catch (Exception ex)
             {
-                TrackedMessage tm = new TrackedMessage("初始化图片缓存信息时出错！", EventNames.MessageType.ERROR, ex);
+                TrackedMessage tm = new TrackedMessage("初始化图片缓存信息时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
             }
         }
@@ -133,7 +133,7 @@ namespace WPFMindControls.Data
             }
             catch (Exception ex)
             {
-                TrackedMessage tm = new TrackedMessage("初始化图片缓存信息时出错！", EventNames.MessageType.ERROR, ex);
+                TrackedMessage tm = new TrackedMessage("初始化图片缓存信息时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
             }
         }
@@ -190,7 +190,7 @@ namespace WPFMindControls.Data
             }
             catch (IOException ex)
             {
-                TrackedMessage tm = new TrackedMessage("读取本地图片缓存账户初始化信息时出错！", EventNames.MessageType.ERROR, ex);
+                TrackedMessage tm = new TrackedMessage("读取本地图片缓存账户初始化信息时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
             }
         }
@@ -207,7 +207,7 @@ namespace WPFMindControls.Data
             }
             catch (Exception ex)
             {
-                TrackedMessage tm = new TrackedMessage("保存本地图片缓存账户初始化信息时出错！", EventNames.MessageType.ERROR, ex);
+                TrackedMessage tm = new TrackedMessage("保存本地图片缓存账户初始化信息时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
             }
         }
@@ -297,7 +297,7 @@ namespace WPFMindControls.Data
             }
             catch (IOException ex)
             {
-                TrackedMessage tm = new TrackedMessage("读取本地保存的缓存记录信息出错！", EventNames.MessageType.ERROR, ex);
+                TrackedMessage tm = new TrackedMessage("读取本地保存的缓存记录信息出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
             }
         }
@@ -317,7 +317,7 @@ namespace WPFMindControls.Data
             }
             catch (Exception ex)
             {
-                TrackedMessage tm = new TrackedMessage("保存本地保存的缓存记录信息出错！", EventNames.MessageType.ERROR, ex);
+                TrackedMessage tm = new TrackedMessage("保存本地保存的缓存记录信息出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
             }
         }

@@ -369,7 +369,7 @@ namespace WPFMindControls.Data
             {
                 // Any error is published through the event aggregator as an exception message and
                 // reported to the caller as Failed.
-                TrackedMessage tm = new TrackedMessage("添加图片资源加载任务时出错！", Infrastucture.EventNames.MessageType.EXCEPTION, exception);
+                TrackedMessage tm = new TrackedMessage("添加图片资源加载任务时出错！", Infrastucture.EventNames.MessageType.Exception, exception);
                 Infrastucture.EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
                 if (failedCallback != null)
                 {
@@ -417,7 +417,7 @@ namespace WPFMindControls.Data
             }
             catch (Exception exception)
             {
-                TrackedMessage tm = new TrackedMessage("取消图片下载任务时出错！", Infrastucture.EventNames.MessageType.EXCEPTION, exception);
+                TrackedMessage tm = new TrackedMessage("取消图片下载任务时出错！", Infrastucture.EventNames.MessageType.Exception, exception);
                 Infrastucture.EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
                 return false;
             }

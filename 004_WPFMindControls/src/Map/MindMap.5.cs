@@ -10,6 +10,7 @@ using Business;
 using Common;
 using FormulaTextEditor.Controls;
 using Infrastucture;
+using EventNames = Infrastucture.EventNames;
 using WPFMindControls.Map;
 using WPFMindControls.Other;
 using System.Windows;

@@ -113,7 +113,7 @@ namespace WPFMindControls.Map
                 }
                 catch (Exception e)
                 {
-                    TrackedMessage message = new TrackedMessage("文件导出时出错！", MessageType.ERROR, e);
+                    TrackedMessage message = new TrackedMessage("文件导出时出错！", MessageType.Error, e);
                     EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
                     if (Render != null)
                         Render(2, false);

@@ -1236,7 +1236,7 @@ namespace MindNetForWPF.Data.Sync
             catch (Exception ex)
             {
                 deleteCallback(false);
-                EventNames.TrackedMessage message = new TrackedMessage("同步中删除本地项目出错！", MessageType.Sync, ex);
+                TrackedMessage message = new TrackedMessage("同步中删除本地项目出错！", MessageType.Sync, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
             }
         }

@@ -63,7 +63,7 @@ namespace MindNetForWPF.Data.Sync
         }
         public static void TrackLogInfo(string info)
         {
-            TrackedMessage msg = new TrackedMessage(info, MessageType.Information, null);
+            TrackedMessage msg = new TrackedMessage(info, MessageType.Info, null);
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(msg);
         }
     }

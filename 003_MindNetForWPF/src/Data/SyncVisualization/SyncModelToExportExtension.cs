@@ -502,7 +502,7 @@ namespace MindNetForWPF.Data.SyncVisualization
             }
             catch (Exception e)
             {
-                var ex = new TrackedMessage("公式信息转换失败！", MessageType.ERROR, e, false);
+                var ex = new TrackedMessage("公式信息转换失败！", MessageType.Error, e, false);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(ex);
             }
 
@@ -515,7 +515,7 @@ namespace MindNetForWPF.Data.SyncVisualization
             }
             catch (Exception e)
             {
-                var ex = new TrackedMessage("链接信息转换失败！", MessageType.ERROR, e, false);
+                var ex = new TrackedMessage("链接信息转换失败！", MessageType.Error, e, false);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(ex);
             }
             #endregion

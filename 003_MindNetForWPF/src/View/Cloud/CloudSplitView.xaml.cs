@@ -201,7 +201,7 @@ namespace MindNetForWPF.View.Cloud
             }
             catch (Exception ex)
             {
-                TrackedMessage trackedMessage = new TrackedMessage("获取用户信息时出错！", MessageType.ERROR, ex);
+                TrackedMessage trackedMessage = new TrackedMessage("获取用户信息时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
                 cloudUserLoginPanel.Visibility = Visibility.Visible;
             }
@@ -266,7 +266,7 @@ namespace MindNetForWPF.View.Cloud
             }
             catch (Exception ex)
             {
-                TrackedMessage trackedMessage = new TrackedMessage("加载云端文件列表时出错！", MessageType.ERROR, ex);
+                TrackedMessage trackedMessage = new TrackedMessage("加载云端文件列表时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -417,7 +417,7 @@ namespace MindNetForWPF.View.Cloud
             }
             catch (Exception ex)
             {
-                TrackedMessage trackedMessage = new TrackedMessage("加载云端文件列表时出错！", MessageType.ERROR, ex);
+                TrackedMessage trackedMessage = new TrackedMessage("加载云端文件列表时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -569,7 +569,7 @@ namespace MindNetForWPF.View.Cloud
                 }
                 catch (Exception ex)
                 {
-                    TrackedMessage trackedMessage = new TrackedMessage("加载云端回收站列表时出错！", MessageType.ERROR, ex);
+                    TrackedMessage trackedMessage = new TrackedMessage("加载云端回收站列表时出错！", MessageType.Error, ex);
                     EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
                     Application.Current.Dispatcher.Invoke(() =>
                     {
@@ -649,7 +649,7 @@ namespace MindNetForWPF.View.Cloud
             }
             catch (Exception ex)
             {
-                TrackedMessage trackedMessage = new TrackedMessage("加载云端回收站时出错！", MessageType.ERROR, ex);
+                TrackedMessage trackedMessage = new TrackedMessage("加载云端回收站时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
                 recycleListView.UpdateLoadingState(LoadState.Error);
                 recycleListHeader.UpdateRecycleFileCount(0);

@@ -2575,7 +2575,7 @@ namespace MindNetForWPF.View.LeftListView
                             {
                                 SendSyncStatus("知识库同步成功!", TaskStatusCode.Success, false);
                             }));
-                            Logger.Log("知识库同步失败！-- 失败原因：当前账户允许同步，但非幂宝默认账户，且未指定同步目录，未从本地找到知识库id列表。", MessageType.Warn, null);
+                            Logger.Log("知识库同步失败！-- 失败原因：当前账户允许同步，但非幂宝默认账户，且未指定同步目录，未从本地找到知识库id列表。", MessageType.Warning, null);
                             FileSyncManager.GetInstance().IsAutoSyncing = false;
                             return;
                         }

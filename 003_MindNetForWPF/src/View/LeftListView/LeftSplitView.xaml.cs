@@ -66,9 +66,9 @@ namespace MindNetForWPF.View.LeftListView
         /// <param name="needDeleteNode"></param>
         private void FileMG_NotifyCloudToDeleteEvent(MapModel needDeleteNode)
         {
-            App app = MindNetUtil.CurrentAppType();
+            var app = MindNetUtil.CurrentAppType();
             // Cloud deletion runs only for the ZHI app type. A null node is ignored.
-            if (app == App.ZHI && needDeleteNode != null)//智图模式才会去同步操作
+            if (app == MindNetUtil.AppType.Internal && needDeleteNode != null)//智图模式才会去同步操作
             {
                 FileSyncManager.GetInstance().DeleteWorkSpaceFromCloud(needDeleteNode.WorkSpaceIdentifier, true);
             }
@@ -172,7 +172,7 @@ namespace MindNetForWPF.View.LeftListView
         private void HeadView_FoldedStateChanged(bool folded)
         {
             string message = string.Format("用户事件-左侧列表-本地回收站列表{0}", folded == true ? "隐藏" : "显示");
-            TrackedMessage trackedMessage = new TrackedMessage(message, MessageType.UserEvent, null);
+            TrackedMessage trackedMessage = new TrackedMessage(message, MessageType.userEvent, null);
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
 
             // Row 2 holds the recycle list. A height equal to 30 pixels means folded. The branch

@@ -251,7 +251,7 @@ namespace MindNetForWPF.View.LeftListView
         public void RestoreFile(RecycleTreeNode treeNode)
         {
             string message = string.Format("用户事件-本地回收站文件恢复");
-            TrackedMessage trackedMessage = new TrackedMessage(message, MessageType.UserEvent, null);
+            TrackedMessage trackedMessage = new TrackedMessage(message, MessageType.userEvent, null);
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
             RestoreFileEvent?.Invoke(treeNode);
         }
@@ -271,7 +271,7 @@ namespace MindNetForWPF.View.LeftListView
         private void RecycleItemDelete(RecycleTreeNode treeNode)
         {
             string message = string.Format("用户事件-本地回收站彻底删除文件");
-            TrackedMessage trackedMessage = new TrackedMessage(message, MessageType.UserEvent, null);
+            TrackedMessage trackedMessage = new TrackedMessage(message, MessageType.userEvent, null);
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
 
             MapModel mapModel = treeNode.MapModel;
@@ -447,7 +447,7 @@ namespace MindNetForWPF.View.LeftListView
         private void OpenNextRecycleRecordFile()
         {
             string message = string.Format("用户事件-本地回收站预览文件");
-            TrackedMessage trackedMessage = new TrackedMessage(message, MessageType.UserEvent, null);
+            TrackedMessage trackedMessage = new TrackedMessage(message, MessageType.userEvent, null);
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
 
             MapModel nextMap = RecycleMG.GetNextRenderMap();

@@ -91,7 +91,7 @@ namespace MindNetForWPF.View.UserModule
         /// </summary>
         private void SwitchAccountBtn_Click(object sender, RoutedEventArgs e)
         {
-            TrackedMessage message = new TrackedMessage("用户事件-引导页-退出登录", MessageType.INFO, null);
+            TrackedMessage message = new TrackedMessage("用户事件-引导页-退出登录", MessageType.Info, null);
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
 
             // A server or teacher logout failure is only logged, so the user cannot get stuck
@@ -103,7 +103,7 @@ namespace MindNetForWPF.View.UserModule
             }
             catch (Exception ex)
             {
-                message = new TrackedMessage("退出登录时出错！", MessageType.ERROR, ex, false);
+                message = new TrackedMessage("退出登录时出错！", MessageType.Error, ex, false);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
             }
             finally
@@ -125,7 +125,7 @@ namespace MindNetForWPF.View.UserModule
 
         private void LogoutBtn_Click(object sender, RoutedEventArgs e)
         {
-            TrackedMessage message = new TrackedMessage("用户事件-引导页-退出登录", MessageType.INFO, null);
+            TrackedMessage message = new TrackedMessage("用户事件-引导页-退出登录", MessageType.Info, null);
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
 
             try
@@ -135,7 +135,7 @@ namespace MindNetForWPF.View.UserModule
             }
             catch (Exception ex)
             {
-                message = new TrackedMessage("退出登录时出错！", MessageType.ERROR, ex, false);
+                message = new TrackedMessage("退出登录时出错！", MessageType.Error, ex, false);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
             }
             finally

@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Common
+{
+    public class ObservableList<T> : List<T>
+    {
+    }
+}
