@@ -514,7 +514,7 @@ namespace MindNetForWPF
                 return;
             }
             // read_only is computed here but not used by any menu branch.
-            bool read_only = map.DatabaseType != DAL.DatabaseType.Cycle;
+            bool read_only = map.DatabaseType != DAL.DatabaseType.SQLite;
             if (map != null)
             {
                 mName = map.CurrentSelectedNodes;
@@ -609,17 +609,17 @@ namespace MindNetForWPF
                 case MindNetForWPF.View.TopMenu.TopMenuBar.FileMenuType.VerticalMap:
                     TrackedMessage file = new TrackedMessage("用户事件-文件-新建纵向幂宝图");
                     EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(file);
-                    MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.vertical, Business.Enum.MMItemType.map);
+                    MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.Vertical, Business.Enum.MMItemType.MindMap);
                     break;
                 case MindNetForWPF.View.TopMenu.TopMenuBar.FileMenuType.HorizontalMap:
                     TrackedMessage file1 = new TrackedMessage("用户事件-文件-新建横向幂宝图");
                     EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(file1);
-                    MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.horizontal, Business.Enum.MMItemType.map);
+                    MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.Horizontal, Business.Enum.MMItemType.MindMap);
                     break;
                 case MindNetForWPF.View.TopMenu.TopMenuBar.FileMenuType.FlowChart:
                     TrackedMessage file2 = new TrackedMessage("用户事件-文件-新建流程图");
                     EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(file2);
-                    MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.vertical, Business.Enum.MMItemType.flowchart);
+                    MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.Vertical, Business.Enum.MMItemType.FlowChart);
                     break;
                 case MindNetForWPF.View.TopMenu.TopMenuBar.FileMenuType.Folder:
                     TrackedMessage file3 = new TrackedMessage("用户事件-文件-新建文件夹");
@@ -807,7 +807,7 @@ namespace MindNetForWPF
         /// </summary>
         private List<WorkSpaceModel> GetSortedWorkspaceModels()
         {
-            WorkSpaceRepository spaceModelRepository = new WorkSpaceRepository(DAL.DatabaseType.Cycle);
+            WorkSpaceRepository spaceModelRepository = new WorkSpaceRepository(DAL.DatabaseType.SQLite);
             var workSpaceModels = spaceModelRepository.GetAllWorkspaceModel();
             var spaceModels = GetSortedWorkspaceModels(workSpaceModels);
             return spaceModels;
@@ -862,7 +862,7 @@ namespace MindNetForWPF
             Task.Run(() =>
             {
                 // Recycle records are stored in the Guest database, not the Cycle one.
-                RecycleRepository recycleRepository = new RecycleRepository(DAL.DatabaseType.Guest);
+                RecycleRepository recycleRepository = new RecycleRepository(DAL.DatabaseType.Recycle);
                 List<RecycleRecord> recycleRecords = recycleRepository.GetAll();
 
                 Application.Current.Dispatcher.Invoke(() =>
@@ -883,7 +883,7 @@ namespace MindNetForWPF
             {
                 // 进行恢复之后把数据加载出来
                 var sortedSpaceModels = GetSortedWorkspaceModels();
-                RecycleRepository recycleRepository = new RecycleRepository(DAL.DatabaseType.Guest);
+                RecycleRepository recycleRepository = new RecycleRepository(DAL.DatabaseType.Recycle);
                 List<RecycleRecord> recycleRecords = recycleRepository.GetAll();
 
                 Application.Current.Dispatcher.Invoke(() =>
@@ -923,8 +923,8 @@ namespace MindNetForWPF
                     if (state == "200")
                     {
                         //上传成功之后，查询所有的作品的图片，重新上传一次
-                        MapRepository mapRepository = new MapRepository(DAL.DatabaseType.Cycle);
-                        NodeRepository nodeRepository = new NodeRepository(DAL.DatabaseType.Cycle);
+                        MapRepository mapRepository = new MapRepository(DAL.DatabaseType.SQLite);
+                        NodeRepository nodeRepository = new NodeRepository(DAL.DatabaseType.SQLite);
                         List<NodeModel> allImageNodes = new List<NodeModel>();
                         foreach (var item in uploadItems)
                         {
@@ -1114,8 +1114,8 @@ namespace MindNetForWPF
         /// <param name="needCheckAccount"></param>
         public void ReloadDataForAccountSwitch(bool needCheckAccount)
         {
-            WorkSpaceRepository spaceRepository = new WorkSpaceRepository(DAL.DatabaseType.Cycle);
-            RecycleRepository recycleRepository = new RecycleRepository(DAL.DatabaseType.Guest);
+            WorkSpaceRepository spaceRepository = new WorkSpaceRepository(DAL.DatabaseType.SQLite);
+            RecycleRepository recycleRepository = new RecycleRepository(DAL.DatabaseType.Recycle);
             this.Dispatcher.Invoke(new Action(() =>
             {
                 this.MainContentView.leftSplitView.fileListView.loading.Visibility = Visibility.Visible;
@@ -1318,16 +1318,16 @@ namespace MindNetForWPF
             System.Threading.Tasks.Task.Run(() =>
             {
                 try {
-                    WorkSpaceRepository workSpaceRepositoryForCycle = new WorkSpaceRepository(DAL.DatabaseType.Cycle);
-                    DAL.GuestTransactionManager manager = new DAL.GuestTransactionManager(DAL.DatabaseType.Cycle);
-                    NodeRepository nodeRepository = new NodeRepository(DAL.DatabaseType.Cycle);
+                    WorkSpaceRepository workSpaceRepositoryForCycle = new WorkSpaceRepository(DAL.DatabaseType.SQLite);
+                    DAL.GuestTransactionManager manager = new DAL.GuestTransactionManager(DAL.DatabaseType.SQLite);
+                    NodeRepository nodeRepository = new NodeRepository(DAL.DatabaseType.SQLite);
                     DataInstanceManager.DataTransactionChangeAction(() => {
                         foreach (var spaceModel in guestSpaceModels)
                         {
                             workSpaceRepositoryForCycle.SaveData(spaceModel);
                         }
                         // 把所有节点保存一份
-                        GuestNodeRepository guestNodeRepository = new GuestNodeRepository(DAL.DatabaseType.Cycle);
+                        GuestNodeRepository guestNodeRepository = new GuestNodeRepository(DAL.DatabaseType.SQLite);
                         List<NodeModel> guestNodes = guestNodeRepository.GetAll();
                         nodeRepository.SaveToDatabase(guestNodes);
                     }, (bool success1) => {
@@ -1341,15 +1341,15 @@ namespace MindNetForWPF
                             return;
                         }
                         //将回收站数据移动到用户环境
-                        GuestWorkSpaceRepository guestWrokSpaceRepository = new GuestWorkSpaceRepository(DAL.DatabaseType.Guest);
+                        GuestWorkSpaceRepository guestWrokSpaceRepository = new GuestWorkSpaceRepository(DAL.DatabaseType.Recycle);
                         List<WorkSpaceModel> guestRecycleWorkSpaceModels = guestWrokSpaceRepository.GetAll();
-                        WorkSpaceRepository workSpaceRepositoryForRecycle = new WorkSpaceRepository(DAL.DatabaseType.Guest);
-                        GuestMapRepository guestMapRepository = new GuestMapRepository(DAL.DatabaseType.Guest);
+                        WorkSpaceRepository workSpaceRepositoryForRecycle = new WorkSpaceRepository(DAL.DatabaseType.Recycle);
+                        GuestMapRepository guestMapRepository = new GuestMapRepository(DAL.DatabaseType.Recycle);
                         List<MapModel> guestCycleMaps = guestMapRepository.GetAll();
-                        MapRepository mapRepositoryForRecycle = new MapRepository(DAL.DatabaseType.Guest);
-                        GuestNodeRepository recycleGuestNodeRepository = new GuestNodeRepository(DAL.DatabaseType.Guest);
+                        MapRepository mapRepositoryForRecycle = new MapRepository(DAL.DatabaseType.Recycle);
+                        GuestNodeRepository recycleGuestNodeRepository = new GuestNodeRepository(DAL.DatabaseType.Recycle);
                         List<NodeModel> guestCycleNodes = recycleGuestNodeRepository.GetAll();
-                        NodeRepository recycleNodeRepository = new NodeRepository(DAL.DatabaseType.Guest);
+                        NodeRepository recycleNodeRepository = new NodeRepository(DAL.DatabaseType.Recycle);
                         workSpaceRepositoryForRecycle.SaveToDatabase(guestRecycleWorkSpaceModels, (success30) => {
                             if (success30)
                             {
@@ -1359,9 +1359,9 @@ namespace MindNetForWPF
                                         recycleNodeRepository.SaveToDatabase(guestCycleNodes, (success32) => {
                                             if (success32)
                                             {
-                                                GuestRecycleRepository guestRecycleRepository = new GuestRecycleRepository(DAL.DatabaseType.Guest);
+                                                GuestRecycleRepository guestRecycleRepository = new GuestRecycleRepository(DAL.DatabaseType.Recycle);
                                                 List<RecycleRecord> guestRecords = guestRecycleRepository.GetAll();
-                                                RecycleRepository recycleRepository = new RecycleRepository(DAL.DatabaseType.Guest);
+                                                RecycleRepository recycleRepository = new RecycleRepository(DAL.DatabaseType.Recycle);
                                                 bool recycleSuc = recycleRepository.SaveToDatabase(guestRecords);
                                                 if (recycleSuc)
                                                 {
@@ -1397,7 +1397,7 @@ namespace MindNetForWPF
         public bool SaveData2Recycle(List<MapModel> mapModels) {
             if (mapModels == null || mapModels.Count == 0)
                 return true;
-            MapRepository mapRepository = new MapRepository(DAL.DatabaseType.Guest);
+            MapRepository mapRepository = new MapRepository(DAL.DatabaseType.Recycle);
             List<MapModel> allMapModels = new List<MapModel>();
             List<RecycleRecord> allRecords = new List<RecycleRecord>();
             foreach (MapModel _recycleMapModel in mapModels)
@@ -1420,8 +1420,8 @@ namespace MindNetForWPF
             {
                 List<NodeModel> nodes = map.NodeModels.ToList();
                 allNodeModels.AddRange(nodes);
-                map.ModifyPriority = Business.Enum.ModifyPriority.ModifyTime;
-                map.FileModifyPriority = Business.Enum.ModifyPriority.ModifyTime;
+                map.ModifyPriority = Business.Enum.ModifyPriority.None;
+                map.FileModifyPriority = Business.Enum.ModifyPriority.None;
                 // ModifyTime is cleared and priority set to modify time, so that later sync takes
                 // the cloud's content for these maps.
                 map.ModifyTime = null;
@@ -1429,10 +1429,10 @@ namespace MindNetForWPF
 
             mapRepository.SaveToDatabase(allMapModels);
 
-            NodeRepository nodeRepository = new NodeRepository(DAL.DatabaseType.Guest);
+            NodeRepository nodeRepository = new NodeRepository(DAL.DatabaseType.Recycle);
             nodeRepository.SaveToDatabase(allNodeModels);
 
-            RecycleRepository recycleRepository = new RecycleRepository(DAL.DatabaseType.Guest);
+            RecycleRepository recycleRepository = new RecycleRepository(DAL.DatabaseType.Recycle);
             bool suc = recycleRepository.SaveToDatabase(allRecords);
 
             return suc;
@@ -1952,7 +1952,7 @@ namespace MindNetForWPF
             TrackedMessage message = new TrackedMessage("用户事件-工具栏-新建纵向幂宝图");
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>()
                 .Publish(message);
-            MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.vertical, Business.Enum.MMItemType.map);
+            MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.Vertical, Business.Enum.MMItemType.MindMap);
         }
 
         /// <summary>
@@ -1963,7 +1963,7 @@ namespace MindNetForWPF
             TrackedMessage message = new TrackedMessage("用户事件-工具栏-新建流程图");
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>()
                 .Publish(message);
-            MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.vertical, Business.Enum.MMItemType.flowchart);
+            MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.Vertical, Business.Enum.MMItemType.FlowChart);
         }
 
         /// <summary>
@@ -2072,7 +2072,7 @@ namespace MindNetForWPF
                                     progressView?.SetTitle("下载完成，正在恢复数据...");
                                     dataRestoreModel.Restore((success) => {
                                         if (success) {
-                                            WorkSpaceRepository repository = new WorkSpaceRepository(DAL.DatabaseType.Cycle);
+                                            WorkSpaceRepository repository = new WorkSpaceRepository(DAL.DatabaseType.SQLite);
                                             repository.RecoverData();
                                             this.ReloadLocalFileListAndRecycleList(true);
                                         }
@@ -2370,7 +2370,7 @@ namespace MindNetForWPF
             {
                 return;
             }
-            bool read_only = map.DatabaseType != DAL.DatabaseType.Cycle;
+            bool read_only = map.DatabaseType != DAL.DatabaseType.SQLite;
             mName = map.CurrentSelectedNodes;
             bool noEdit = map.CurrentEditNode == null;
             bool noLineEdit = map.CurrentEditLineTextBox == null;
@@ -2485,7 +2485,7 @@ namespace MindNetForWPF
                             TrackedMessage messageNewFile = new TrackedMessage("用户事件-快捷键-新建幂宝图");
                             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>()
                                 .Publish(messageNewFile);
-                            MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.vertical, Business.Enum.MMItemType.map);
+                            MainContentView.leftSplitView.fileListView.NewFile(Business.Enum.PageLayoutType.Vertical, Business.Enum.MMItemType.MindMap);
                         }
                         //新建思路图文件夹
                         else if (e.Key == Key.G)
@@ -2673,7 +2673,7 @@ namespace MindNetForWPF
             {
                 return;
             }
-            bool read_only = map.DatabaseType != DAL.DatabaseType.Cycle;
+            bool read_only = map.DatabaseType != DAL.DatabaseType.SQLite;
             if (map != null)
             {
                 mName = map.CurrentSelectedNodes;
@@ -2692,7 +2692,7 @@ namespace MindNetForWPF
             {
                 return;
             }
-            bool read_only = map.DatabaseType != DAL.DatabaseType.Cycle;
+            bool read_only = map.DatabaseType != DAL.DatabaseType.SQLite;
             if (map != null)
             {
                 mName = map.CurrentSelectedNodes;
@@ -2736,7 +2736,7 @@ namespace MindNetForWPF
             {
                 return;
             }
-            bool read_only = map.DatabaseType != DAL.DatabaseType.Cycle;
+            bool read_only = map.DatabaseType != DAL.DatabaseType.SQLite;
             if (read_only)
             {
                 return;

@@ -1,7 +1,7 @@
 using Business.BusinessModel;
 using Business.BusinessModel.Extension;
 using Business.BusinessModel.Model;
-using Business.ICloud.ServerHelp;
+using static Business.ICloud.ServerHelp;
 using Business.JsonData;
 using System;
 using System.Collections.Generic;
@@ -357,7 +357,7 @@ namespace MindNetForWPF.Data
                             {
                                 identifier = map.RootNodeIdentifier,
                                 NodeString = map.Name != null ? map.Name : "中心节点",
-                                NodeType = Business.Enum.MMNodeType.Center,
+                                NodeType = Business.Enum.MMNodeType.Root,
                                 MapIdentifier = map.identifier
                             };
 

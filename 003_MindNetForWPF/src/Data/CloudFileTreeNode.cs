@@ -38,7 +38,7 @@ namespace MindNetForWPF.Data
             // TreeNodeBase. mapModel must not be null.
             if (mapModel.FileType == MMMapType.Folder)
                 IconPath = "/MindNetForWPF;component/Resource/Img/list_folder_icon@2x.png";
-            else if (mapModel.FileType == MMMapType.Map)
+            else if (mapModel.FileType == MMMapType.File)
                 IconPath = "/MindNetForWPF;component/Resource/Img/list_map_icon@2x.png";
 
             Name = mapModel.Name;

@@ -293,7 +293,7 @@ namespace MindNetForWPF.Data
         public void SetSelectFile(MapModel mapModel, bool loadFile = true)
         {
             MapModel selectMapModel = null;
-            if (mapModel.FileType == MMMapType.FILE)
+            if (mapModel.FileType == MMMapType.File)
             {
                 selectMapModel = mapModel;
             }
@@ -304,7 +304,7 @@ namespace MindNetForWPF.Data
                 List<MapModel> allMapModels = mapModel.GetAllMapModel();
                 foreach (var item in allMapModels)
                 {
-                    if (item != null && item.FileType != MMMapType.WORK_SPACE && item.RootNodeModel != null)
+                    if (item != null && item.FileType != MMMapType.Folder && item.RootNodeModel != null)
                     {
                         selectMapModel = item;
                     }

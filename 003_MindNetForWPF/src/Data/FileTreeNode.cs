@@ -428,7 +428,7 @@ namespace MindNetForWPF.Data
                 if (fileState == FileMarkState.Modified)
                 {
                     // 如果父节点已经是清除状态（没有挂载云端更新时间，只有MapModel中的修改时间，说明已经清除云端优先级了）
-                    if (this.Parent.MapModel.ModifyPriority > ModifyPriority.Level_Cloud_Clear)
+                    if (this.Parent.MapModel.ModifyPriority > ModifyPriority.None)
                     {
                         // The parent's mark changes only when its ModifyPriority is above
                         // Level_Cloud_Clear. The two assignments below still copy this node's
@@ -496,7 +496,7 @@ namespace MindNetForWPF.Data
             IconPath = "/MindNetForWPF;component/Resource/Img/list_folder_icon@2x.png";
             // Only groups accept drops onto themselves. Maps accept only insertion between
             // entries.
-            if (mapModel.FileType == MMMapType.Group)
+            if (mapModel.FileType == MMMapType.Folder)
             {
                 AllowDrop = true;
                 IsMap = Visibility.Collapsed;
@@ -504,7 +504,7 @@ namespace MindNetForWPF.Data
                 IsFlowChart = Visibility.Collapsed;
                 IsGroup = Visibility.Visible;
             }
-            else if (mapModel.FileType == MMMapType.NormalFile)
+            else if (mapModel.FileType == MMMapType.File)
             {
                 IsMap = Visibility.Visible;
                 if (mapModel.ItemType == MMItemType.FlowChart)
@@ -543,7 +543,7 @@ namespace MindNetForWPF.Data
                     // A Conflict mark is never lowered here. Modified is applied only when the
                     // current state is at most Modified and the model's priority is above the
                     // cloud-cleared level.
-                    if (FileState <= FileMarkState.Modified && MapModel.ModifyPriority > ModifyPriority.Level_Cloud_Clear)
+                    if (FileState <= FileMarkState.Modified && MapModel.ModifyPriority > ModifyPriority.None)
                     {
                         SetFileState(FileMarkState.Modified);
                         SetParentFileState(FileMarkState.Modified);
@@ -552,10 +552,10 @@ namespace MindNetForWPF.Data
                 else
                 {
                     // 清除修改优先级
-                    MapModel.ModifyPriority = ModifyPriority.Level_MapModel_Clear;
+                    MapModel.ModifyPriority = ModifyPriority.None;
 
                     // 文件优先级同理
-                    MapModel.FileModifyPriority = ModifyPriority.Level_MapModel_Clear;
+                    MapModel.FileModifyPriority = ModifyPriority.None;
 
                     // 有上传时间则置为上传状态
                     if (MapModel.UploadTime != null)
@@ -586,7 +586,7 @@ namespace MindNetForWPF.Data
                 // e.PropertyName != null时表示修改清空的MapModel时间
                 if (e.PropertyName != null)
                 {
-                    if (FileState <= FileMarkState.Modified && MapModel.ModifyPriority > ModifyPriority.Level_Cloud_Clear)
+                    if (FileState <= FileMarkState.Modified && MapModel.ModifyPriority > ModifyPriority.None)
                     {
                         SetFileState(FileMarkState.Modified);
                         SetParentFileState(FileMarkState.Modified);
@@ -594,8 +594,8 @@ namespace MindNetForWPF.Data
                 }
                 else
                 {
-                    MapModel.ModifyPriority = ModifyPriority.Level_MapModel_Clear;
-                    MapModel.FileModifyPriority = ModifyPriority.Level_MapModel_Clear;
+                    MapModel.ModifyPriority = ModifyPriority.None;
+                    MapModel.FileModifyPriority = ModifyPriority.None;
                     if (MapModel.UploadTime != null)
                     {
                         SetFileState(FileMarkState.Upload);
@@ -644,11 +644,11 @@ namespace MindNetForWPF.Data
                     // The parent is cleared only when its own file-level priority is at or below
                     // Level_MapModel_Clear. When cleared, it drops its ModifyTime, falls back to
                     // Upload or None by UploadTime, and passes the clearing on to its own parent.
-                    if (Parent.MapModel.FileModifyPriority <= ModifyPriority.Level_MapModel_Clear)
+                    if (Parent.MapModel.FileModifyPriority <= ModifyPriority.None)
                     {
                         Parent.MapModel.ModifyTime = null;
-                        Parent.MapModel.ModifyPriority = ModifyPriority.Level_MapModel_Clear;
-                        Parent.MapModel.FileModifyPriority = ModifyPriority.Level_MapModel_Clear;
+                        Parent.MapModel.ModifyPriority = ModifyPriority.None;
+                        Parent.MapModel.FileModifyPriority = ModifyPriority.None;
                         if (Parent.MapModel.UploadTime != null)
                         {
                             Parent.SetFileState(FileMarkState.Upload);
@@ -790,7 +790,7 @@ namespace MindNetForWPF.Data
                                     // being moved.
                                     if (node.MapModel.ParentFileModel != null || validNodes.Count > 1)
                                     {
-                                        var workspaceRepository = new WorkSpaceRepository(DatabaseType.CurrentVersion);
+                                        var workspaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
                                         newWorkspace = workspaceRepository.CreateNewByName(node.MapModel.Name);
                                         workspaceRepository.SaveData(newWorkspace);
                                         newParentNode = new FileTreeNode(newWorkspace.rootFileModel, null);
@@ -864,7 +864,7 @@ namespace MindNetForWPF.Data
                 // The source node is captured before the link is nulled, so SubmapRemoved still
                 // receives it.
                 NodeModel nodeModel = MapModel.SourceNodeModel;
-                NodeRepository nodeRepository = new NodeRepository(DatabaseType.CurrentVersion);
+                NodeRepository nodeRepository = new NodeRepository(DatabaseType.SQLite);
                 nodeRepository.RemoveContentMapModel(MapModel, nodeModel);
                 MapModel.SourceNodeModel = null;
                 SubmapRemoved?.Invoke(nodeModel, MapModel);
@@ -886,7 +886,7 @@ namespace MindNetForWPF.Data
                 if (expand != MapModel.Expanded)
                 {
                     this.SetExpand(expand);
-                    var mapRepository = new MapRepository(DatabaseType.CurrentVersion);
+                    var mapRepository = new MapRepository(DatabaseType.SQLite);
                     mapRepository.SaveToDatabase(this.MapModel);
                 }
                 else
@@ -969,8 +969,8 @@ namespace MindNetForWPF.Data
         {
             DataInstanceManager.DataTransactionChangeAction(() =>
             {
-                var workspaceRepository = new WorkSpaceRepository(DatabaseType.CurrentVersion);
-                var mapRepository = new MapRepository(DatabaseType.CurrentVersion);
+                var workspaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
+                var mapRepository = new MapRepository(DatabaseType.SQLite);
                 // A subfile is detached from its parent file. A top-level map takes its whole
                 // workspace down, and ProjectRemove is raised only then.
                 if (MapModel.ParentFileModel != null)
@@ -998,11 +998,11 @@ namespace MindNetForWPF.Data
         public void InsertTo(FileTreeNode parentNode, int index, bool forbidCopy = false)
         {
             bool isCopy = false;
-            var mapRepository = new MapRepository(DatabaseType.CurrentVersion);
+            var mapRepository = new MapRepository(DatabaseType.SQLite);
             // Captured before any copy swap, so ConflictMarkShouldUpdateEvent always receives the
             // model the node had before the move.
             var map = this.MapModel;
-            var workspaceRepository = new WorkSpaceRepository(DatabaseType.CurrentVersion);
+            var workspaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
             DataInstanceManager.DataTransactionChangeAction(() =>
             {
                 // A move between projects copies the map, deletes the original and continues with
@@ -1082,9 +1082,9 @@ namespace MindNetForWPF.Data
         public void AddTo(FileTreeNode parentNode, bool forbidCopy = false)
         {
             bool isCopy = false;
-            var mapRepository = new MapRepository(DatabaseType.CurrentVersion);
+            var mapRepository = new MapRepository(DatabaseType.SQLite);
             var map = this.MapModel;
-            var workspaceRepository = new WorkSpaceRepository(DatabaseType.CurrentVersion);
+            var workspaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
             DataInstanceManager.DataTransactionChangeAction(() =>
             {
                 if (parentNode.MapModel.WorkSpaceIdentifier != MapModel.WorkSpaceIdentifier && !forbidCopy)

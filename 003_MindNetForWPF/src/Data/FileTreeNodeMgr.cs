@@ -324,7 +324,7 @@ namespace MindNetForWPF.Data
             else if (node.MapModel.ModifyTime != null)
             {
                 //fix bug 50138 本地修改的导图文件上传后也会变黄
-                if (node.MapModel.ModifyPriority > Priority.SAVE_NODE_PICELD)
+                if (node.MapModel.ModifyPriority > ModifyPriority.MinorChange)
                 {
                     node.SetFileState(FileTreeNode.FileMarkState.Modified);
                     node.SetParentFileState(FileTreeNode.FileMarkState.Modified);
@@ -632,7 +632,7 @@ namespace MindNetForWPF.Data
                 try
                 {
                     bool success = false;
-                    MapRepository mapRepository = new MapRepository(DatabaseType.AppdataDB);
+                    MapRepository mapRepository = new MapRepository(DatabaseType.SQLite);
 
                     List<object> deleteDatas = new List<object>();
                     foreach (FileTreeNode node in nodes)
@@ -662,7 +662,7 @@ namespace MindNetForWPF.Data
                             if (node.MapModel.IsRootMap)
                             {
                                 WorkSpaceModel workSpaceModel = node.MapModel.WorkSpaceModel;
-                                WorkSpaceRepository repository = new WorkSpaceRepository(DatabaseType.AppdataDB);
+                                WorkSpaceRepository repository = new WorkSpaceRepository(DatabaseType.SQLite);
                                 repository.DeleteByRecursion(workSpaceModel);
 
                                 CheckAndClearCurrentSpaceModel(workSpaceModel);
@@ -674,7 +674,7 @@ namespace MindNetForWPF.Data
                                 if (map.SourceNodeModel != null)
                                 {
                                     NodeModel sourceNodeModel = map.SourceNodeModel;
-                                    NodeRepository repository = new NodeRepository(DatabaseType.AppdataDB);
+                                    NodeRepository repository = new NodeRepository(DatabaseType.SQLite);
                                     repository.RemoveContentMapModel(map, map.SourceNodeModel);
                                     SubmapRemoved?.Invoke(sourceNodeModel, map);
                                 }
@@ -730,8 +730,8 @@ namespace MindNetForWPF.Data
             bool ret = false;
             if (datas != null && datas.Count > 0)
             {
-                RecycleRepository recycleRepository = new RecycleRepository(DatabaseType.RecycleDB);
-                TransactionManager transactionManager = new TransactionManager(DatabaseType.RecycleDB);
+                RecycleRepository recycleRepository = new RecycleRepository(DatabaseType.Recycle);
+                TransactionManager transactionManager = new TransactionManager(DatabaseType.Recycle);
                 ret = transactionManager.ExecuteTransaction(() =>
                 {
                     foreach (object data in datas)
@@ -870,7 +870,7 @@ namespace MindNetForWPF.Data
                 if (mapModel != null && mapModel.WorkSpaceModel != null)
                 {
                     mapModel.WorkSpaceModel.lastOpenFileID = mapModel.Identifier;
-                    WorkSpaceRepository workSpaceRepository = new WorkSpaceRepository(DatabaseType.AppdataDB);
+                    WorkSpaceRepository workSpaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
                     workSpaceRepository.SaveToDatabase(mapModel.WorkSpaceModel);
                 }
 

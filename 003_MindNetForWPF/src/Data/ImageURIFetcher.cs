@@ -224,7 +224,7 @@ namespace MindNetForWPF.Data
                 }
 
                 List<NodeModel> nodeModels = renderingMap.GetNodeModels().ToList();
-                List<NodeModel> imageNodes = nodeModels.FindAll(p => p.NodeType == MMNodeType.IMAGE);
+                List<NodeModel> imageNodes = nodeModels.FindAll(p => p.NodeType == MMNodeType.ImageNode);
                 string currentAccount = UserAccount.Account;
                 //判断本地图片节点是否已经是缩略图地址
                 List<NodeModel> imageNodesTemp = new List<NodeModel>(imageNodes);
@@ -372,7 +372,7 @@ namespace MindNetForWPF.Data
                 //以下代码运行在后台线程
                 Task.Run(() =>
                 {
-                    var nodeRepository = new NodeRepository(DatabaseType.sqlite);
+                    var nodeRepository = new NodeRepository(DatabaseType.SQLite);
                     nodeRepository.SaveToDatabase(updatedNodeModels, null);
                 });
             }
@@ -387,7 +387,7 @@ namespace MindNetForWPF.Data
             MapModel renderingMap = FileSyncManager.GetInstance().RenderingMap;
             // Only knowledge maps with a loaded root are considered, minus the active map, which
             // the rendering path covers.
-            List<MapModel> nonRenderingMaps = renderingMaps.FindAll(p => p.FileType == MMMapType.KNOWLEDGE && p.RootNodeModel != null);
+            List<MapModel> nonRenderingMaps = renderingMaps.FindAll(p => p.FileType == MMMapType.File && p.RootNodeModel != null);
             nonRenderingMaps.Remove(renderingMap);
 
             List<ImageURIFetchModel> URIFetchModels = new List<ImageURIFetchModel>();
@@ -395,7 +395,7 @@ namespace MindNetForWPF.Data
             nonRenderingMaps.ForEach(mapModel =>
             {
                 List<NodeModel> nodeModels = mapModel.GetNodeModels().ToList();
-                List<NodeModel> imageNodes = nodeModels.FindAll(p => p.NodeType == MMNodeType.IMAGE);
+                List<NodeModel> imageNodes = nodeModels.FindAll(p => p.NodeType == MMNodeType.ImageNode);
                 //判断本地图片节点是否已经是缩略图地址
                 List<NodeModel> imageNodesTemp = new List<NodeModel>(imageNodes);
                 imageNodesTemp.ForEach(nodeModel =>

@@ -609,7 +609,7 @@ namespace MindNetForWPF.Data
 
             var nodeIds = new List<string>();
 
-            var nodeRepository = new NodeRepository(DatabaseType.SOA);
+            var nodeRepository = new NodeRepository(DatabaseType.SQLite);
 
 
 
@@ -773,7 +773,7 @@ namespace MindNetForWPF.Data
 
 
 
-                var nodeRepository = new NodeRepository(DatabaseType.SOA);
+                var nodeRepository = new NodeRepository(DatabaseType.SQLite);
 
                 target = nodeRepository.GetListByIdList(t);
 
@@ -1258,7 +1258,7 @@ namespace MindNetForWPF.Data
 
 
 
-                            var nodeRepository = new NodeRepository(DatabaseType.SOA);
+                            var nodeRepository = new NodeRepository(DatabaseType.SQLite);
 
                             // UploadImages2Cloud decides again from each node's stored state.
                             // Nodes already uploaded with a link containing this account are not

@@ -162,11 +162,11 @@ namespace MindNetForWPF.Data
             // 根据排序方式重新调整项目排序
             var sortType = ConfigHelper.GetFileSortType();
             // Any sort type other than create or modify date falls back to name order.
-            if (sortType == FileSortType.CreateDataOrder)
+            if (sortType == FileSortType.CreateTime)
             {
                 workSpaceModels = ReorderWorkspacesByCreateTime(workSpaceModels);
             }
-            else if (sortType == FileSortType.ModifyDataOrder)
+            else if (sortType == FileSortType.ModifyTime)
             {
                 workSpaceModels = ReorderWorkspaceListByModifyTime(workSpaceModels);
             }
@@ -186,7 +186,7 @@ namespace MindNetForWPF.Data
                 // The shared list is cleared and refilled, so this must not overlap with the
                 // callback-based overloads that use the same list.
                 workSpaceModels.Clear();
-                WorkSpaceRepository workSpaceRepository = new WorkSpaceRepository(DatabaseType.LocalDataBase);
+                WorkSpaceRepository workSpaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
                 List<WorkSpaceModel> WorkSpaces = workSpaceRepository.GetAll();
 
                 if (WorkSpaces == null) { return workSpaceModels; }
@@ -201,7 +201,7 @@ namespace MindNetForWPF.Data
                     if (workSpaceModel.rootFileModel == null)
                     {
                         // 本地项目导出时没有导出mmap文件，创建一个默认mmap文件，并保存到数据库中
-                        MapRepository mapRepository = new MapRepository(DatabaseType.LocalDataBase);
+                        MapRepository mapRepository = new MapRepository(DatabaseType.SQLite);
                         var mapModel = mapRepository.CreateRootModel(workSpaceModel);
                         mapRepository.SaveToDatabase(mapModel);
                         workSpaceRepository.SaveToDatabase(workSpaceModel);
@@ -262,7 +262,7 @@ namespace MindNetForWPF.Data
                 loadPool1.Clear();
                 workSpaceModels.Clear();
 
-                var workSpaceRepository = new WorkSpaceRepository(DatabaseType.LocalDataBase);
+                var workSpaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
                 var workSpaces = workSpaceRepository.GetAll();
 
                 if (workSpaces != null && workSpaces.Any())
@@ -445,7 +445,7 @@ namespace MindNetForWPF.Data
             {
                 workSpaceModels.Clear();
 
-                var workSpaceRepository = new WorkSpaceRepository(DatabaseType.LocalDataBase);
+                var workSpaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
                 var workSpaces = workSpaceRepository.GetAll();
 
                 if (workSpaces != null && workSpaces.Any())
@@ -622,7 +622,7 @@ namespace MindNetForWPF.Data
                     //加载节点
                     NodeRepository nodeRepository = new NodeRepository(databaseType);
                     List<MapModel> mapModels = mapModel.GetAllMapModel();
-                    mapModels = mapModels.FindAll(m => m.FileType == MMMapType.MindMap);
+                    mapModels = mapModels.FindAll(m => m.FileType == MMMapType.File);
                     foreach (MapModel model in mapModels)
                     {
                         List<NodeModel> nodeModels = nodeRepository.GetNodeModelsByMap(model);

@@ -44,14 +44,14 @@ namespace MindNetForWPF.Data
             {
                 try
                 {
-                    WorkSpaceRepository workSpaceRepository = new WorkSpaceRepository(DatabaseType.LocalDataBase);
+                    WorkSpaceRepository workSpaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
                     WorkSpaceModel workSpaceModel = workSpaceRepository.GetSpaceModel(WorkSpaceModel, IgnoreNodes);
                     // Same repair as the synchronous loader. Here the filled-in dates are not
                     // saved; LocalDataLoader saves them after all tasks finish.
                     if (workSpaceModel.rootFileModel == null)
                     {
                         // 本地项目导出时没有导出mmap文件，创建一个默认mmap文件，并保存到数据库中
-                        MapRepository mapRepository = new MapRepository(DatabaseType.LocalDataBase);
+                        MapRepository mapRepository = new MapRepository(DatabaseType.SQLite);
                         var mapModel = mapRepository.CreateRootModel(workSpaceModel);
                         mapRepository.SaveToDatabase(mapModel);
                         workSpaceRepository.SaveToDatabase(workSpaceModel);

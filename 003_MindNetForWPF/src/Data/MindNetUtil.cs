@@ -397,20 +397,4 @@ namespace MindNetForWPF.Data
 
     }
 
-    /// <summary>
-    /// 存放zip文件路径
-    /// </summary>
-    public class ZipPath
-    {
-        /// <summary>
-        /// zip文件地址
-        /// </summary>
-        public static string filePath;
-
-        public static string tempFilePath
-        {
-            get { return System.Windows.Forms.Application.UserAppDataPath + "\\temp"; }
-        }
-    }
-
 }

@@ -295,7 +295,7 @@ namespace MindNetForWPF.Data
                 {
                     if (child != null)
                     {
-                        if (child.FileType != MMMapType.GroupFile && child.RootNodeModel != null)
+                        if (child.FileType != MMMapType.Folder && child.RootNodeModel != null)
                         {
                             lastModel = child;
                         }
@@ -364,7 +364,7 @@ namespace MindNetForWPF.Data
             TransactionManager.ExecuteTransaction(() =>
             {
                 ExpandParent(node);
-            }, DatabaseType.General);
+            }, DatabaseType.Recycle);
         }
 
         /// <summary>
@@ -563,7 +563,7 @@ namespace MindNetForWPF.Data
             {
                 return false;
             }
-            if (map.FileType == MMMapType.GroupFile)
+            if (map.FileType == MMMapType.Folder)
             {
                 return true;
             };
@@ -675,7 +675,7 @@ namespace MindNetForWPF.Data
             AllowInsert = false;
             AllowDrop = false;
             IconPath = "/MindNetForWPF;component/Resource/Img/list_folder_icon@2x.png";
-            if (mapModel.FileType == MMMapType.GroupFile)
+            if (mapModel.FileType == MMMapType.Folder)
             {
                 AllowDrop = true;
                 IsMap = Visibility.Collapsed;

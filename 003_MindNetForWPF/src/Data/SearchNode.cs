@@ -98,14 +98,14 @@ namespace MindNetForWPF.Data
             this.AllowDrop = false;
             // Root becomes a folder and File becomes a map. Any other file type gets no icon, and
             // both visibilities stay Collapsed.
-            if (mapModel.FileType == Business.Enum.MMMapType.Root)
+            if (mapModel.FileType == Business.Enum.MMMapType.Folder)
             {
                 this.IconPath = "/MindNetForWPF;component/Resource/Img/list_folder_icon@2x.png";
             }
             else if (mapModel.FileType == Business.Enum.MMMapType.File)
             {
                 this.IconPath = "/MindNetForWPF;component/Resource/Img/list_map_icon@2x.png";
-                if (mapModel.ItemType == Business.Enum.MMItemType.ChartItemView)
+                if (mapModel.ItemType == Business.Enum.MMItemType.FlowChart)
                 {
                     this.IsNormal = Visibility.Collapsed;
                     this.IsFlowChart = Visibility.Visible;
@@ -137,7 +137,7 @@ namespace MindNetForWPF.Data
             this.AllowInsert = false;
             this.AllowDrop = false;
             this.IconPath = "/MindNetForWPF;component/Resource/Img/list_map_icon@2x.png";
-            if (nodeModel.MapModel.ItemType == Business.Enum.MMItemType.ChartItemView)
+            if (nodeModel.MapModel.ItemType == Business.Enum.MMItemType.FlowChart)
             {
                 this.IsNormal = Visibility.Collapsed;
                 this.IsFlowChart = Visibility.Visible;

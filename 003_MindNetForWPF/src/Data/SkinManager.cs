@@ -292,11 +292,11 @@ namespace MindNetForWPF.Data
             switch (mapModel.LayoutType)
             {
                 // tree
-                case PageLayoutType.PageLayoutTree:
+                case PageLayoutType.Vertical:
                     {
                         // Tree layouts are split by line type: curved lines give Vertical2, and
                         // every other line type gives Vertical1.
-                        if (mapModel.LineType == MMLineType.MMLineCurve)
+                        if (mapModel.LineType == MMLineType.LT_Direct)
                         {
                             mapLayout = MapLayoutType.Vertical2;
                         }
@@ -308,12 +308,12 @@ namespace MindNetForWPF.Data
                     }
 
                 // diagram
-                case PageLayoutType.PageLayoutDiagram:
+                case PageLayoutType.Horizontal:
                     mapLayout = MapLayoutType.Horizental;
                     break;
 
                 // ESM
-                case PageLayoutType.PageLayoutClassical:
+                case PageLayoutType.Classical:
                     mapLayout = MapLayoutType.Classical;
                     break;
             }

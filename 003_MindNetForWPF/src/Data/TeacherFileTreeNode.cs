@@ -60,7 +60,7 @@ namespace MindNetForWPF.Data
                 // File types other than Folder and Map leave IconPath null.
                 IconPath = "/MindNetForWPF;component/Resource/Img/list_folder_icon@2x.png";
             }
-            else if (mapModel.FileType == MMMapType.Map)
+            else if (mapModel.FileType == MMMapType.File)
             {
                 IconPath = "/MindNetForWPF;component/Resource/Img/list_map_icon@2x.png";
             }

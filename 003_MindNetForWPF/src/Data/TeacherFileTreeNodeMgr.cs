@@ -120,7 +120,7 @@ namespace MindNetForWPF.Data
             // GetAllMapModel order is chosen. If none is found, only the folder is selected and
             // the current map stays the same.
             MapModel newMap = null;
-            if (mapModel.FileType == MMMapType.Map)
+            if (mapModel.FileType == MMMapType.File)
             {
                 newMap = mapModel;
             }

@@ -135,7 +135,7 @@ namespace MindNetForWPF.View
             // Reads every trash record once at construction only to show the count badge. The
             // count is not refreshed here afterwards; UpdateRecycleList in the restore path
             // handles later changes.
-            Business.BusinessModel.Repository.RecycleRepository recycleRepo = new Business.BusinessModel.Repository.RecycleRepository(DAL.DatabaseType.Trash);
+            Business.BusinessModel.Repository.RecycleRepository recycleRepo = new Business.BusinessModel.Repository.RecycleRepository(DAL.DatabaseType.Recycle);
             List<Business.BusinessModel.RecycleRecord> recycleRecordList = recycleRepo.GetAll();
             this.leftSplitView.recycleListView.headView.SetRecycleItemCount(recycleRecordList.Count);
 
@@ -184,7 +184,7 @@ namespace MindNetForWPF.View
 
         private async void FileListView_RerenderMap(string keyword)
         {
-            await centerPanel.mindMap.LoadData(centerPanel.mindMap.MapModel, centerPanel.mindMap.Skin, DAL.DatabaseType.Business);
+            await centerPanel.mindMap.LoadData(centerPanel.mindMap.MapModel, centerPanel.mindMap.Skin, DAL.DatabaseType.SQLite);
             MindNetCommon.FormAndCtrls.MMMessageBox.Show(keyword);
         }
 
@@ -261,7 +261,7 @@ namespace MindNetForWPF.View
         private void CloudRecycleFileMG_CurrentMapChanged()
         {
             Business.BusinessModel.MapModel mapModel = this.RightContentView.CloudSplitView.recycleListView.FileMG.CurrentMapModel;
-            if (mapModel.FileType == Business.Enum.MMMapType.MapModel)
+            if (mapModel.FileType == Business.Enum.MMMapType.File)
             {
                 var skinInfo = SkinManager.GetSkinInfo(mapModel);
                 this.centerPanel.mindMap.LoadData(mapModel, skinInfo, DAL.DatabaseType.CloudRecycle);
@@ -271,7 +271,7 @@ namespace MindNetForWPF.View
         private void FileMG_CurrentMapChanged()
         {
             Business.BusinessModel.MapModel mapModel = this.RightContentView.CloudSplitView.cloudFileListView.FileMG.CurrentMapModel;
-            if (mapModel.FileType == Business.Enum.MMMapType.MapModel)
+            if (mapModel.FileType == Business.Enum.MMMapType.File)
             {
                 var skinInfo = SkinManager.GetSkinInfo(mapModel);
                 this.centerPanel.mindMap.LoadData(mapModel, skinInfo, DAL.DatabaseType.Cloud);
@@ -282,10 +282,10 @@ namespace MindNetForWPF.View
         private void RecycleMG_CurrentMapChanged()
         {
             Business.BusinessModel.MapModel mapModel = this.leftSplitView.recycleListView.RecycleMG.CurrentMapModel;
-            if (mapModel.FileType == Business.Enum.MMMapType.MapModel)
+            if (mapModel.FileType == Business.Enum.MMMapType.File)
             {
                 var skinInfo = SkinManager.GetSkinInfo(mapModel);
-                this.centerPanel.mindMap.LoadData(mapModel, skinInfo, DAL.DatabaseType.Trash);
+                this.centerPanel.mindMap.LoadData(mapModel, skinInfo, DAL.DatabaseType.Recycle);
             }
         }
 
@@ -376,19 +376,19 @@ namespace MindNetForWPF.View
         {
             if (mapModel != null)
             {
-                if (this.centerPanel.mindMap.DatabaseType == DAL.DatabaseType.Business)
+                if (this.centerPanel.mindMap.DatabaseType == DAL.DatabaseType.SQLite)
                 {
                     FileTreeNodeMgr FileMG = this.leftSplitView.fileListView.FileMG;
                     FileMG.SetSelectFile(mapModel);
                 }
-                else if (this.centerPanel.mindMap.DatabaseType == DAL.DatabaseType.Trash)
+                else if (this.centerPanel.mindMap.DatabaseType == DAL.DatabaseType.Recycle)
                 {
                     RecycleTreeNodeMgr FileMG = this.leftSplitView.recycleListView.RecycleMG;
                     // The trash nodes read here are not used in this method; selecting the file
                     // triggers the load.
                     if (mapModel.RootNodeModel == null)
                     {
-                        var repo = new Business.BusinessModel.Repository.NodeRepository(DAL.DatabaseType.Trash);
+                        var repo = new Business.BusinessModel.Repository.NodeRepository(DAL.DatabaseType.Recycle);
                         var childNodeModels = repo.GetNodeModelsByMap(mapModel);
                     }
                     FileMG.SetSelectFile(mapModel);
@@ -470,20 +470,20 @@ namespace MindNetForWPF.View
         {
             if (nodeModel != null && nodeModel.MapModel != null)
             {
-                if (this.centerPanel.mindMap.DatabaseType == DAL.DatabaseType.Business)
+                if (this.centerPanel.mindMap.DatabaseType == DAL.DatabaseType.SQLite)
                 {
                     this.centerPanel.mindMap.FocusNodeModel = nodeModel;
                     FileTreeNodeMgr FileMG = this.leftSplitView.fileListView.FileMG;
                     FileMG.SetSelectFile(nodeModel.MapModel);
                 }
-                else if (this.centerPanel.mindMap.DatabaseType == DAL.DatabaseType.Trash)
+                else if (this.centerPanel.mindMap.DatabaseType == DAL.DatabaseType.Recycle)
                 {
                     this.centerPanel.mindMap.FocusNodeModel = nodeModel;
                     RecycleTreeNodeMgr FileMG = this.leftSplitView.recycleListView.RecycleMG;
                     Business.BusinessModel.MapModel mapModel = nodeModel.MapModel;
                     if (mapModel.RootNodeModel == null)
                     {
-                        var repo = new Business.BusinessModel.Repository.NodeRepository(DAL.DatabaseType.Trash);
+                        var repo = new Business.BusinessModel.Repository.NodeRepository(DAL.DatabaseType.Recycle);
                         var childNodeModels = repo.GetNodeModelsByMap(mapModel);
 
                     }
@@ -588,7 +588,7 @@ namespace MindNetForWPF.View
             if (selectNodes.Count == 1)
             {
                 FileTreeNode treeNode = selectNodes[0];
-                if (treeNode.MapModel.FileType == Business.Enum.MMMapType.MapModel)
+                if (treeNode.MapModel.FileType == Business.Enum.MMMapType.File)
                 {
                     var tempMapModel = treeNode.MapModel;
                     var tempSkin = SkinManager.GetSkinInfo(tempMapModel);
@@ -639,7 +639,7 @@ namespace MindNetForWPF.View
             if (selectNodes.Count == 1)
             {
                 FileTreeNode treeNode = selectNodes[0];
-                if (treeNode.MapModel.FileType == Business.Enum.MMMapType.MapModel)
+                if (treeNode.MapModel.FileType == Business.Enum.MMMapType.File)
                 {
                     var tempMapModel = treeNode.MapModel;
                     var tempSkin = SkinManager.GetSkinInfo(tempMapModel);
@@ -811,16 +811,16 @@ namespace MindNetForWPF.View
             if (selectNodes.Count == 1)
             {
                 RecycleTreeNode treeNode = selectNodes[0];
-                if (treeNode.MapModel.FileType == Business.Enum.MMMapType.MapModel)
+                if (treeNode.MapModel.FileType == Business.Enum.MMMapType.File)
                 {
                     var tempMapModel = treeNode.MapModel;
                     var tempSkin = SkinManager.GetSkinInfo(tempMapModel);
                     if (tempMapModel.RootNodeModel == null)
                     {
-                        var repo = new Business.BusinessModel.Repository.NodeRepository(DAL.DatabaseType.Trash);
+                        var repo = new Business.BusinessModel.Repository.NodeRepository(DAL.DatabaseType.Recycle);
                         var childNodeModels = repo.GetNodeModelsByMap(tempMapModel);
                     }
-                    await this.centerPanel.mindMap.LoadData(tempMapModel, tempSkin, DAL.DatabaseType.Trash);
+                    await this.centerPanel.mindMap.LoadData(tempMapModel, tempSkin, DAL.DatabaseType.Recycle);
                     this.leftSplitView.fileListView.Unselect();
                     this.RightContentView.CloudSplitView.cloudFileListView.Unselect();
                     this.RightContentView.CloudSplitView.recycleListView.Unselect();
@@ -861,23 +861,23 @@ namespace MindNetForWPF.View
                     if (mMMap.WorkSpaceModel != null && mMMap.WorkSpaceModel.rootFileModel == mMMap)
                     {
                         Business.BusinessModel.WorkSpaceModel spaceModel = mMMap.WorkSpaceModel;
-                        LocalDataLoader.LoadWorkspaceAsync(spaceModel, DAL.DatabaseType.Trash, (workspace, success) =>
+                        LocalDataLoader.LoadWorkspaceAsync(spaceModel, DAL.DatabaseType.Recycle, (workspace, success) =>
                         {
                             if (success && workspace != null)
                             {
                                 spaceModel = workspace;
                                 // 删除仓库残留的工作空间和地图
                                 Business.BusinessModel.Repository.RecycleRepository recycleRepo =
-                                new Business.BusinessModel.Repository.RecycleRepository(DAL.DatabaseType.Trash);
+                                new Business.BusinessModel.Repository.RecycleRepository(DAL.DatabaseType.Recycle);
                                 // Removes the recycle record and the trash copy after saving to
                                 // business data, so the restored workspace does not also remain in
                                 // the trash list.
                                 recycleRepo.DeleteByRecursion(recycleRepo.GetModel(spaceModel.identifier));
                                 Business.BusinessModel.Repository.WorkSpaceRepository m =
-                                new Business.BusinessModel.Repository.WorkSpaceRepository(DAL.DatabaseType.Business);
+                                new Business.BusinessModel.Repository.WorkSpaceRepository(DAL.DatabaseType.SQLite);
                                 m.SaveData(spaceModel);
                                 Business.BusinessModel.Repository.WorkSpaceRepository md =
-                                new Business.BusinessModel.Repository.WorkSpaceRepository(DAL.DatabaseType.Trash);
+                                new Business.BusinessModel.Repository.WorkSpaceRepository(DAL.DatabaseType.Recycle);
                                 md.DeleteByRecursion(spaceModel);
                                 // A short pause before closing the loading window so it does not
                                 // just flicker.
@@ -903,13 +903,13 @@ namespace MindNetForWPF.View
                         {
                             return;
                         }
-                        LocalDataLoader.LoadMapAsync(mMMap, DAL.DatabaseType.Trash, (mapModel, success) =>
+                        LocalDataLoader.LoadMapAsync(mMMap, DAL.DatabaseType.Recycle, (mapModel, success) =>
                         {
                             if (success && mapModel != null)
                             {
                                 mMMap = mapModel;
                                 var spaceModel = WorkSpaceModels.Find(w => w.identifier == mMMap.WorkSpaceIdentifier);
-                                Business.BusinessModel.Repository.MapRepository mapRepo = new Business.BusinessModel.Repository.MapRepository(DAL.DatabaseType.Business);
+                                Business.BusinessModel.Repository.MapRepository mapRepo = new Business.BusinessModel.Repository.MapRepository(DAL.DatabaseType.SQLite);
 
                                 // 当没有找到对应的工作空间时，新建一个工作空间
                                 if (spaceModel == null)
@@ -917,13 +917,13 @@ namespace MindNetForWPF.View
                                     // 恢复文件
                                     // 删除仓库残留的工作空间和地图
                                     Business.BusinessModel.Repository.RecycleRepository recycleRepo =
-                                    new Business.BusinessModel.Repository.RecycleRepository(DAL.DatabaseType.Trash);
+                                    new Business.BusinessModel.Repository.RecycleRepository(DAL.DatabaseType.Recycle);
                                     recycleRepo.DeleteByRecursion(recycleRepo.GetModel(mMMap.Identifier));
                                     Business.BusinessModel.Repository.MapRepository mapRepoMD =
-                                    new Business.BusinessModel.Repository.MapRepository(DAL.DatabaseType.Trash);
+                                    new Business.BusinessModel.Repository.MapRepository(DAL.DatabaseType.Recycle);
                                     mapRepoMD.DeleteByRecursion(mMMap);
 
-                                    Business.BusinessModel.Repository.WorkSpaceRepository rep = new Business.BusinessModel.Repository.WorkSpaceRepository(DAL.DatabaseType.Business);
+                                    Business.BusinessModel.Repository.WorkSpaceRepository rep = new Business.BusinessModel.Repository.WorkSpaceRepository(DAL.DatabaseType.SQLite);
                                     Business.BusinessModel.WorkSpaceModel work = rep.CreateNewByMap(mMMap);
                                     rep.SaveData(work);
 
@@ -955,10 +955,10 @@ namespace MindNetForWPF.View
                                 // 恢复文件
                                 // 删除仓库残留的工作空间和地图
                                 Business.BusinessModel.Repository.RecycleRepository recycleRepository =
-                                new Business.BusinessModel.Repository.RecycleRepository(DAL.DatabaseType.Trash);
+                                new Business.BusinessModel.Repository.RecycleRepository(DAL.DatabaseType.Recycle);
                                 recycleRepository.DeleteByRecursion(recycleRepository.GetModel(mMMap.Identifier));
                                 Business.BusinessModel.Repository.MapRepository trashMapRepo =
-                                new Business.BusinessModel.Repository.MapRepository(DAL.DatabaseType.Trash);
+                                new Business.BusinessModel.Repository.MapRepository(DAL.DatabaseType.Recycle);
                                 trashMapRepo.DeleteByRecursion(mMMap);
 
                                 //添加地图到地图树
@@ -969,7 +969,7 @@ namespace MindNetForWPF.View
                                 // workspace is loaded.
                                 spaceModel.lastOpenFileID = mMMap.Identifier;
                                 Business.BusinessModel.Repository.WorkSpaceRepository m =
-                                new Business.BusinessModel.Repository.WorkSpaceRepository(DAL.DatabaseType.Business);
+                                new Business.BusinessModel.Repository.WorkSpaceRepository(DAL.DatabaseType.SQLite);
                                 m.SaveToDatabase(spaceModel, null);
                                 Thread.Sleep(50);
                                 CloseLoadingWindow();
@@ -1056,7 +1056,7 @@ namespace MindNetForWPF.View
                     {
                         if (!string.IsNullOrEmpty(c.NodeString))
                         {
-                            if (c.MapModel?.ItemType == Business.Enum.MMItemType.File && c.NodeType == Business.Enum.MMNodeType.Root)
+                            if (c.MapModel?.ItemType == Business.Enum.MMItemType.MindMap && c.NodeType == Business.Enum.MMNodeType.Root)
                             {
                                 return false;
                             }
@@ -1254,7 +1254,7 @@ namespace MindNetForWPF.View
         private void FileListView_NewFileCreated(FileTreeNode node)
         {
             Business.BusinessModel.MapModel tempMapModel = node.MapModel;
-            if (tempMapModel.FileType == Business.Enum.MMMapType.MapModel)
+            if (tempMapModel.FileType == Business.Enum.MMMapType.File)
             {
                 var tempSkin = SkinManager.GetSkinInfo(tempMapModel);
                 this.centerPanel.mindMap.LoadNewData(tempMapModel, tempSkin);
@@ -1284,7 +1284,7 @@ namespace MindNetForWPF.View
             //取消其它列表的选中
             switch (map.DatabaseType)
             {
-                case DAL.DatabaseType.Business:
+                case DAL.DatabaseType.SQLite:
                     leftSplitView.recycleListView.Unselect();
                     leftSplitView.fileListView.FileMG.RenderingMap = mapModel;
                     if (MindNetUtil.CurrentAppType() == MindNetUtil.AppType.External)
@@ -1293,7 +1293,7 @@ namespace MindNetForWPF.View
                         RightContentView.CloudSplitView.recycleListView.Unselect();
                     }
                     break;
-                case DAL.DatabaseType.Trash:
+                case DAL.DatabaseType.Recycle:
                     leftSplitView.fileListView.Unselect();
                     if (MindNetUtil.CurrentAppType() == MindNetUtil.AppType.External)
                     {
@@ -1319,7 +1319,7 @@ namespace MindNetForWPF.View
                     break;
             }
 
-            if (map.DatabaseType != DAL.DatabaseType.Business)
+            if (map.DatabaseType != DAL.DatabaseType.SQLite)
             {
                 RightContentView.SetEventEnable(false);
             }
@@ -1414,7 +1414,7 @@ namespace MindNetForWPF.View
         private void MindMap_NodeSelectedChanged(List<MindBaseNode> nodes)
         {
             var map = this.centerPanel.mindMap;
-            if (map.DatabaseType != DAL.DatabaseType.Business)
+            if (map.DatabaseType != DAL.DatabaseType.SQLite)
             {
                 RightContentView.SetEventEnable(false);
             }
@@ -1454,7 +1454,7 @@ namespace MindNetForWPF.View
         {
             SolidColorBrush borderColor = null;
             SolidColorBrush backColor = null;
-            Business.Enum.MMBorderType borderType = Business.Enum.MMBorderType.NO;
+            Business.Enum.MMBorderType borderType = Business.Enum.MMBorderType.None;
             int i = 0;
             List<CustomAttribute> list = new List<CustomAttribute>();
             foreach (var node in nodes)
@@ -2179,11 +2179,11 @@ namespace MindNetForWPF.View
             // Folders and other non-map entries in the tree are not drawn on the canvas. Only
             // MapModel files are loaded, and they are recorded as the map the sync manager is
             // rendering.
-            if(mapModel.FileType == Business.Enum.MMMapType.MapModel)
+            if(mapModel.FileType == Business.Enum.MMMapType.File)
             {
                 FileSyncManager.GetInstance().RenderingMap = mapModel;
                 var tempSkin = SkinManager.GetSkinInfo(mapModel);
-                this.centerPanel.mindMap.LoadData(mapModel, tempSkin, DAL.DatabaseType.Business);
+                this.centerPanel.mindMap.LoadData(mapModel, tempSkin, DAL.DatabaseType.SQLite);
             }
         }
     }

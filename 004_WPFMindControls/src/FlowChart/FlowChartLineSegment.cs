@@ -165,19 +165,19 @@ namespace WPFMindControls.FlowChart
             // example, a first segment heading left gives Left, and a last segment heading left
             // gives Right.
             if (Direction.X < 0 && isStart || (Direction.X > 0 && !isStart))
-                return PointInNodeType.Left;
+                return PointInNodeType.eLeft;
 
             if (Direction.X > 0 && isStart || (Direction.X < 0 && !isStart))
-                return PointInNodeType.Right;
+                return PointInNodeType.eRight;
 
             if (Direction.Y < 0 && isStart || (Direction.Y > 0 && !isStart))
-                return PointInNodeType.Top;
+                return PointInNodeType.eTop;
 
             if (Direction.Y > 0 && isStart || (Direction.Y < 0 && !isStart))
-                return PointInNodeType.Bottom;
+                return PointInNodeType.eBottom;
 
             // Omit is returned only when Direction is zero, which the constructor never produces.
-            return PointInNodeType.Omit;
+            return PointInNodeType.eNone;
         }
 
         /// <summary>

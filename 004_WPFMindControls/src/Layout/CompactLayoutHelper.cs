@@ -449,7 +449,7 @@ namespace WPFMindControls.Layout
                     Point controlPoint = new Point(pt.X, pt1.Y);
 
                     Pen pen = new Pen(lineColor, 1);
-                    if (node.NodeModel.NodeType == MMNodeType.SummaryType)
+                    if (node.NodeModel.NodeType == MMNodeType.Summary)
                     {
                         // Summary topics get a dashed connector, unlike the solid lines of other
                         // topics.

@@ -640,14 +640,14 @@ namespace WPFMindControls.Layout
                 // Caps are drawn only with a drawer available. Index 1 is the end cap and index 0
                 // the start cap. The angle comes from the last or first segment, so the point list
                 // needs at least two points.
-                if (caps[1] == LineCapType.flowchartlinecap_arrow)
+                if (caps[1] == LineCapType.Arrow)
                 {
                     int lastIndex = data.ptList.Count - 1;
                     int ang2 = (int)MathUtils.Angle(Point.Subtract(data.ptList[lastIndex], data.ptList[lastIndex - 1]));
                     // The cap call can move EndPoint, so the line stops at the arrow.
                     NodeShapeManager.DrawFlowChartLineCap(width, lineColor, paras.drawer, StartPoint, ref EndPoint, ang2);
                 }
-                if (caps[0] == LineCapType.flowchartlinecap_arrow)
+                if (caps[0] == LineCapType.Arrow)
                 {
                     int ang1 = (int)MathUtils.Angle(Point.Subtract(data.ptList[0], data.ptList[1]));
                     NodeShapeManager.DrawFlowChartLineCap(width, lineColor, paras.drawer, EndPoint, ref StartPoint, ang1);

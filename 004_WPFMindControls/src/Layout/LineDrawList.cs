@@ -53,7 +53,7 @@ namespace WPFMindControls.Layout
             DrawList.Add(new LineDraw(MMLineType.SIMPLE_LINE_ARROW, BaseLayoutHelper._DrawConnetPath, ClassicalLayoutHelper._DrawLine, ClassicalLayoutHelper._DrawLineDataPoint));
             DrawList.Add(new LineDraw(MMLineType.DIRECT_LINE_FREE_ARROW, BaseLayoutHelper._DrawConnetPath, BaseLayoutHelper._DrawLine, BaseLayoutHelper._DrawLineDataPoint));
             DrawList.Add(new LineDraw(MMLineType.DIRECT_LINE_FREE, BaseLayoutHelper._DrawConnetPath, BaseLayoutHelper._DrawLine, BaseLayoutHelper._DrawLineDataPoint));
-            DrawList.Add(new LineDraw(MMLineType.FLOW_LINE, FlowChartLayoutHelper._DrawConnetPath, FlowChartLayoutHelper._DrawLine, FlowChartLayoutHelper._DrawLineDataPoint));
+            DrawList.Add(new LineDraw(MMLineType.LT_Direct, FlowChartLayoutHelper._DrawConnetPath, FlowChartLayoutHelper._DrawLine, FlowChartLayoutHelper._DrawLineDataPoint));
 
         }
         #endregion

@@ -149,13 +149,13 @@ namespace WPFMindControls.Layout
             {
                 // In a free layout, a side stored on the node overrides the automatic start point.
                 // Centred lines ignore it because they always join centre to centre.
-                if (node.NodeModel.FrontLinePos != PointInNodeType.PASS && !LayInfo.isCenter)
+                if (node.NodeModel.FrontLinePos != PointInNodeType.eNone && !LayInfo.isCenter)
                 {
                     NodeStart = GetDrawingLineStartPoint(node, node.NodeModel.FrontLinePos);
                 }
                 // The end side is overridden independently of the start side, so one end can be
                 // automatic while the other is fixed.
-                if (node.NodeModel.EndLinePos != PointInNodeType.PASS && !LayInfo.isCenter)
+                if (node.NodeModel.EndLinePos != PointInNodeType.eNone && !LayInfo.isCenter)
                 {
                     NodeEnd = GetDrawingLineEndPoint(node, node.NodeModel.EndLinePos);
                 }
@@ -365,19 +365,19 @@ namespace WPFMindControls.Layout
             startPoint= new Point(-1,-1);
             // Each side uses the parent's edge on one axis and its centre on the other. For
             // example, LEFT_MIDDLE on a rect at (10,20) sized 100x40 gives (10,40).
-            if (FrontLinePos == PointInNodeType.LEFT_MIDDLE)
+            if (FrontLinePos == PointInNodeType.eLeft)
             {
                 startPoint = MindBaseNode.MakePoint(nodeParent.ContentRect.Left, p.Y);
             }
-            else if (FrontLinePos == PointInNodeType.TOP_CENTER)
+            else if (FrontLinePos == PointInNodeType.eTop)
             {
                 startPoint = MindBaseNode.MakePoint(p.X, nodeParent.ContentRect.Top);
             }
-            else if (FrontLinePos == PointInNodeType.RIGHT_MIDDLE)
+            else if (FrontLinePos == PointInNodeType.eRight)
             {
                 startPoint = MindBaseNode.MakePoint(nodeParent.ContentRect.Right, p.Y);
             }
-            else if (FrontLinePos == PointInNodeType.BOTTOM_CENTE)
+            else if (FrontLinePos == PointInNodeType.eBottom)
             {
                 startPoint = MindBaseNode.MakePoint(p.X, nodeParent.ContentRect.Bottom);
             }
@@ -415,19 +415,19 @@ namespace WPFMindControls.Layout
             Point p = LinePointUtils.Center(node.ContentRect);
             // An unhandled side returns (-1,-1).
             Point endPoint = new Point(-1,-1);
-            if (EndLinePos == PointInNodeType.LEFT_MIDDLE)
+            if (EndLinePos == PointInNodeType.eLeft)
             {
                 endPoint = MindBaseNode.MakePoint(node.ContentRect.Left, p.Y);
             }
-            else if (EndLinePos == PointInNodeType.TOP_CENTER)
+            else if (EndLinePos == PointInNodeType.eTop)
             {
                 endPoint = MindBaseNode.MakePoint(p.X, node.ContentRect.Top);
             }
-            else if (EndLinePos == PointInNodeType.RIGHT_MIDDLE)
+            else if (EndLinePos == PointInNodeType.eRight)
             {
                 endPoint = MindBaseNode.MakePoint(node.ContentRect.Right, p.Y);
             }
-            else if (EndLinePos == PointInNodeType.BOTTOM_CENTE)
+            else if (EndLinePos == PointInNodeType.eBottom)
             {
                 endPoint = MindBaseNode.MakePoint(p.X, node.ContentRect.Bottom);
             }
@@ -456,19 +456,19 @@ namespace WPFMindControls.Layout
         {
             Point p = LinePointUtils.Center(node.ContentRect);
             Point endPoint = new Point(-1, -1);
-            if (nPos == PointInNodeType.LEFT_MIDDLE)
+            if (nPos == PointInNodeType.eLeft)
             {
                 endPoint = MindBaseNode.MakePoint(node.ContentRect.Left, p.Y);
             }
-            else if (nPos == PointInNodeType.TOP_CENTER)
+            else if (nPos == PointInNodeType.eTop)
             {
                 endPoint = MindBaseNode.MakePoint(p.X, node.ContentRect.Top);
             }
-            else if (nPos == PointInNodeType.RIGHT_MIDDLE)
+            else if (nPos == PointInNodeType.eRight)
             {
                 endPoint = MindBaseNode.MakePoint(node.ContentRect.Right, p.Y);
             }
-            else if (nPos == PointInNodeType.BOTTOM_CENTE)
+            else if (nPos == PointInNodeType.eBottom)
             {
                 endPoint = MindBaseNode.MakePoint(p.X, node.ContentRect.Bottom);
             }

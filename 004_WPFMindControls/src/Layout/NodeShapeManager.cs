@@ -37,16 +37,16 @@ namespace WPFMindControls.Layout
 
             switch (borderType)
             {
-                case MMBorderType.MMBorderTypeSquare:
+                case MMBorderType.Default:
                     cutPoint = GetRectCrossPoint(startPoint, endPoint, rect);
                     break;
-                case MMBorderType.MMBorderTypeOval:
+                case MMBorderType.Ellipes:
                     cutPoint = GetOvalCrossPoint(startPoint, endPoint, rect);
                     break;
-                case MMBorderType.MMBorderTypeCircle:
+                case MMBorderType.Circle:
                     cutPoint = GetCircleCrossPoint(startPoint, endPoint, rect);
                     break;
-                case MMBorderType.MMBorderTypeAlmost:
+                case MMBorderType.Rounded:
                     // The rounded bar uses half the rect height as the arc radius, so each end is
                     // a half circle as tall as the node.
                     cutPoint = GetCircleRectCrossPoint(startPoint, endPoint, rect, rect.Height / 2);

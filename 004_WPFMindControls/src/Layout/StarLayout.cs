@@ -518,7 +518,7 @@ namespace WPFMindControls.Layout
 
                 if (node.ParentNode != null && !IgnoreChildLineLayout(node))
                 {
-                    if (node.NodeModel.NodeType == MMNodeType.LabelNode)
+                    if (node.NodeModel.NodeType == MMNodeType.Label)
                     {
                         // Dashes of 3 with gaps of 6, starting 2 into the pattern, scaled by the
                         // pen width of 1.
@@ -543,7 +543,7 @@ namespace WPFMindControls.Layout
                     AccuratePathPoints(ref startPoint, ref endPoint);
 
                     // 根据要画线的类型来画，会导致某些位置不匹配，所以做出下边的条件判断，后续再来统一修改
-                    if (lineType == MMLineType.Polyline)
+                    if (lineType == MMLineType.LT_Indirect)
                     {
                         // The angled line goes vertically for a third of the height, then
                         // horizontally, then vertically again. For a start Y of 0 and an end Y of

@@ -445,7 +445,7 @@ namespace WPFMindControls.Layout
 
             List<Point> points = new List<Point>();
             points.Add(startPoint);
-            if (lineATtype == MMLineType.Poly)
+            if (lineATtype == MMLineType.LT_Indirect)
             {
                 Point medPoint1 = new Point(-1, -1);
                 Point medPoint2 = new Point(-1, -1);

@@ -29,19 +29,19 @@ namespace WPFMindControls.Line
             Vector vector = new Vector(1,0);
             switch (this.Type)
             {
-                case PointInNodeType.TOP:
+                case PointInNodeType.eTop:
                     vector = new Vector(-1,0);
                     break;
-                case PointInNodeType.BOTTOM:
+                case PointInNodeType.eBottom:
                     vector = new Vector(-1,0);
                     break;
-                case PointInNodeType.LEFT:
+                case PointInNodeType.eLeft:
                     vector = new Vector(-1,0);
                     break;
-                case PointInNodeType.RIGHT:
+                case PointInNodeType.eRight:
                     vector = new Vector(-1,0);
                     break;
-                case PointInNodeType.NONE:
+                case PointInNodeType.eNone:
                 default:
                     break;
             }

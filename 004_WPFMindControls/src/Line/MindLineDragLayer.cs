@@ -9,7 +9,7 @@ namespace WPFMindControls.Line
 	public class MindLineDragLayer
 	{
 		protected readonly MindLineDragBase DragLine;
-		public readonly MMLineType LineType = MMLineType.eNone;
+		public readonly MMLineType LineType = MMLineType.Default;
 
 		public MindLineDragLayer(MindLineDragBase dragLine, MMLineType lineType)
 		{

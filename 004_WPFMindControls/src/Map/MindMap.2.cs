@@ -151,7 +151,7 @@ namespace WPFMindControls.Map
                 {
                     MindBaseNode baseHoverNode = CurrentHoveredNode;
                     // Label nodes cannot get a child through this button.
-                    if (baseHoverNode != null && baseHoverNode.NodeModel.NodeType != MMNodeType.LabelNode)
+                    if (baseHoverNode != null && baseHoverNode.NodeModel.NodeType != MMNodeType.Label)
                     {
                         //埋点统计：新建子节点
                         var trackedMessage = new Infrastucture.EventNames.TrackedMessage("用户事件-新建子节点");
@@ -208,7 +208,7 @@ namespace WPFMindControls.Map
                             createAllChildNodesToChildMapMenuItem.IsEnabled = false;
                         }
                         //子图为标注节点时移除
-                        if (mindHoverNode.NodeModel.NodeType == MMNodeType.LabelNode)
+                        if (mindHoverNode.NodeModel.NodeType == MMNodeType.Label)
                         {
                             createChildMapMenuItem.IsEnabled = false;
                             createAllChildNodesToChildMapMenuItem.IsEnabled = false;

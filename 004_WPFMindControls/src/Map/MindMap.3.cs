@@ -75,7 +75,7 @@ namespace WPFMindControls.Map
 
             // The new-button state is refreshed here only for the AliYun database and only while a
             // node is hovered. RedrawConnectPath refreshes it for any database type.
-            if (CurrentHoveredNode != null && DatabaseType == DatabaseType.AliYun)
+            if (CurrentHoveredNode != null && DatabaseType == DatabaseType.SQLite)
             {
                 configNewBtnState();
             }
@@ -177,7 +177,7 @@ namespace WPFMindControls.Map
 
         public bool IsFlowChart()
         {
-            if (this.MapModel != null && this.MapModel.itemType == MMItemType.FlowChart)
+            if (this.MapModel != null && this.MapModel.ItemType == MMItemType.FlowChart)
                 return true;
 
             return false;
@@ -196,7 +196,7 @@ namespace WPFMindControls.Map
 
             ContextMenu menu = new ContextMenu();
 
-            bool isAliYunDB = this.DatabaseType == DatabaseType.AliYun;
+            bool isAliYunDB = this.DatabaseType == DatabaseType.SQLite;
             bool isFlowChart = this.IsFlowChart();
 
             // A null node means the blank canvas was clicked. In that case commands target the
@@ -267,7 +267,7 @@ namespace WPFMindControls.Map
                 MenuItem item1 = WPFUtil.CreateMenuItem("展开所有子节点", Item_ExpandSubNodesRecursively_Click);
                 MenuItem item2 = WPFUtil.CreateMenuItem("收起所有子节点", Item_CollapseAllNodesRecursively_Click);
 
-                if (node.NodeModel.NodeType == MMNodeType.TYPE_UPLOAD_IMAGE)
+                if (node.NodeModel.NodeType == MMNodeType.ImageNode)
                 {
                     menu.Items.Add(new Separator());
                     MenuItem smallItem = WPFUtil.CreateMenuItem("图片信息", Item_ImageInfo);
@@ -285,7 +285,7 @@ namespace WPFMindControls.Map
                 // 右键节点
                 menu.MaxHeight = 600;
                 _currentRightClickNode = node;
-                if (this.DatabaseType == DatabaseType.AliYun)
+                if (this.DatabaseType == DatabaseType.SQLite)
                 {
                     var item_createSubMap = WPFUtil.CreateMenuItem("创建子图", Item_CreateChildMap_Click);
                     var item_moveSubNodeToSubMap = WPFUtil.CreateMenuItem("将子节点迁移到子图", Item_MoveAllChildsToChildMap_Click);
@@ -392,7 +392,7 @@ namespace WPFMindControls.Map
                         item_createParent.Visibility = Visibility.Hidden;
                     }
 
-                    if (node.NodeModel.NodeType == MMNodeType.TYPE_UPLOAD_IMAGE)
+                    if (node.NodeModel.NodeType == MMNodeType.ImageNode)
                     {
                         // Reselecting an image is blocked while its download is still in progress.
                         if (((MindImageNode)node).IsImageDownloading == true)
@@ -413,7 +413,7 @@ namespace WPFMindControls.Map
 
                     // Label nodes lose every item that would add children, images, submaps or
                     // pasted content, and they cannot be exported.
-                    if (node.NodeModel.NodeType == MMNodeType.TYPE_LABEL)
+                    if (node.NodeModel.NodeType == MMNodeType.Label)
                     {
                         item_createSubMap.IsEnabled = false;
                         item_moveSubNodeToSubMap.IsEnabled = false;
@@ -442,7 +442,7 @@ namespace WPFMindControls.Map
                             }
 
                             // 当前节点是图片节点 则禁止创建子图  移动子节点到子图  添加子图
-                            if (node.NodeModel.NodeType == MMNodeType.TYPE_UPLOAD_IMAGE)
+                            if (node.NodeModel.NodeType == MMNodeType.ImageNode)
                             {
                                 item_createSubMap.IsEnabled = false;
                                 item_moveSubNodeToSubMap.IsEnabled = false;
@@ -497,7 +497,7 @@ namespace WPFMindControls.Map
 
                     // Table, label and submap items are added for every node except label nodes.
                     // The submap group is left out for the student version and for flow charts.
-                    if (node.NodeModel.NodeType != MMNodeType.TYPE_LABEL)
+                    if (node.NodeModel.NodeType != MMNodeType.Label)
                     {
                         menu.Items.Add(item6);
 
@@ -568,7 +568,7 @@ namespace WPFMindControls.Map
 
                     menu.Items.Add(itemDelete);
 
-                    if (node.NodeModel.NodeType == MMNodeType.TYPE_UPLOAD_IMAGE)     //图片节点，添加逆时针转90°选项
+                    if (node.NodeModel.NodeType == MMNodeType.ImageNode)     //图片节点，添加逆时针转90°选项
                     {
                         menu.Items.Add(new Separator());
                         MenuItem itemImageLeft = WPFUtil.CreateMenuItem("逆时针转90度", Item_ImageRotateLeft);

@@ -172,7 +172,7 @@ namespace WPFMindControls.Map
                         }
 
                         FileModifyCheckManager.GetInstance().CheckFileModifyState(rootMap, DatabaseType,
-                            ModifyPriority.LOCAL);
+                            ModifyPriority.Middle);
                         /**修改脑图内容
                          */
                         TrackedMessage message = new TrackedMessage("修改节点内容", MessageType.Info);
@@ -252,7 +252,7 @@ namespace WPFMindControls.Map
                 var nodeModel = node.NodeModel;
                 // Image and text nodes cannot become the root of a submap, so the action does
                 // nothing for them.
-                if (nodeModel.NodeType is MMNodeType.IMAGE or MMNodeType.TEXT)
+                if (nodeModel.NodeType is MMNodeType.ImageNode or MMNodeType.Label)
                 {
                     return;
                 }
@@ -273,7 +273,7 @@ namespace WPFMindControls.Map
                     // to NORMAL and given empty content-map lists, so it does not carry the
                     // original node's submap links into the new map.
                     NodeModel rootNodeModel = nodeRepository.CopySelf(nodeModel);
-                    rootNodeModel.NodeType = MMNodeType.NORMAL;
+                    rootNodeModel.NodeType = MMNodeType.Root;
                     rootNodeModel.MapModel = subMap;
                     rootNodeModel.ContentMapIdentifiers = new ObservableCollection<string>();
                     rootNodeModel.ContentMapModels = new ObservableCollection<MapModel>();
@@ -283,7 +283,7 @@ namespace WPFMindControls.Map
                     subMap.Name = rootNodeModel.NodeString;
                     subMap.WorkSpaceModel = oldMap.WorkSpaceModel;
                     subMap.WorkSpaceIdentifier = oldMap.WorkSpaceIdentifier;
-                    subMap.FileType = MMMapType.SUBMAP;
+                    subMap.FileType = MMMapType.File;
                     subMap.SourceNodeModel = nodeModel;
                     // The new submap is attached to the original node as a content map, while the
                     // original node stays in the old map.
@@ -323,7 +323,7 @@ namespace WPFMindControls.Map
 
                     MoveChildIntoSubmapEvent?.Invoke(subMap);
                     FileModifyCheckManager.GetInstance()
-                        .CheckFileModifyState(nodeModel.MapModel, DatabaseType, ModifyPriority.LOCAL);
+                        .CheckFileModifyState(nodeModel.MapModel, DatabaseType, ModifyPriority.Middle);
                 }));
             }
         }
@@ -379,7 +379,7 @@ namespace WPFMindControls.Map
             if (_currentRightClickNode != null)
             {
                 // Label nodes are typed TEXT here; nothing can be pasted into them.
-                if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.TEXT)
+                if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.Label)
                 {
                     ShowWarning("操作失败", "无法粘贴至标注节点");
                     return;
@@ -567,7 +567,7 @@ namespace WPFMindControls.Map
                                 if (map != null)
                                 {
                                     FileModifyCheckManager.GetInstance().CheckFileModifyState(map, DatabaseType,
-                                        ModifyPriority.LOCAL);
+                                        ModifyPriority.Middle);
                                 }
                             });
                         }
@@ -629,7 +629,7 @@ namespace WPFMindControls.Map
             {
                 // Only nodes typed IMAGE are rotated; the cast to MindImageNode below relies on
                 // this check.
-                if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.IMAGE)
+                if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.ImageNode)
                 {
                     DataInstanceManager.DataTransactionChangeAction(() =>
                     {
@@ -688,7 +688,7 @@ namespace WPFMindControls.Map
                         if (map != null)
                         {
                             FileModifyCheckManager.GetInstance().CheckFileModifyState(map, DatabaseType,
-                                ModifyPriority.LOCAL);
+                                ModifyPriority.Middle);
                         }
                     });
                 }

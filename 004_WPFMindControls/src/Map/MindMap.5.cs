@@ -41,7 +41,7 @@ namespace WPFMindControls.Map {
                 data.ImageUrl = currentImageNode.NodeModel.ContentImageUrl;
                 data.ImageSize = Business.Base.MMNodeBaseUtils.SizeToString(currentImageNode.NodeModel.ImageSize);
                 data.ImgRotateAngle = string.Format("{0}°", currentImageNode.NodeModel.ImgRotateAngle);
-                data.ImgStroageSize = string.Format("{0} KB", currentImageNode.NodeModel.imgStorageSize);
+                data.ImgStroageSize = string.Format("{0} KB", currentImageNode.NodeModel.ImgStorageSize);
             }
             imageInfo.ShowDialog();
         }
@@ -348,7 +348,7 @@ namespace WPFMindControls.Map {
             }
             // Head2 nodes are excluded from getting image children, both here and for phone
             // photos.
-            if (_currentRightClickNode.GetNodeType() == MMNodeType.Head2) {
+            if ((MMNodeType)_currentRightClickNode.GetNodeType() == MMNodeType.Label) {
                 return;
             }
             // The photo callback may arrive off the UI thread, so node creation is marshalled to
@@ -374,7 +374,7 @@ namespace WPFMindControls.Map {
             if (_currentRightClickNode == null) {
                 return;
             }
-            if (_currentRightClickNode.GetNodeType() == MMNodeType.Head2) {
+            if ((MMNodeType)_currentRightClickNode.GetNodeType() == MMNodeType.Label) {
                 return;
             }
             // Each image the phone sniffer delivers creates one image node under the node selected
@@ -431,7 +431,7 @@ namespace WPFMindControls.Map {
             newMapModel.SkinIndex = oldMapModel.SkinIndex;
             newMapModel.LayoutType = oldMapModel.LayoutType;
             newMapModel.LineType = oldMapModel.LineType;
-            newMapModel.FileType = MMMapType.ShareFile;
+            newMapModel.FileType = MMMapType.File;
             // A node with empty text gives the map the default name "未命名".
             newMapModel.Name = string.IsNullOrEmpty(newNodeModel.NodeString) ? "未命名" : newNodeModel.NodeString;
 
@@ -455,14 +455,14 @@ namespace WPFMindControls.Map {
         /// </summary>
         private void UpdateNodeTypeRecursively(NodeModel nodeModel) {
             foreach (var subNode in nodeModel.SubNodeModels) {
-                if (subNode.NodeType != MMNodeType.Label && subNode.NodeType != MMNodeType.Head2) {
+                if (subNode.NodeType != MMNodeType.Label && subNode.NodeType != MMNodeType.Label) {
                     if (nodeModel.NodeType == MMNodeType.Root) {
                         subNode.NodeType = MMNodeType.Head1;
 
                     } else if (nodeModel.NodeType == MMNodeType.Head1) {
-                        subNode.NodeType = MMNodeType.Head3;
+                        subNode.NodeType = MMNodeType.Normal;
                     } else {
-                        subNode.NodeType = MMNodeType.Head3;
+                        subNode.NodeType = MMNodeType.Normal;
 
                     }
                    

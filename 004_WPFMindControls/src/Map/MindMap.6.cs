@@ -63,7 +63,7 @@ namespace WPFMindControls.Map
             if (listNodes.Any())
             {
                 // LT1 is the inherit marker here, not a literal thickness choice.
-                var defType = MMLineThickness.LT1;
+                var defType = MMLineThickness.Default;
                 RunUndoTransection(() =>
                 {
                     listNodes.ForEach(node =>
@@ -141,7 +141,7 @@ namespace WPFMindControls.Map
             if (node == null) node = RootNode;
             if (null == node) return this.MapModel.LineType;
             // LT_Default on the node means the map-wide line type applies.
-            if ((int)node.NodeModel.LineType == (int)MMLineType.LT_Default) return this.MapModel.LineType;
+            if ((int)node.NodeModel.LineType == (int)MMLineType.Default) return this.MapModel.LineType;
 
             return node.NodeModel.LineType;
         }
@@ -155,7 +155,7 @@ namespace WPFMindControls.Map
         public MMLineThickness GetLineThickness(MindBaseNode node = null, MindLine line = null)
         {
             if (node == null) node = RootNode;
-            if (null == node) return MMLineThickness.LT1;
+            if (null == node) return MMLineThickness.Default;
             if (null != line && line.LineID != MindLine.NormalID)
             {
                 var lineModel = line.GetModel() as FlowChartLineModel;
@@ -165,7 +165,7 @@ namespace WPFMindControls.Map
             var lineThickness = node.NodeModel.LineThickness;
             // LT1 on a node means unset, so the root thickness is used instead; a node cannot keep
             // LT1 while the root differs.
-            if (lineThickness == MMLineThickness.LT1)
+            if (lineThickness == MMLineThickness.Default)
                 if (null != this.RootNode)
                     lineThickness = this.RootNode.NodeModel.LineThickness;
 
@@ -176,7 +176,7 @@ namespace WPFMindControls.Map
         {
             if (node == null) node = RootNode;
             // Both ends default to LC_arrow_1 when there is no node or no root value to use.
-            var resType = new LineCapType[2] { LineCapType.LC_arrow_1, LineCapType.LC_arrow_1 };
+            var resType = new LineCapType[2] { LineCapType.Arrow, LineCapType.Arrow };
             if (null == node) return resType;
             if (null != line && line.LineID != MindLine.NormalID)
             {
@@ -233,7 +233,7 @@ namespace WPFMindControls.Map
                 this.UpdateBackBrush();
                 this.SaveData();
                 this.MapChanged(this.MapModel);
-                this.ChangeMapModifyTime(ModifyPriority.ModifyContent);
+                this.ChangeMapModifyTime(ModifyPriority.Comman);
             }, () =>
             {
                 this.MapModel.BackColor = oldType;
@@ -243,7 +243,7 @@ namespace WPFMindControls.Map
                 // called from the skin change.
                 if (bRender) this.renderMap(true);
                 this.MapChanged(this.MapModel);
-                this.ChangeMapModifyTime(ModifyPriority.ModifyContent);
+                this.ChangeMapModifyTime(ModifyPriority.Comman);
             });
         }
 
@@ -317,16 +317,16 @@ namespace WPFMindControls.Map
             var oldPageLayoutType = this.MapModel.LayoutType;
             // For tab indexes outside 0 to 3 the layout is left as it is, and newPageLayoutType
             // stays Horizental.
-            var newPageLayoutType = PageLayoutType.Horizental;
+            var newPageLayoutType = PageLayoutType.Vertical;
             var reposition = false;
             // Flow charts always use a horizontal layout with direct lines, whatever tab is
             // chosen.
             if (this.MapModel.ItemType == MMItemType.FlowChart)
             {
-                this.MapModel.LayoutType = PageLayoutType.Horizental;
+                this.MapModel.LayoutType = PageLayoutType.Vertical;
                 this.MapModel.LineType = MMLineType.LT_Direct;
                 this._layoutHelper = new FlowChartLayoutHelper();
-                newPageLayoutType = PageLayoutType.Horizental;
+                newPageLayoutType = PageLayoutType.Vertical;
             }
             else
             {
@@ -336,43 +336,43 @@ namespace WPFMindControls.Map
                     case 0:
                         // reposition is true when the layout or line style actually changes; the
                         // view then jumps to the root instead of keeping the scroll offset.
-                        if (this.MapModel.LayoutType != PageLayoutType.Horizental ||
+                        if (this.MapModel.LayoutType != PageLayoutType.Vertical ||
                             this.MapModel.LineType != MMLineType.LT_Indirect) reposition = true;
-                        this.MapModel.LayoutType = PageLayoutType.Horizental;
+                        this.MapModel.LayoutType = PageLayoutType.Vertical;
                         this.MapModel.LineType = MMLineType.LT_Indirect;
                         // With UseSkin the root line type is reset to LT_Default, so the map-level
                         // LineType set just above takes effect.
-                        if (skinChange == SkinChangeMode.UseSkin) (this.RootNode as MindNormalNode).SetLineType(MMLineType.LT_Default, true, false, true);
+                        if (skinChange == SkinChangeMode.UseSkin) (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new VerticalLayoutHelper();
-                        newPageLayoutType = PageLayoutType.Horizental;
+                        newPageLayoutType = PageLayoutType.Vertical;
                         break;
                     case 1:
-                        if (this.MapModel.LayoutType != PageLayoutType.Horizental ||
+                        if (this.MapModel.LayoutType != PageLayoutType.Vertical ||
                             this.MapModel.LineType != MMLineType.LT_Direct) reposition = true;
-                        this.MapModel.LayoutType = PageLayoutType.Horizental;
+                        this.MapModel.LayoutType = PageLayoutType.Vertical;
                         this.MapModel.LineType = MMLineType.LT_Direct;
                         if (skinChange == SkinChangeMode.UseSkin)
-                            (this.RootNode as MindNormalNode).SetLineType(MMLineType.LT_Default, true, false, true);
+                            (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new VerticalLayoutHelper();
-                        newPageLayoutType = PageLayoutType.Horizental;
+                        newPageLayoutType = PageLayoutType.Vertical;
                         break;
                     case 2:
                         if (this.MapModel.LayoutType != PageLayoutType.Classical) reposition = true;
                         this.MapModel.LayoutType = PageLayoutType.Classical;
                         this.MapModel.LineType = MMLineType.LT_Curve;
                         if (skinChange == SkinChangeMode.UseSkin)
-                            (this.RootNode as MindNormalNode).SetLineType(MMLineType.LT_Default, true, false, true);
+                            (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new ClassicalLayoutHelper();
                         newPageLayoutType = PageLayoutType.Classical;
                         break;
                     case 3:
-                        if (this.MapModel.LayoutType != PageLayoutType.Vertical) reposition = true;
-                        this.MapModel.LayoutType = PageLayoutType.Vertical;
+                        if (this.MapModel.LayoutType != PageLayoutType.Horizontal) reposition = true;
+                        this.MapModel.LayoutType = PageLayoutType.Horizontal;
                         this.MapModel.LineType = MMLineType.LT_Curve;
                         if (skinChange == SkinChangeMode.UseSkin)
-                            (this.RootNode as MindNormalNode).SetLineType(MMLineType.LT_Default, true, false, true);
+                            (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new HorizentalLayoutHelper();
-                        newPageLayoutType = PageLayoutType.Vertical;
+                        newPageLayoutType = PageLayoutType.Horizontal;
                         break;
                     default: break;
                 }
@@ -396,7 +396,7 @@ namespace WPFMindControls.Map
                     {
                         (this.RootNode as MindNormalNode).SetLineColor(null, null, true);
                     }
-                    this.ChangeMapModifyTime(ModifyPriority.ModifyContentAndSave);
+                    this.ChangeMapModifyTime(ModifyPriority.Comman);
                 }, true);
                 var newScrollPoint = new Point(0, 0);
 
@@ -463,7 +463,7 @@ namespace WPFMindControls.Map
             var layoutIndex = 0;
             switch (this.MapModel.LayoutType)
             {
-                case PageLayoutType.Horizental:
+                case PageLayoutType.Vertical:
                     if (MapModel.LineType == MMLineType.LT_Indirect)
                     {
                         layoutIndex = 0;
@@ -476,7 +476,7 @@ namespace WPFMindControls.Map
                 case PageLayoutType.Classical:
                     layoutIndex = 2;
                     break;
-                case PageLayoutType.Vertical:
+                case PageLayoutType.Horizontal:
                     layoutIndex = 3;
                     break;
                 default:
@@ -510,16 +510,16 @@ namespace WPFMindControls.Map
             if (this.MapModel.ItemType == MMItemType.FlowChart) parentNode = this.RootNode;
             // Returns null under a MiniWord parent or while stopNewNode is set; callers must
             // handle null.
-            if (parentNode.NodeModel.NodeType == MMNodeType.MiniWord || stopNewNode) return null;
+            if (parentNode.NodeModel.NodeType == MMNodeType.Label || stopNewNode) return null;
             var nodeType = MMNodeType.Normal;
             if (isLabelNode)
             {
-                nodeType = MMNodeType.MiniWord;
+                nodeType = MMNodeType.Label;
             }
-            else if (parentNode.GetNodeType() == MMNodeType.RootNode)
+            else if ((MMNodeType)parentNode.GetNodeType() == MMNodeType.Root)
             {
                 // A direct child of the root gets CommentedWord type unless it is a label.
-                nodeType = MMNodeType.CommentedWord;
+                nodeType = MMNodeType.Head1;
             }
             MindNormalNode newNode = null;
             DataInstanceManager.DataTransactionChangeAction(() =>
@@ -548,11 +548,11 @@ namespace WPFMindControls.Map
                 }
                 if (isLabelNode)
                 {
-                    nodeModel.Alignment = MMTextAlignment.MtaCenter;
+                    nodeModel.Alignment = MMTextAlignment.Center;
                 }
                 else
                 {
-                    nodeModel.Alignment = MMTextAlignment.MtaLeft;
+                    nodeModel.Alignment = MMTextAlignment.Left;
                     // Non-label nodes copy their style from the parent's last child, or from the
                     // parent itself.
                     InitNodeCustomStyleFromParent(nodeModel, parentNode);
@@ -577,7 +577,7 @@ namespace WPFMindControls.Map
             MindBaseNode newNode = null;
             FlowChartLineModel lineModel = null;
             MindBaseNode lineStartNode = null;
-            MMBorderType borderType = MMBorderType.MBT_NONE;
+            MMBorderType borderType = MMBorderType.None;
             if (null != line)
             {
                 var endType = line.GetRealEndPointType();

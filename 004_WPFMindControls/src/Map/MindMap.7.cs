@@ -334,7 +334,7 @@ namespace WPFMindControls.Map
             List<MindBaseNode> wholeMergeNodes = GetTopNodes(nodes);
             // Order follows the layout's main axis, X for vertical or free layout and Y otherwise,
             // so pasted siblings keep their on-screen order.
-            if (MapModel.LayoutType == PageLayoutType.VerticalLayout || MapModel.isFreelayout)
+            if (MapModel.LayoutType == PageLayoutType.Vertical || MapModel.isFreelayout)
             {
                 wholeMergeNodes = wholeMergeNodes.OrderBy(s => s.Location.X).ToList();
             }
@@ -389,7 +389,7 @@ namespace WPFMindControls.Map
             }
             // When this check runs in a flowchart, targetNode has already been replaced by the
             // root. Outside a flowchart a null target fails here.
-            if (targetNode.NodeModel.NodeType == MMNodeType.SuperNode)
+            if (targetNode.NodeModel.NodeType == MMNodeType.Label)
             {
                 ShowWarning("操作失败", "无法粘贴至标注节点");
                 return;
@@ -468,9 +468,9 @@ namespace WPFMindControls.Map
                             // Plain node types are re-levelled to one below the target, capped at
                             // DivergentNode. For example, a target of type n makes pasted nodes
                             // type n+1. Types at or above SuperNode keep their type.
-                            if(node.NodeType < MMNodeType.SuperNode)
+                            if(node.NodeType < MMNodeType.Label)
                             {
-                                node.NodeType = (MMNodeType)Math.Min((int)targetNode.NodeModel.NodeType + 1, (int)MMNodeType.DivergentNode);
+                                node.NodeType = (MMNodeType)Math.Min((int)targetNode.NodeModel.NodeType + 1, (int)MMNodeType.Normal);
                             }
 
                             // The target is looked up again by identifier, so the node instance
@@ -625,7 +625,7 @@ namespace WPFMindControls.Map
         {
             // Deletion is only supported for SQLite maps. For any other database type this returns
             // false without doing anything.
-            if (DatabaseType != DatabaseType.SqliteDB)
+            if (DatabaseType != DatabaseType.SQLite)
             {
                 return false;
             }
@@ -897,7 +897,7 @@ namespace WPFMindControls.Map
             // The non-SQLite branch uses its own TransactionManager, created per call and captured
             // by both steps. The SQLite branch uses the shared DataInstanceManager transaction
             // instead.
-            if (DatabaseType != DatabaseType.SqliteDB)
+            if (DatabaseType != DatabaseType.SQLite)
             {
                 TransactionManager transaction = new TransactionManager(DatabaseType);
 

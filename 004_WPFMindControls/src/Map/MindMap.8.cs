@@ -164,7 +164,7 @@ namespace WPFMindControls.Map
             DatabaseType dataType = DatabaseType;
             // Only maps stored in the local database are editable; every other database type turns
             // alignment and spacing off.
-            if (dataType != DatabaseType.Local)
+            if (dataType != DatabaseType.SQLite)
                 return false;
 
             return true;

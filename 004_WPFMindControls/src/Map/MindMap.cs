@@ -298,7 +298,7 @@ namespace WPFMindControls.Map
         {
             // The become-child tip appears only for a left drag of non-image nodes, and never on
             // an icon map.
-            if (DraggingNodes.Count > 0 && node.NodeModel.NodeType != MMNodeType.ImageNode && !_rightMouseDrag && MapModel.ItemType != MMItemType.IconMap)
+            if (DraggingNodes.Count > 0 && node.NodeModel.NodeType != MMNodeType.ImageNode && !_rightMouseDrag && MapModel.ItemType != MMItemType.FlowChart)
             {
                 ShowBecomeChildTip(node);
             }
@@ -373,10 +373,10 @@ namespace WPFMindControls.Map
             // Indexed by the button's Orient value, so the order right, top, left, bottom must
             // match that enum's order.
             List<PointInNodeType> lineTypeMap = new List<PointInNodeType>();
-            lineTypeMap.Add(PointInNodeType.PointInRight);
-            lineTypeMap.Add(PointInNodeType.PointInTop);
-            lineTypeMap.Add(PointInNodeType.PointInLeft);
-            lineTypeMap.Add(PointInNodeType.PointInBottom);
+            lineTypeMap.Add(PointInNodeType.eRight);
+            lineTypeMap.Add(PointInNodeType.eTop);
+            lineTypeMap.Add(PointInNodeType.eLeft);
+            lineTypeMap.Add(PointInNodeType.eBottom);
 
             // With no button recorded, the default PointInNodeType is used.
             PointInNodeType pointType = default(PointInNodeType);

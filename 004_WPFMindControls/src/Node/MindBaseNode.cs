@@ -900,7 +900,7 @@ namespace WPFMindControls.Node
                     }
 
                 // Both sides become the box diagonal, e.g. 30x40 gives 50x50.
-                case MMBorderType.Ellipse:
+                case MMBorderType.Ellipes:
                     {
                         double radius = Math.Sqrt(maxWidth * maxWidth + maxHeight * maxHeight);
                         totalSz = new Size(radius, radius);
@@ -913,7 +913,7 @@ namespace WPFMindControls.Node
                     totalSz = new Size(maxWidth + maxHeight - this.margin.Y * 2.0, maxHeight + this.margin.Y * 2.0);
                     break;
 
-                case MMBorderType.Rhombus:
+                case MMBorderType.Diamend:
                     {
                         // A rhombus doubles both sides so the box fits inside it, e.g. 60x20 gives
                         // 120x40.
@@ -937,7 +937,7 @@ namespace WPFMindControls.Node
             this.ContentRect = new Rect(this.Location, totalSz);
             if (this.FoldedBtn != null)
             {
-                MMLayoutType layoutType = this.NodeModel.MapModel.LayoutType;
+                PageLayoutType layoutType = this.NodeModel.MapModel.LayoutType;
                 switch (this.FoldBtnPosition)
                 {
                     case FoldBtnPosition.Left:
@@ -1288,7 +1288,7 @@ namespace WPFMindControls.Node
                 {
                     nodeRepository.AddSubModel(newNodeModel, nodeIndex, false, this.NodeModel);
                 }
-                FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, DatabaseType.DataCollection);
+                FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, DatabaseType.SQLite);
             });
             DataInstanceManager.DataTransactionChangeAction(() =>
             {
@@ -1450,8 +1450,8 @@ namespace WPFMindControls.Node
                 DataInstanceManager.DataTransactionChangeAction(() =>
                 {
                     this.SaveData();
-                    if (this.Map != null && this.Map.DatabaseType == DatabaseType.DataCollection
-                        && this.NodeModel.MapModel != null && this.NodeModel.MapModel.ModifyPriority == ModifyPriority.NotChange)
+                    if (this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite
+                        && this.NodeModel.MapModel != null && this.NodeModel.MapModel.ModifyPriority == ModifyPriority.None)
                     {
                         this.NodeModel.MapModel.ModifyPriority = ModifyPriority.MinorChange;
                         this.NodeModel.MapModel.FileModifyPriority = ModifyPriority.MinorChange;
@@ -1770,7 +1770,7 @@ namespace WPFMindControls.Node
                 nodeModel = nodeModel.ParentNodeModel;
             }
 
-            if (this.NodeModel.NodeType == MMNodeType.Annotation)
+            if (this.NodeModel.NodeType == MMNodeType.Label)
             {
                 nodeType = 3;
             }
@@ -1922,7 +1922,7 @@ namespace WPFMindControls.Node
         /// </summary>
         private Boolean NeedNodePath()
         {
-            if (ParentNode == null || NodeModel.NodeType == MMNodeType.Annotation || NodeModel.NodeType == MMNodeType.NodeImage)
+            if (ParentNode == null || NodeModel.NodeType == MMNodeType.Label || NodeModel.NodeType == MMNodeType.ImageNode)
             {
                 return false;
             }
@@ -1978,7 +1978,7 @@ namespace WPFMindControls.Node
                 {
                     this.setFoldState(true, needRefreshMap, needSaveData);
                 }
-                if (this.Map != null && this.Map.DatabaseType == DatabaseType.DataCollection)
+                if (this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                 {
                     FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType);
                 }
@@ -2006,7 +2006,7 @@ namespace WPFMindControls.Node
                     {
                         this.setFoldState(false, needRefreshMap, needSaveData);
                     }
-                    if (this.Map != null && this.Map.DatabaseType == DatabaseType.DataCollection)
+                    if (this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                     {
                         FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType);
                     }
@@ -2371,7 +2371,7 @@ namespace WPFMindControls.Node
         /// </summary>
         public bool PasteSystemClipBoradImage()
         {
-            if (this.NodeModel.NodeType == MMNodeType.Annotation)
+            if (this.NodeModel.NodeType == MMNodeType.Label)
             {
                 if (this.Map != null)
                 {
@@ -2599,8 +2599,8 @@ namespace WPFMindControls.Node
             }
             if (this.NodeModel.IsCustomPosType())
             {
-                this.SetFrontLinePosWithUndo(null, PointInNodeType.Auto, false);
-                this.SetEndLinePosWithUndo(null, PointInNodeType.Auto, false);
+                this.SetFrontLinePosWithUndo(null, PointInNodeType.eNone, false);
+                this.SetEndLinePosWithUndo(null, PointInNodeType.eNone, false);
             }
             if (!string.IsNullOrEmpty(this.NodeModel.LineColor))
             {
@@ -2696,7 +2696,7 @@ namespace WPFMindControls.Node
         public static MindBaseNode createNodeFromModel(MapModel mapModel, NodeModel nodeModel, SkinInfo skin, bool shouldLoad = true)
         {
             MindBaseNode node = null;
-            if (nodeModel.NodeType != MMNodeType.NodeImage)
+            if (nodeModel.NodeType != MMNodeType.ImageNode)
             {
                 if (mapModel.ItemType == MMItemType.MindMap)
                 {
@@ -2713,7 +2713,7 @@ namespace WPFMindControls.Node
         public static MindBaseNode createImageNodeFromModel(MapModel mapModel, NodeModel nodeModel, SkinInfo skin, BitmapSource image, bool isDefault = true)
         {
             MindBaseNode node = null;
-            if (nodeModel.NodeType == MMNodeType.NodeImage)
+            if (nodeModel.NodeType == MMNodeType.ImageNode)
             {
                 if (mapModel.ItemType == MMItemType.MindMap)
                 {
@@ -2833,7 +2833,7 @@ namespace WPFMindControls.Node
             //注意此处的fPos不能为NodeGrid，因为需要通过判断fPos是否为该值来区分是否已建立连线
             FlowChartLineModel lineModel = new FlowChartLineModel();
             lineModel.fPos = (int)fPos;
-            lineModel.ePos = (int)PointInNodeType.NodeGrid;
+            lineModel.ePos = (int)PointInNodeType.DRAG_POINT;
             lineModel.ePoint = pt;
             this.SetFlowLineDataWithUndo(lineModel);
 
@@ -2875,7 +2875,7 @@ namespace WPFMindControls.Node
                 DataInstanceManager.DataTransactionChangeAction(() =>
                 {
                     this.SaveData();
-                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.DataCollection)
+                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                     {
                         FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType);
                     }
@@ -2937,7 +2937,7 @@ namespace WPFMindControls.Node
                 DataInstanceManager.DataTransactionChangeAction(() =>
                 {
                     this.SaveData();
-                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.DataCollection)
+                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                     {
                         FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType);
                     }
@@ -3014,7 +3014,7 @@ namespace WPFMindControls.Node
                 DataInstanceManager.DataTransactionChangeAction(() =>
                 {
                     this.SaveData();
-                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.DataCollection)
+                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                     {
                         FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType);
                     }
@@ -3061,7 +3061,7 @@ namespace WPFMindControls.Node
                 DataInstanceManager.DataTransactionChangeAction(() =>
                 {
                     this.SaveData();
-                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.DataCollection)
+                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                     {
                         FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType);
                     }
@@ -3126,7 +3126,7 @@ namespace WPFMindControls.Node
                 DataInstanceManager.DataTransactionChangeAction(() =>
                 {
                     this.SaveData();
-                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.DataCollection)
+                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                     {
                         FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType);
                     }
@@ -3191,7 +3191,7 @@ namespace WPFMindControls.Node
                 DataInstanceManager.DataTransactionChangeAction(() =>
                 {
                     this.SaveData();
-                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.DataCollection)
+                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                     {
                         FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType);
                     }
@@ -3220,7 +3220,7 @@ namespace WPFMindControls.Node
                 DataInstanceManager.DataTransactionChangeAction(() =>
                 {
                     this.SaveData();
-                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.DataCollection)
+                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                     {
                         FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType);
                     }
@@ -3290,7 +3290,7 @@ namespace WPFMindControls.Node
                 DataInstanceManager.DataTransactionChangeAction(() =>
                 {
                     this.SaveData();
-                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.DataCollection)
+                    if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                     {
                         FileModifyCheck.FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType);
                     }
@@ -3362,7 +3362,7 @@ namespace WPFMindControls.Node
                     {
                         this.NodeModel.UpdateLineDataOffsetForLineModel(lineModel, offset);
                     }
-                    else if (lineModel.fPos == (int)PointInNodeType.NodeGrid)
+                    else if (lineModel.fPos == (int)PointInNodeType.DRAG_POINT)
                     {
                         //针对互联的节点关系，只需更新起始点位置坐标
                         lineModel.fPoint = lineModel.fPoint + offset;

@@ -244,7 +244,7 @@ namespace WPFMindControls.Node
                 SaveData();
                 // The file modification check runs only for maps stored in SQLite. The same rule
                 // is used by every save path in this class.
-                if (this.Map != null && this.Map.DatabaseType == DatabaseType.Sqlite)
+                if (this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                 {
                     FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
                 }
@@ -871,7 +871,7 @@ namespace WPFMindControls.Node
                     }
                 }
 
-                NodeModel.rank = rank;
+                NodeModel.Rank = rank;
                 SaveData();
                 FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
             }
@@ -1115,7 +1115,7 @@ namespace WPFMindControls.Node
                 int level = GetNodeType();
                 if (level == 1)
                 {
-                    if (NodeModel.MapModel.ItemType == MMItemType.Outline)
+                    if (NodeModel.MapModel.ItemType == MMItemType.FlowChart)
                     {
                         level = 2;
                     }
@@ -1202,7 +1202,7 @@ namespace WPFMindControls.Node
             int level = GetNodeType();
             if (level == 1)
             {
-                if (NodeModel.MapModel.ItemType == MMItemType.Outline)
+                if (NodeModel.MapModel.ItemType == MMItemType.FlowChart)
                 {
                     level = 2;
                 }
@@ -1231,7 +1231,7 @@ namespace WPFMindControls.Node
             int level = GetNodeType();
             if (level == 1)
             {
-                if (NodeModel.MapModel.ItemType == MMItemType.Outline)
+                if (NodeModel.MapModel.ItemType == MMItemType.FlowChart)
                 {
                     level = 2;
                 }
@@ -1255,7 +1255,7 @@ namespace WPFMindControls.Node
             int level = GetNodeType();
             if (level == 1)
             {
-                if (NodeModel.MapModel.ItemType == MMItemType.Outline)
+                if (NodeModel.MapModel.ItemType == MMItemType.FlowChart)
                 {
                     level = 2;
                 }
@@ -1413,7 +1413,7 @@ namespace WPFMindControls.Node
                     Map.RenderWithFocusNode(this);
                 }
 
-                if (this.Map != null && this.Map.DatabaseType == DatabaseType.Sqlite)
+                if (this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
 				{
 					FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
 				}
@@ -1508,15 +1508,15 @@ namespace WPFMindControls.Node
         public string GetLayoutName(PageLayoutType pageLayoutType)
         {
             string layoutName = "VertiLayout";
-            if (pageLayoutType == PageLayoutType.ClassicalLayout)
+            if (pageLayoutType == PageLayoutType.Classical)
             {
                 layoutName = "ClassicalLayout";
             }
-            else if (pageLayoutType == PageLayoutType.HoriLayout)
+            else if (pageLayoutType == PageLayoutType.Horizontal)
             {
                 layoutName = "HoriLayout";
             }
-            else if (pageLayoutType == PageLayoutType.VertiLayout)
+            else if (pageLayoutType == PageLayoutType.Vertical)
             {
                 layoutName = "VertiLayout";
             }
@@ -1580,7 +1580,7 @@ namespace WPFMindControls.Node
 				}
 				if (needRender && needSaveData)
 				{
-					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.Sqlite)
+					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
 					{
 						FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
 					}
@@ -1615,7 +1615,7 @@ namespace WPFMindControls.Node
 				DataInstanceManager.DataTransactionChangeAction(() =>
 				{
 					SaveData();
-					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.Sqlite)
+					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
 					{
 						FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
 					}
@@ -1647,7 +1647,7 @@ namespace WPFMindControls.Node
 				DataInstanceManager.DataTransactionChangeAction(() =>
 				{
 					SaveData();
-					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.Sqlite)
+					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
 					{
 						FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
 					}
@@ -1735,7 +1735,7 @@ namespace WPFMindControls.Node
 				DataInstanceManager.DataTransactionChangeAction(() =>
 				{
 					SaveData();
-					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.Sqlite)
+					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
 					{
 						FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
 					}
@@ -1788,7 +1788,7 @@ namespace WPFMindControls.Node
 				DataInstanceManager.DataTransactionChangeAction(() =>
 				{
 					SaveData();
-					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.Sqlite)
+					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
 					{
 						FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
 					}
@@ -1843,7 +1843,7 @@ namespace WPFMindControls.Node
 				DataInstanceManager.DataTransactionChangeAction(() =>
 				{
 					SaveData();
-					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.Sqlite)
+					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
 					{
 						FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
 					}
@@ -1899,7 +1899,7 @@ namespace WPFMindControls.Node
 				DataInstanceManager.DataTransactionChangeAction(() =>
 				{
 					SaveData();
-					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.Sqlite)
+					if (needCheckModifyState && this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
 					{
 						FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
 					}
@@ -2080,7 +2080,7 @@ namespace WPFMindControls.Node
 				DataInstanceManager.DataTransactionChangeAction(() =>
 				{
 					SaveData();
-					if (this.Map != null && this.Map.DatabaseType == DatabaseType.Sqlite)
+					if (this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
 					{
 						FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
 					}
@@ -2104,7 +2104,7 @@ namespace WPFMindControls.Node
                 try
                 {
                     SaveData();
-                    if (this.Map != null && this.Map.DatabaseType == DatabaseType.Sqlite)
+                    if (this.Map != null && this.Map.DatabaseType == DatabaseType.SQLite)
                     {
                         FileModifyCheckManager.GetInstance().CheckFileModifyState(this.NodeModel?.MapModel, this.Map.DatabaseType, ModifyPriority.Comman);
                     }
@@ -2264,7 +2264,7 @@ namespace WPFMindControls.Node
 			{
 				return;
 			}
-			bool isFreestyle = mapModel.ItemType == MMItemType.Outline;
+			bool isFreestyle = mapModel.ItemType == MMItemType.FlowChart;
 
 			if (!isFreestyle && !mapModel.RootNodeIdentifier.Equals(nodeModel.Identifier))
 			{
@@ -2310,7 +2310,7 @@ namespace WPFMindControls.Node
 			{
 				// The map record is always written to the SQLite repository, whatever the map's
 				// own database type.
-				MapRepository mapRepository = new MapRepository(DatabaseType.Sqlite);
+				MapRepository mapRepository = new MapRepository(DatabaseType.SQLite);
 				mapRepository.SaveToDatabase(mapModel);
 				mapRepository.UpdateMapsWorkspaceModifyTime(mapModel);
 			});
@@ -2670,12 +2670,12 @@ namespace WPFMindControls.Node
         {
             double x = 0;
             double y = 0;
-            if (this.Map.MapModel.LayoutType == PageLayoutType.VertiLayout)
+            if (this.Map.MapModel.LayoutType == PageLayoutType.Vertical)
             {
                 x = this.Width / 2 + Location.X;
                 y = Location.Y + Height;
             }
-            else if (this.Map.MapModel.LayoutType == PageLayoutType.HoriLayout)
+            else if (this.Map.MapModel.LayoutType == PageLayoutType.Horizontal)
             {
                 x = Location.X + this.Width;
                 y = Location.Y + this.Height / 2;
@@ -2697,12 +2697,12 @@ namespace WPFMindControls.Node
         {
             double x = 0;
             double y = 0;
-            if (this.Map.MapModel.LayoutType == PageLayoutType.VertiLayout)
+            if (this.Map.MapModel.LayoutType == PageLayoutType.Vertical)
             {
                 x = this.Width / 2 + Location.X;
                 y = Location.Y;
             }
-            else if (this.Map.MapModel.LayoutType == PageLayoutType.HoriLayout)
+            else if (this.Map.MapModel.LayoutType == PageLayoutType.Horizontal)
             {
                 x = Location.X;
                 y = Location.Y + this.Height / 2;

@@ -365,7 +365,7 @@ namespace WPFMindControls.PrintScreenshot
 
             // This type of node is shown in normal-weight italics, replacing any bold set by its
             // level.
-            if (node.NodeModel.NodeType == MMNodeType.Picture1)
+            if (node.NodeModel.NodeType == MMNodeType.ImageNode)
             {
                 para.FontWeight = FontWeights.Normal;
                 para.FontStyle = FontStyles.Italic;

@@ -221,7 +221,7 @@ namespace MindNetForWPF.Data.Sync
                                 {
                                     if (localWorkSpace != null)
                                     {
-                                        NodeRepository nodeRepository = new NodeRepository(DatabaseType.Local);
+                                        NodeRepository nodeRepository = new NodeRepository(DatabaseType.SQLite);
                                         var maps = localWorkSpace.GetAllMaps();
                                         foreach (var map in maps)
                                         {
@@ -359,9 +359,9 @@ namespace MindNetForWPF.Data.Sync
                     if (compareResultModel.NeedSaveMaps.Count != 0 || compareResultModel.ConflictMaps.Count > 0)
                     {
                         //需要下载
-                        WorkSpaceRepository workspaceRepository = new WorkSpaceRepository(DatabaseType.Local);
-                        MapRepository mapRepository = new MapRepository(DatabaseType.Local);
-                        NodeRepository nodeRepository = new NodeRepository(DatabaseType.Local);
+                        WorkSpaceRepository workspaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
+                        MapRepository mapRepository = new MapRepository(DatabaseType.SQLite);
+                        NodeRepository nodeRepository = new NodeRepository(DatabaseType.SQLite);
                         RecycleRepository recycleRepository = new RecycleRepository(DatabaseType.Recycle);
                         Application.Current.Dispatcher.Invoke(() =>
                         {
@@ -608,7 +608,7 @@ namespace MindNetForWPF.Data.Sync
                     // History is not saved, so this delete cannot be undone from the editor.
                     DataInstanceManager.DataTransactionChangeAction(() =>
                     {
-                        WorkSpaceRepository workSpaceRepository = new WorkSpaceRepository(DatabaseType.Local);
+                        WorkSpaceRepository workSpaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
                         workSpaceRepository.DeleteByRecursion(workSpaceModel);
                     }, (bool success1) =>
                       {
@@ -666,9 +666,9 @@ namespace MindNetForWPF.Data.Sync
                     }
                 }
             }
-            WorkSpaceRepository workspaceRepository = new WorkSpaceRepository(DatabaseType.Local);
-            MapRepository mapRepository = new MapRepository(DatabaseType.Local);
-            NodeRepository nodeRepository = new NodeRepository(DatabaseType.Local);
+            WorkSpaceRepository workspaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
+            MapRepository mapRepository = new MapRepository(DatabaseType.SQLite);
+            NodeRepository nodeRepository = new NodeRepository(DatabaseType.SQLite);
             RecycleRepository recycleRepository = new RecycleRepository(DatabaseType.Recycle);
             Action saveAndUploadAction = () =>
             {

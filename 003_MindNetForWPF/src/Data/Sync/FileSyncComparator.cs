@@ -236,7 +236,7 @@ namespace MindNetForWPF.Data.Sync
                 }
                 // MetaChanged is the local high-priority change; together with a later cloud
                 // high-priority change it becomes a conflict instead of an overwrite.
-                if (localMap.ModifyPriority == Business.Enum.ModifyPriority.MetaChanged)
+                if (localMap.ModifyPriority == Business.Enum.ModifyPriority.High)
                 {
                     if (isCloudHightPriorityModifcation)//1、如果云端是高优先级改动
                     {
@@ -250,7 +250,7 @@ namespace MindNetForWPF.Data.Sync
                                 compareResultModel.ConflictMaps.Add(cloudMap, localMap);
                                 compareResultModel.CloudUpdateExist = true;
                                 string str = "";
-                                if (cloudMap.FileType == MMMapType.Group)
+                                if (cloudMap.FileType == MMMapType.Folder)
                                 {
                                     str += "文件夹产生冲突（结构不一致）：";
                                 }
@@ -300,7 +300,7 @@ namespace MindNetForWPF.Data.Sync
                                     compareResultModel.ConflictMaps.Add(cloudMap, localMap);
                                     compareResultModel.CloudUpdateExist = true;
                                     string str = "";
-                                    if (cloudMap.FileType == MMMapType.Group)
+                                    if (cloudMap.FileType == MMMapType.Folder)
                                     {
                                         str += "文件夹产生冲突（结构不一致）：";
                                     }
@@ -367,8 +367,8 @@ namespace MindNetForWPF.Data.Sync
                         }
                     }
                 }
-                else if (localMap.ModifyPriority == Business.Enum.ModifyPriority.DataChanged 
-                    || localMap.ModifyPriority == Business.Enum.ModifyPriority.RelationshipChanged) // 数据或关系被修改
+                else if (localMap.ModifyPriority == Business.Enum.ModifyPriority.Comman 
+                    || localMap.ModifyPriority == Business.Enum.ModifyPriority.Middle) // 数据或关系被修改
                 {
                     // Data or relationship changes lose to a later cloud high-priority change, so
                     // the cloud version is saved over them.
@@ -575,7 +575,7 @@ namespace MindNetForWPF.Data.Sync
                         }
                     }
                     //如果为高优先级改动，那么上传本地
-                    else if (localMap.ModifyPriority == ModifyPriority.MetaChanged)
+                    else if (localMap.ModifyPriority == ModifyPriority.High)
                     {
                         //高优先级改动
                         compareResultModel.AddNeedUploadMap(localMap);

@@ -34,8 +34,8 @@ namespace MindNetForWPF.Data.Sync
             // case1 : 工作空间重名导致页面id冲突，或者是冲突为文件夹冲突，此时 把 map copy出一份副本成为工作空间跟文件，与原文件共同存在
             if (originalMap == originalMap.WorkSpaceModel.rootFileModel)
             {
-                WorkSpaceRepository workSpaceRepo = new WorkSpaceRepository(DAL.DatabaseType.NutStore);
-                MapRepository mapRepo = new MapRepository(DAL.DatabaseType.NutStore);
+                WorkSpaceRepository workSpaceRepo = new WorkSpaceRepository(DAL.DatabaseType.SQLite);
+                MapRepository mapRepo = new MapRepository(DAL.DatabaseType.SQLite);
 
                 // The copy, not the cloud model itself, becomes the new workspace root, so the
                 // original cloud model's identity is not reused.
@@ -71,7 +71,7 @@ namespace MindNetForWPF.Data.Sync
                 if (originalMap.ParentFileModel != null)
                 {
                     MapModel parentMap = originalMap.ParentFileModel;
-                    MapRepository mapRepo = new MapRepository(DAL.DatabaseType.NutStore);
+                    MapRepository mapRepo = new MapRepository(DAL.DatabaseType.SQLite);
                     MapModel copyMap = mapRepo.CopyMapModel(conflictMap, false);
                     UpdateFileToHighModifyPriority(copyMap);
                     // Parent fields are set before InsertSubModel so the copy sits under the same
@@ -149,8 +149,8 @@ namespace MindNetForWPF.Data.Sync
             // case1 : 工作空间重名导致页面id冲突，或者是冲突为文件夹冲突，此时 把 map copy出一份副本成为工作空间跟文件，与原文件共同存在
             if (originalMap == originalMap.WorkSpaceModel.rootFileModel)
             {
-                WorkSpaceRepository workSpaceRepo = new WorkSpaceRepository(DAL.DatabaseType.NutStore);
-                MapRepository mapRepo = new MapRepository(DAL.DatabaseType.NutStore);
+                WorkSpaceRepository workSpaceRepo = new WorkSpaceRepository(DAL.DatabaseType.SQLite);
+                MapRepository mapRepo = new MapRepository(DAL.DatabaseType.SQLite);
 
                 MapModel copyMap = mapRepo.CopyMapModel(conflictMap, false);
                 WorkSpaceModel copyWorkSpace = workSpaceRepo.CreateNewByMap(copyMap);
@@ -178,7 +178,7 @@ namespace MindNetForWPF.Data.Sync
                 if (originalMap.ParentFileModel != null)
                 {
                     MapModel parentMap = originalMap.ParentFileModel;
-                    MapRepository mapRepo = new MapRepository(DAL.DatabaseType.NutStore);
+                    MapRepository mapRepo = new MapRepository(DAL.DatabaseType.SQLite);
                     MapModel copyMap = mapRepo.CopyMapModel(conflictMap, false);
                     UpdateFileToHighModifyPriority(copyMap);
                     copyMap.ParentIdentifier = originalMap.ParentIdentifier;
@@ -255,9 +255,9 @@ namespace MindNetForWPF.Data.Sync
         /// <param name="needRecycleMaps"></param>
         public static void HandleFileConflictWithManual(MapModel cloudMap, MapModel localMap, List<WorkSpaceModel> needUploadWorkspaces, List<MapModel> needUploadMaps, List<MapModel> needRecycleMaps)
         {
-            MapRepository repository = new MapRepository(DAL.DatabaseType.NutStore);
+            MapRepository repository = new MapRepository(DAL.DatabaseType.SQLite);
             // This repository is created but not used in this method.
-            RecycleRepository recyclerRepo = new RecycleRepository(DAL.DatabaseType.RecycleCache);
+            RecycleRepository recyclerRepo = new RecycleRepository(DAL.DatabaseType.Recycle);
             // A copy of the cloud map is sent to the recycle list, so the cloud model instance is
             // left unchanged.
             MapModel copyMap = repository.CopyMapModel(cloudMap, false);
@@ -281,8 +281,8 @@ namespace MindNetForWPF.Data.Sync
         {
             // Server is the highest modify priority set here; ModifyTime is the current timestamp,
             // so the file counts as the newest change.
-            mapModel.ModifyPriority = Business.Enum.ModifyPriority.Server;
-            mapModel.FileModifyPriority = Business.Enum.ModifyPriority.Server;
+            mapModel.ModifyPriority = Business.Enum.ModifyPriority.High;
+            mapModel.FileModifyPriority = Business.Enum.ModifyPriority.High;
             mapModel.ModifyTime = Utils.GetCurrentTimeStamp();
         }
 
@@ -311,7 +311,7 @@ namespace MindNetForWPF.Data.Sync
                         compareResultModel.NeedUploadMaps.AddRange(mapFileModelsModifiedInLocal);
 
                         // 将云端的旧数据副本到回收站
-                        if (cloudMap.FileType == Business.Enum.MMMapType.Page || cloudMap.ChildFileModels.Count == 0)
+                        if (cloudMap.FileType == Business.Enum.MMMapType.File || cloudMap.ChildFileModels.Count == 0)
                         {
                             // A result > 0 means the cloud version has the later upload time. Only
                             // a newer cloud version is kept in the recycle bin; an older one is
@@ -430,7 +430,7 @@ namespace MindNetForWPF.Data.Sync
                         // Here Map (not Page, as in the local-side handler) or an empty map is
                         // replaced as a whole: the cloud tree is saved locally and the local tree
                         // is recycled.
-                        if (cloudMap.FileType == Business.Enum.MMMapType.Map || cloudMap.ChildFileModels.Count == 0)
+                        if (cloudMap.FileType == Business.Enum.MMMapType.File || cloudMap.ChildFileModels.Count == 0)
                         {
                             // 优先将云端的数据下载
                             addCloudMap2Local(cloudMap);

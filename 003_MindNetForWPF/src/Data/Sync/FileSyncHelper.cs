@@ -283,7 +283,7 @@ namespace MindNetForWPF.Data.Sync
                 throw;
             }
 
-            if (localMap.FileType == MMMapType.GroupMap) //本地文件是组合文件的情况
+            if (localMap.FileType == MMMapType.Folder) //本地文件是组合文件的情况
             {
                 List<MapModel> childMaps = localMap.GetAllMapModel();
                 compareResultModel.NeedUploadMaps.AddRange(childMaps);
@@ -309,7 +309,7 @@ namespace MindNetForWPF.Data.Sync
                 compareResultModel.NeedSaveWorkspaces.Add(cloudMap.WorkSpaceModel);
             }
 
-            if (cloudMap.FileType == MMMapType.GroupMap) //云端文件是组合文件的情况
+            if (cloudMap.FileType == MMMapType.Folder) //云端文件是组合文件的情况
             {
                 List<MapModel> childMaps = cloudMap.GetAllMapModel();
                 compareResultModel.NeedSaveMaps.AddRange(childMaps);

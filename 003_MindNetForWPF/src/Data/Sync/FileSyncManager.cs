@@ -228,7 +228,7 @@ namespace MindNetForWPF.Data.Sync
                                 // Nodes are marked as syncing before the cloud request. Every exit
                                 // path below must collapse the marks again, or the icons stay
                                 // visible.
-                                if((int)(treeNode.MapModel.ModifyPriority)>(int)(ModifyPriority.Normal))
+                                if((int)(treeNode.MapModel.ModifyPriority)>(int)(ModifyPriority.None))
                                 {
                                     needSyncTreeNodes.Add(treeNode);
 
@@ -926,7 +926,7 @@ namespace MindNetForWPF.Data.Sync
                     if(mapmodel!=null)
                     {
                         FileTreeNode target = FileMgr.GetTreeNode(mapmodel.Identifier);
-                        if (target != null && (int)(target.MapModel.ModifyPriority) > (int)(ModifyPriority.Normal))
+                        if (target != null && (int)(target.MapModel.ModifyPriority) > (int)(ModifyPriority.None))
                         {
                             needSyncTreeNodes.Add(target);
                         }
@@ -1145,7 +1145,7 @@ namespace MindNetForWPF.Data.Sync
                     // time and no modify time), which is the state a real upload leaves behind.
                     if (compareResultModel.NeedUploadMaps.Contains(mapModel))
                     {
-                        mapModel.ModifyPriority = ModifyPriority.Mark;
+                        mapModel.ModifyPriority = ModifyPriority.None;
                         mapModel.UploadTime = Utils.GetCurrentTimeStamp();
                         mapModel.ModifyTime = null;
                     }
@@ -1341,7 +1341,7 @@ namespace MindNetForWPF.Data.Sync
         private List<WorkSpaceModel> ReorderWorkspaceList(List<WorkSpaceModel> workSpaceModels)
         {
             Business.Enum.FileSortType localFileSortType = Business.ConfigHelper.GetFileSortType();
-            if (localFileSortType == Business.Enum.FileSortType.Time)
+            if (localFileSortType == Business.Enum.FileSortType.CreateTime)
             {
                 workSpaceModels = LocalDataLoader.ReorderWorkspacesByCreateTime(workSpaceModels);
             }
@@ -1524,7 +1524,7 @@ namespace MindNetForWPF.Data.Sync
                 // Local-only workspaces are uploaded only if the root has a modify time and a
                 // priority above Mark, so untouched local copies stay local.
                 if (cloudWorkspace == null
-                    && rootModel != null && !string.IsNullOrEmpty(rootModel.ModifyTime) && rootModel.ModifyPriority > ModifyPriority.Mark
+                    && rootModel != null && !string.IsNullOrEmpty(rootModel.ModifyTime) && rootModel.ModifyPriority > ModifyPriority.None
                     )
                 {
                     List<MapModel> localMaps = localWorkspace.GetAllMaps();
@@ -1646,7 +1646,7 @@ namespace MindNetForWPF.Data.Sync
                                 // If any map to upload is Force priority, the whole upload list
                                 // goes to the knowledge library. The Distinct below removes the
                                 // repeats this adds.
-                                if(fileModel.ModifyPriority == Business.Enum.ModifyPriority.Force)
+                                if(fileModel.ModifyPriority == Business.Enum.ModifyPriority.High)
                                 {
                                     needUploadKnowledgeLibMaps.AddRange(compareResultModel.NeedUploadMaps);
                                 }

@@ -1,4 +1,5 @@
 using Business.BusinessModel;
+using Business.BusinessModel.Extension;
 using Business.BusinessModel.Model;
 using Business.BusinessModel.Repository;
 using Business.Enum;
@@ -334,7 +335,7 @@ namespace MindNetForWPF.Data.Sync
                         {
                             // Only a content change (priority Both) raises a conflict; other cloud
                             // changes are left as they are.
-                            if (renderingMapModel.ModifyPriority == ModifyPriority.Both)
+                            if (renderingMapModel.ModifyPriority == ModifyPriority.Comman)
                             {
                                 //LastSyncTime前后已经被修改，则冲突
                                 FileSyncConflictHandler.HandleFileConflict(syncedMapModel, renderingMapModel,
@@ -565,7 +566,7 @@ namespace MindNetForWPF.Data.Sync
 
             // Time fields are copied from the stored record because the in-memory workspace may
             // lag behind what was last saved.
-            var workSpaceRepository = new WorkSpaceRepository(DatabaseType.DeviceDatabase);
+            var workSpaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
             List<WorkSpaceModel> localWorkspaces = workSpaceRepository.GetAll();
             foreach (WorkSpaceModel workspace in workspaces)
             {
@@ -693,8 +694,8 @@ namespace MindNetForWPF.Data.Sync
                 return true;
             }
 
-            MapRepository mapRepository = new MapRepository(DatabaseType.RecycleDatabase);
-            NodeRepository nodeRepository = new NodeRepository(DatabaseType.DeviceDatabase);
+            MapRepository mapRepository = new MapRepository(DatabaseType.Recycle);
+            NodeRepository nodeRepository = new NodeRepository(DatabaseType.SQLite);
             //压缩地图模型
             List<MapModel> recycleMapModels = new List<MapModel>();
             List<RecycleRecord> recycleRecords = new List<RecycleRecord>();
@@ -715,7 +716,7 @@ namespace MindNetForWPF.Data.Sync
                 }
                 else
                 {
-                    if (mapModel.FileType == MMMapType.MindMap&& mapModel.RootNodeModel==null)
+                    if (mapModel.FileType == MMMapType.File&& mapModel.RootNodeModel==null)
                     {
                         Logger.LogError("从云端下载的文件没有节点信息！", null);
                     }
@@ -742,11 +743,11 @@ namespace MindNetForWPF.Data.Sync
 
             mapRepository.SaveToDatabase(recycleMapModels);
             //保存节点信息
-            var recycleNodeRepository = new NodeRepository(DatabaseType.RecycleDatabase);
+            var recycleNodeRepository = new NodeRepository(DatabaseType.Recycle);
             //幂等性
             recycleNodeRepository.SaveToDatabase(nodeModels);
             //保存回收站文件记录
-            var recycleRecordRepository = new RecycleRepository(DatabaseType.RecycleDatabase);
+            var recycleRecordRepository = new RecycleRepository(DatabaseType.Recycle);
             //幂等性
             bool result = recycleRecordRepository.SaveToDatabase(recycleRecords);
             return result;
@@ -788,9 +789,9 @@ namespace MindNetForWPF.Data.Sync
                         () =>
                         {
                             var workspaceRepository =
-                                new WorkSpaceRepository(DatabaseType.DeviceDatabase);
-                            var mapRepository = new MapRepository(DatabaseType.DeviceDatabase);
-                            var nodeRepository = new NodeRepository(DatabaseType.DeviceDatabase);
+                                new WorkSpaceRepository(DatabaseType.SQLite);
+                            var mapRepository = new MapRepository(DatabaseType.SQLite);
+                            var nodeRepository = new NodeRepository(DatabaseType.SQLite);
                             if (compareResultModel.NeedSaveWorkspaces.Count > 0)
                             {
                                 // The workspace holding the open map keeps that map as its last
@@ -834,8 +835,8 @@ namespace MindNetForWPF.Data.Sync
                                     }
                                 }
 
-                                List<NodeModel> renderingImgNodeModels = renderingNodeModels.FindAll(p => p.NodeType == MMNodeType.Imgage);
-                                List<NodeModel> imgNodeModels = nodeModels.FindAll(p => p.NodeType == MMNodeType.Imgage);
+                                List<NodeModel> renderingImgNodeModels = renderingNodeModels.FindAll(p => p.NodeType == MMNodeType.ImageNode);
+                                List<NodeModel> imgNodeModels = nodeModels.FindAll(p => p.NodeType == MMNodeType.ImageNode);
                                 // Downloaded image nodes take the upload flag of the rendering
                                 // node with the same id, so images already present are not marked
                                 // as missing.
@@ -951,7 +952,7 @@ namespace MindNetForWPF.Data.Sync
             //保证mapID不会重复
             needUploadMaps = needUploadMaps.Distinct(new MapComparer()).ToList();
 
-            var nodeRepository = new NodeRepository(DatabaseType.DeviceDatabase);
+            var nodeRepository = new NodeRepository(DatabaseType.SQLite);
             List<NodeModel> needUploadNodes = new List<NodeModel>();
             // A missing ImageMaxSize setting converts to 0.
             int imageMaxSize = Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]);
@@ -960,7 +961,7 @@ namespace MindNetForWPF.Data.Sync
             {
                 // Only mind maps carry nodes; nodes not in memory are read from the device
                 // database.
-                if (mapModel.FileType == MMMapType.MindMap)
+                if (mapModel.FileType == MMMapType.File)
                 {
                     if (mapModel.RootNodeModel == null)
                     {
@@ -1068,11 +1069,11 @@ namespace MindNetForWPF.Data.Sync
                         }
 
                         WorkSpaceRepository workspaceRepository =
-                            new WorkSpaceRepository(DatabaseType.DeviceDatabase);
+                            new WorkSpaceRepository(DatabaseType.SQLite);
                         MapRepository mapRepository =
-                            new MapRepository(DatabaseType.DeviceDatabase);
+                            new MapRepository(DatabaseType.SQLite);
                         List<NodeModel> imgNodeModels =
-                            needUploadNodes.FindAll(p => p.NodeType == MMNodeType.Imgage);
+                            needUploadNodes.FindAll(p => p.NodeType == MMNodeType.ImageNode);
                         // Images go up after the node data upload has succeeded.
                         ImageUploader.GetInstance().UploadImages2Cloud(imgNodeModels, false);
 

@@ -43,7 +43,7 @@ namespace MindNetForWPF.Data.Sync
             // Only knowledge trees with no root node get one borrowed from the rendering copy;
             // maps that already have node data keep it, and the shown local visibility and fold
             // state reach the synced map through this shared node tree.
-            allSyncedMaps = allSyncedMaps.FindAll((p) => p.RootNodeModel == null && p.FileType == MMMapType.KnowledgeTree);
+            allSyncedMaps = allSyncedMaps.FindAll((p) => p.RootNodeModel == null && p.FileType == MMMapType.File);
 
             // 只给已响应同步结果且不知道节点数据的maps赋值
             foreach (MapModel syncedMap in allSyncedMaps)
@@ -458,7 +458,7 @@ namespace MindNetForWPF.Data.Sync
                         rootNode = new NodeModel
                         {
                             NodeString = map.Name != null ? map.Name : "中心节点",
-                            NodeType = MMNodeType.RootTopic
+                            NodeType = MMNodeType.Root
                         };
                     }
                     rootNode.MapModel = map;

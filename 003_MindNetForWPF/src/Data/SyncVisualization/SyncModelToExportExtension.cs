@@ -415,7 +415,7 @@ namespace MindNetForWPF.Data.SyncVisualization
             result.nodeType = (int)source.NodeType;
             // For URL nodes this clears nodeString, but line 403 then sets it again for every node
             // type, so only contentImageURL stays specific to URL nodes.
-            if (source.NodeType == MMNodeType.MMNodeTypeURL)
+            if (source.NodeType == MMNodeType.Link)
             {
                 result.nodeString = null;
                 result.contentImageURL = source.ContentImageUrl;
@@ -469,9 +469,9 @@ namespace MindNetForWPF.Data.SyncVisualization
                 result.rightNodeIDs = source.RightNodeIDs.ToList();
             }
 
-            if (source.CustomContentWidth != null)
+            if (source.customContentWidth != null)
             {
-                result.customContentWidth = source.CustomContentWidth;
+                result.customContentWidth = source.customContentWidth;
             }
 
             result.alignment = (int)source.Alignment;
@@ -558,7 +558,7 @@ namespace MindNetForWPF.Data.SyncVisualization
 
             if (source.customContentWidth != null)
             {
-                result.CustomContentWidth = source.customContentWidth;
+                result.customContentWidth = source.customContentWidth;
             }
 
             if (source.font != null)

@@ -116,7 +116,7 @@ namespace MindNetForWPF.Data.SyncVisualization
         /// </summary>
         private void RenderFile(MapModel mapModel)
         {
-            if (mapModel == null|| mapModel.FileType == Business.Enum.MMMapType.None)
+            if (mapModel == null|| mapModel.FileType == Business.Enum.MMMapType.Folder)
             {
                 return;
             }

@@ -146,7 +146,7 @@ namespace MindNetForWPF.View.CenterPanel
 
         private void MindMap_MapChanged(MapModel mapModel)
         {
-            if (mindMap.DatabaseType == DatabaseType.SQLite && mapModel.ItemType == MMItemType.FlowChartBox)
+            if (mindMap.DatabaseType == DatabaseType.SQLite && mapModel.ItemType == MMItemType.FlowChart)
             {
                 FlowChartShapePicker.Visibility = Visibility.Visible;
             }
@@ -210,22 +210,22 @@ namespace MindNetForWPF.View.CenterPanel
 
             if (!string.IsNullOrEmpty(s_textType))
             {
-                MMBorderType borderType = MMBorderType.Rectangle;
+                MMBorderType borderType = MMBorderType.Default;
                 if (s_textType.Equals(("chart_rect")))
                 {
-                    borderType = MMBorderType.Rectangle;
+                    borderType = MMBorderType.Default;
                 }
                 else if (s_textType.Equals(("chart_capsule")))
                 {
-                    borderType = MMBorderType.Capsule;
+                    borderType = MMBorderType.Rounded;
                 }
                 else if (s_textType.Equals(("chart_diamond")))
                 {
-                    borderType = MMBorderType.Rhombus;
+                    borderType = MMBorderType.Diamend;
                 }
                 else if (s_textType.Equals(("chart_doc")))
                 {
-                    borderType = MMBorderType.Doc;
+                    borderType = MMBorderType.Document;
                 }
                 else
                 {

@@ -331,7 +331,7 @@ namespace MindNetForWPF.View.Cloud
                     }
 
                     List<MapModel> filelist_service = downloadinfo.tfiles.ToModelList(); ;
-                    List<WorkSpaceInfo> workspacelist_service = downloadinfo.tworkspaces;
+                    List<ServerSpaceModel> workspacelist_service = downloadinfo.tworkspaces;
 
                     List<FileList> reqList = new List<FileList>();
 
@@ -498,7 +498,7 @@ namespace MindNetForWPF.View.Cloud
                                 {
                                     if (obj.tworkspace != null && obj.tfiles != null && obj.tfiles.Any())
                                     {
-                                        List<WorkSpaceInfo> workSpaceInfoList = new List<WorkSpaceInfo>() { obj.tworkspace };
+                                        List<ServerSpaceModel> workSpaceInfoList = new List<ServerSpaceModel>() { obj.tworkspace };
                                         List<WorkSpaceModel> workspacelist = workSpaceInfoList.ToModelList();
                                         List<MapModel> filelist = obj.tfiles.ToModelList();
 
@@ -517,7 +517,7 @@ namespace MindNetForWPF.View.Cloud
                                     {
                                         List<MapModel> filelist = obj.tfiles.ToModelList();
 
-                                        var mappapModels = filelist.FindAll(p => p.ParentFileModel == null && p.FileType == MMMapType.MindMap);
+                                        var mappapModels = filelist.FindAll(p => p.ParentFileModel == null && p.FileType == MMMapType.File);
                                         mappapModels.ForEach(map => {
                                             // Top-level mind maps are collapsed so that a recycled
                                             // file shows folded in the tree.

@@ -72,7 +72,7 @@ namespace MindNetForWPF.View.DataBackup
         /// </summary>
         private void RenderFile(MapModel mapModel)
         {
-            if (mapModel == null || mapModel.FileType == Business.Enum.MMMapType.MMShelf)
+            if (mapModel == null || mapModel.FileType == Business.Enum.MMMapType.Folder)
             {
                 return;
             }
@@ -98,7 +98,7 @@ namespace MindNetForWPF.View.DataBackup
                     {
                         if (!string.IsNullOrEmpty(state) && state.Equals("200"))
                         {
-                            await centerPanel.mindMap.LoadData(mapModel, skin, DatabaseType.Backup);
+                            await centerPanel.mindMap.LoadData(mapModel, skin, DatabaseType.Cloud);
                         }
                         else
                         {
@@ -113,7 +113,7 @@ namespace MindNetForWPF.View.DataBackup
 
             Application.Current.Dispatcher.Invoke(async () =>
             {
-                await centerPanel.mindMap.LoadData(mapModel, skin, DatabaseType.Backup);
+                await centerPanel.mindMap.LoadData(mapModel, skin, DatabaseType.Cloud);
             });
         }
         

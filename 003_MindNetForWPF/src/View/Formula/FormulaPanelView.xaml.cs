@@ -203,7 +203,7 @@ namespace MindNetForWPF.View.Formula
 
                 // Deleting the group's rows and saving the new list run inside one transaction, so
                 // the stored group is replaced as a whole.
-                TransactionManager manager = new TransactionManager(DatabaseType.Mindmaster);
+                TransactionManager manager = new TransactionManager(DatabaseType.Formula);
                 bool result = manager.ExecuteTransaction(() =>
                 {
                     FormulaItemRepository repository = new FormulaItemRepository();
@@ -265,7 +265,7 @@ namespace MindNetForWPF.View.Formula
                         currFormulaGroupModel.FormulaItemModels.Add(obj);
                     });
 
-                    TransactionManager manager = new TransactionManager(DatabaseType.Mindmaster);
+                    TransactionManager manager = new TransactionManager(DatabaseType.Formula);
                     bool transsatifyResult = manager.ExecuteTransaction(() =>
                     {
                         FormulaItemRepository repository = new FormulaItemRepository();

@@ -1199,14 +1199,14 @@ namespace MindNetForWPF.View.LeftListView
                 AddNewChartFlowMap(node);
                 return;
             }
-            AddNewPageWithSpace(PageLayoutType.FlowChart, MMMapType.File, MMItemType.FlowChart);
+            AddNewPageWithSpace(PageLayoutType.Vertical, MMMapType.File, MMItemType.FlowChart);
         }
 
         private void AddNewChartFlowMap(FileTreeNode targetNode)
         {
             DataInstanceManager.DataTransactionChangeAction(new Action(() =>
             {
-                MapModel newMap = createNewMap(PageLayoutType.Vertical, MMMapType.File, MMLineType.FlowChart, MMItemType.FlowChart);
+                MapModel newMap = createNewMap(PageLayoutType.Vertical, MMMapType.File, MMLineType.LT_Direct, MMItemType.FlowChart);
                 FileTreeNode newNode = AddNewNode(newMap, targetNode, false);
                 FileMG.SetSelectFile(newNode.MapModel, true);
                 NewFileCreated?.Invoke(newNode);
@@ -1222,7 +1222,7 @@ namespace MindNetForWPF.View.LeftListView
             int skinIndex = 0;
             bool isFreeLayout = false;
             MapRepository mapRepository = new MapRepository(DatabaseType.SQLite);
-            MapModel newMap = mapRepository.CreateNewMapModel(skinIndex, PageLayoutType.Vertical, MMLineType.FlowChart, MMMapType.File, isFreeLayout, MMItemType.FlowChart);
+            MapModel newMap = mapRepository.CreateNewMapModel(skinIndex, PageLayoutType.Vertical, MMLineType.LT_Direct, MMMapType.File, isFreeLayout, MMItemType.FlowChart);
             return newMap;
         }
 
@@ -1383,7 +1383,7 @@ namespace MindNetForWPF.View.LeftListView
                     MapRepository mapRepository = new MapRepository(DatabaseType.SQLite);
                     NodeRepository nodeRepository = new NodeRepository(DatabaseType.SQLite);
                     MapModel newMap = mapRepository.CreateNewMapModel(sourceNodeModel.MapModel.SkinIndex, sourceNodeModel.MapModel.LayoutType, sourceNodeModel.MapModel.LineType, MMMapType.File, sourceNodeModel.MapModel.isFreelayout, MMItemType.MindMap);
-                    if (sourceNodeModel.NodeType == MMNodeType.Image)
+                    if (sourceNodeModel.NodeType == MMNodeType.ImageNode)
                     {
                         newMap.Name = "新建文件";
                     }

@@ -323,7 +323,7 @@ namespace MindNetForWPF.View.LeftListView
                                 // This runs before and outside the Recycle transaction below, so a
                                 // later failure of that transaction does not bring the images
                                 // back.
-                                MapRepository mapRepository = new MapRepository(DatabaseType.Main);
+                                MapRepository mapRepository = new MapRepository(DatabaseType.SQLite);
                                 //逻辑从回收站删除了，图片资源从主数据库删除
                                 mapRepository.DeleteAllImage(workSpaceModel.rootFileModel);
                             }

@@ -220,25 +220,25 @@ namespace MindNetForWPF.View.Other
             int skinIndex = mListBox.SelectedIndex;
             MapLayoutType currentLayoutType = (MapLayoutType)CurrentMapLayoutIndex;
             // The defaults apply if the stored index matches none of the four layouts.
-            Business.Enum.MMLineType lineType = Business.Enum.MMLineType.NormalBezier;
-            Business.Enum.PageLayoutType layoutType = Business.Enum.PageLayoutType.Vertical1;
+            Business.Enum.MMLineType lineType = Business.Enum.MMLineType.LT_Indirect;
+            Business.Enum.PageLayoutType layoutType = Business.Enum.PageLayoutType.Vertical;
             switch (currentLayoutType)
             {
                 case MapLayoutType.Vertical1:
-                    lineType = Business.Enum.MMLineType.NormalBezier;
-                    layoutType= Business.Enum.PageLayoutType.Vertical1;
+                    lineType = Business.Enum.MMLineType.LT_Indirect;
+                    layoutType= Business.Enum.PageLayoutType.Vertical;
                     break;
                 // Vertical2 shares Vertical1's page layout and differs only in line type.
                 case MapLayoutType.Vertical2:
-                    lineType = Business.Enum.MMLineType.Bezier;
-                    layoutType = Business.Enum.PageLayoutType.Vertical1;
+                    lineType = Business.Enum.MMLineType.LT_Direct;
+                    layoutType = Business.Enum.PageLayoutType.Vertical;
                     break;
                 case MapLayoutType.Classical:
-                    lineType = Business.Enum.MMLineType.FoldLineWithArc;
-                    layoutType = Business.Enum.PageLayoutType.Bilateral;
+                    lineType = Business.Enum.MMLineType.LT_Curve;
+                    layoutType = Business.Enum.PageLayoutType.Classical;
                     break;
                 case MapLayoutType.Horizental:
-                    lineType = Business.Enum.MMLineType.FoldLine;
+                    lineType = Business.Enum.MMLineType.LT_Curve;
                     layoutType = Business.Enum.PageLayoutType.Horizontal;
                     break;
             }

@@ -360,9 +360,9 @@ namespace MindNetForWPF.View.Other
                             List<NodeModel> models = mapModel.GetNodeModels().ToList();
                             nodeModels.AddRange(models);
                         }
-                        WorkSpaceRepository workSpaceRepository = new WorkSpaceRepository(DatabaseType.Cloud);
-                        MapRepository mapRepository = new MapRepository(DatabaseType.Cloud);
-                        NodeRepository nodeRepository = new NodeRepository(DatabaseType.Cloud);
+                        WorkSpaceRepository workSpaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
+                        MapRepository mapRepository = new MapRepository(DatabaseType.SQLite);
+                        NodeRepository nodeRepository = new NodeRepository(DatabaseType.SQLite);
 
                         // The saves are chained as workspaces, then maps, then nodes, each in its
                         // own transaction that starts only after the previous one succeeds. A

@@ -78,10 +78,10 @@ namespace MindNetForWPF.View.RightView
         public void SyncLines(List<MindLine> listLine, MindMap mindMap)
         {
             String lineColor = null;
-            MMLineThickness lineThickness = MMLineThickness.Normal;
+            MMLineThickness lineThickness = MMLineThickness.Default;
             // With an empty list these defaults are what gets shown: black colour, Normal
             // thickness and no arrows.
-            LineCapType[] lineCapsType = new LineCapType[2] { LineCapType.Normal, LineCapType.Normal };
+            LineCapType[] lineCapsType = new LineCapType[2] { LineCapType.LC_none, LineCapType.LC_none };
             MindBaseNode attachedNode = null;
             for (var i = 0; i < listLine.Count; i++)
             {
@@ -110,7 +110,7 @@ namespace MindNetForWPF.View.RightView
                 // When the caps differ, the panel falls back to showing no arrows.
                 if (!MindBaseNode.isEqualCap(lineCapsType, mindMap.GetLineCaps(attachedNode, line)))
                 {
-                    lineCapsType = new LineCapType[2] { LineCapType.Normal, LineCapType.Normal };
+                    lineCapsType = new LineCapType[2] { LineCapType.LC_none, LineCapType.LC_none };
                 }
             }
             LineColor = lineColor;

@@ -221,12 +221,12 @@ namespace MindNetForWPF.View.RightView
         {
             // At most one shape button is checked. Any type not listed here leaves all six
             // unchecked.
-            roundRectangleBtn.IsChecked = _borderType == MMBorderType.MM_ROUND_RECT;
-            ellipseBtn.IsChecked = _borderType == MMBorderType.MM_ELLIPSE;
-            circleBtn.IsChecked = _borderType == MMBorderType.MM_CIRCLE;
-            circleRectBtn.IsChecked = _borderType == MMBorderType.MM_ROUND_RECT_LEFT;
-            diamondBtn.IsChecked = _borderType == MMBorderType.MM_DIRECTION;
-            docBtn.IsChecked = _borderType == MMBorderType.MM_NOTE;
+            roundRectangleBtn.IsChecked = _borderType == MMBorderType.Default;
+            ellipseBtn.IsChecked = _borderType == MMBorderType.Ellipes;
+            circleBtn.IsChecked = _borderType == MMBorderType.Circle;
+            circleRectBtn.IsChecked = _borderType == MMBorderType.Rounded;
+            diamondBtn.IsChecked = _borderType == MMBorderType.Diamend;
+            docBtn.IsChecked = _borderType == MMBorderType.Document;
         }
         /// <summary>
         /// 数据源改变
@@ -445,7 +445,7 @@ namespace MindNetForWPF.View.RightView
         /// <param name="e"></param>
         private void roundRectangleBtn_Click(object sender, RoutedEventArgs e)
         {
-            _borderType = MMBorderType.MM_ROUND_RECT;
+            _borderType = MMBorderType.Default;
             BorderTypeChanged?.Invoke(this);
         }
         /// <summary>
@@ -455,7 +455,7 @@ namespace MindNetForWPF.View.RightView
         /// <param name="e"></param>
         private void ellipseBtn_Click(object sender, RoutedEventArgs e)
         {
-            _borderType = MMBorderType.MM_ELLIPSE;
+            _borderType = MMBorderType.Ellipes;
             BorderTypeChanged?.Invoke(this);
         }
         /// <summary>
@@ -465,7 +465,7 @@ namespace MindNetForWPF.View.RightView
         /// <param name="e"></param>
         private void circleBtn_Click(object sender, RoutedEventArgs e)
         {
-            _borderType = MMBorderType.MM_CIRCLE;
+            _borderType = MMBorderType.Circle;
             BorderTypeChanged?.Invoke(this);
         }
 
@@ -476,7 +476,7 @@ namespace MindNetForWPF.View.RightView
         /// <param name="e"></param>
         private void CircleRectBtn_Click(object sender, RoutedEventArgs e)
         {
-            _borderType = MMBorderType.MM_ROUND_RECT_LEFT;
+            _borderType = MMBorderType.Rounded;
             BorderTypeChanged?.Invoke(this);
         }
 
@@ -487,7 +487,7 @@ namespace MindNetForWPF.View.RightView
         /// <param name="e"></param>
         private void docBtn_Click(object sender, RoutedEventArgs e)
         {
-            _borderType = MMBorderType.MM_NOTE;
+            _borderType = MMBorderType.Document;
             BorderTypeChanged?.Invoke(this);
         }
         /// <summary>
@@ -497,7 +497,7 @@ namespace MindNetForWPF.View.RightView
         /// <param name="e"></param>
         private void DiamondBtn_Click(object sender, RoutedEventArgs e)
         {
-            _borderType = MMBorderType.MM_DIRECTION;
+            _borderType = MMBorderType.Diamend;
             BorderTypeChanged?.Invoke(this);
         }
         /// <summary>

@@ -240,7 +240,7 @@ namespace MindNetForWPF.View.RightView
                             SkinInfo info = SkinManager.GetSkinInfo(this.mindMap.MapModel);
                             // Jump-link maps, and maps whose children have no custom node style,
                             // are saved without asking.
-                            if (this.mindMap.MapModel.ItemType == Business.Enum.MMItemType.JumpLink || !this.mindMap.ChildHasCustomSkinInfo(info))
+                            if (this.mindMap.MapModel.ItemType == Business.Enum.MMItemType.FlowChart || !this.mindMap.ChildHasCustomSkinInfo(info))
                             {
                                 if(this.SkinChanged!=null)
                                     this.SkinChanged(this,SkinChangeMode.SaveToAllWithAllStyle);

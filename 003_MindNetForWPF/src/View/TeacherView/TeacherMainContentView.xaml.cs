@@ -106,10 +106,10 @@ namespace MindNetForWPF.View.TeacherView
             // unchanged.
             MapModel currentMapModel = MG.CurrentMapModel;
             //加载中心视窗的数据
-            if (currentMapModel.FileType == MMMapType.MindMap)
+            if (currentMapModel.FileType == MMMapType.File)
             {
                 SkinInfo skinInfo = SkinManager.GetSkinInfo(currentMapModel);
-                this.centerPanel.mindMap.LoadData(currentMapModel, skinInfo, DatabaseType.EAA, true);
+                this.centerPanel.mindMap.LoadData(currentMapModel, skinInfo, DatabaseType.Cloud, true);
             }
         }
 
@@ -250,7 +250,7 @@ namespace MindNetForWPF.View.TeacherView
         {
             // A map whose RootNodeModel is null has not been fetched yet and is requested from the
             // server for the current student; otherwise it is drawn straight away.
-            if (mapModel.FileType == MMMapType.MindMap)
+            if (mapModel.FileType == MMMapType.File)
             {
                 SkinInfo skinInfo = SkinManager.GetSkinInfo(mapModel);
 
@@ -284,7 +284,7 @@ namespace MindNetForWPF.View.TeacherView
                             {
                                 Application.Current.Dispatcher.Invoke(new Action(async () =>
                                     {
-                                        await this.centerPanel.mindMap.LoadData(mapModel, skinInfo, DatabaseType.EAA);
+                                        await this.centerPanel.mindMap.LoadData(mapModel, skinInfo, DatabaseType.Cloud);
                                         TeacherDataMgr.MainFileTreeMgr.SetSelectFile(mapModel, false);
                                         // Still null if the server returned no nodes, and then
                                         // there is no root node to scroll to.
@@ -309,7 +309,7 @@ namespace MindNetForWPF.View.TeacherView
                 {
                     Application.Current.Dispatcher.Invoke(new Action(async () =>
                     {
-                        await this.centerPanel.mindMap.LoadData(mapModel, skinInfo, DatabaseType.EAA);
+                        await this.centerPanel.mindMap.LoadData(mapModel, skinInfo, DatabaseType.Cloud);
                         TeacherDataMgr.MainFileTreeMgr.SetSelectFile(mapModel,false);
                         if (mapModel.RootNodeModel != null)
                         {

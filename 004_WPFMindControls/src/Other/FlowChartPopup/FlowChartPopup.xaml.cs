@@ -56,18 +56,18 @@ namespace WPFMindControls.Other.FlowChartPopup
 
         private void BtnCapsule_Click(object sender, RoutedEventArgs e)
         {
-            BtnClickEvent?.Invoke(MMBorderType.Capsule);
+            BtnClickEvent?.Invoke(MMBorderType.Rounded);
 
         }
 
         private void BtnRect_Click(object sender, RoutedEventArgs e)
         {
-            BtnClickEvent?.Invoke(MMBorderType.Rect);
+            BtnClickEvent?.Invoke(MMBorderType.Default);
         }
 
         private void BtnDiamond_Click(object sender, RoutedEventArgs e)
         {
-            BtnClickEvent?.Invoke(MMBorderType.Diamond);
+            BtnClickEvent?.Invoke(MMBorderType.Diamend);
         }
 
         private void BtnDoc_Click(object sender, RoutedEventArgs e)

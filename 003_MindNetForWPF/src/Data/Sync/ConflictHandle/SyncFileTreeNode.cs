@@ -49,13 +49,13 @@ namespace MindNetForWPF.Data.Sync.ConflictHandle
             this.AllowDrop = false;
             // FileType values other than Group and Map set no icon and leave IsMap at its default
             // of Visible and IsGroup at Collapsed.
-            if (syncMapModel.FileType == MMMapType.Group)
+            if (syncMapModel.FileType == MMMapType.Folder)
             {
                 this.IconPath = "/MindNetForWPF;component/Resource/Img/list_folder_icon@2x.png";
                 this.IsMap = Visibility.Collapsed;
                 this.IsGroup = Visibility.Visible;
             }
-            else if (syncMapModel.FileType == MMMapType.Map)
+            else if (syncMapModel.FileType == MMMapType.File)
             {
                 this.IconPath = "/MindNetForWPF;component/Resource/Img/list_map_icon@2x.png";
                 this.IsMap = Visibility.Visible;

@@ -122,7 +122,7 @@ namespace MindNetForWPF.View.Sync.ConflictHandle
             if (selectNodes.Count == 1)
             {
                 var selectedNode = selectNodes[0];
-                if (selectedNode.SyncMapModel.FileType == MMMapType.Mmap)
+                if (selectedNode.SyncMapModel.FileType == MMMapType.File)
                 {
                     MapModel selectMapmodel = selectedNode.SyncMapModel.MapModel;
                     var skinInfo = SkinManager.GetSkinInfo(selectMapmodel);
@@ -162,7 +162,7 @@ namespace MindNetForWPF.View.Sync.ConflictHandle
                     // so only the view whose file is shown stays selected.
                     async void LoadData()
                     {
-                        await centerPanel.mindMap.LoadData(selectedNode.SyncMapModel.MapModel, skinInfo, DAL.DatabaseType.ModelShow, false);
+                        await centerPanel.mindMap.LoadData(selectedNode.SyncMapModel.MapModel, skinInfo, DAL.DatabaseType.Tmp, false);
                         if (localListView != syncFileSelectListView)
                         {
                             localListView.Unselect();

@@ -447,7 +447,7 @@ namespace MindNetForWPF.View.Sync.ConflictPreview
                 conflictFilePreviweWindow.centerPanel1.Visibility = Visibility.Visible;
                 conflictFilePreviweWindow.tipsTextBlock1.Visibility = Visibility.Hidden;
                 WPFMindControls.Data.SkinInfo skinInfo = SkinManager.GetSkinInfo(mapModel);
-                await conflictFilePreviweWindow.centerPanel1.mindMap.LoadData(mapModel, skinInfo, DatabaseType.MongoDB, false);
+                await conflictFilePreviweWindow.centerPanel1.mindMap.LoadData(mapModel, skinInfo, DatabaseType.Tmp, false);
             });
         }
 
@@ -488,7 +488,7 @@ namespace MindNetForWPF.View.Sync.ConflictPreview
 
 
                 WPFMindControls.Data.SkinInfo skinInfo = SkinManager.GetSkinInfo(mapModel);
-                await conflictFilePreviweWindow.centerPanel2.mindMap.LoadData(mapModel, skinInfo, DatabaseType.MongoDB, false);
+                await conflictFilePreviweWindow.centerPanel2.mindMap.LoadData(mapModel, skinInfo, DatabaseType.Tmp, false);
             };
 
             //获取结点数据

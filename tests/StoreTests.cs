@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows;
+using Business.BusinessModel;
+using Business.BusinessModel.Model;
+using Business.BusinessModel.Repository;
+using Business.Enum;
+using Business.Model;
+using DAL;
+using Infrastucture;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// 本地库：每个测试的数据根目录（%APPDATA%，Mono 下为 XDG_CONFIG_HOME）是新的临时目录。
+    /// 环境变量与当前账号是进程级的，所以这组测试不与其他测试并行
+    /// </summary>
+    [CollectionDefinition("Store", DisableParallelization = true)]
+    public class StoreCollection
+    {
+    }
+
+    [Collection("Store")]
+    public class StoreTests
+    {
+        public StoreTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "StoreTests", Guid.NewGuid().ToString("N")));
+            UserAccount.Account = "guest";
+        }
+
+        private static List<WorkSpaceModel> InitData()
+        {
+            List<WorkSpaceModel> result = null;
+            var done = new ManualResetEventSlim();
+            DataInstanceManager.GetInstance().InitDataFromDataBase(list => { result = list; done.Set(); });
+            Assert.True(done.Wait(10000));
+            return result;
+        }
+
+        private static WorkSpaceModel CreateProject()
+        {
+            WorkSpaceModel created = null;
+            DataInstanceManager.DataTransactionChangeAction(() =>
+            {
+                created = new WorkSpaceRepository(DatabaseType.SQLite).CreateWorkSpaceModel(2, PageLayoutType.Horizontal, MMLineType.LT_Curve);
+            }, null, false);
+            return created;
+        }
+
+        [Fact]
+        public void CreatedProjectLoadsWithRootMapAndNode()
+        {
+            WorkSpaceModel created = CreateProject();
+
+            WorkSpaceModel loaded = Assert.Single(InitData());
+            Assert.Equal(created.identifier, loaded.identifier);
+            Assert.Equal(MMLineType.LT_Curve, loaded.rootFileModel.LineType);
+            Assert.Equal(created.rootFileModel.RootNodeIdentifier, loaded.rootFileModel.RootNodeModel.Identifier);
+            Assert.Equal(MMNodeType.Root, loaded.rootFileModel.RootNodeModel.NodeType);
+        }
+
+        [Fact]
+        public void NodesWithStylesFormulasAndChildrenComeBackEqual()
+        {
+            MapModel map = CreateProject().rootFileModel;
+            NodeModel root = map.RootNodeModel;
+            var nodeRepository = new NodeRepository(DatabaseType.SQLite);
+            var child = new NodeModel { NodeString = "x²", FontName = "楷体", TextColor = "#FF0000FF", BorderType = MMBorderType.Circle, RelativeLocation = new Point(3, 4) };
+            child.FormulaModels.Add(new FormulaModel { formulaLatex = "x^2", formulaLocation = 1 });
+            child.customContentWidth["Horizontal"] = 120;
+            nodeRepository.AddSubModel(child, new NodeIndex(-1, 0, 0), root);
+            nodeRepository.AddSubModel(new NodeModel { NodeString = "b" }, new NodeIndex(0, -1, 1), root);
+            nodeRepository.SaveToDatabase(map.GetNodeModels().ToList());
+
+            MapModel loadedMap = new MapRepository(DatabaseType.SQLite).GetModel(map.Identifier);
+            nodeRepository.GetNodeModelsByMap(loadedMap);
+            NodeModel loadedChild = loadedMap.RootNodeModel.SubNodeModels[0];
+            Assert.Equal(new[] { "x²", "b" }, loadedMap.RootNodeModel.SubNodeModels.Select(n => n.NodeString));
+            Assert.Same(loadedChild, loadedMap.RootNodeModel.RightNodeModels.Single());
+            Assert.Same(loadedMap.RootNodeModel, loadedChild.ParentNodeModel);
+            Assert.Equal(new object[] { "楷体", "#FF0000FF", MMBorderType.Circle, new Point(3, 4), 120 },
+                new object[] { loadedChild.FontName, loadedChild.TextColor, loadedChild.BorderType, loadedChild.RelativeLocation, loadedChild.customContentWidth["Horizontal"] });
+            Assert.Equal("x^2", loadedChild.FormulaModels.Single().formulaLatex);
+        }
+
+        [Fact]
+        public void DeletedMapGoesToRecycleAndRestoreBringsItBack()
+        {
+            MapModel root = CreateProject().rootFileModel;
+            var mapRepository = new MapRepository(DatabaseType.SQLite);
+            MapModel file = mapRepository.CreateNewMapModel(0, PageLayoutType.Vertical, MMLineType.Default, MMMapType.File, false, MMItemType.MindMap);
+            mapRepository.AddSubModel(file, false, root);
+            mapRepository.SaveData(file);
+
+            var recycleRepository = new RecycleRepository(DatabaseType.Recycle);
+            Assert.True(new TransactionManager(DatabaseType.Recycle).ExecuteTransaction(() => recycleRepository.RecycleData(file)));
+            DataInstanceManager.DataTransactionChangeAction(() => mapRepository.DeleteSubModel(file, false, true, root));
+            Assert.Empty(Assert.Single(InitData()).rootFileModel.ChildFileModels);
+
+            MapModel recycled = new MapRepository(DatabaseType.Recycle).GetMapModel(recycleRepository.GetAll().Single().identifier, new List<MapModel>());
+            new NodeRepository(DatabaseType.Recycle).GetNodeModelsByMap(recycled);
+            recycleRepository.DeleteByRecursion(recycleRepository.GetModel(recycled.Identifier));
+            mapRepository.AddSubModel(recycled, true, mapRepository.GetModel(root.Identifier));
+            mapRepository.SaveData(recycled);
+
+            Assert.Empty(recycleRepository.GetAll());
+            MapModel restored = Assert.Single(Assert.Single(InitData()).rootFileModel.ChildFileModels);
+            Assert.Equal(file.RootNodeIdentifier, restored.RootNodeModel.Identifier);
+        }
+
+        [Fact]
+        public void FailedTransactionLeavesStoreAsItWas()
+        {
+            CreateProject();
+            bool? success = null;
+            DataInstanceManager.DataTransactionChangeAction(() =>
+            {
+                new WorkSpaceRepository(DatabaseType.SQLite).CreateWorkSpaceModel(0, PageLayoutType.Vertical, MMLineType.Default);
+                throw new InvalidOperationException();
+            }, ok => success = ok);
+
+            Assert.False(success);
+            Assert.Single(InitData());
+        }
+
+        [Fact]
+        public void GuestDataMovedToAccountAppearsUnderIt()
+        {
+            WorkSpaceModel guestProject = CreateProject();
+            List<WorkSpaceModel> guestSpaceModels = InitData();
+
+            UserAccount.Account = "someone@example.com";
+            Assert.Empty(InitData());
+            DataInstanceManager.DataTransactionChangeAction(() =>
+            {
+                guestSpaceModels.ForEach(new WorkSpaceRepository(DatabaseType.SQLite).SaveData);
+                new NodeRepository(DatabaseType.SQLite).SaveToDatabase(new GuestNodeRepository(DatabaseType.SQLite).GetAll());
+            });
+
+            WorkSpaceModel moved = Assert.Single(InitData());
+            Assert.Equal(guestProject.rootFileModel.RootNodeIdentifier, moved.rootFileModel.RootNodeModel.Identifier);
+        }
+    }
+}
