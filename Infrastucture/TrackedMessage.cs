@@ -14,16 +14,13 @@ namespace Infrastucture.EventNames
         public Exception Exception { get; }
 
         /// <summary>
-        /// 是否交给统计服务
+        /// needTrack：是否交给统计服务（统计替身不发送，故不保存）
         /// </summary>
-        public bool NeedTrack { get; }
-
         public TrackedMessage(string message, MessageType type = MessageType.Info, Exception exception = null, bool needTrack = true)
         {
             Message = message;
             Type = type;
             Exception = exception;
-            NeedTrack = needTrack;
         }
     }
 

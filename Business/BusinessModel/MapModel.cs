@@ -144,6 +144,14 @@ namespace Business.BusinessModel
         }
 
         /// <summary>
+        /// 本文件及全部后代文件的节点
+        /// </summary>
+        internal List<NodeModel> GetAllMapNodeModels()
+        {
+            return GetAllMapModel().SelectMany(m => m.GetNodeModels()).ToList();
+        }
+
+        /// <summary>
         /// 本文件是文件时返回自身，否则返回后代中第一个文件；都没有时返回自身
         /// </summary>
         public MapModel GetFirstItemMapModel()

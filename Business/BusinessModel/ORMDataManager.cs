@@ -63,7 +63,7 @@ namespace Business.BusinessModel
             {
                 UserAccount = DataBase.CurrentAccount;
                 var repository = new WorkSpaceRepository(DatabaseType.SQLite);
-                return repository.GetAll().ConvertAll(w => repository.GetSpaceModel(w, !needNodes));
+                return needNodes ? repository.GetAllData() : repository.GetAllWorkspaceModel();
             }
             catch (Exception ex)
             {

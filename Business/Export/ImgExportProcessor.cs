@@ -25,7 +25,7 @@ namespace Business.Export
         /// </summary>
         public void ExportImgForMapModel(MapModel mapModel, string imgPath, ImgExportFinished finished)
         {
-            var imageNodes = mapModel.GetAllMapModel().SelectMany(m => m.GetNodeModels()).Where(n => n.NodeType == MMNodeType.ImageNode);
+            var imageNodes = mapModel.GetAllMapNodeModels().Where(n => n.NodeType == MMNodeType.ImageNode);
             foreach (NodeModel node in imageNodes)
             {
                 string file = ImageUtil.GetImageNodeResFile(node.Identifier);

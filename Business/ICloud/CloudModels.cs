@@ -9,7 +9,6 @@ namespace Business.ICloud
     /// </summary>
     public class CloudDataInfo
     {
-        public string state { get; set; }
         public List<ServerSpaceModel> tworkspaces { get; set; }
         public List<ServerMapModel> tfiles { get; set; }
         public string weights { get; set; }

@@ -77,6 +77,16 @@ namespace Business.ICloud
             }
         }
 
+        /// <summary>
+        /// 发送请求，回复中的 state 写入 state
+        /// </summary>
+        private static JObject Post(string method, object body, ref string state)
+        {
+            var reply = Post(method, body);
+            state = State(reply);
+            return reply;
+        }
+
         private static string State(JObject reply) => (string)reply["state"];
 
         private static T Get<T>(JObject reply, string key) => reply[key] == null ? default(T) : reply[key].ToObject<T>();
@@ -102,9 +112,7 @@ namespace Business.ICloud
 
         public string CheckVerifyCode(string email, string code, ref string state)
         {
-            var reply = Post("CheckVerifyCode", new { email, code });
-            state = State(reply);
-            return (string)reply["tempToken"];
+            return (string)Post("CheckVerifyCode", new { email, code }, ref state)["tempToken"];
         }
 
         public string UserRegister(ref string state)
@@ -120,9 +128,7 @@ namespace Business.ICloud
         private string SetPassword(string method, ref string state)
         {
             var user = User.Instance;
-            var reply = Post(method, new { email = user.Email, password = user.Password, tempToken = user.tempToken });
-            state = State(reply);
-            return (string)reply["token"];
+            return (string)Post(method, new { email = user.Email, password = user.Password, tempToken = user.tempToken }, ref state)["token"];
         }
 
         public string UserLogIn(ref string state)
@@ -137,40 +143,34 @@ namespace Business.ICloud
 
         private string LogIn(string method, ref string state)
         {
-            var reply = Post(method, new { email = User.Instance.Email, password = User.Instance.Password });
-            state = State(reply);
-            return (string)reply["token"];
+            return (string)Post(method, new { email = User.Instance.Email, password = User.Instance.Password }, ref state)["token"];
         }
 
         public void UserTokenLogin(ref string state)
         {
-            state = State(Post("UserTokenLogin", new { token = User.Instance.token }));
+            Post("UserTokenLogin", new { token = User.Instance.token }, ref state);
         }
 
         public void SharedTokenLogin(ref string state)
         {
-            state = State(Post("SharedTokenLogin", new { token = User.Instance.token }));
+            Post("SharedTokenLogin", new { token = User.Instance.token }, ref state);
         }
 
         public string ChangePassword(ref string state)
         {
             var user = User.Instance;
-            state = State(Post("ChangePassword", new { email = user.Email, oldPassword = user.oldPassword, password = user.Password }));
+            Post("ChangePassword", new { email = user.Email, oldPassword = user.oldPassword, password = user.Password }, ref state);
             return state;
         }
 
         public SchoolInfoModel GetSchoolInfo(ref string state)
         {
-            var reply = Post("GetSchoolInfo", new { token = User.Instance.token });
-            state = State(reply);
-            return Get<SchoolInfoModel>(reply, "data");
+            return Get<SchoolInfoModel>(Post("GetSchoolInfo", new { token = User.Instance.token }, ref state), "data");
         }
 
         public string GetSpecialWebUrl(ref string state)
         {
-            var reply = Post("GetSpecialWebUrl", new { token = User.Instance.token });
-            state = State(reply);
-            return (string)reply["url"];
+            return (string)Post("GetSpecialWebUrl", new { token = User.Instance.token }, ref state)["url"];
         }
 
         #endregion
@@ -179,9 +179,7 @@ namespace Business.ICloud
 
         public List<Project> RequestProjectList(ref string state)
         {
-            var reply = Post("RequestProjectList", new { token = User.Instance.token });
-            state = State(reply);
-            return Get<List<Project>>(reply, "data") ?? new List<Project>();
+            return Get<List<Project>>(Post("RequestProjectList", new { token = User.Instance.token }, ref state), "data") ?? new List<Project>();
         }
 
         public DownloadModel RequestProjectData(List<Project> projects, ref string state)
@@ -206,9 +204,7 @@ namespace Business.ICloud
 
         public WorkspaceDelInfo RequestWorkspaceDelRecords(User user, ref string state)
         {
-            var reply = Post("RequestWorkspaceDelRecords", new { token = user.token });
-            state = State(reply);
-            return reply.ToObject<WorkspaceDelInfo>();
+            return Post("RequestWorkspaceDelRecords", new { token = user.token }, ref state).ToObject<WorkspaceDelInfo>();
         }
 
         public void DownloadCloudFile(List<FileList> fileLists, ref HttpWebRequest httpWebRequest, DataDownloadCallBack callBack)
@@ -291,9 +287,7 @@ namespace Business.ICloud
 
         public List<CloudRecycleItem> RequestCloudRecycleList(ref string state)
         {
-            var reply = Post("RequestCloudRecycleList", new { token = User.Instance.token });
-            state = State(reply);
-            return Get<List<CloudRecycleItem>>(reply, "data");
+            return Get<List<CloudRecycleItem>>(Post("RequestCloudRecycleList", new { token = User.Instance.token }, ref state), "data");
         }
 
         public List<CloudRecycleItem> RequestDataRecycleList()
@@ -328,13 +322,12 @@ namespace Business.ICloud
 
         public void BackupCloudData(User user, ref string state)
         {
-            state = State(Post("BackupCloudData", new { token = user.token }));
+            Post("BackupCloudData", new { token = user.token }, ref state);
         }
 
         public void RestoreCloudHistoryData(User user, CloudDataRestoreInfo dataRestoreInfo, ref string state, out string uploadTime)
         {
-            var reply = Post("RestoreCloudHistoryData", new { token = user.token, dataRestoreInfo.lineId, dataRestoreInfo.identifiers });
-            state = State(reply);
+            var reply = Post("RestoreCloudHistoryData", new { token = user.token, dataRestoreInfo.lineId, dataRestoreInfo.identifiers }, ref state);
             uploadTime = (string)reply["uploadTime"];
         }
 
@@ -396,16 +389,12 @@ namespace Business.ICloud
 
         public string TeacherLogin(ref string state)
         {
-            var reply = Post("TeacherLogin", new { token = User.Instance.token });
-            state = State(reply);
-            return (string)reply["token"];
+            return (string)Post("TeacherLogin", new { token = User.Instance.token }, ref state)["token"];
         }
 
         public List<SchoolInfo> GetStudentList(ref string state)
         {
-            var reply = Post("GetStudentList", new { token = User.Instance.token });
-            state = State(reply);
-            return Get<List<SchoolInfo>>(reply, "data");
+            return Get<List<SchoolInfo>>(Post("GetStudentList", new { token = User.Instance.token }, ref state), "data");
         }
 
         /// <summary>
@@ -420,9 +409,7 @@ namespace Business.ICloud
 
         public List<NodeModel> DownloadStudentTfile(string token, string studentId, string mapId, ref string state)
         {
-            var reply = Post("DownloadStudentTfile", new { token, studentId, mapId });
-            state = State(reply);
-            return Get<List<ServerNodeModel>>(reply, "tnodes")?.ToModelList();
+            return Get<List<ServerNodeModel>>(Post("DownloadStudentTfile", new { token, studentId, mapId }, ref state), "tnodes")?.ToModelList();
         }
 
         public string KnowledgeSnycRightVerify()
@@ -432,16 +419,12 @@ namespace Business.ICloud
 
         public List<string> RequestKnowledgeLibDirectory(User user, ref string state)
         {
-            var reply = Post("RequestKnowledgeLibDirectory", new { token = user.token });
-            state = State(reply);
-            return Get<List<string>>(reply, "data");
+            return Get<List<string>>(Post("RequestKnowledgeLibDirectory", new { token = user.token }, ref state), "data");
         }
 
         public List<KnowledgeUploadResultModel> UploadKnowledgeLib(User user, string directory, string source, List<Dictionary<string, string>> maps, ref string state)
         {
-            var reply = Post("UploadKnowledgeLib", new { token = user.token, directory, source, maps });
-            state = State(reply);
-            return Get<List<KnowledgeUploadResultModel>>(reply, "data");
+            return Get<List<KnowledgeUploadResultModel>>(Post("UploadKnowledgeLib", new { token = user.token, directory, source, maps }, ref state), "data");
         }
 
         #endregion

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -139,18 +138,8 @@ namespace Business.JsonData
             }
             foreach (var node in nodeModels)
             {
-                node.SubNodeModels = Find(nodes, node.SubNodeIdentifiers);
-                node.LeftNodeModels = Find(nodes, node.LeftNodeIDs);
-                node.RightNodeModels = Find(nodes, node.RightNodeIDs);
-                node.ContentMapModels = Find(maps, node.ContentMapIdentifiers);
-                foreach (var sub in node.SubNodeModels)
-                {
-                    sub.ParentNodeModel = node;
-                }
-                foreach (var contentMap in node.ContentMapModels)
-                {
-                    contentMap.SourceNodeModel = node;
-                }
+                NodeRepository.LinkSubNodes(node, nodes);
+                NodeRepository.LinkContentMaps(node, maps.Values);
                 if (node.MapIdentifier != null && maps.TryGetValue(node.MapIdentifier, out MapModel map))
                 {
                     node.MapModel = map;
@@ -187,11 +176,6 @@ namespace Business.JsonData
         public Task SaveToDatabase(ClientType clientType)
         {
             return SaveData(clientType);
-        }
-
-        private static ObservableCollection<T> Find<T>(Dictionary<string, T> items, IEnumerable<string> ids)
-        {
-            return new ObservableCollection<T>(ids.Where(items.ContainsKey).Select(id => items[id]));
         }
     }
 

@@ -28,13 +28,27 @@ namespace Business
             }
         }
 
-        internal static T Read<T>(string file, string key, T defaultValue)
+        private static T Read<T>(string file, string key, T defaultValue)
         {
             lock (fileLock)
             {
                 JToken token = File.Exists(file) ? JObject.Parse(File.ReadAllText(file))[key] : null;
                 return token == null ? defaultValue : token.ToObject<T>();
             }
+        }
+
+        /// <summary>
+        /// 把 key 下保存的对象读入 target；没有保存时返回 false
+        /// </summary>
+        internal static bool Populate(string file, string key, object target)
+        {
+            JObject saved = Read<JObject>(file, key, null);
+            if (saved == null)
+            {
+                return false;
+            }
+            JsonConvert.PopulateObject(saved.ToString(), target);
+            return true;
         }
 
         internal static void Write(string file, string key, object value)
@@ -45,6 +59,19 @@ namespace Business
                 settings[key] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.WriteAllText(file, settings.ToString());
+            }
+        }
+
+        /// <summary>
+        /// 写入 key 下对象中的一项（按导图保存的设置）
+        /// </summary>
+        private static void WriteEntry(string file, string key, string name, JToken value)
+        {
+            lock (fileLock)
+            {
+                JObject entries = Read(file, key, new JObject());
+                entries[name] = value;
+                Write(file, key, entries);
             }
         }
 
@@ -95,13 +122,7 @@ namespace Business
         /// </summary>
         public static User GetUserLog()
         {
-            JObject log = Read<JObject>(MachineFile, "UserLog", null);
-            if (log == null)
-            {
-                return null;
-            }
-            JsonConvert.PopulateObject(log.ToString(), User.Instance);
-            return User.Instance;
+            return Populate(MachineFile, "UserLog", User.Instance) ? User.Instance : null;
         }
         #endregion
 
@@ -114,15 +135,7 @@ namespace Business
         public static string GetLastMindNetId() => Read(AccountFile, "LastMindNetId", "");
         public static void UpdateLastMindNetId(string spaceId) => Write(AccountFile, "LastMindNetId", spaceId);
 
-        public static void UpdatePageScrollPos(string mapId, int x, int y)
-        {
-            lock (fileLock)
-            {
-                JObject positions = Read(AccountFile, "PageScrollPos", new JObject());
-                positions[mapId] = new JArray(x, y);
-                Write(AccountFile, "PageScrollPos", positions);
-            }
-        }
+        public static void UpdatePageScrollPos(string mapId, int x, int y) => WriteEntry(AccountFile, "PageScrollPos", mapId, new JArray(x, y));
 
         public static bool GetAssociateState(MapModel map) => Read(AccountFile, "MapAssociateState", new JObject()).Value<bool?>(map.Identifier) ?? true;
 
@@ -135,12 +148,7 @@ namespace Business
             {
                 return false;
             }
-            lock (fileLock)
-            {
-                JObject states = Read(AccountFile, "MapAssociateState", new JObject());
-                states[map.Identifier] = open;
-                Write(AccountFile, "MapAssociateState", states);
-            }
+            WriteEntry(AccountFile, "MapAssociateState", map.Identifier, open);
             return true;
         }
         #endregion

@@ -1,6 +1,4 @@
 using System.Windows;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace Business
 {
@@ -17,11 +15,7 @@ namespace Business
 
         public UserPreferences()
         {
-            JObject saved = ConfigHelper.Read<JObject>(ConfigHelper.MachineFile, "UserPreferences", null);
-            if (saved != null)
-            {
-                JsonConvert.PopulateObject(saved.ToString(), this);
-            }
+            ConfigHelper.Populate(ConfigHelper.MachineFile, "UserPreferences", this);
         }
 
         public void Save()

@@ -28,7 +28,7 @@
 //   Upload and restores set "uploadTime" on workspaces and maps. Lists come as tworkspaces / tfiles / tnodes.
 //   RequestProjectList [T] -> {state, data: [{name, identifier}]} (workspaces)
 //   RequestProjectData [T] {identifiers: [workspaceId]} -> {state, tworkspaces, tfiles, tnodes}
-//   RequestDataInfoList [T] {workspaceIds: [..] | null (all)} -> {state, tworkspaces, tfiles (no nodes), weights}
+//   RequestDataInfoList [T] {workspaceIds: [..] | null or [] (all)} -> {state, tworkspaces, tfiles (no nodes), weights}
 //                      weights: the account's data version, raised by every change.
 //   UploadFileData [T] {weights, tworkspaces, tfiles, tnodes} -> {state, uploadTime, email, weights}
 //                      Objects replace those with the same identifier; the nodes sent for a map replace all its nodes.

@@ -31,7 +31,7 @@ namespace MindNetCommon.FormAndCtrls
                 },
             };
             var owner = Application.Current?.MainWindow;
-            if (owner != null && owner.IsVisible && owner != window)
+            if (owner != null && owner.IsVisible)
             {
                 window.Owner = owner;
                 window.WindowStartupLocation = WindowStartupLocation.CenterOwner;

@@ -69,9 +69,8 @@ namespace Business.BusinessModel.Extension
         public static MMMapExportModel ToExportEntity(this MapModel mapModel)
         {
             MMMapExportModel entity = EntityExtension.Convert<MMMapExportModel>(mapModel);
-            List<MapModel> maps = mapModel.GetAllMapModel();
-            entity.maps = maps.Skip(1).ToList().ToEntityList();
-            entity.nodes = maps.SelectMany(m => m.GetNodeModels()).ToList().ToEntityList();
+            entity.maps = mapModel.GetAllMapModel().Skip(1).ToList().ToEntityList();
+            entity.nodes = mapModel.GetAllMapNodeModels().ToEntityList();
             return entity;
         }
 

@@ -68,6 +68,14 @@ namespace Business.BusinessModel.Repository
             return dataBase == null ? new List<T>() : Table.Load<T>(dataBase, prefix, where, values);
         }
 
+        /// <summary>
+        /// 条件：列的值是参数 $0 … $(count-1) 之一
+        /// </summary>
+        protected static string In(string column, int count)
+        {
+            return $"\"{column}\" IN ({string.Join(", ", Enumerable.Range(0, count).Select(i => "$" + i))})";
+        }
+
         protected void DeleteWhere(string where, params object[] values)
         {
             if (dataBase != null)

@@ -48,16 +48,23 @@ namespace Business.BusinessModel.Repository
         }
 
         /// <summary>
+        /// 新建文件夹，根节点文字为文件夹名
+        /// </summary>
+        internal MapModel CreateFolderModel(string name, int skinIndex = 0, PageLayoutType layoutType = PageLayoutType.Vertical, MMLineType lineType = MMLineType.Default)
+        {
+            MapModel map = CreateNewMapModel(skinIndex, layoutType, lineType, MMMapType.Folder, false, MMItemType.MindMap);
+            map.Name = name;
+            map.RootNodeModel.NodeString = name;
+            return map;
+        }
+
+        /// <summary>
         /// 为没有根导图的项目建根导图（文件夹）
         /// </summary>
         public MapModel CreateRootModel(WorkSpaceModel workSpace)
         {
-            MapModel map = CreateNewMapModel(0, PageLayoutType.Vertical, MMLineType.Default, MMMapType.Folder, false, MMItemType.MindMap);
-            map.Name = workSpace.name;
-            map.RootNodeModel.NodeString = workSpace.name;
-            workSpace.rootFileModel = map;
-            workSpace.rootFileIdentifier = map.Identifier;
-            SetWorkSpace(map, workSpace);
+            MapModel map = CreateFolderModel(workSpace.name);
+            WorkSpaceRepository.SetRoot(workSpace, map);
             return map;
         }
 
@@ -147,9 +154,8 @@ namespace Business.BusinessModel.Repository
         /// </summary>
         public void SaveData(MapModel model)
         {
-            List<MapModel> maps = model.GetAllMapModel();
-            SaveToDatabase(maps);
-            new NodeRepository(databaseType, guest).SaveToDatabase(maps.SelectMany(m => m.GetNodeModels()).ToList());
+            SaveToDatabase(model.GetAllMapModel());
+            new NodeRepository(databaseType, guest).SaveToDatabase(model.GetAllMapNodeModels());
         }
 
         public MapModel GetModel(string identifier)
@@ -187,7 +193,7 @@ namespace Business.BusinessModel.Repository
         {
             copiedIds = new Dictionary<string, string>();
             MapModel copy = CopyTree(mapModel, copiedIds, new NodeRepository(databaseType, guest));
-            foreach (NodeModel node in copy.GetAllMapModel().SelectMany(m => m.GetNodeModels()))
+            foreach (NodeModel node in copy.GetAllMapNodeModels())
             {
                 node.ContentMapIdentifiers = new ObservableCollection<string>(node.ContentMapIdentifiers.Select(id => copiedIds.TryGetValue(id, out string newId) ? newId : id));
             }
@@ -234,7 +240,7 @@ namespace Business.BusinessModel.Repository
         public void RebuildHyperlinksInMap(MapModel mapModel, bool needSave)
         {
             List<MapModel> maps = mapModel.GetAllMapModel();
-            List<NodeModel> nodes = maps.SelectMany(m => m.GetNodeModels()).ToList();
+            List<NodeModel> nodes = mapModel.GetAllMapNodeModels();
             foreach (NodeModel node in nodes)
             {
                 foreach (LinkModel link in node.LinkModels)
@@ -245,11 +251,7 @@ namespace Business.BusinessModel.Repository
                         link.LinkUri = link.LinkUri?.Replace(id.Key, id.Value);
                     }
                 }
-                node.ContentMapModels = new ObservableCollection<MapModel>(node.ContentMapIdentifiers.Select(id => maps.Find(m => m.Identifier == id)).Where(m => m != null));
-                foreach (MapModel map in node.ContentMapModels)
-                {
-                    map.SourceNodeModel = node;
-                }
+                NodeRepository.LinkContentMaps(node, maps);
             }
             if (needSave)
             {
@@ -262,7 +264,7 @@ namespace Business.BusinessModel.Repository
         /// </summary>
         public void LoadAllImageForContentImageNode(MapModel mapModel, string tempPath)
         {
-            foreach (NodeModel node in mapModel.GetAllMapModel().SelectMany(m => m.GetNodeModels()).Where(n => n.NodeType == MMNodeType.ImageNode))
+            foreach (NodeModel node in mapModel.GetAllMapNodeModels().Where(n => n.NodeType == MMNodeType.ImageNode))
             {
                 string file = Directory.Exists(Path.Combine(tempPath, "image")) ? Directory.GetFiles(Path.Combine(tempPath, "image"), node.Identifier + ".*").FirstOrDefault() : null;
                 if (file != null)

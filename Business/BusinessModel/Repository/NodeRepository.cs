@@ -36,31 +36,47 @@ namespace Business.BusinessModel.Repository
             foreach (NodeModel node in nodes)
             {
                 node.MapModel = mapModel;
-                node.SubNodeModels = new ObservableCollection<NodeModel>(Find(node.SubNodeIdentifiers, byId));
-                node.LeftNodeModels = new ObservableCollection<NodeModel>(Find(node.LeftNodeIDs, byId));
-                node.RightNodeModels = new ObservableCollection<NodeModel>(Find(node.RightNodeIDs, byId));
-                foreach (NodeModel child in node.SubNodeModels)
-                {
-                    child.ParentNodeModel = node;
-                }
-                node.ContentMapModels = new ObservableCollection<MapModel>(node.ContentMapIdentifiers.Select(id => maps.Find(m => m.Identifier == id)).Where(m => m != null));
-                foreach (MapModel map in node.ContentMapModels)
-                {
-                    map.SourceNodeModel = node;
-                }
+                LinkSubNodes(node, byId);
+                LinkContentMaps(node, maps);
             }
             mapModel.RootNodeModel = byId.TryGetValue(mapModel.RootNodeIdentifier ?? "", out NodeModel root) ? root : null;
             return nodes;
         }
 
-        private static IEnumerable<NodeModel> Find(IEnumerable<string> ids, Dictionary<string, NodeModel> byId)
+        /// <summary>
+        /// 按标识连起节点的子节点与左右分支（在 nodes 中查找），子节点的父节点设为该节点
+        /// </summary>
+        internal static void LinkSubNodes(NodeModel node, Dictionary<string, NodeModel> nodes)
         {
-            return (ids ?? new string[0]).Where(byId.ContainsKey).Select(id => byId[id]);
+            node.SubNodeModels = Find(node.SubNodeIdentifiers, nodes);
+            node.LeftNodeModels = Find(node.LeftNodeIDs, nodes);
+            node.RightNodeModels = Find(node.RightNodeIDs, nodes);
+            foreach (NodeModel child in node.SubNodeModels)
+            {
+                child.ParentNodeModel = node;
+            }
+        }
+
+        /// <summary>
+        /// 按标识连起节点的子图（在 maps 中查找），子图的来源节点设为该节点
+        /// </summary>
+        internal static void LinkContentMaps(NodeModel node, IEnumerable<MapModel> maps)
+        {
+            node.ContentMapModels = new ObservableCollection<MapModel>(node.ContentMapIdentifiers.Select(id => maps.FirstOrDefault(m => m.Identifier == id)).Where(m => m != null));
+            foreach (MapModel map in node.ContentMapModels)
+            {
+                map.SourceNodeModel = node;
+            }
+        }
+
+        private static ObservableCollection<NodeModel> Find(IEnumerable<string> ids, Dictionary<string, NodeModel> byId)
+        {
+            return new ObservableCollection<NodeModel>((ids ?? new string[0]).Where(byId.ContainsKey).Select(id => byId[id]));
         }
 
         public List<NodeModel> GetListByIdList(List<string> identifiers)
         {
-            return identifiers.SelectMany(id => Load("\"Identifier\" = $0", id)).ToList();
+            return Load(In("Identifier", identifiers.Count), identifiers.ToArray());
         }
 
         /// <summary>
@@ -161,10 +177,8 @@ namespace Business.BusinessModel.Repository
             {
                 RemoveSubModel(model, parentModel);
             }
-            foreach (NodeModel node in model.GetAllNodes())
-            {
-                DeleteWhere("\"Identifier\" = $0", node.Identifier);
-            }
+            string[] ids = model.GetAllNodes().Select(n => n.Identifier).ToArray();
+            DeleteWhere(In("Identifier", ids.Length), ids);
         }
 
         public void DeleteNodeByMapId(string mapIdentifier)
@@ -186,9 +200,6 @@ namespace Business.BusinessModel.Repository
         public NodeModel CopyNodeModel(NodeModel model, bool needSave, bool keepIdentifier)
         {
             NodeModel copy = Copy(model, keepIdentifier);
-            copy.SubNodeIdentifiers.Clear();
-            copy.LeftNodeIDs.Clear();
-            copy.RightNodeIDs.Clear();
             foreach (NodeModel child in model.SubNodeModels)
             {
                 NodeModel childCopy = CopyNodeModel(child, needSave, keepIdentifier);
@@ -217,21 +228,20 @@ namespace Business.BusinessModel.Repository
         /// </summary>
         public NodeModel CopySelf(NodeModel model)
         {
-            NodeModel copy = Copy(model, false);
-            copy.SubNodeIdentifiers.Clear();
-            copy.LeftNodeIDs.Clear();
-            copy.RightNodeIDs.Clear();
-            return copy;
+            return Copy(model, false);
         }
 
+        /// <summary>
+        /// 复制节点自身，没有子节点
+        /// </summary>
         private static NodeModel Copy(NodeModel model, bool keepIdentifier)
         {
             NodeModel copy = Table.Copy(model);
             copy.MapModel = model.MapModel;
             copy.ContentMapModels = new ObservableCollection<MapModel>(model.ContentMapModels);
-            copy.SubNodeModels = new ObservableCollection<NodeModel>();
-            copy.LeftNodeModels = new ObservableCollection<NodeModel>();
-            copy.RightNodeModels = new ObservableCollection<NodeModel>();
+            copy.SubNodeIdentifiers.Clear();
+            copy.LeftNodeIDs.Clear();
+            copy.RightNodeIDs.Clear();
             if (!keepIdentifier)
             {
                 copy.Identifier = Guid.NewGuid().ToString();

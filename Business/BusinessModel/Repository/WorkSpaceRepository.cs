@@ -25,10 +25,7 @@ namespace Business.BusinessModel.Repository
         /// </summary>
         public WorkSpaceModel CreateWorkSpaceModel(int skinIndex, PageLayoutType layoutType, MMLineType lineType)
         {
-            MapModel rootMap = new MapRepository(databaseType).CreateNewMapModel(skinIndex, layoutType, lineType, MMMapType.Folder, false, MMItemType.MindMap);
-            rootMap.Name = "新建项目";
-            rootMap.RootNodeModel.NodeString = rootMap.Name;
-            WorkSpaceModel workSpace = CreateNewByMap(rootMap);
+            WorkSpaceModel workSpace = CreateNewByMap(new MapRepository(databaseType).CreateFolderModel("新建项目", skinIndex, layoutType, lineType));
             SaveData(workSpace);
             return workSpace;
         }
@@ -41,11 +38,11 @@ namespace Business.BusinessModel.Repository
             MapModel rootMap = mapModel;
             if (mapModel.FileType != MMMapType.Folder)
             {
-                rootMap = new MapRepository(databaseType).CreateNewMapModel(mapModel.SkinIndex, mapModel.LayoutType, mapModel.LineType, MMMapType.Folder, false, MMItemType.MindMap);
-                rootMap.Name = mapModel.Name;
-                rootMap.RootNodeModel.NodeString = mapModel.Name;
+                rootMap = new MapRepository(databaseType).CreateFolderModel(mapModel.Name, mapModel.SkinIndex, mapModel.LayoutType, mapModel.LineType);
                 rootMap.ChildFileModels.Add(mapModel);
                 rootMap.ChildsIdentifiers.Add(mapModel.Identifier);
+                mapModel.ParentFileModel = rootMap;
+                mapModel.ParentIdentifier = rootMap.Identifier;
             }
             string now = Utils.GetCurrentTimeStamp();
             WorkSpaceModel workSpace = new WorkSpaceModel
@@ -61,13 +58,10 @@ namespace Business.BusinessModel.Repository
 
         public WorkSpaceModel CreateNewByName(string name)
         {
-            MapModel rootMap = new MapRepository(databaseType).CreateNewMapModel(0, PageLayoutType.Vertical, MMLineType.Default, MMMapType.Folder, false, MMItemType.MindMap);
-            rootMap.Name = name;
-            rootMap.RootNodeModel.NodeString = name;
-            return CreateNewByMap(rootMap);
+            return CreateNewByMap(new MapRepository(databaseType).CreateFolderModel(name));
         }
 
-        private static void SetRoot(WorkSpaceModel workSpace, MapModel rootMap)
+        internal static void SetRoot(WorkSpaceModel workSpace, MapModel rootMap)
         {
             rootMap.ParentFileModel = null;
             rootMap.ParentIdentifier = null;
