@@ -88,7 +88,7 @@ namespace MindNetForWPF
 
                 bool state = ConfigHelper.GetPrivacyAndTermsState();
                 // A missing AppType setting converts to 0, which skips the consent window.
-                int appType = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["AppType"]);
+                int appType = System.Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["AppType"]);
                 if (appType == 0 || state == true)
                 {
                     showSplashView();

@@ -1063,11 +1063,11 @@ namespace MindNetForWPF
             // 监听智能推荐的AccessToken是否被刷新
             ImageURIFetcher.GetInstance().SubScribLoginState();
 
-            // A missing AppType setting converts to 0, because Convert.ToInt32 of null returns 0.
-            int appType = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["AppType"]);
+            // A missing AppType setting converts to 0, because System.Convert.ToInt32 of null returns 0.
+            int appType = System.Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["AppType"]);
             if (appType == 0)
             {
-                int autoConnectInterval = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["AutoConnectInterval"]);
+                int autoConnectInterval = System.Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["AutoConnectInterval"]);
                 // The loop interval comes from AutoConnectInterval; a missing setting also
                 // converts to 0.
                 Common.LoopTaskManager.GetInstance.AutoLoopTask(LoopAutoConnectExe, 0, autoConnectInterval, @"LoopAutoConnectExe");
@@ -1122,7 +1122,7 @@ namespace MindNetForWPF
                 this.MainContentView.centerPanel.mindMap.Clear();
             }));
 
-            int appType = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["AppType"]);
+            int appType = System.Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["AppType"]);
 
             // 数据任务完成后再加载用户数据
             ORMDataManager.DataTaskCompleteEventHandler dataTaskComplete = null;
@@ -1519,7 +1519,7 @@ namespace MindNetForWPF
         /// </summary>
         private async void LoopAutoConnectExe()
         {
-            bool doProcess = Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["AutoConnect"]);
+            bool doProcess = System.Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["AutoConnect"]);
             if (!doProcess)
             {
                 return;

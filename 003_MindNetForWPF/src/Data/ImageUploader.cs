@@ -105,13 +105,13 @@ namespace MindNetForWPF.Data
 
 
 
-            // Convert.ToInt32 turns a missing setting (null) into 0. ImageMaxSize is a number of
+            // System.Convert.ToInt32 turns a missing setting (null) into 0. ImageMaxSize is a number of
             // megabytes, see ResizeNodeImageIfNeed.
-            ImageMaxSize = Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]);
+            ImageMaxSize = System.Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]);
 
             // With 0, every first failure goes straight to the failed pool, because FailedTimes is
             // already 1 when it is compared.
-            ImageUploadRetryTimes = Convert.ToInt32(ConfigurationManager.AppSettings["ImageUploadRetryTimes"]);
+            ImageUploadRetryTimes = System.Convert.ToInt32(ConfigurationManager.AppSettings["ImageUploadRetryTimes"]);
 
 
 

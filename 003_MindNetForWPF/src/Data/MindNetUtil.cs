@@ -158,7 +158,7 @@ namespace MindNetForWPF.Data
                         content.download_url = Business.ConfigHelper.GetAddress();
                         content.filePath = updFile;
                         content.update_logs = Business.ConfigHelper.GetContent().Split('^').ToList();
-                        content.update_policy = Convert.ToInt16(Business.ConfigHelper.GetPolicy());
+                        content.update_policy = System.Convert.ToInt16(Business.ConfigHelper.GetPolicy());
                         string strIsUpdate = Business.ConfigHelper.GetIsUpdate();
                         if (strIsUpdate == "true")
                         {
@@ -390,7 +390,7 @@ namespace MindNetForWPF.Data
         /// <returns></returns>
         public static AppType CurrentAppType()
         {
-            int type = Convert.ToInt32(ConfigurationManager.AppSettings["AppType"]);
+            int type = System.Convert.ToInt32(ConfigurationManager.AppSettings["AppType"]);
             if (type == 0) return AppType.Student;
             else return AppType.External;
         }

@@ -69,10 +69,10 @@ namespace MindNetForWPF.Sessions
                 var teacherIsOk = await GetTeacherInfo();
                 isTeacherAccount = teacherIsOk;
             }
-            // Convert.ToInt32 returns 0 for a missing AppType key, and 0 is the value that shows
+            // System.Convert.ToInt32 returns 0 for a missing AppType key, and 0 is the value that shows
             // teacher settings. A non-numeric value throws here, and because the method is async
             // void, that exception goes unobserved by callers.
-            int app = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["AppType"]);
+            int app = System.Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["AppType"]);
             if (isTeacherAccount)
             {
                 teacherData.TeacherEntryVisibility = Visibility.Visible;

@@ -2134,9 +2134,9 @@ namespace MindNetForWPF.View
                 autoSyncInterval = cloudData.CloudTimeInterval * 1000;
                 
                 // AutoSyncDelay is the initial timer delay in milliseconds. A missing key becomes
-                // 0 through Convert.ToInt32(null), which starts ticking immediately; text that is
+                // 0 through System.Convert.ToInt32(null), which starts ticking immediately; text that is
                 // not a number throws here.
-                int delay = Convert.ToInt32(ConfigurationManager.AppSettings["AutoSyncDelay"]);
+                int delay = System.Convert.ToInt32(ConfigurationManager.AppSettings["AutoSyncDelay"]);
                 // Seeds counter at the full interval so the first tick after the delay triggers a
                 // sync at once instead of waiting a whole interval.
                 counter = autoSyncInterval;

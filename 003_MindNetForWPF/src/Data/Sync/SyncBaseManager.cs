@@ -955,7 +955,7 @@ namespace MindNetForWPF.Data.Sync
             var nodeRepository = new NodeRepository(DatabaseType.SQLite);
             List<NodeModel> needUploadNodes = new List<NodeModel>();
             // A missing ImageMaxSize setting converts to 0.
-            int imageMaxSize = Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]);
+            int imageMaxSize = System.Convert.ToInt32(ConfigurationManager.AppSettings["ImageMaxSize"]);
 
             foreach (MapModel mapModel in needUploadMaps)
             {

@@ -187,7 +187,7 @@ namespace MindNetForWPF.View.TopMenu
             setupMenuItem.DataContext = TeacherDataMgr.DefaultTeacherData();
             CheckImagePath = "/MindNetForWPF;component/Resource/Img/pop_select_icon@2x.png";
             // A missing AppType setting converts to 0, so it also hides the group banner.
-            int appType = Convert.ToInt32(ConfigurationManager.AppSettings["AppType"]);
+            int appType = System.Convert.ToInt32(ConfigurationManager.AppSettings["AppType"]);
             if (appType == 0)
             {
                 qqGroupContent.Visibility = Visibility.Hidden;

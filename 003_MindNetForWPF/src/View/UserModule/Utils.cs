@@ -69,14 +69,14 @@ namespace MindNetForWPF.View.UserModule
             // is read only when 8 or more digits remain. For example, "#11223380" gives A=0x80,
             // R=0x11, G=0x22, B=0x33. Shorter or non-hex input throws.
             hexStr = hexStr.Replace("#", string.Empty);
-            var r = (byte)(Convert.ToUInt32(hexStr.Substring(0, 2), 16));
-            var g = (byte)(Convert.ToUInt32(hexStr.Substring(2, 2), 16));
-            var b = (byte)(Convert.ToUInt32(hexStr.Substring(4, 2), 16));
+            var r = (byte)(System.Convert.ToUInt32(hexStr.Substring(0, 2), 16));
+            var g = (byte)(System.Convert.ToUInt32(hexStr.Substring(2, 2), 16));
+            var b = (byte)(System.Convert.ToUInt32(hexStr.Substring(4, 2), 16));
             System.Windows.Media.Color color;
 
             if (hexStr.Length >= 8)
             {
-                var a = (byte)(Convert.ToUInt32(hexStr.Substring(6, 2), 16));
+                var a = (byte)(System.Convert.ToUInt32(hexStr.Substring(6, 2), 16));
                 color = System.Windows.Media.Color.FromArgb(a, r, g, b);
             }
             else
@@ -100,10 +100,10 @@ namespace MindNetForWPF.View.UserModule
             // Needs 8 hex digits in the order AARRGGBB; a 6-digit string like the "#01FFFF"
             // example throws on the fourth Substring.
             hexStr = hexStr.Replace("#", string.Empty);
-            var a = (byte)(Convert.ToUInt32(hexStr.Substring(0, 2), 16));
-            var r = (byte)(Convert.ToUInt32(hexStr.Substring(2, 2), 16));
-            var g = (byte)(Convert.ToUInt32(hexStr.Substring(4, 2), 16));
-            var b = (byte)(Convert.ToUInt32(hexStr.Substring(6, 2), 16));
+            var a = (byte)(System.Convert.ToUInt32(hexStr.Substring(0, 2), 16));
+            var r = (byte)(System.Convert.ToUInt32(hexStr.Substring(2, 2), 16));
+            var g = (byte)(System.Convert.ToUInt32(hexStr.Substring(4, 2), 16));
+            var b = (byte)(System.Convert.ToUInt32(hexStr.Substring(6, 2), 16));
 
             var color = System.Windows.Media.Color.FromArgb(a, r, g, b);
 
@@ -121,9 +121,9 @@ namespace MindNetForWPF.View.UserModule
         {
 
             hexStr = hexStr.Replace("#", string.Empty);
-            var r = (byte)(Convert.ToUInt32(hexStr.Substring(0, 2), 16));
-            var g = (byte)(Convert.ToUInt32(hexStr.Substring(2, 2), 16));
-            var b = (byte)(Convert.ToUInt32(hexStr.Substring(4, 2), 16));
+            var r = (byte)(System.Convert.ToUInt32(hexStr.Substring(0, 2), 16));
+            var g = (byte)(System.Convert.ToUInt32(hexStr.Substring(2, 2), 16));
+            var b = (byte)(System.Convert.ToUInt32(hexStr.Substring(4, 2), 16));
 
             var color = System.Windows.Media.Color.FromArgb(255, r, g, b);
 
