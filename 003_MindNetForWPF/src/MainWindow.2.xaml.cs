@@ -34,7 +34,6 @@ using MindNetForWPF.Data.Sync;
 using MindNetForWPF.Sessions;
 using Microsoft.Practices.Prism.Modularity;
 using Microsoft.Practices.Prism.Events;
-using HandyControl.Controls;
 using MindNetForWPF.View.TipWindow;
 using MindNetForWPF.View.Print;
 using MindNetForWPF.View.Formula;

@@ -22,7 +22,6 @@ using MindNetCommon;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using MindNetForWPF.Data;
-using HandyControl.Controls;
 using MindNetForWPF.View.TipWindow;
 using Infrastucture.EventNames;
 using static WPFControls.FormulaSelectControl;

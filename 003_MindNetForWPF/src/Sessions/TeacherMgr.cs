@@ -1,4 +1,3 @@
-using HandyControl.Controls;
 using Infrastucture;
 using Infrastucture.BasicUtils;
 using Infrastucture.EventNames;

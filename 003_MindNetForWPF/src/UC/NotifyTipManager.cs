@@ -1,8 +1,6 @@
 using Business;
 using Business.Class;
 using Business.Entity;
-using HandyControl.Controls;
-using HandyControl.Data;
 using Infrastucture;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;

@@ -1,6 +1,5 @@
 using FormulaCommons;
 using FormulaTextEditor.Visuals;
-using HandyControl.Controls;
 using MindNetForWPF.Data;
 using static MindNetForWPF.Data.KnowledgeUploadTool;
 using MindNetForWPF.Data.Sync;

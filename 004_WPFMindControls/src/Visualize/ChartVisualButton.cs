@@ -6,7 +6,6 @@ using WPFMindControls.FlowChart;
 using WPFMindControls.Map;
 using WPFMindControls.Other.FlowChartPopup;
 using WPFMindControls.Tools;
-using static HandyControl.Tools.NativeMethods;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Entity.Data;
 using HandyControl.Controls;
-using HandyControl.Data;
 using HandyControl.Tools;
 using Infrastucture;
 using MindNetCommon;

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using HandyControl.Controls;
 using Business.Enum;
 using WPFMindControls.Layout;
 using Common;

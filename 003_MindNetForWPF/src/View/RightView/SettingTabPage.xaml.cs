@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using Common;
 using HandyControl.Controls;
-using HandyControl.Data;
 using HandyControl.Tools;
 
 namespace MindNetForWPF.View.RightView
