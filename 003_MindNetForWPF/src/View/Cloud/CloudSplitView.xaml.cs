@@ -23,8 +23,6 @@ using Business.JsonData;
 
 using CSkin;
 using DAL;
-using MindMap.Command;
-using MindMap.Common;
 
 using MindNetCore.Common;
 using MindNetCommon;

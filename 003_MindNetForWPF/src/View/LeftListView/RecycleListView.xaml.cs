@@ -6,7 +6,6 @@ using Infrastucture.EventNames;
 using MindNetForWPF.Data;
 using MindNetForWPF.View.Other;
 using MindNetForWPF.View.TipWindow;
-using MindNetForWPF.View.Window;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -8,12 +8,10 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using Entity.Data;
 using HandyControl.Controls;
 using HandyControl.Tools;
 using Infrastucture;
 using MindNetCommon;
-using MindNetCommon.Log;
 using MindNetForWPF.Data;
 using MindNetForWPF.Enum;
 using Microsoft.Practices.Prism.Events;
@@ -22,9 +20,6 @@ using WPFMindControls.Other.CustomizeControl;
 using static Common.Utils;
 using static System.Net.Mime.MediaTypeNames;
 using WPFMindControls.Other;
-using MindNetCommon.Config;
-using MindNetForWPF.Singleton;
-using WPFMindControls.CusControl;
 
 
 namespace MindNetForWPF.View.RightView

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using WPFMindControls.Map;
 using WPFMindControls.Data;
-using WPFMindControls.Control;
 using MindNetForWPF.Data;
 using MindNetForWPF.View.TipWindow;
 using MindNetForWPF.Enum;
