@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Business.BusinessModel;
 using Business.JsonData;
+using Business.Enum;
 
 namespace Business.ICloud
 {
@@ -38,6 +39,17 @@ namespace Business.ICloud
         public string recycleTime { get; set; }
         public ServerSpaceModel tworkspace { get; set; }
         public List<ServerMapModel> tfiles { get; set; }
+    }
+
+    /// <summary>
+    /// 项目的删除记录
+    /// </summary>
+    public class WorkspaceDelRecord
+    {
+        public string identifier { get; set; }
+        public string name { get; set; }
+        public DelType delType { get; set; }
+        public string uploadTime { get; set; }
     }
 
     /// <summary>

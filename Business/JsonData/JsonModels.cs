@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Business.Enum;
 
 namespace Business.JsonData
 {
@@ -87,17 +86,6 @@ namespace Business.JsonData
     {
         public string identifier { get; set; }
         public string state { get; set; }
-    }
-
-    /// <summary>
-    /// 项目的删除记录
-    /// </summary>
-    public class WorkspaceDelRecord
-    {
-        public string identifier { get; set; }
-        public string name { get; set; }
-        public DelType delType { get; set; }
-        public string uploadTime { get; set; }
     }
 
     /// <summary>

@@ -5,8 +5,6 @@ using System.Windows.Media;
 using Business.BusinessModel;
 using Business.BusinessModel.Model;
 using Business.BusinessModel.Repository;
-using Business.Interface;
-using Business.MindAction;
 using System.Linq;
 using System.Collections.ObjectModel;
 

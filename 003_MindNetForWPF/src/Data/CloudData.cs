@@ -1,6 +1,4 @@
 using Business;
-using Business.Entity.Common;
-using Business.Interface;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 

@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using Business.BusinessModel;
 using Business.Enum;
-using Business.Interface;
 
 namespace MindNetForWPF.Data
 {

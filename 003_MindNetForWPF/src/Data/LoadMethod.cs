@@ -2,7 +2,6 @@ using Business.BusinessModel;
 using System.Windows.Ink;
 using System.Windows.Controls;
 using System.Windows;
-using MindNetForWPF.UI.Page;
 
 namespace MindNetForWPF.Data
 {

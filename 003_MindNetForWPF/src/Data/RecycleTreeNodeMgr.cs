@@ -5,8 +5,6 @@ using DAL;
 using Infrastucture;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism;
-using MindNetForWPF.Helper.SpaceEventSystem;
-using MindNetForWPF.Skin;
 using MindNetForWPF.View.LeftListView;
 using System;
 using System.Collections;

@@ -1,6 +1,3 @@
-using Business.BusinessController;
-using DAL.Http.Client;
-using DAL.Http.Manager;
 using MindNetCommon;
 using System.Windows;
 using System.Windows.Automation.Peers;

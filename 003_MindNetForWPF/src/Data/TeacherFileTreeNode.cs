@@ -1,7 +1,5 @@
 using Business.BusinessModel;
-using Business.BusinessService;
 using Business.Enum;
-using Infrastucture.Conts;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 

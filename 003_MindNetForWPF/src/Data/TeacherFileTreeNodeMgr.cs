@@ -1,13 +1,5 @@
-using Business.BusinessController;
-using Business.BusinessHandle;
 using Business.BusinessModel;
-using Business.BusinessService;
-using Business.BusinessStaticVar;
 using Business.Enum;
-using Infrastucture.Conts;
-using MindNetForWPF.Controllers;
-using MindNetForWPF.View.Entry;
-using MindNetForWPF.View.Parts;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -3,7 +3,6 @@ using System;
 using System.Windows.Controls;
 using System.Windows;
 using System.Collections.Generic;
-using HandyControl.Controls;
 
 
 namespace MindNetForWPF.LatexHelp

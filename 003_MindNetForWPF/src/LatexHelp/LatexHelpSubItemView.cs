@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using PList;
 using System.Windows.Documents;
-using HandyControl.Controls;
 
 namespace MindNetForWPF.LatexHelp
 {

@@ -7,7 +7,6 @@ using System.Windows.Media;
 
 using System.Windows.Ink;
 using PList;
-using HandyControl.Controls;
 
 
 namespace MindNetForWPF.LatexHelp

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using MindNetCommon.Plist;
 
 namespace MindNetForWPF.LatexHelp
 {
@@ -19,7 +18,7 @@ namespace MindNetForWPF.LatexHelp
         {
             List<LatexHelpMainItem> mainList = LatexHelpGroup.ShareInstance().getItems();
             int nID = 0;
-            foreach (LatexHelpMainItem item in mainList) item.Dump(String.Format("{0}", nID++));
+            foreach (LatexHelpMainItem mainListItem in mainList) mainListItem.Dump(String.Format("{0}", nID++));
 
             long nM;
 

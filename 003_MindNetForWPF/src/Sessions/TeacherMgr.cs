@@ -1,14 +1,9 @@
-using HandyControl.Controls;
 using Infrastucture;
-using Infrastucture.BasicUtils;
 using Infrastucture.EventNames;
 using MindNetCommon;
 using MindNetCommon.FormAndCtrls;
-using MindNetForWPF.Common;
 using MindNetForWPF.Data;
 using MindNetForWPF.Data.Sync;
-using MindNetForWPF.Properties;
-using MindNetForWPF.UserControls.TeacherView;
 using MindNetForWPF.View.Other;
 using Business.BusinessModel.Extension;
 using Newtonsoft.Json;

@@ -1,12 +1,7 @@
 using Business;
-using Business.Class;
-using Business.Entity;
-using HandyControl.Controls;
-using HandyControl.Data;
 using Infrastucture;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
-using MindNetForWPF.Class;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Threading;

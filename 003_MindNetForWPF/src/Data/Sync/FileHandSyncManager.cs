@@ -1,3 +1,4 @@
+using Business;
 using Business.BusinessModel;
 using Business.BusinessModel.Model;
 using Business.BusinessModel.Repository;
@@ -481,7 +482,7 @@ namespace MindNetForWPF.Data.Sync
                                         // The rebuilt list is not assigned back here, unlike on
                                         // the download path, so the callback receives
                                         // localWorkspaces as GetNeedModels loaded them.
-                                        getNewLocalWorkspaceByCloudChangeMaps(localWorkspaces, cloudWorkSpaces, compareResultModel);
+                                        getNewLocalWorkspaceByCloudChangeMaps(localWorkspaces, cloudWorkSpaces, compareResultModel, false);
                                         SaveCloudData2Local(compareResultModel, statusCode =>
                                         {
                                             if (statusCode == TaskStatusCode.Success)
@@ -680,7 +681,7 @@ namespace MindNetForWPF.Data.Sync
                     }
                 }
                 compareResultModel.Disctinct();
-                getNewLocalWorkspaceByCloudChangeMaps(localWorkspaces, cloudWorkSpaces, compareResultModel);
+                getNewLocalWorkspaceByCloudChangeMaps(localWorkspaces, cloudWorkSpaces, compareResultModel, false);
                 // This is computed before the save, so it also decides whether the callback later
                 // returns the refreshed workspaces.
                 bool cloudUpdateExist = compareResultModel.NeedSaveMaps.Any() || compareResultModel.NeedSaveWorkspaces.Any();

@@ -16,6 +16,10 @@ namespace MindNetForWPF.Data.Sync
         /// <summary>
         /// 使用云端
         /// </summary>
-        UseCloud = 2
+        UseCloud = 2,
+        /// <summary>
+        /// 手动处理
+        /// </summary>
+        Manual = 3
     }
 }

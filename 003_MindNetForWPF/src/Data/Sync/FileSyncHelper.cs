@@ -2,22 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Business.BusinessModel;
-using Business.DataHelper;
-using DAL.DataAccess.BusinessDAL;
-using DAL.DataAccess.BusinessCenterDAL;
-using Infrastructure.Utilities;
 using System.Windows.Forms;
-using Infrastructure.Setting;
 using Business.Enum;
-using Infrastructure.Constants;
-using Business.Utilities;
 using System.Windows;
-using Business.IBusinessObserver;
-using MindNetForWPF.CloudSynchronizer;
-using MindNetForWPF.Model;
 using Common.Constants;
 using static Common.Constants.Constants;
-using Common.DataHelper;
 
 namespace MindNetForWPF.Data.Sync
 {

@@ -1,3 +1,4 @@
+using Business;
 using Business.BusinessModel;
 using Business.BusinessModel.Extension;
 using Business.BusinessModel.Model;
@@ -9,7 +10,6 @@ using Common;
 using DAL;
 using Infrastucture;
 using MindNetCommon;
-using MindNetForWPF.FileModule.ViewModels.FilePanelViewModule.MapTreeWorkspacePanel;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

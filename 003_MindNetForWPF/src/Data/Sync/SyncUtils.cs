@@ -5,12 +5,8 @@ using System.Net.Sockets;
 
 using Business.BusinessModel;
 using Business.BusinessModel.Model;
-using Business.Tools;
-using DataHelper.EntityHelper;
 using Infrastucture;
 using Infrastucture.EventNames;
-using Infrastucture.Services;
-using MindNetCommon.Utility;
 using Business.Enum;
 
 namespace MindNetForWPF.Data.Sync

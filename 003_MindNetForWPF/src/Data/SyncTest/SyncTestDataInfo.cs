@@ -2,13 +2,7 @@ using Business.BusinessModel;
 using System.Windows;
 using System.Collections.Generic;
 using MindNetForWPF.Data.Sync;
-using Catfood.Shapes;
-using Business.BusinessEncapsulation;
-using MindNetForWPF.Data.ConverterExtension;
 using Newtonsoft.Json;
-using MindNetOnline.Business.BusinessEncapsulation;
-using SyncData.Business;
-using MindStackNAlgorithmCommonStructure;
 
 namespace MindNetForWPF.Data.SyncTest
 {

@@ -1,7 +1,6 @@
 using Business.BusinessModel;
 using Business.BusinessModel.Model;
 using Business.Enum;
-using DataHelper.ModelDataHelper;
 using Infrastucture;
 using System;
 using System.Collections.Generic;
@@ -82,7 +81,7 @@ namespace MindNetForWPF.Data.Sync.ConflictHandle
         protected SyncFileTreeNode CreateNewNode(SyncMapModel syncMapModel)
         {
             if (syncMapModel == null) { return null; }
-            SyncFileTreeNode node = new SyncFileTreeNode(syncMapModel);
+            SyncFileTreeNode node = new SyncFileTreeNode(syncMapModel, null);
             return node;
         }
 
