@@ -74,6 +74,8 @@
 //   SendFeedBack2Server {feedback, contact, appName, product, platform, deviceId, version, country, language} -> {state}
 //                      (appended as a JSON line to feedback.txt)
 //   GetQQInfo -> {state, qq, url}  (qq.json; 201 while qq is empty)
+//   GET /config.txt -> version.json as it is, {edition, url, force, content}: the update check of the student version (App.config
+//                      UpdateConfigUrl). GET /update/<name> serves DATADIR/update/<name>, the package a "url" there may name.
 // version.json, qq.json, web.json and knowledge.json are written with defaults when missing; "{base}" in the first three
 // becomes http://127.0.0.1:PORT. Accounts and their data: DATADIR/accounts/<email>.json.
 using System;
@@ -110,6 +112,8 @@ namespace CloudServer
         private JObject knowledge;
 
         public int Port { get; private set; }
+
+        public string DataDir => dataDir;
 
         public CloudService()
         {
@@ -252,6 +256,24 @@ namespace CloudServer
                 {
                     string file = LocalImage(path);
                     if (file != null && File.Exists(file))
+                    {
+                        body = File.ReadAllBytes(file);
+                        response.ContentType = "application/octet-stream";
+                    }
+                }
+                else if (path == "/config.txt")
+                {
+                    lock (locker)
+                    {
+                        baseUrl = "http://" + context.Request.Url.Authority;
+                        body = Encoding.UTF8.GetBytes(ReadData("version.json").ToString(Formatting.None));
+                    }
+                    response.ContentType = "application/json; charset=utf-8";
+                }
+                else if (path.StartsWith("/update/"))
+                {
+                    string file = Path.Combine(dataDir, "update", Path.GetFileName(Uri.UnescapeDataString(path)));
+                    if (File.Exists(file))
                     {
                         body = File.ReadAllBytes(file);
                         response.ContentType = "application/octet-stream";
