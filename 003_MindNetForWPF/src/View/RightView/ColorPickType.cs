@@ -1,4 +1,3 @@
-using MindMath.Logic;
 
 namespace MindNetForWPF.View.RightView
 {
