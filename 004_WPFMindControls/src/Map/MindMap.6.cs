@@ -23,7 +23,6 @@ using FormulaTextEditor.Data;
 using WPFMindControls.FlowChart;
 using WPFMindControls.Controls;
 using Infrastucture;
-using WPFControls.Product;
 using MindMath;
 using mindMaster_Interface;
 using Common;

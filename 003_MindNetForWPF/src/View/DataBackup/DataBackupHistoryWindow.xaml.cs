@@ -12,8 +12,6 @@ using System.Windows.Controls;
 using MindNetCommon;
 using MindNetCommon.FormAndCtrls;
 using MindNetForWPF.View.FileManage.LeftView;
-using WPFControls;
-using WPFControls.TreeControl;
 using ServerSessionUtil = MindNetCommon.ServerSessionUtil;
 
 namespace MindNetForWPF.View.DataBackup
