@@ -1,5 +1,4 @@
 using MindNetCommon;
-using MindNetCommon.FormAndCtrls;
 using System;
 using System.Windows;
 using System.Windows.Controls;
