@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Business.Base;
 using Business.Enum;
+using Common;
 
 namespace Business.BusinessModel
 {
@@ -149,6 +150,21 @@ namespace Business.BusinessModel
         internal List<NodeModel> GetAllMapNodeModels()
         {
             return GetAllMapModel().SelectMany(m => m.GetNodeModels()).ToList();
+        }
+
+        /// <summary>
+        /// 导入的图片：图片节点的图片已按节点标识存入本地图片目录（复制导图时随节点复制），
+        /// 新的节点标识在云端还没有图片，记为未上传，由图片上传队列上传
+        /// </summary>
+        public void SaveImage()
+        {
+            foreach (NodeModel node in GetAllMapNodeModels().Where(n => n.NodeType == MMNodeType.ImageNode))
+            {
+                if (ImageUtil.GetImageNodeResFile(node.Identifier) != null)
+                {
+                    node.NodeImageUploaded = false;
+                }
+            }
         }
 
         /// <summary>

@@ -31,6 +31,14 @@ namespace Business.BusinessModel
         }
 
         /// <summary>
+        /// 项目中全部文件的导入图片记为未上传（见 MapModel.SaveImage）
+        /// </summary>
+        public void SaveImage()
+        {
+            rootFileModel?.SaveImage();
+        }
+
+        /// <summary>
         /// 上次打开的文件，没有记录时为第一个文件
         /// </summary>
         public MapModel GetLastShowMapModel()

@@ -46,7 +46,10 @@ namespace Business.BusinessModel.Model
         public string Key { get; set; }
         public string Latex { get; set; }
         public string SourceName { get; set; }
-        public bool CanEdit { get; set; }
+        /// <summary>
+        /// 可拖动、删除；只有公式面板里的“添加”格是 false
+        /// </summary>
+        public bool CanEdit { get; set; } = true;
         /// <summary>
         /// 界面上正在编辑（不保存）
         /// </summary>

@@ -2,7 +2,7 @@ using Business.BusinessModel.Model;
 using Business.BusinessModel.Repository;
 using DAL;
 using FormulaCommons;
-using FormulaCommons.Enum;
+using Infrastucture;
 using Infrastucture.EventNames;
 using MindNetForWPF.Data;
 using Newtonsoft.Json;
