@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using Business;
+using Business.BusinessModel;
+using Business.BusinessModel.Model;
+using Business.BusinessModel.Repository;
+using Business.Enum;
+using Business.ICloud;
+using Infrastucture;
+using MindNetCommon;
+using MindNetForWPF.Data;
+using MindNetForWPF.Data.Sync;
+using MindNetForWPF.LatexHelp;
+using MindNetForWPF.Sessions;
+using Newtonsoft.Json.Linq;
+using PList;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// 003 的数据类：公式与 LaTeX 帮助的 plist、自动同步间隔、图片上传、知识库上传、更新检查
+    /// </summary>
+    [Collection("Store")]
+    public class DataTests : IClassFixture<CloudFixture>
+    {
+        private readonly CloudFixture fixture;
+
+        public DataTests(CloudFixture fixture)
+        {
+            this.fixture = fixture;
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "DataTests" + Guid.NewGuid().ToString("N")));
+        }
+
+        /// <summary>
+        /// 登录并切到该账号的本地库
+        /// </summary>
+        internal static void SignIn(string email)
+        {
+            UserAccount.Account = email;
+            User.Instance.Email = email;
+            User.Instance.Password = "pw";
+            string state = "";
+            User.Instance.token = ServerSessionUtil.UserLogIn(ref state);
+            User.Instance.isOnline = true;
+            Assert.Equal("200", state);
+        }
+
+        /// <summary>
+        /// 一个项目：根图 id-m1，根节点 id-n1
+        /// </summary>
+        internal static WorkSpaceModel Project(string id, string nodeText = "中心主题")
+        {
+            var map = new MapModel { Identifier = id + "-m1", Name = "中心", WorkSpaceIdentifier = id, RootNodeIdentifier = id + "-n1", ModifyTime = Common.Utils.GetCurrentTimeStamp() };
+            var node = new NodeModel { Identifier = id + "-n1", MapIdentifier = map.Identifier, NodeString = nodeText };
+            map.RootNodeModel = node;
+            var workspace = new WorkSpaceModel { identifier = id, name = "项目" + id, rootFileIdentifier = map.Identifier, rootFileModel = map };
+            map.WorkSpaceModel = workspace;
+            return workspace;
+        }
+
+        internal static void UploadToCloud(WorkSpaceModel workspace)
+        {
+            var info = new UploadDataInfo();
+            info.WorkspaceModels.Add(workspace);
+            info.MapModels.AddRange(workspace.GetAllMaps());
+            info.NodeModels.AddRange(workspace.GetAllMaps().SelectMany(m => m.NodeModels));
+            ServerSessionUtil.UploadFileData(User.Instance, info, out DataUploadResult result);
+            Assert.True(result.Success);
+        }
+
+        [Fact]
+        public void FormulaPaletteComesFromTheEmbeddedPlists()
+        {
+            var processor = FormulaDataProcessor.GetInstance();
+            Assert.Equal(@"\frac{}{}", processor.TemplateItemModels.First().Latex);
+            Assert.Equal("template_fraction@2x.png", processor.TemplateItemModels.First().SourceName);
+            Assert.Contains(processor.GreekItemModels, i => i.Key == "greekAlphabet_pi" && i.Latex == @"\pi");
+            Assert.Equal(3, processor.MoveForInfo[@"\frac{}{}"]);
+
+            List<FormulaGroupModel> groups = null;
+            processor.GetFormulaGroupList(g => groups = g);
+            Assert.Equal(new[] { "常用模板", "常用符号", "希腊字母", "函数" }, groups.OrderBy(g => g.GroupIndex).Select(g => g.Name));
+            Assert.Equal(new[] { @"\sin", @"\cos", @"\log" }, groups.Single(g => g.GroupIndex == 3).FormulaItemModels.OrderBy(i => i.ItemIndex).Select(i => i.Latex));
+        }
+
+        /// <summary>
+        /// LetexHelp 与 LatexHelpGroup 是程序集内部类，经反射调用。LatexHelpGroup 的条目带 TreeViewItem 字段（WPF），
+        /// Mono 下不能建出，这里只读它的 latexHelpGroup.plist（LatexHelpGroup.Load 读的同一份）
+        /// </summary>
+        [Fact]
+        public void LatexHelpItemsAndGroupsComeFromTheEmbeddedPlists()
+        {
+            Type help = typeof(LetexHelpItem).Assembly.GetType("MindNetForWPF.LatexHelp.LetexHelp");
+            object instance = help.GetMethod("ShareInstance").Invoke(null, null);
+            var relations = (List<LetexHelpItem>)help.GetMethod("getItems").Invoke(instance, new object[] { 102L });
+            Assert.Equal(new[] { "leq", "geq", "neq" }, relations.Select(i => i.ID));
+            Assert.Equal(@"\leq；\leqslant", relations[0].getDes());
+            Assert.Equal("≤；⩽", relations[0].getLatex());
+            Assert.Equal(1.2, ((List<LetexHelpItem>)help.GetMethod("getItems").Invoke(instance, new object[] { 201L })).Single(i => i.ID == "pi").Scale);
+
+            var groups = (PListArray)((PListRoot)help.GetMethod("ReadPlistHelper").Invoke(null, new object[] { "latexHelpGroup" })).Root;
+            var first = (PListDict)groups[0];
+            Assert.Equal(1L, LetexHelpItem.ReadPListDict(first, "MainType", 0L));
+            Assert.Equal(new[] { 101L, 102L }, ((PListArray)first["Groups"]).Select(g => LetexHelpItem.ReadPListDict((PListDict)g, "SubType", 0L)));
+        }
+
+        /// <summary>
+        /// 工具栏保存的同步间隔经 CloudData 与 CloudMgr 到达自动同步的计时器（MainContentView.UpdateAutoSyncHandler）
+        /// </summary>
+        [Fact]
+        public void SavedSyncIntervalReachesTheAutoSyncTimer()
+        {
+            SignIn("s1@school.cn");
+            ConfigHelper.UpdateAutoSyncInterval(15);
+            var received = new List<int>();
+            Action<int> handler = received.Add;
+            CloudMgr.ShareInstance().UpdateAutoSyncEvent += handler;
+            try
+            {
+                CloudData cloudData = CloudData.ShareInstance();
+                cloudData.CloudSyncTimeInitial();
+                CloudMgr.ShareInstance().UpdateAutoSyncInterval(cloudData.CloudTimeInterval);
+            }
+            finally
+            {
+                CloudMgr.ShareInstance().UpdateAutoSyncEvent -= handler;
+            }
+            Assert.Equal(new[] { 15 }, received);
+        }
+
+        /// <summary>
+        /// 上传成功后 ImageUploader 把地址写回文件树里打开的图（经 FileSyncManager，它持有 WPF 的 TreeViewEx，Mono 下不能加载），
+        /// ImageURIFetcher 也只更新这些图。这里查 ImageURIFetcher 发出的同一个请求（RequestImageURIs）得到的地址
+        /// </summary>
+        [Fact]
+        public void QueuedImageIsUploadedAndItsUriFetched()
+        {
+            SignIn("s2@school.cn");
+            var workspace = Project("img");
+            NodeModel node = workspace.rootFileModel.RootNodeModel;
+            node.NodeType = MMNodeType.ImageNode;
+            UploadToCloud(workspace);
+            new NodeRepository(DAL.DatabaseType.SQLite).SaveToDatabase(new List<NodeModel> { node });
+            File.WriteAllBytes(Common.ImageUtil.CreateImageResPath(node.Identifier), new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+
+            ImageUploader.GetInstance().UploadImages2Cloud(new List<NodeModel> { node });
+            List<CloudImageURI> uris = null;
+            for (int i = 0; i < 100 && !(uris?.Count > 0); i++)
+            {
+                Thread.Sleep(100);
+                HttpWebRequest request = null;
+                uris = ServerSessionUtil.RequestImageURIs(new List<MapModel> { workspace.rootFileModel }, ref request, out DataRequestResult result)[workspace.rootFileModel.Identifier];
+            }
+            Assert.Equal(node.Identifier, uris.Single().identifier);
+            Assert.StartsWith("http://127.0.0.1:" + fixture.Server.Port + "/images/s2@school.cn/", uris.Single().imageUrl);
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, new WebClient().DownloadData(uris.Single().imageUrl));
+        }
+
+        [Fact]
+        public void KnowledgeUploadLandsInTheChosenFolder()
+        {
+            SignIn("t@school.cn");
+            var workspace = Project("know", "函数的单调性");
+            UploadToCloud(workspace);
+            string state = "";
+            string folder = new ServerHelp().RequestKnowledgeLibDirectory(User.Instance, ref state).First();
+
+            var done = new ManualResetEventSlim();
+            List<KnowledgeUploadModel> succeeded = null;
+            KnowledgeUploadMg.GetInstance().UploadMapModels2CloudKnowledgeLib(folder, "函数.mmap", new List<MapModel> { workspace.rootFileModel }, (success, models) =>
+            {
+                succeeded = models;
+                done.Set();
+            });
+            Assert.True(done.Wait(10000));
+            Assert.Single(succeeded);
+            var upload = JObject.Parse(File.ReadAllText(Path.Combine(fixture.Server.DataDir, "knowledge.json")))["uploads"]
+                .Single(u => (string)u["identifier"] == "know-m1");
+            Assert.Equal(folder, (string)upload["directory"]);
+            Assert.Equal("函数的单调性", (string)upload["tnodes"][0]["nodeString"]);
+        }
+
+        /// <summary>
+        /// VersionUpdateTool 是程序集内部类。学生版从 App.config 的 UpdateConfigUrl 读云端替身的 /config.txt，
+        /// 其他版本经云端接口 GetUpdateInformation 读，两者都是替身的 version.json。Mono 对一个进程只读一次
+        /// App.config，测试不能把 UpdateConfigUrl 指向本进程里替身的端口：检查走云端接口，/config.txt 按学生版的读法单独读
+        /// </summary>
+        [Fact]
+        public void UpdateCheckReportsTheNewerVersion()
+        {
+            File.WriteAllText(Path.Combine(fixture.Server.DataDir, "version.json"),
+                "{\"edition\": \"1.2.0\", \"url\": \"{base}/update/MindNet_1.2.0.zip\", \"force\": \"0\", \"content\": \"公式键盘^同步记录\"}");
+            string server = "http://127.0.0.1:" + fixture.Server.Port;
+            Type tool = typeof(MindNetUtil).Assembly.GetType("MindNetForWPF.Data.VersionUpdateTool");
+            tool.GetMethod("CheckVersion", new[] { typeof(Action), typeof(bool) }).Invoke(null, new object[] { null, false });
+            for (int i = 0; i < 100 && ConfigHelper.GetNewVersion() != "1.2.0"; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal("1.2.0", ConfigHelper.GetNewVersion());
+            Assert.Equal(server + "/update/MindNet_1.2.0.zip", ConfigHelper.GetAddress());
+            Assert.Equal("公式键盘^同步记录", ConfigHelper.GetContent());
+
+            var config = Newtonsoft.Json.JsonConvert.DeserializeObject<UpdateInformation>(new WebClient().DownloadString(server + "/config.txt"));
+            Assert.Equal("1.2.0", config.edition);
+            Assert.Equal(server + "/update/MindNet_1.2.0.zip", config.url);
+        }
+    }
+}
