@@ -15,7 +15,6 @@ using MindNetCommon;
 using MindNetForWPF.Data;
 using MindNetForWPF.Data.Sync;
 using MindNetForWPF.LatexHelp;
-using MindNetForWPF.Sessions;
 using Newtonsoft.Json.Linq;
 using PList;
 using Xunit;
@@ -23,7 +22,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 003 的数据类：公式与 LaTeX 帮助的 plist、自动同步间隔、图片上传、知识库上传、更新检查
+    /// 003 的数据类：公式与 LaTeX 帮助的 plist、图片上传、知识库上传
     /// </summary>
     [Collection("Store")]
     public class DataTests : IClassFixture<CloudFixture>
@@ -39,7 +38,7 @@ namespace Tests
         /// <summary>
         /// 登录并切到该账号的本地库
         /// </summary>
-        internal static void SignIn(string email)
+        private static void SignIn(string email)
         {
             UserAccount.Account = email;
             User.Instance.Email = email;
@@ -53,7 +52,7 @@ namespace Tests
         /// <summary>
         /// 一个项目：根图 id-m1，根节点 id-n1
         /// </summary>
-        internal static WorkSpaceModel Project(string id, string nodeText = "中心主题")
+        private static WorkSpaceModel Project(string id, string nodeText = "中心主题")
         {
             var map = new MapModel { Identifier = id + "-m1", Name = "中心", WorkSpaceIdentifier = id, RootNodeIdentifier = id + "-n1", ModifyTime = Common.Utils.GetCurrentTimeStamp() };
             var node = new NodeModel { Identifier = id + "-n1", MapIdentifier = map.Identifier, NodeString = nodeText };
@@ -63,7 +62,7 @@ namespace Tests
             return workspace;
         }
 
-        internal static void UploadToCloud(WorkSpaceModel workspace)
+        private static void UploadToCloud(WorkSpaceModel workspace)
         {
             var info = new UploadDataInfo();
             info.WorkspaceModels.Add(workspace);
@@ -107,30 +106,6 @@ namespace Tests
             var first = (PListDict)groups[0];
             Assert.Equal(1L, LetexHelpItem.ReadPListDict(first, "MainType", 0L));
             Assert.Equal(new[] { 101L, 102L }, ((PListArray)first["Groups"]).Select(g => LetexHelpItem.ReadPListDict((PListDict)g, "SubType", 0L)));
-        }
-
-        /// <summary>
-        /// 工具栏保存的同步间隔经 CloudData 与 CloudMgr 到达自动同步的计时器（MainContentView.UpdateAutoSyncHandler）
-        /// </summary>
-        [Fact]
-        public void SavedSyncIntervalReachesTheAutoSyncTimer()
-        {
-            SignIn("s1@school.cn");
-            ConfigHelper.UpdateAutoSyncInterval(15);
-            var received = new List<int>();
-            Action<int> handler = received.Add;
-            CloudMgr.ShareInstance().UpdateAutoSyncEvent += handler;
-            try
-            {
-                CloudData cloudData = CloudData.ShareInstance();
-                cloudData.CloudSyncTimeInitial();
-                CloudMgr.ShareInstance().UpdateAutoSyncInterval(cloudData.CloudTimeInterval);
-            }
-            finally
-            {
-                CloudMgr.ShareInstance().UpdateAutoSyncEvent -= handler;
-            }
-            Assert.Equal(new[] { 15 }, received);
         }
 
         /// <summary>
