@@ -1,9 +1,6 @@
 using FormulaCommons;
-using FormulaCommons.Util;
 using FormulaTextEditor.Drawer;
 using FormulaTextEditor.Drawer.TextLayout;
-using FormulaTextEditor.Drawer.Visuals;
-using FormulaTextEditor.Elements;
 using Infrastucture;
 using System;
 using System.Collections.Generic;
@@ -12,10 +9,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using FormulaTextEditor.Constants;
 using MindMath.Controls;
-using FormulaCommons.Configs;
-using FormulaCommons.Util.RegularExpression;
 
 using System.Windows.Automation.Peers;
 using ClipboardDropDataTypeEnum = FormulaCommons.ClipboardDropDataTypeEnum;
@@ -25,9 +19,7 @@ using System.Collections;
 
 using Business.BusinessModel;
 using System.Windows.Threading;
-using FormulaCommons.Util.Definitions;
 
-using FormulaCommons.Util.Symbol;
 using Newtonsoft.Json;
 
 namespace FormulaTextEditor.Visuals
@@ -112,15 +104,15 @@ namespace FormulaTextEditor.Visuals
         {
             void RunAndRegisterUndoOneAction()
             {
-                // The first delegate restores the snapshot taken before the action, and the second
-                // delegate performs the action itself.
+                // The first delegate performs the action itself, and the second delegate restores
+                // the snapshot taken before the action.
                 UndoMG.RunAndRegisterUndoAction(() =>
                 {
-                    ReadEditorContentInfo(originInfo);
+                    action.Invoke();
                 },
                 () =>
                 {
-                    action.Invoke();
+                    ReadEditorContentInfo(originInfo);
                 });
                 UpdateUndoInfo?.Invoke();
             }
