@@ -128,7 +128,11 @@ namespace Tests
         {
             UserAccount.Account = "s1@school.cn";
             LogIn("s1@school.cn");
+            string weights = DataInfo().weights;
             Upload("w1");
+            var info = DataInfo();
+            Assert.Equal(new[] { "w1-m1", "w1-m2" }, info.tfiles.Select(m => m.identifier).OrderBy(s => s));
+            Assert.NotEqual(weights, info.weights);
             string state = "";
             var items = ServerSessionUtil.RequestProjectList(ref state);
             Assert.Equal("200", state);
@@ -141,18 +145,6 @@ namespace Tests
             var maps = new MapRepository(DAL.DatabaseType.SQLite).GetAll();
             Assert.Equal("w1", maps.Single(m => m.Identifier == "w1-m2").WorkSpaceIdentifier);
             Assert.Contains(new NodeRepository(DAL.DatabaseType.SQLite).GetAll(), n => n.Identifier == "w1-n2" && n.NodeString == "子主题");
-        }
-
-        [Fact]
-        public void DataInfoListShowsAnUpload()
-        {
-            LogIn("s2@school.cn");
-            string weights = DataInfo().weights;
-            Upload("w2");
-            var info = DataInfo();
-            Assert.Equal(new[] { "w2" }, info.tworkspaces.Select(w => w.identifier));
-            Assert.Equal(new[] { "w2-m1", "w2-m2" }, info.tfiles.Select(m => m.identifier).OrderBy(s => s));
-            Assert.NotEqual(weights, info.weights);
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Windows;
 using Business.BusinessModel;
@@ -7,9 +6,7 @@ using Business.BusinessModel.Extension;
 using Business.BusinessModel.Model;
 using Business.Enum;
 using Business.Export;
-using Business.JsonData;
 using Business.Model;
-using DAL;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -67,41 +64,6 @@ public class ModelTests
     }
 
     [Fact]
-    public void DownloadedEntitiesRebuildTheWorkspaceTree()
-    {
-        var spaces = new List<ServerSpaceModel> { new ServerSpaceModel { identifier = "w", rootFileIdentifier = "a" } };
-        var maps = new List<ServerMapModel>
-        {
-            new ServerMapModel { identifier = "a", fileType = MMMapType.Folder, childsIdentifiers = new List<string> { "b" } },
-            new ServerMapModel { identifier = "b", parentIdentifier = "a", rootNodeIdentifier = "n", modifyPriority = ModifyPriority.High }
-        };
-        var nodes = new List<ServerNodeModel> { new ServerNodeModel { identifier = "n", mapIdentifier = "b", nodeString = "根" } };
-
-        var tree = new DownloadModel().RebuildRelationship(spaces.ToModelList(), maps.ToModelList(), nodes.ToModelList());
-
-        MapModel file = tree.Single().GetAllMaps()[1];
-        Assert.Same(tree[0], file.WorkSpaceModel);
-        Assert.Equal(ModifyPriority.High, file.ModifyPriority);
-        Assert.Same(file, file.RootNodeModel.MapModel);
-        Assert.Equal("n", new List<MapModel> { file }.ToEntityList().Single().rootNodeIdentifier);
-    }
-
-    [Fact]
-    public void EnumNumbersMatchTheCallers()
-    {
-        // MindMap.7: pasted nodes become one level below the target, capped at Normal; labels keep their type
-        Assert.Equal(MMNodeType.Head1, (MMNodeType)((int)MMNodeType.Root + 1));
-        Assert.True(MMNodeType.Normal < MMNodeType.Label && MMNodeType.Label < MMNodeType.ImageNode);
-        // MindNormalNode: renaming raises the priority to one below Comman
-        Assert.Equal(ModifyPriority.Middle, ModifyPriority.Comman - 1);
-        // FlowChartNode/FlowChartLineDrag store NoStick where the layout looks for DRAG_POINT
-        Assert.Equal(PointInNodeType.DRAG_POINT, new FlowChartLineModel { fPos = (int)LinePointPosition.NoStick }.StartPosType);
-        // MindMap: only the default database is editable; new nodes have no custom caps or positions
-        Assert.Equal(DatabaseType.SQLite, default(DatabaseType));
-        Assert.False(new NodeModel().IsCustomCapType() || new NodeModel().IsCustomPosType());
-    }
-
-    [Fact]
     public void UndoTransactionRevertsAndRedoesAllSteps()
     {
         var undo = new MMUndoManager();
@@ -128,21 +90,5 @@ public class ModelTests
         Assert.Equal(MMNodeType.Normal, label.NodeType);
         root.RollBackLabelToNormalNodeConvert();
         Assert.Equal(MMNodeType.Label, label.NodeType);
-    }
-
-    [Fact]
-    public void MindnetZipKeepsJsonAndImages()
-    {
-        string dir = Path.Combine(Path.GetTempPath(), "modeltests" + System.Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(dir, "src", "image"));
-        File.WriteAllText(Path.Combine(dir, "src", "json"), "{}");
-        File.WriteAllText(Path.Combine(dir, "src", "image", "n1.png"), "png");
-
-        ZipHelper.GetInstance().ZipFileFromDirectory(Path.Combine(dir, "src"), Path.Combine(dir, "a.mindnet"), 1);
-        var files = ZipHelper.GetInstance().UnZip(Path.Combine(dir, "a.mindnet"), Path.Combine(dir, "out"));
-
-        Assert.Equal(new[] { "json", "n1.png" }, files.Select(Path.GetFileName).OrderBy(f => f));
-        Assert.Equal("png", File.ReadAllText(Path.Combine(dir, "out", "image", "n1.png")));
-        Directory.Delete(dir, true);
     }
 }

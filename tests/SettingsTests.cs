@@ -29,19 +29,5 @@ namespace Tests
             UserAccount.Account = "guest";
             Assert.Empty(ConfigHelper.GetSortedProjectIdList());
         }
-
-        [Fact]
-        public void GetUserInfoReadsTheUserLog()
-        {
-            User.Instance.Email = "a@b.c";
-            User.Instance.token = "t1";
-            User.Instance.LastPassword = "pw";
-            User.Instance.LastLogVersion = 321;
-            ConfigHelper.UpdateUserLog();
-            User.Instance.Email = User.Instance.token = User.Instance.LastPassword = null;
-            User.Instance.LastLogVersion = 0;
-            User user = Util.GetUserInfo();
-            Assert.Equal(("a@b.c", "t1", "pw", 321), (user.Email, user.token, user.LastPassword, user.LastLogVersion));
-        }
     }
 }

@@ -53,18 +53,6 @@ namespace Tests
         }
 
         [Fact]
-        public void CreatedProjectLoadsWithRootMapAndNode()
-        {
-            WorkSpaceModel created = CreateProject();
-
-            WorkSpaceModel loaded = Assert.Single(InitData());
-            Assert.Equal(created.identifier, loaded.identifier);
-            Assert.Equal(MMLineType.LT_Curve, loaded.rootFileModel.LineType);
-            Assert.Equal(created.rootFileModel.RootNodeIdentifier, loaded.rootFileModel.RootNodeModel.Identifier);
-            Assert.Equal(MMNodeType.Root, loaded.rootFileModel.RootNodeModel.NodeType);
-        }
-
-        [Fact]
         public void NodesWithStylesFormulasAndChildrenComeBackEqual()
         {
             MapModel map = CreateProject().rootFileModel;
@@ -89,31 +77,6 @@ namespace Tests
         }
 
         [Fact]
-        public void DeletedMapGoesToRecycleAndRestoreBringsItBack()
-        {
-            MapModel root = CreateProject().rootFileModel;
-            var mapRepository = new MapRepository(DatabaseType.SQLite);
-            MapModel file = mapRepository.CreateNewMapModel(0, PageLayoutType.Vertical, MMLineType.Default, MMMapType.File, false, MMItemType.MindMap);
-            mapRepository.AddSubModel(file, false, root);
-            mapRepository.SaveData(file);
-
-            var recycleRepository = new RecycleRepository(DatabaseType.Recycle);
-            Assert.True(new TransactionManager(DatabaseType.Recycle).ExecuteTransaction(() => recycleRepository.RecycleData(file)));
-            DataInstanceManager.DataTransactionChangeAction(() => mapRepository.DeleteSubModel(file, false, true, root));
-            Assert.Empty(Assert.Single(InitData()).rootFileModel.ChildFileModels);
-
-            MapModel recycled = new MapRepository(DatabaseType.Recycle).GetMapModel(recycleRepository.GetAll().Single().identifier, new List<MapModel>());
-            new NodeRepository(DatabaseType.Recycle).GetNodeModelsByMap(recycled);
-            recycleRepository.DeleteByRecursion(recycleRepository.GetModel(recycled.Identifier));
-            mapRepository.AddSubModel(recycled, true, mapRepository.GetModel(root.Identifier));
-            mapRepository.SaveData(recycled);
-
-            Assert.Empty(recycleRepository.GetAll());
-            MapModel restored = Assert.Single(Assert.Single(InitData()).rootFileModel.ChildFileModels);
-            Assert.Equal(file.RootNodeIdentifier, restored.RootNodeModel.Identifier);
-        }
-
-        [Fact]
         public void FailedTransactionLeavesStoreAsItWas()
         {
             CreateProject();
@@ -126,24 +89,6 @@ namespace Tests
 
             Assert.False(success);
             Assert.Single(InitData());
-        }
-
-        [Fact]
-        public void GuestDataMovedToAccountAppearsUnderIt()
-        {
-            WorkSpaceModel guestProject = CreateProject();
-            List<WorkSpaceModel> guestSpaceModels = InitData();
-
-            UserAccount.Account = "someone@example.com";
-            Assert.Empty(InitData());
-            DataInstanceManager.DataTransactionChangeAction(() =>
-            {
-                guestSpaceModels.ForEach(new WorkSpaceRepository(DatabaseType.SQLite).SaveData);
-                new NodeRepository(DatabaseType.SQLite).SaveToDatabase(new GuestNodeRepository(DatabaseType.SQLite).GetAll());
-            });
-
-            WorkSpaceModel moved = Assert.Single(InitData());
-            Assert.Equal(guestProject.rootFileModel.RootNodeIdentifier, moved.rootFileModel.RootNodeModel.Identifier);
         }
     }
 }

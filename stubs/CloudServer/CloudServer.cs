@@ -18,7 +18,8 @@
 //   ResetPassword      {email, password, tempToken} -> {state, token}      expired, 302 temp token of another email, 303 of the other type
 //                                                                           (reset: 201 also when not registered)
 //   UserLogIn          {email, password} -> {state, token, name}  201 no such user, 202 wrong password
-//   ShareAccountLogIn  {email, password} -> same; creates the shared account on its first login and marks it shared
+//   ShareAccountLogIn  {email, password} -> same; creates the shared account on its first login and marks it shared;
+//                      201 for an email that holds a personal account
 //   UserTokenLogin / SharedTokenLogin [T] -> {state, name}
 //   ChangePassword     {email, oldPassword, password} -> {state}  201 bad email, 203 not registered, 202 wrong old password
 //   GetSchoolInfo [T]  -> {state, data: {name, school, classes, entranceYear, identity (1 teacher, 2 student), email} | null}
@@ -512,18 +513,16 @@ namespace CloudServer
             if (account == null && share && IsEmail(email))
             {
                 account = NewAccount(email, Str(request, "password"), null);
+                account["shared"] = true;
             }
-            if (account == null)
+            // 个人账号不能以共享账号登录
+            if (account == null || (share && !(bool)account["shared"]))
             {
                 return R("201");
             }
             if ((string)account["password"] != Str(request, "password"))
             {
                 return R("202");
-            }
-            if (share)
-            {
-                account["shared"] = true;
             }
             return R("200", "token", NewToken(account), "name", account["name"]);
         }
