@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Business.BusinessModel;
-using Entity.Sync;
 using MindNetForWPF.Data.Sync;
 using MindNetForWPF.Data.SyncVisualization;
 

@@ -8,37 +8,27 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using MindNetForWPF.Data;
 using MindNetForWPF.View;
-using MindNetForWPF.Properties;
 
 using Business;
 using Business.BusinessModel;
 using Business.BusinessModel.Extension;
 using Business.BusinessModel.Model;
 using Business.BusinessModel.Repository;
-using Business.CloudModel;
-using Business.Common;
 using Business.Enum;
 using Business.ICloud;
 using Business.JsonData;
 
-using CSkin;
 using DAL;
-using MindMap.Command;
-using MindMap.Common;
 
-using MindNetCore.Common;
 using MindNetCommon;
 
-using MindNetCore.BusinessServiceHelper;
 
-using MindNetForWPF.View.HomePageContent;
 using MindNetForWPF.Enum;
 using Infrastucture;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
 using WPFMindControls;
 using FormulaCommons;
-using Infrastucture.Converter;
 using IntPtr = System.IntPtr;
 
 namespace MindNetForWPF.View.Cloud

@@ -26,7 +26,7 @@ namespace MindNetForWPF.View.Cloud
                 .GetEvent<Infrastucture.EventNames.SendMessageEvent>().Publish(message);
 
             UserLoginWindow UserLoginWindow = new UserLoginWindow();
-            UserLoginWindow.ShowLoginPanel();
+            UserLoginWindow.ShowLoginPanel(null);
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using MindNetForWPF.Data.Sync;
 using Business.BusinessModel;
-using MindNetCommon.CloudManager;
 using MindNetForWPF.View.UserModule;
 using System;
 using System.Collections.Generic;

@@ -11,9 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using MindNetCommon;
 using MindNetCommon.FormAndCtrls;
-using MindNetForWPF.View.FileManage.LeftView;
 using WPFControls;
-using WPFControls.TreeControl;
 using ServerSessionUtil = MindNetCommon.ServerSessionUtil;
 
 namespace MindNetForWPF.View.DataBackup

@@ -7,7 +7,6 @@ using Microsoft.Practices.Prism.Events;
 using MindNetCommon;
 using MindNetCommon.FormAndCtrls;
 using MindNetForWPF.LatexHelp;
-using MindNetForWPF.View.Topmost;
 using MindNetForWPF.View.UserModule;
 using System;
 using System.Diagnostics;

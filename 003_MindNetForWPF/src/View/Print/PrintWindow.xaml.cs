@@ -1,6 +1,5 @@
 using HandyControl.Data;
 using Infrastucture;
-using Infrastucture.Interface;
 using MindNetForWPF.View.Control;
 using MindNetForWPF.View.TipWindow;
 using System;

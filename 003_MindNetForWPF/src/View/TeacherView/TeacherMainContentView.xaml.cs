@@ -12,7 +12,6 @@ using Business.BusinessModel;
 using Common;
 using WPFMindControls.Data;
 using Business.Enum;
-using MindNetForWPF.View.MindMapCanvas;
 using MindNetForWPF.Data;
 using WPFMindControls.Layout;
 using DAL;

@@ -1,6 +1,5 @@
 using Business;
 using Business.ICloud;
-using MindNetCommon.NorveZo.Global;
 using MindNetCommon.FormAndCtrls;
 using System;
 using System.Windows;

@@ -2,7 +2,6 @@ using Business.JsonData;
 using Infrastucture;
 using Microsoft.Practices.Prism.Events;
 using MindNetCommon;
-using MindNetForWPF.Contact;
 using MindNetForWPF.Sessions;
 using System;
 using System.Collections;
