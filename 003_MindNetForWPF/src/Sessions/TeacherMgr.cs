@@ -47,6 +47,20 @@ namespace MindNetForWPF.Sessions
         public static bool IsSwitchingAccount { get; set; }
         public static SwitchAccountLoadingWindow SwitchWindow { get; set; }
         #endregion
+
+        /// <summary>
+        /// 切换账号开始时显示等待窗口，MainWindow重新加载完账号数据后将其隐藏(Collapsed)
+        /// </summary>
+        private static void ShowSwitchWindow()
+        {
+            if (SwitchWindow == null)
+            {
+                SwitchWindow = new SwitchAccountLoadingWindow();
+                SwitchWindow.titleTb.Text = "切换账号";
+                SwitchWindow.descTb.Text = "正在切换账号，请稍候...";
+            }
+            SwitchWindow.Show();
+        }
         /// <summary>
         /// 教师端打开时的方法
         /// </summary>
@@ -199,6 +213,7 @@ namespace MindNetForWPF.Sessions
                         if (oldAccount != Business.User.ShareEmail)
                         {
                             IsSwitchingAccount = true;
+                            ShowSwitchWindow();
                             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<AccountSwitchedNotify>().Publish(false);
                         }
                         else
@@ -313,6 +328,7 @@ namespace MindNetForWPF.Sessions
                         if (Business.User.Instance.Email != oldAccount)
                         {
                             IsSwitchingAccount = true;
+                            ShowSwitchWindow();
                             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<AccountSwitchedNotify>().Publish(false);
                         }
                         else
