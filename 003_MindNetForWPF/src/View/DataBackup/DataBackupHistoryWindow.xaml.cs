@@ -11,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MindNetCommon;
 using MindNetCommon.FormAndCtrls;
-using MindNetForWPF.View.FileManage.LeftView;
 using ServerSessionUtil = MindNetCommon.ServerSessionUtil;
 
 namespace MindNetForWPF.View.DataBackup
