@@ -23,6 +23,7 @@ namespace MindMath.Controls
         private const double Padding = 2;
 
         private FormattedText box;
+        private double scale;
         private int caretLocation;
         private int selectionAnchor = -1;
 
@@ -39,7 +40,21 @@ namespace MindMath.Controls
         /// <summary>
         /// 字号
         /// </summary>
-        public double Scale { get; set; }
+        public double Scale
+        {
+            get
+            {
+                return scale;
+            }
+            set
+            {
+                if (scale != value)
+                {
+                    scale = value;
+                    box = null;
+                }
+            }
+        }
 
         public MMUndoManager UndoMG { get; set; }
 
