@@ -78,17 +78,6 @@ namespace MindMath.Controls
 
         public SelectCoverType SelectCoverType { get; set; }
 
-        /// <summary>
-        /// 源文本中的光标位置
-        /// </summary>
-        public int CaretLocation
-        {
-            get
-            {
-                return caretLocation;
-            }
-        }
-
         public Formula(string latex, double fontSize, MMUndoManager undoManager)
         {
             FormulaString = latex ?? "";

@@ -8,7 +8,7 @@ namespace FormulaTextEditor.Visuals
     /// <summary>
     /// 编辑器的光标：显示时每 500 毫秒闪烁一次
     /// </summary>
-    public class EditorCaret : EditorInnerVisual
+    internal class EditorCaret : EditorInnerVisual
     {
         private readonly DispatcherTimer blinkTimer;
         private bool blinkOn;

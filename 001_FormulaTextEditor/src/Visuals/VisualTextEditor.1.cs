@@ -95,7 +95,7 @@ namespace FormulaTextEditor.Visuals
         /// <summary>
         /// 公式、表格在文本中占用的字符
         /// </summary>
-        public const char ObjectPlaceholder = '\uFFFC';
+        internal const char ObjectPlaceholder = '\uFFFC';
 
         private static readonly Brush LinkBrush = new SolidColorBrush(Color.FromRgb(0x1E, 0x6F, 0xD9));
         private static readonly Brush LostLinkBrush = Brushes.Gray;
@@ -304,14 +304,14 @@ namespace FormulaTextEditor.Visuals
             }
         }
 
-        public EditorInnerVisual SelectionVisual { get; private set; }
+        internal EditorInnerVisual SelectionVisual { get; private set; }
 
         /// <summary>
         /// 公式、表格的可视元素
         /// </summary>
-        public ContainerVisual TextVisual { get; private set; }
+        internal ContainerVisual TextVisual { get; private set; }
 
-        public EditorCaret Caret { get; private set; }
+        internal EditorCaret Caret { get; private set; }
 
         /// <summary>
         /// 宿主最近给出的绘制区域，文字按对齐方式放在其中
