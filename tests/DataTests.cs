@@ -38,7 +38,7 @@ namespace Tests
         /// <summary>
         /// 登录并切到该账号的本地库
         /// </summary>
-        private static void SignIn(string email)
+        internal static void SignIn(string email)
         {
             UserAccount.Account = email;
             User.Instance.Email = email;
@@ -52,7 +52,7 @@ namespace Tests
         /// <summary>
         /// 一个项目：根图 id-m1，根节点 id-n1
         /// </summary>
-        private static WorkSpaceModel Project(string id, string nodeText = "中心主题")
+        internal static WorkSpaceModel Project(string id, string nodeText = "中心主题")
         {
             var map = new MapModel { Identifier = id + "-m1", Name = "中心", WorkSpaceIdentifier = id, RootNodeIdentifier = id + "-n1", ModifyTime = Common.Utils.GetCurrentTimeStamp() };
             var node = new NodeModel { Identifier = id + "-n1", MapIdentifier = map.Identifier, NodeString = nodeText };
@@ -62,7 +62,7 @@ namespace Tests
             return workspace;
         }
 
-        private static void UploadToCloud(WorkSpaceModel workspace)
+        internal static void UploadToCloud(WorkSpaceModel workspace)
         {
             var info = new UploadDataInfo();
             info.WorkspaceModels.Add(workspace);

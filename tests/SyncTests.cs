@@ -6,6 +6,7 @@ using System.Threading;
 using Business.BusinessModel;
 using Business.Enum;
 using Infrastucture;
+using MindNetForWPF.Data;
 using MindNetForWPF.Data.Sync;
 using MindNetForWPF.Data.SyncVisualization;
 using Xunit;
@@ -15,12 +16,12 @@ namespace Tests
     /// <summary>
     /// 同步的冲突处理与同步记录。FileSyncManager/SyncBaseManager 持有文件树（FileTreeNodeMgr，WPF 的 TreeViewEx），
     /// 保存与上传经 WPF 的 Dispatcher，FileSyncComparator.CompareFile 出错时弹 MessageBox：Mono 下都不能加载。
-    /// 这里按 FileSyncManager.SyncTest 与 RecordSyncArgs 的步骤调用它们用到的类
+    /// 这里调用它们用到的、Mono 下能加载的类
     /// </summary>
     [Collection("Store")]
-    public class SyncTests
+    public class SyncTests : IClassFixture<CloudFixture>
     {
-        public SyncTests()
+        public SyncTests(CloudFixture fixture)
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "SyncTests" + Guid.NewGuid().ToString("N")));
         }
@@ -31,6 +32,28 @@ namespace Tests
             var workspace = new WorkSpaceModel { identifier = "conflict", name = "冲突项目", rootFileIdentifier = map.Identifier, rootFileModel = map, UploadTime = uploadTime };
             map.WorkSpaceModel = workspace;
             return workspace;
+        }
+
+        /// <summary>
+        /// 同步第 4 步（FileSyncManager.RequestNodesForMaps）经 CloudDataTransMg 取回要保存的图的节点
+        /// </summary>
+        [Fact]
+        public void ChangeMadeOnAnotherMachineIsPulledIntoTheMap()
+        {
+            DataTests.SignIn("s3@school.cn");
+            DataTests.UploadToCloud(DataTests.Project("pull", "另一台电脑写的"));
+            var map = new MapModel { Identifier = "pull-m1", Name = "中心", WorkSpaceIdentifier = "pull", RootNodeIdentifier = "pull-n1" };
+
+            bool? success = null;
+            var done = new ManualResetEventSlim();
+            CloudDataTransMg.GetInstance().RequestCloudMapData(new List<MapModel> { map }, (ok, result) =>
+            {
+                success = ok;
+                done.Set();
+            });
+            Assert.True(done.Wait(10000));
+            Assert.True(success);
+            Assert.Equal("另一台电脑写的", map.RootNodeModel.NodeString);
         }
 
         [Theory]
