@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// 同步的冲突处理与同步记录。FileSyncManager/SyncBaseManager 持有文件树（FileTreeNodeMgr，WPF 的 TreeViewEx），
+    /// 同步：取回另一台电脑的改动、冲突处理、同步记录。FileSyncManager/SyncBaseManager 持有文件树（FileTreeNodeMgr，WPF 的 TreeViewEx），
     /// 保存与上传经 WPF 的 Dispatcher，FileSyncComparator.CompareFile 出错时弹 MessageBox：Mono 下都不能加载。
     /// 这里调用它们用到的、Mono 下能加载的类
     /// </summary>
