@@ -11,7 +11,8 @@ namespace WPFMindControls
     public enum MarkType
     {
         Expression,
-        NewLine
+        NewLine,
+        Arrow
     }
     /// <summary>
     /// Drawing visual for dashed guides, dashed node outlines and dimension arrows. Each render

@@ -1,4 +1,3 @@
-using FormulaCommons.MessageType;
 using Infrastucture.EventNames;
 
 namespace WPFMindControls.Data

@@ -1,4 +1,3 @@
-using FormulaCommons.MessageType;
 using Infrastucture.EventNames;
 using MindMath;
 using System.ComponentModel;

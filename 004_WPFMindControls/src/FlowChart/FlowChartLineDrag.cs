@@ -127,7 +127,7 @@ namespace WPFMindControls.FlowChart
                 lineData.fPoint = new Point((int)pt.X, (int)pt.Y);
                 UpdatePointInNode(pt, lineData, strFrom);
 
-                LineRenderData renderData = new LineRenderData(1, true);
+                LineRenderData renderData = new LineRenderData(1, true, true);
                 // A different StartNode is passed only while hovering another node, so the preview
                 // draws from there before ownership moves in DragEnd.
                 if (OverData.node != this.Line.AttachedNode) renderData.StartNode = OverData.node;
@@ -148,7 +148,7 @@ namespace WPFMindControls.FlowChart
                 lineData.ePoint = new Point((int)pt.X, (int)pt.Y);
                 UpdatePointInNode(pt, lineData, strFrom);
 
-                LineRenderData renderData = new LineRenderData(1, true);
+                LineRenderData renderData = new LineRenderData(1, true, true);
                 renderData.lineData = lineData;
                 this.Line.Render(renderData);
             }
@@ -199,7 +199,7 @@ namespace WPFMindControls.FlowChart
 
                 if (UpdatePointInNode(pt, lineData))
                 {
-                    var renderData = new LineRenderData(1, true);
+                    var renderData = new LineRenderData(1, true, true);
                     var targetNode = OverData.node;
                     // 落在了空白区域
                     if (targetNode == null)

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using WPFMindControls.Layout;
-using WPFMindControls.PlaceHolders;
-using WPFMindControls.Periphery;
 using WPFMindControls.Map;
 using WPFMindControls.Node;
 

@@ -5,7 +5,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Collections.Generic;
 using WPFMindControls.Map;
-using WPFMindControls.Controller;
 using FormulaTextEditor.Visuals;
 using FormulaTextEditor.Drawer;
 using FormulaTextEditor.Drawer.TextLayout;

@@ -1,6 +1,5 @@
 using Business.BusinessModel.Model;
 using Business.Enum;
-using FormulaCommons.Enums;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
 using System;
@@ -751,12 +750,12 @@ namespace WPFMindControls.Layout
             Point startPoint = AttachLine.StartPoint;
             Point endPoint = AttachLine.EndPoint;
             // In every mode except OnlyLine the points of the line being dragged are drawn.
-            if (renderData.Mode != LineSelectMode.OnlyLine)
+            if (renderData.Mode != (int)LineSelectMode.OnlyLine)
             {
                 startPoint = AttachLine.DragLine.StartPoint;
                 endPoint = AttachLine.DragLine.EndPoint;
                 //只有在PortDragging模式下做特殊点处理
-                if (renderData.Mode == LineSelectMode.LineInDragging)
+                if (renderData.Mode == (int)LineSelectMode.LineInDragging)
                 {
                     // The select colour is used only while the line itself is being dragged;
                     // otherwise it stays null and the line's own colour is used.

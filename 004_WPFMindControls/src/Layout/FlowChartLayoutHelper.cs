@@ -11,8 +11,6 @@ using Business.BusinessModel;
 using Business.BusinessModel.Model;
 using WPFMindControls.Map;
 using static Infrastucture.RuntimeExtension.LocalParaHelper;
-using Microsoft.Practices.Prism.Mvvm;
-using Fundation.Tools;
 using Infrastucture;
 using Infrastucture.EventNames;
 using FormulaCommons.Model;
@@ -88,7 +86,7 @@ namespace WPFMindControls.Layout
             foreach (var item in nodes)
             {
                 item.LayoutPosiUtil = new LayoutPostionUtil();
-                item.LayoutPosiUtil.LeftBorder = LayoutBorder.NewBorder();
+                item.LayoutPosiUtil.LeftBorder = LayoutBorder.NewBorder(false);
                 item.LayoutPosiUtil.RightBorder = LayoutBorder.NewBorder(true);
                 item.LayoutPosiUtil.DefaultPosition = new Point();// 将设定的位置给强制去除
 
@@ -159,7 +157,7 @@ namespace WPFMindControls.Layout
             foreach (var item in nodes)
             {
                 item.LayoutPosiUtil = new LayoutPostionUtil();
-                item.LayoutPosiUtil.LeftBorder = LayoutBorder.NewBorder();
+                item.LayoutPosiUtil.LeftBorder = LayoutBorder.NewBorder(false);
                 item.LayoutPosiUtil.RightBorder = LayoutBorder.NewBorder(true);
                 item.LayoutPosiUtil.DefaultPosition = new Point();// 将设定的位置给强制去除
 
@@ -200,7 +198,7 @@ namespace WPFMindControls.Layout
             if (node == null) return;
 
             node.LayoutPosiUtil = new LayoutPostionUtil();
-            node.LayoutPosiUtil.LeftBorder = LayoutBorder.NewBorder();
+            node.LayoutPosiUtil.LeftBorder = LayoutBorder.NewBorder(false);
             node.LayoutPosiUtil.RightBorder = LayoutBorder.NewBorder(true);
             node.LayoutPosiUtil.DefaultPosition = new Point();// 将设定的位置给强制去除
 

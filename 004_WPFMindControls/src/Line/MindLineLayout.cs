@@ -1,7 +1,6 @@
 using Business.BusinessModel.Model;
 using Business.Enum;
 using Infrastucture;
-using Business.Util;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -10,17 +10,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using WPFMindControls.Data;
-using WPFMindControls.Resources;
 using WPFMindControls.Visualize;
 using WPFMindControls.Node;
 using WPFMindControls.Line;
 using WPFMindControls.FlowChart;
-using WPFMindControls.CustomApi;
 using Business.Enum;
-using WPFMindControls.Behaviors;
-using WPFMindControls.Actions;
-using WPFMindControls.LocalRres;
-using WPFMindControls.SerializeModel;
 
 namespace WPFMindControls.Map
 {
@@ -290,7 +284,7 @@ namespace WPFMindControls.Map
             // hovered, and the search stops there.
             foreach (MindLine iter in CurrentSelectedLines)
             {
-                if (iter.isInDragRect(pt,"isOverLineCap") != HitRectType.NoInDragRect)
+                if (iter.isInDragRect(pt,"isOverLineCap") != LineSelectType.None)
                 {
                     iter.Hover(pt);
                     return true;

@@ -19,7 +19,6 @@ using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
 using Microsoft.Win32;
 using WPFMindControls.Node;
-using WPFMindControls.Util;
 
 namespace WPFMindControls.Map
 {

@@ -2,7 +2,6 @@ using System.Windows.Controls;
 using Newtonsoft.Json;
 using Business.Enum;
 using Business.BusinessModel;
-using Business.Base.Extension;
 using WPFMindControls.Node;
 using MindMath;
 using GraphicsLayoutHelper;

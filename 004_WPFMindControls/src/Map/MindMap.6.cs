@@ -1,15 +1,10 @@
-using CSkin;
 using Business.BusinessModel.Model;
 using DAL;
 using Business.Enum;
 using Business.BusinessModel.Repository;
 using Business.BusinessModel;
 using System.Collections.Generic;
-using PList.Download;
 using PList;
-using IManager;
-using FormulaCommons.MFormulaAdjusment;
-using NetworkSupport;
 using System.Linq;
 using System.Windows;
 using System;
@@ -21,11 +16,8 @@ using WPFMindControls.Layout;
 using WPFMindControls.Data;
 using FormulaTextEditor.Data;
 using WPFMindControls.FlowChart;
-using WPFMindControls.Controls;
 using Infrastucture;
-using WPFControls.Product;
 using MindMath;
-using mindMaster_Interface;
 using Common;
 
 namespace WPFMindControls.Map
@@ -281,7 +273,7 @@ namespace WPFMindControls.Map
             this.Skin = skin;
             // For a flow chart the background is reset even when custom settings are kept; for
             // other maps only UseSkin resets it.
-            if (skinChange == SkinChangeMode.UseSkin || (skinChange == SkinChangeMode.KeepCus && IsFlowChart()))
+            if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle || (skinChange == SkinChangeMode.SaveToAllWithAllStyle && IsFlowChart()))
             {
                 var skinBack = "";
                 var backColor = this.MapModel.BackColor;
@@ -342,7 +334,7 @@ namespace WPFMindControls.Map
                         this.MapModel.LineType = MMLineType.LT_Indirect;
                         // With UseSkin the root line type is reset to LT_Default, so the map-level
                         // LineType set just above takes effect.
-                        if (skinChange == SkinChangeMode.UseSkin) (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
+                        if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle) (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new VerticalLayoutHelper();
                         newPageLayoutType = PageLayoutType.Vertical;
                         break;
@@ -351,7 +343,7 @@ namespace WPFMindControls.Map
                             this.MapModel.LineType != MMLineType.LT_Direct) reposition = true;
                         this.MapModel.LayoutType = PageLayoutType.Vertical;
                         this.MapModel.LineType = MMLineType.LT_Direct;
-                        if (skinChange == SkinChangeMode.UseSkin)
+                        if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle)
                             (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new VerticalLayoutHelper();
                         newPageLayoutType = PageLayoutType.Vertical;
@@ -360,7 +352,7 @@ namespace WPFMindControls.Map
                         if (this.MapModel.LayoutType != PageLayoutType.Classical) reposition = true;
                         this.MapModel.LayoutType = PageLayoutType.Classical;
                         this.MapModel.LineType = MMLineType.LT_Curve;
-                        if (skinChange == SkinChangeMode.UseSkin)
+                        if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle)
                             (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new ClassicalLayoutHelper();
                         newPageLayoutType = PageLayoutType.Classical;
@@ -369,7 +361,7 @@ namespace WPFMindControls.Map
                         if (this.MapModel.LayoutType != PageLayoutType.Horizontal) reposition = true;
                         this.MapModel.LayoutType = PageLayoutType.Horizontal;
                         this.MapModel.LineType = MMLineType.LT_Curve;
-                        if (skinChange == SkinChangeMode.UseSkin)
+                        if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle)
                             (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new HorizentalLayoutHelper();
                         newPageLayoutType = PageLayoutType.Horizontal;
@@ -392,7 +384,7 @@ namespace WPFMindControls.Map
                     // when the background did not change.
                     if (null != listColor && listColor.Count > 1) this.SetMapBackUndo(listColor[0], listColor[1], true);
                     this.RootNode.SetSkinInfo(skin, oldPageLayoutType, newPageLayoutType, skinChange);
-                    if (skinChange == SkinChangeMode.UseSkin)
+                    if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle)
                     {
                         (this.RootNode as MindNormalNode).SetLineColor(null, null, true);
                     }

@@ -24,7 +24,6 @@ using System.Windows.Xps.Packaging;
 using WPFMindControls.FlowChart;
 using WPFMindControls.Line;
 using WPFMindControls.Node;
-using WPFMindControls.Undo;
 using WPFMindControls.Visualize;
 
 
@@ -405,7 +404,7 @@ namespace WPFMindControls.Map
             }
 
             // Control buttons do not create nodes on release.
-            if (chartButton.ButtonType == FlowChartButtonType.CtrlBtn)
+            if (chartButton.ButtonType == ChartButtonType.CtrlBtn)
             {
                 return;
             }

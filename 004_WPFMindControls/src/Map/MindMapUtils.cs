@@ -2,7 +2,6 @@ using Business.BusinessModel;
 using Business.BusinessModel.Extension;
 using Infrastucture;
 using Business.Export;
-using MindNetCommon.Helper;
 using MindNetCommon;
 using Microsoft.Practices.Prism.Events;
 using Newtonsoft.Json;
@@ -10,8 +9,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Infrastucture.EventNames;
-using MindNetCommon.Utils;
-using Business.BusinessModel.Managers;
 using System.Windows;
 
 namespace WPFMindControls.Map

@@ -10,7 +10,6 @@ using Infrastucture.EventNames;
 using LayoutHelper;
 using Microsoft.Practices.Prism.Events;
 using MindNetCommon;
-using MindNetCommon.PhotoHelper;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -27,8 +26,6 @@ using WPFMindControls.FlowChart;
 using WPFMindControls.Layout;
 using WPFMindControls.Line;
 using WPFMindControls.Map;
-using WPFMindControls.Option;
-using WPFMindControls.Resource;
 using WPFMindControls.Visualize;
 using FileModifyCheck = Business.FileModifyCheck;
 
@@ -1676,7 +1673,7 @@ namespace WPFMindControls.Node
             if (this.ParentNode != null && this.AttachLine == null)
             {
                 this.AttachLine = new List<MindLine>();
-                MindLine attachLine = new MindLine(this);
+                MindLine attachLine = new MindLine(this, MindLine.NormalID);
                 this.AttachLine.Add(attachLine);
                 this.Map.AddLine(attachLine, true);
             }
@@ -1689,7 +1686,7 @@ namespace WPFMindControls.Node
             if (this.ParentNode != null && this.AttachLine == null)
             {
                 this.AttachLine = new List<MindLine>();
-                MindLine attachLine = new MindLine(this);
+                MindLine attachLine = new MindLine(this, MindLine.NormalID);
                 this.AttachLine.Add(attachLine);
             }
         }

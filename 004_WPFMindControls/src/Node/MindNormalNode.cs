@@ -15,7 +15,6 @@ using Infrastucture.EventNames;
 using MindMath.Controls;
 using MindMath.Data;
 using MindNetCommon;
-using MindNetCommon.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -28,7 +27,6 @@ using System.Windows.Media;
 using WPFMindControls.Drawer;
 using NodeModel = Business.BusinessModel.NodeModel;
 using WPFMindControls.Map;
-using Business.Request;
 using WPFMindControls.Other.Customize;
 using WPFMindControls.Visualize;
 using Business.Model;
@@ -923,7 +921,7 @@ namespace WPFMindControls.Node
             this.Skin = skinInfo;
             DataInstanceManager.DataTransactionChangeAction(() =>
             {
-                if (skinChange == WPFMindControls.Map.SkinChangeMode.UseSkin)
+                if (skinChange == WPFMindControls.Map.SkinChangeMode.SaveToAllWithSkinStyle)
                 {
                     if (HasCustomSkinInfo(skinInfo))
                     {

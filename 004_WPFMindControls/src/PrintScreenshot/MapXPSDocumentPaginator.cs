@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using WPFMindControls.Map;
-using WPFMindControls.CosmosFlow;
-using WPFMindControls.BeamFlow;
 using Common;
 
 namespace WPFMindControls.PrintScreenshot

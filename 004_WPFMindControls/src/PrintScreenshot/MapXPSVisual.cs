@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
 using WPFMindControls.Map;
-using WPFMindControls.CosmosFlow;
-using WPFMindControls.BeamFlow;
 using Common;
 
 namespace WPFMindControls.PrintScreenshot

@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Business.char7;
-using WPFMindControls.Consts;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 
 namespace WPFMindControls.Visualize
