@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media;
 using WPFMindControls.Layout;
 using WPFMindControls.Node;
-using WPFMindControls.Tools;
 
 namespace WPFMindControls
 {

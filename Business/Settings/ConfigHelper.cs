@@ -137,6 +137,15 @@ namespace Business
 
         public static void UpdatePageScrollPos(string mapId, int x, int y) => WriteEntry(AccountFile, "PageScrollPos", mapId, new JArray(x, y));
 
+        /// <summary>
+        /// 导图上次的滚动位置，没有保存时为 null
+        /// </summary>
+        public static System.Windows.Point? GetPageScrollPos(string mapId)
+        {
+            JArray pos = Read(AccountFile, "PageScrollPos", new JObject())[mapId] as JArray;
+            return pos == null || pos.Count < 2 ? (System.Windows.Point?)null : new System.Windows.Point((int)pos[0], (int)pos[1]);
+        }
+
         public static bool GetAssociateState(MapModel map) => Read(AccountFile, "MapAssociateState", new JObject()).Value<bool?>(map.Identifier) ?? true;
 
         /// <summary>

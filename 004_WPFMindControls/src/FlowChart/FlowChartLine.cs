@@ -24,7 +24,7 @@ namespace WPFMindControls.FlowChart
         private List<Point> drawPoints;
         private PointInNodeType realEndPos = PointInNodeType.eNone;
 
-        public FlowChartLine(FlowChartNode node, FlowChartLineModel lineData) : base(node, lineData.getID())
+        public FlowChartLine(Node.MindBaseNode node, FlowChartLineModel lineData) : base(node, lineData.getID())
         {
             LineText = new FlowChartLineTextBox(this, null, true);
             if (!string.IsNullOrEmpty(LineText.Text))

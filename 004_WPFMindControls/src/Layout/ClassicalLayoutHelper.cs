@@ -1,5 +1,6 @@
 using Business.BusinessModel.Model;
 using Business.Enum;
+using Infrastucture;
 using Infrastucture.EventNames;
 using Microsoft.Practices.Prism.Events;
 using System;

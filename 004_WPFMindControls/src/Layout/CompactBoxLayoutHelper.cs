@@ -1,3 +1,4 @@
+using Business.BusinessModel.Model;
 using Business.Enum;
 using System;
 using System.Collections.Generic;

@@ -13,7 +13,6 @@ using WPFMindControls.Map;
 using static Infrastucture.RuntimeExtension.LocalParaHelper;
 using Infrastucture;
 using Infrastucture.EventNames;
-using FormulaCommons.Model;
 
 namespace WPFMindControls.Layout
 {

@@ -2,6 +2,7 @@ using System.Windows.Controls;
 using Newtonsoft.Json;
 using Business.Enum;
 using Business.BusinessModel;
+using Repository = Business.BusinessModel.Repository;
 using WPFMindControls.Node;
 using MindMath;
 using GraphicsLayoutHelper;
@@ -152,7 +153,7 @@ namespace WPFMindControls.Map {
             if (actionNode != null) {
                 RunUndoTransection(() => {
                     actionNode.ClearRelativePostionRecursive();
-                });
+                }, true, true);
             }
         }
 
@@ -163,7 +164,7 @@ namespace WPFMindControls.Map {
         public void ClearRelativePostionWithRevert() {
             RunUndoTransection(() => {
                 PosRevert();
-            });
+            }, true, true);
         }
 
         private void PosRevert() {
@@ -198,9 +199,9 @@ namespace WPFMindControls.Map {
                 }
                 RunUndoTransection(() => {
                     foreach (var node in selectdNodes) {
-                        node.UpdateRelativePositionWithUndo();
+                        node.UpdateRelativePositionWithUndo(null);
                     }
-                });
+                }, true, true);
             }
         }
 

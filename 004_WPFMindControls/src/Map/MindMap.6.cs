@@ -46,7 +46,7 @@ namespace WPFMindControls.Map
                     this.RootNode.SetLineThickness(null, oldType, true);
                     this.MapChanged(this.MapModel);
                 });
-            }, true);
+            }, true, true);
             var listNodes = new List<MindBaseNode>();
             // Collects descendants whose own LineThickness overrides the root; they are reset to
             // LT1 so they inherit the new root value (GetLineThickness treats LT1 as "use the
@@ -62,7 +62,7 @@ namespace WPFMindControls.Map
                     {
                         node.SetLineThicknessUndo(null, defType, true);
                     });
-                }, true);
+                }, true, true);
             }
         }
         public void LineCapChanged(LineCapType[] lineCapTypes)
@@ -82,7 +82,7 @@ namespace WPFMindControls.Map
                     this.RootNode.SetLineCaps(null, oldType, true);
                     this.MapChanged(this.MapModel);
                 });
-            }, true);
+            }, true, true);
 
             var listNodes = new List<MindBaseNode>();
             // Descendants with their own caps are reset so the new root caps apply to them.
@@ -98,7 +98,7 @@ namespace WPFMindControls.Map
                     {
                         node.SetLineCapsWithUndo(null, defType, true);
                     });
-                }, true);
+                }, true, true);
             }
         }
 
@@ -215,7 +215,7 @@ namespace WPFMindControls.Map
             this.RunUndoTransection(() =>
             {
                 this.SetMapBackUndo(newBackColor, oldType);
-            }, true);
+            }, true, true);
         }
         private void SetMapBackUndo(string newBackColor, string oldType, bool bRender = false)
         {
@@ -389,7 +389,7 @@ namespace WPFMindControls.Map
                         (this.RootNode as MindNormalNode).SetLineColor(null, null, true);
                     }
                     this.ChangeMapModifyTime(ModifyPriority.Comman);
-                }, true);
+                }, true, true);
                 var newScrollPoint = new Point(0, 0);
 
                 // When the layout is unchanged, the current scroll offset is kept so the view does

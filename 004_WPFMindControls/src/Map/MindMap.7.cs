@@ -87,7 +87,7 @@ namespace WPFMindControls.Map
                         // that redo adds back.
                         MapModel.UndoMG.RunAndRegisterUndoAction(() =>
                         {
-                            AddNodeControl(ref targetNode);
+                            AddNodeControl(ref targetNode, null);
                         }, () =>
                         {
                             DeleteNode(ref targetNode);
@@ -491,7 +491,7 @@ namespace WPFMindControls.Map
                             {
                                 MapModel.UndoMG.RunAndRegisterUndoAction(() =>
                                 {
-                                    AddNodeControl(ref targetNode1);
+                                    AddNodeControl(ref targetNode1, null);
                                 }, () =>
                                 {
                                     DeleteNode(ref targetNode1);

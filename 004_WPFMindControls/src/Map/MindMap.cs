@@ -93,7 +93,7 @@ namespace WPFMindControls.Map
                         nodeindex++;
                     }
                 });
-            }, true);
+            }, true, true);
         }
 
         /// <summary>
@@ -196,7 +196,7 @@ namespace WPFMindControls.Map
                     // Rethrows unchanged so the undo transaction sees the failure.
                     throw;
                 }
-            }, true);
+            }, true, true);
         }
 
 
@@ -412,7 +412,7 @@ namespace WPFMindControls.Map
             _CreatOrient = chartButton.Orient;
             MindBaseNode node = FlowChartManager?.CurrentNode;
             if (node != null)
-                NewTextNode(node, textType: borderType);
+                NewTextNode(node, borderType: borderType);
 
             FlowChartManager?.ConfigChartButtons();
         }
@@ -717,7 +717,7 @@ namespace WPFMindControls.Map
                     {
                         // The formula button works on the node being edited, not on the button's
                         // own tag node.
-                        CurrentEditNode.InsertLatex("");
+                        CurrentEditNode.InsertLatex("", 0);
                     }
                 }
             }
@@ -804,10 +804,10 @@ namespace WPFMindControls.Map
                 }
                 else if (visual is FlowChartLineDrag lineDrag)
                 {
-                    FlowChartLine line = lineDrag.Line as FlowChartLine;
-                    if (line != null)
+                    FlowChartLine dragLine = lineDrag.Line as FlowChartLine;
+                    if (dragLine != null)
                     {
-                        FlowChartLineTextBox lineText = line.LineText;
+                        FlowChartLineTextBox lineText = dragLine.LineText;
                         if (string.IsNullOrEmpty(lineText.Text))
                         {
                             EnterTextEditor(lineText);

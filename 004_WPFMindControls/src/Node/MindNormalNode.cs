@@ -26,6 +26,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using WPFMindControls.Drawer;
 using NodeModel = Business.BusinessModel.NodeModel;
+using Range = FormulaCommons.Range;
 using WPFMindControls.Map;
 using WPFMindControls.Other.Customize;
 using WPFMindControls.Visualize;

@@ -5,7 +5,6 @@ using System.Windows.Media;
 using WPFMindControls.FlowChart;
 using WPFMindControls.Map;
 using WPFMindControls.Other.FlowChartPopup;
-using WPFMindControls.Tools;
 using static HandyControl.Tools.NativeMethods;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
