@@ -5,6 +5,7 @@ using Business.BusinessModel.Repository;
 using Business.Enum;
 using Business.FileModifyCheck;
 using DAL;
+using FormulaTextEditor.Controls;
 using Infrastucture;
 using Infrastucture.EventNames;
 using MindMath;

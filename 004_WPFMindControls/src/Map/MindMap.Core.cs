@@ -161,7 +161,7 @@ namespace WPFMindControls.Map
         private System.Threading.Timer hideTimer;
         private System.Threading.Timer showTimer;
         private LinkInfo m_tempLinkInfo;
-        private CameraWizard cameraWizard;
+        private GraphicsLayoutHelper.CameraWizard cameraWizard;
 
         private bool isRendered;
         /// <summary>
@@ -643,7 +643,7 @@ namespace WPFMindControls.Map
         /// </summary>
         public void loadNodeImage()
         {
-            if (RootNode == null)
+            if (RootNode == null || !isRendered)
                 return;
             Rect viewRect = GetViewRect();
             viewRect.Inflate(viewRect.Width / 2, viewRect.Height / 2);
@@ -1084,7 +1084,13 @@ namespace WPFMindControls.Map
                 }
                 else if (DraggingLineText != null)
                 {
-                    LineTextDragEnd(pt);
+                    // 只是点击（没有拖动）不保存位置；再次点击已选中的文字框进入编辑
+                    if ((pt - m_dragStartPoint).Length > DragThreshold)
+                        LineTextDragEnd(pt);
+                    else
+                        DraggingLineText = null;
+                    if (m_isEditingLineText && CurrentSelectedLineText != null)
+                        EnterTextEditor(CurrentSelectedLineText);
                 }
                 else if (isDragging)
                 {
