@@ -26,6 +26,8 @@ namespace WPFMindControls.FlowChart
 
         public FlowChartLine(Node.MindBaseNode node, FlowChartLineModel lineData) : base(node, lineData.getID())
         {
+            // 流程图连线都是直线，按线型在绘制表中取流程图的走线方法
+            LineType = MMLineType.LT_Direct;
             LineText = new FlowChartLineTextBox(this, null, true);
             if (!string.IsNullOrEmpty(LineText.Text))
             {
@@ -107,6 +109,13 @@ namespace WPFMindControls.FlowChart
         {
             drawPoints = lineData.ptList;
             realEndPos = lineData.endPos;
+            // 两端由走线算出（不含箭头），端点的拖动区域按它们确定
+            if (drawPoints != null && drawPoints.Count > 1)
+            {
+                StartPoint = lineData.startPointNoCap;
+                EndPoint = lineData.endPointNoCap;
+                EndPointNoCap = lineData.endPointNoCap;
+            }
             base.Draw(paras, lineData, renderData);
             if (LineText != null && paras.drawer != null && Map != null && !Map.LayoutHelper.IsPrintMode)
             {

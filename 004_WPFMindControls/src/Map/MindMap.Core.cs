@@ -126,16 +126,12 @@ namespace WPFMindControls.Map
 
         private double _scale = 1;
         /// <summary>
-        /// 缩放比例
+        /// 宿主对画布的缩放比例（缩放由宿主完成），滚动位置换算用
         /// </summary>
         public double Scale
         {
             get { return _scale; }
-            set
-            {
-                _scale = value > 0 ? value : 1;
-                LayoutTransform = new ScaleTransform(_scale, _scale);
-            }
+            set { _scale = value > 0 ? value : 1; }
         }
         /// <summary>
         /// 屏幕 DPI 缩放
@@ -346,10 +342,11 @@ namespace WPFMindControls.Map
                 return;
             node.Map = this;
             AddVisual(node, checkExist);
-            AddVisual(node.FoldedBtn, true);
-            AddVisual(node.SubmapBtn, true);
-            AddVisual(node.GotoMainMapBtn, true);
-            AddVisual(node.FormulaBtn, true);
+            // 按钮放在节点之上
+            AddVisual(node.FoldedBtn, false);
+            AddVisual(node.SubmapBtn, false);
+            AddVisual(node.GotoMainMapBtn, false);
+            AddVisual(node.FormulaBtn, false);
             node.configConnectLine();
             if (node.AttachLine != null)
             {
@@ -436,7 +433,6 @@ namespace WPFMindControls.Map
             MindBaseNode node = BuildNode(nodeModel, loadChildren);
             if (node != null)
             {
-                SetMapRecursive(node);
                 if (show)
                 {
                     AddNode(node);
@@ -462,6 +458,7 @@ namespace WPFMindControls.Map
             {
                 node = MindBaseNode.createNodeFromModel(MapModel, nodeModel, Skin, true);
             }
+            node.Map = this;
             if (m_isFreeLayout && nodeModel.RelativeLocation.HasValue)
             {
                 node.RelativePostion = nodeModel.RelativeLocation;
@@ -480,15 +477,6 @@ namespace WPFMindControls.Map
                 node.SetDefaultLastDragNode();
             }
             return node;
-        }
-
-        private void SetMapRecursive(MindBaseNode node)
-        {
-            node.Map = this;
-            foreach (MindBaseNode child in node.ChildNodes)
-            {
-                SetMapRecursive(child);
-            }
         }
 
         /// <summary>
@@ -614,7 +602,8 @@ namespace WPFMindControls.Map
             if (MapModel.isFreelayout == enable && m_isFreeLayout == enable)
                 return;
             EndEditNode(false);
-            bool firstChange = enable && !MapModel.isFreelayout;
+            // 第一次进入自由布局时把当前位置记为自由位置；以后沿用保存的位置
+            bool firstChange = enable && !RootNode.NodeModel.RelativeLocation.HasValue;
             MapModel.isFreelayout = enable;
             m_isFreeLayout = enable;
             FreeLayoutHelper.FreeLayoutEnable = enable;
@@ -948,7 +937,8 @@ namespace WPFMindControls.Map
             // 点在正在编辑的节点上时，鼠标交给编辑器处理
             if (m_isEditNodeHit)
                 return;
-            if (CurrentEditNode != null)
+            // 点在别的元素上（按钮除外，例如编辑中节点的公式按钮）结束编辑
+            if (CurrentEditNode != null && isLeftMouseCap)
             {
                 EndEditNode(false);
             }
