@@ -27,7 +27,7 @@ using Brushes = System.Windows.Media.Brushes;
 
 namespace WPFMindControls.PrintScreenshot
 {
-    public class MapPrintDocument
+    public partial class MapPrintDocument
     {
         public delegate void ChangeStateDelegate(bool visible);
 
