@@ -15,7 +15,6 @@ using Infrastucture.EventNames;
 using MindMath.Controls;
 using MindMath.Data;
 using MindNetCommon;
-using MindNetCommon.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -27,8 +26,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using WPFMindControls.Drawer;
 using NodeModel = Business.BusinessModel.NodeModel;
+using Range = FormulaCommons.Range;
 using WPFMindControls.Map;
-using Business.Request;
 using WPFMindControls.Other.Customize;
 using WPFMindControls.Visualize;
 using Business.Model;
@@ -923,7 +922,7 @@ namespace WPFMindControls.Node
             this.Skin = skinInfo;
             DataInstanceManager.DataTransactionChangeAction(() =>
             {
-                if (skinChange == WPFMindControls.Map.SkinChangeMode.UseSkin)
+                if (skinChange == WPFMindControls.Map.SkinChangeMode.SaveToAllWithSkinStyle)
                 {
                     if (HasCustomSkinInfo(skinInfo))
                     {
