@@ -5,6 +5,7 @@ using Business.BusinessModel.Repository;
 using Business.Enum;
 using Business.FileModifyCheck;
 using DAL;
+using FormulaTextEditor.Controls;
 using Infrastucture;
 using Infrastucture.EventNames;
 using MindMath;
@@ -87,7 +88,7 @@ namespace WPFMindControls.Map
                         // that redo adds back.
                         MapModel.UndoMG.RunAndRegisterUndoAction(() =>
                         {
-                            AddNodeControl(ref targetNode);
+                            AddNodeControl(ref targetNode, null);
                         }, () =>
                         {
                             DeleteNode(ref targetNode);
@@ -491,7 +492,7 @@ namespace WPFMindControls.Map
                             {
                                 MapModel.UndoMG.RunAndRegisterUndoAction(() =>
                                 {
-                                    AddNodeControl(ref targetNode1);
+                                    AddNodeControl(ref targetNode1, null);
                                 }, () =>
                                 {
                                     DeleteNode(ref targetNode1);

@@ -24,7 +24,6 @@ using System.Windows.Xps.Packaging;
 using WPFMindControls.FlowChart;
 using WPFMindControls.Line;
 using WPFMindControls.Node;
-using WPFMindControls.Undo;
 using WPFMindControls.Visualize;
 
 
@@ -94,7 +93,7 @@ namespace WPFMindControls.Map
                         nodeindex++;
                     }
                 });
-            }, true);
+            }, true, true);
         }
 
         /// <summary>
@@ -197,7 +196,7 @@ namespace WPFMindControls.Map
                     // Rethrows unchanged so the undo transaction sees the failure.
                     throw;
                 }
-            }, true);
+            }, true, true);
         }
 
 
@@ -405,7 +404,7 @@ namespace WPFMindControls.Map
             }
 
             // Control buttons do not create nodes on release.
-            if (chartButton.ButtonType == FlowChartButtonType.CtrlBtn)
+            if (chartButton.ButtonType == ChartButtonType.CtrlBtn)
             {
                 return;
             }
@@ -413,7 +412,7 @@ namespace WPFMindControls.Map
             _CreatOrient = chartButton.Orient;
             MindBaseNode node = FlowChartManager?.CurrentNode;
             if (node != null)
-                NewTextNode(node, textType: borderType);
+                NewTextNode(node, borderType: borderType);
 
             FlowChartManager?.ConfigChartButtons();
         }
@@ -718,7 +717,7 @@ namespace WPFMindControls.Map
                     {
                         // The formula button works on the node being edited, not on the button's
                         // own tag node.
-                        CurrentEditNode.InsertLatex("");
+                        CurrentEditNode.InsertLatex("", 0);
                     }
                 }
             }
@@ -805,10 +804,10 @@ namespace WPFMindControls.Map
                 }
                 else if (visual is FlowChartLineDrag lineDrag)
                 {
-                    FlowChartLine line = lineDrag.Line as FlowChartLine;
-                    if (line != null)
+                    FlowChartLine dragLine = lineDrag.Line as FlowChartLine;
+                    if (dragLine != null)
                     {
-                        FlowChartLineTextBox lineText = line.LineText;
+                        FlowChartLineTextBox lineText = dragLine.LineText;
                         if (string.IsNullOrEmpty(lineText.Text))
                         {
                             EnterTextEditor(lineText);
