@@ -20,7 +20,12 @@ namespace FormulaCommons
         TextBackground,
         TextAligment,
         TextSub,
-        TextSuper
+        TextSuper,
+        /// <summary>
+        /// 节点（单元格）边框色、填充色
+        /// </summary>
+        NODE_BORDER_COLOR,
+        NODE_BACKGROUND_COLOR
     }
 
     /// <summary>
@@ -78,6 +83,33 @@ namespace FormulaCommons
         /// System.Windows.TextAlignment 的整数值
         /// </summary>
         public int Alignment { get => alignment; set => Set(ref alignment, value, nameof(Alignment)); }
+
+        private double rowHeight;
+        private double columnWidth;
+
+        /// <summary>
+        /// 表格当前单元格的行高、列宽（单元格设置页编辑）
+        /// </summary>
+        public double RowHeight { get => rowHeight; set => Set(ref rowHeight, value, nameof(RowHeight)); }
+
+        public double ColumnWidth { get => columnWidth; set => Set(ref columnWidth, value, nameof(ColumnWidth)); }
+
+        /// <summary>
+        /// 请求当前表格的列宽、行高适应内容
+        /// </summary>
+        public event System.Action FitColumnWidth;
+
+        public event System.Action FitRowHeight;
+
+        public void OnFitColumnWidth()
+        {
+            FitColumnWidth?.Invoke();
+        }
+
+        public void OnFitRowHeight()
+        {
+            FitRowHeight?.Invoke();
+        }
 
         private void Set<T>(ref T field, T value, string name)
         {

@@ -729,6 +729,11 @@ namespace FormulaTextEditor.Visuals
             }
         }
 
+        /// <summary>
+        /// 当前选中的范围（没有选中时长度为 0，起点为光标位置）
+        /// </summary>
+        public Range SelectedRange => new Range(_SelectedRange.Start, _SelectedRange.Length);
+
         public void SelectByRange(Range range)
         {
             range = range ?? new Range();

@@ -970,7 +970,7 @@ namespace MindNetForWPF.View
                                 CloseLoadingWindow();
                                 Dispatcher.Invoke(new Action(() =>
                                 {
-                                    fileListView.LoadFileNode(null, mMMap);
+                                    fileListView.LoadFileNode(null, mMMap, false, -1);
                                     recycleListView.UpdateRecycleList();
                                 }));
                                 return;
@@ -1356,7 +1356,7 @@ namespace MindNetForWPF.View
             }
 
             MapLayoutType layoutType = SkinManager.GetInstance().GetMapLayoutType(mapModel);
-            this.RightContentView.SkinPickPage.SetCurrentSkinLayout(map, layoutType, tempSkin.ListIndex);
+            this.RightContentView.SkinPickPage.SetCurrentSkinLayout(map, layoutType, tempSkin.ListIndex, false);
         }
 
         private void MindMap_SkinChanged()
@@ -1502,47 +1502,47 @@ namespace MindNetForWPF.View
             {
                 switch (changeType)
                 {
-                    case AttributeChangeType.FONT_NAME:
+                    case AttributeChangeType.TextFontName:
                         {
                             this.FontStylePage_FontNameChanged(attribute, changeType);
                             break;
                         }
-                    case AttributeChangeType.FONT_SIZE:
+                    case AttributeChangeType.TextFontSize:
                         {
                             this.FontStylePage_FontSizeChanged(attribute, changeType);
                             break;
                         }
-                    case AttributeChangeType.FONT_BOLD:
+                    case AttributeChangeType.TextBold:
                         {
                             this.FontStylePage_BoldChanged(attribute, changeType);
                             break;
                         }
-                    case AttributeChangeType.FONT_ITALIC:
+                    case AttributeChangeType.TextItalic:
                         {
                             this.FontStylePage_ItalicChanged(attribute, changeType);
                             break;
                         }
-                    case AttributeChangeType.FONT_SupMarking:
+                    case AttributeChangeType.TextUnderline:
                         {
                             this.NodeSetting_MarklineChanged(attribute, changeType);
                             break;
                         }
-                    case AttributeChangeType.FONT_SupMarkingY:
+                    case AttributeChangeType.TextStrikeThrough:
                         {
                             this.NodeSetting_MarklineChanged(attribute, changeType);
                             break;
                         }
-                    case AttributeChangeType.FONT_ALIGNMENT:
+                    case AttributeChangeType.TextAligment:
                         {
                             this.FontStylePage_AligmentChanged(attribute, changeType);
                             break;
                         }
-                    case AttributeChangeType.FONT_FOREGROUND_COLOR:
+                    case AttributeChangeType.TextForeground:
                         {
                             this.NodeSetting_ForegroundChanged(attribute, changeType);
                             break;
                         }
-                    case AttributeChangeType.FONT_BACKGROUND_COLOR:
+                    case AttributeChangeType.TextBackground:
                         {
                             this.NodeSetting_BackgroundChanged(attribute, changeType);
                             break;
@@ -1619,7 +1619,7 @@ namespace MindNetForWPF.View
             }
             NodesAttributeSettingAction(attribute, changeType, (normalNode) =>
             {
-                normalNode.SetFontSizeWithUndo(size);
+                normalNode.SetFontSizeWithUndo(size, false);
             });
         }
 
@@ -1638,7 +1638,7 @@ namespace MindNetForWPF.View
                     fontStyle = 0;
                 }
                 Typeface typeface = FormulaTextEditor.Data.FontUtil.CreateTypeface(fontName, fontStyle);
-                normalNode.SetFontWithUndo(typeface, fontStyle);
+                normalNode.SetFontWithUndo(typeface, fontStyle, false);
             });
         }
 
@@ -1670,7 +1670,7 @@ namespace MindNetForWPF.View
 
                 var fontName = normalNode.NodeModel.FontName;
                 Typeface typeface = FormulaTextEditor.Data.FontUtil.CreateTypeface(fontName, fontStyle);
-                normalNode.SetFontWithUndo(typeface, fontStyle);
+                normalNode.SetFontWithUndo(typeface, fontStyle, false);
             });
         }
 
@@ -1702,7 +1702,7 @@ namespace MindNetForWPF.View
 
                 var fontName = normalNode.NodeModel.FontName;
                 Typeface typeface = FormulaTextEditor.Data.FontUtil.CreateTypeface(fontName, fontStyle);
-                normalNode.SetFontWithUndo(typeface, fontStyle);
+                normalNode.SetFontWithUndo(typeface, fontStyle, false);
             });
         }
 

@@ -1178,42 +1178,42 @@ namespace MindNetForWPF.View.CenterPanel
 
         private void alignBottomBT_Click(object sender, RoutedEventArgs e)
         {
-            mindMap.NodesPosAlignment(NodesPosAlign.BottomAlign);
+            mindMap.NodesPosAlignment(NodesPosAlign.H_Bottom);
         }
 
         private void alignLeftBT_Click(object sender, RoutedEventArgs e)
         {
-            mindMap.NodesPosAlignment(NodesPosAlign.LeftAlign);
+            mindMap.NodesPosAlignment(NodesPosAlign.V_Left);
         }
 
         private void alignHCBT_Click(object sender, RoutedEventArgs e)
         {
-            mindMap.NodesPosAlignment(NodesPosAlign.HCAlign);
+            mindMap.NodesPosAlignment(NodesPosAlign.V_Middle);
         }
 
         private void alignRightBT_Click(object sender, RoutedEventArgs e)
         {
-            mindMap.NodesPosAlignment(NodesPosAlign.RightAlign);
+            mindMap.NodesPosAlignment(NodesPosAlign.V_Right);
         }
 
         private void alignTopBT_Click(object sender, RoutedEventArgs e)
         {
-            mindMap.NodesPosAlignment(NodesPosAlign.TopAlign);
+            mindMap.NodesPosAlignment(NodesPosAlign.H_Top);
         }
 
         private void alignVCBT_Click(object sender, RoutedEventArgs e)
         {
-            mindMap.NodesPosAlignment(NodesPosAlign.VCAlign);
+            mindMap.NodesPosAlignment(NodesPosAlign.H_Middle);
         }
 
         private void equalSpaceV_Click(object sender, RoutedEventArgs e)
         {
-            mindMap.NodesSpaceSame(NodesSpace.Vertical);
+            mindMap.NodesSpaceSame(NodesSpace.V_Same);
         }
 
         private void equalSpaceH_Click(object sender, RoutedEventArgs e)
         {
-            mindMap.NodesSpaceSame(NodesSpace.Level);
+            mindMap.NodesSpaceSame(NodesSpace.H_Same);
         }
 
         private void FreeLayoutCB_MouseDown(object sender, MouseButtonEventArgs e)
