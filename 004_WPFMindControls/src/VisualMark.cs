@@ -4,14 +4,14 @@ using System.Windows;
 using System.Windows.Media;
 using WPFMindControls.Layout;
 using WPFMindControls.Node;
-using WPFMindControls.Tools;
 
 namespace WPFMindControls
 {
     public enum MarkType
     {
         Expression,
-        NewLine
+        NewLine,
+        Arrow
     }
     /// <summary>
     /// Drawing visual for dashed guides, dashed node outlines and dimension arrows. Each render

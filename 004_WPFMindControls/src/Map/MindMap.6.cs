@@ -1,15 +1,10 @@
-using CSkin;
 using Business.BusinessModel.Model;
 using DAL;
 using Business.Enum;
 using Business.BusinessModel.Repository;
 using Business.BusinessModel;
 using System.Collections.Generic;
-using PList.Download;
 using PList;
-using IManager;
-using FormulaCommons.MFormulaAdjusment;
-using NetworkSupport;
 using System.Linq;
 using System.Windows;
 using System;
@@ -21,10 +16,8 @@ using WPFMindControls.Layout;
 using WPFMindControls.Data;
 using FormulaTextEditor.Data;
 using WPFMindControls.FlowChart;
-using WPFMindControls.Controls;
 using Infrastucture;
 using MindMath;
-using mindMaster_Interface;
 using Common;
 
 namespace WPFMindControls.Map
@@ -53,7 +46,7 @@ namespace WPFMindControls.Map
                     this.RootNode.SetLineThickness(null, oldType, true);
                     this.MapChanged(this.MapModel);
                 });
-            }, true);
+            }, true, true);
             var listNodes = new List<MindBaseNode>();
             // Collects descendants whose own LineThickness overrides the root; they are reset to
             // LT1 so they inherit the new root value (GetLineThickness treats LT1 as "use the
@@ -69,7 +62,7 @@ namespace WPFMindControls.Map
                     {
                         node.SetLineThicknessUndo(null, defType, true);
                     });
-                }, true);
+                }, true, true);
             }
         }
         public void LineCapChanged(LineCapType[] lineCapTypes)
@@ -89,7 +82,7 @@ namespace WPFMindControls.Map
                     this.RootNode.SetLineCaps(null, oldType, true);
                     this.MapChanged(this.MapModel);
                 });
-            }, true);
+            }, true, true);
 
             var listNodes = new List<MindBaseNode>();
             // Descendants with their own caps are reset so the new root caps apply to them.
@@ -105,7 +98,7 @@ namespace WPFMindControls.Map
                     {
                         node.SetLineCapsWithUndo(null, defType, true);
                     });
-                }, true);
+                }, true, true);
             }
         }
 
@@ -222,7 +215,7 @@ namespace WPFMindControls.Map
             this.RunUndoTransection(() =>
             {
                 this.SetMapBackUndo(newBackColor, oldType);
-            }, true);
+            }, true, true);
         }
         private void SetMapBackUndo(string newBackColor, string oldType, bool bRender = false)
         {
@@ -280,7 +273,7 @@ namespace WPFMindControls.Map
             this.Skin = skin;
             // For a flow chart the background is reset even when custom settings are kept; for
             // other maps only UseSkin resets it.
-            if (skinChange == SkinChangeMode.UseSkin || (skinChange == SkinChangeMode.KeepCus && IsFlowChart()))
+            if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle || (skinChange == SkinChangeMode.SaveToAllWithAllStyle && IsFlowChart()))
             {
                 var skinBack = "";
                 var backColor = this.MapModel.BackColor;
@@ -341,7 +334,7 @@ namespace WPFMindControls.Map
                         this.MapModel.LineType = MMLineType.LT_Indirect;
                         // With UseSkin the root line type is reset to LT_Default, so the map-level
                         // LineType set just above takes effect.
-                        if (skinChange == SkinChangeMode.UseSkin) (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
+                        if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle) (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new VerticalLayoutHelper();
                         newPageLayoutType = PageLayoutType.Vertical;
                         break;
@@ -350,7 +343,7 @@ namespace WPFMindControls.Map
                             this.MapModel.LineType != MMLineType.LT_Direct) reposition = true;
                         this.MapModel.LayoutType = PageLayoutType.Vertical;
                         this.MapModel.LineType = MMLineType.LT_Direct;
-                        if (skinChange == SkinChangeMode.UseSkin)
+                        if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle)
                             (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new VerticalLayoutHelper();
                         newPageLayoutType = PageLayoutType.Vertical;
@@ -359,7 +352,7 @@ namespace WPFMindControls.Map
                         if (this.MapModel.LayoutType != PageLayoutType.Classical) reposition = true;
                         this.MapModel.LayoutType = PageLayoutType.Classical;
                         this.MapModel.LineType = MMLineType.LT_Curve;
-                        if (skinChange == SkinChangeMode.UseSkin)
+                        if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle)
                             (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new ClassicalLayoutHelper();
                         newPageLayoutType = PageLayoutType.Classical;
@@ -368,7 +361,7 @@ namespace WPFMindControls.Map
                         if (this.MapModel.LayoutType != PageLayoutType.Horizontal) reposition = true;
                         this.MapModel.LayoutType = PageLayoutType.Horizontal;
                         this.MapModel.LineType = MMLineType.LT_Curve;
-                        if (skinChange == SkinChangeMode.UseSkin)
+                        if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle)
                             (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new HorizentalLayoutHelper();
                         newPageLayoutType = PageLayoutType.Horizontal;
@@ -391,12 +384,12 @@ namespace WPFMindControls.Map
                     // when the background did not change.
                     if (null != listColor && listColor.Count > 1) this.SetMapBackUndo(listColor[0], listColor[1], true);
                     this.RootNode.SetSkinInfo(skin, oldPageLayoutType, newPageLayoutType, skinChange);
-                    if (skinChange == SkinChangeMode.UseSkin)
+                    if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle)
                     {
                         (this.RootNode as MindNormalNode).SetLineColor(null, null, true);
                     }
                     this.ChangeMapModifyTime(ModifyPriority.Comman);
-                }, true);
+                }, true, true);
                 var newScrollPoint = new Point(0, 0);
 
                 // When the layout is unchanged, the current scroll offset is kept so the view does
