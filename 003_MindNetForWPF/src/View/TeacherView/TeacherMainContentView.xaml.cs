@@ -18,7 +18,6 @@ using DAL;
 using MindNetForWPF.Sessions;
 using MindNetCommon;
 using MindNetForWPF.View.Control;
-using WPFMindControls.Controls;
 
 namespace MindNetForWPF.View.TeacherView
 {
