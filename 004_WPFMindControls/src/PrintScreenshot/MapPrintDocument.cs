@@ -161,37 +161,6 @@ namespace WPFMindControls.PrintScreenshot
             xpsDoc.Close();
         }
 
-        /// <summary>
-        /// 文本模式预览：把文档流分页后异步写入内存中的XPS文档，写完后显示在viewer中，返回总页数
-        /// </summary>
-        public int LoadXps(DocumentViewer viewer)
-        {
-            documentViewer = viewer;
-            flowDocumentPaginator = new FlowDocumentPaginator(flowDocument);
-            DocumentPaginator = flowDocumentPaginator;
-            pageCount = DocumentPaginator.PageCount;
-            loadingNum = 0;
-            if (pageCount == 0)
-            {
-                LoadingVisibleChanged?.Invoke(false);
-                return 0;
-            }
-
-            // 与PrintTask相同，每次使用新的包地址
-            string key = "pack://preview" + DateTime.Now.Ticks + ".xps";
-            MemoryStream ms = new MemoryStream();
-            var pack = System.IO.Packaging.Package.Open(ms, FileMode.Create, FileAccess.ReadWrite);
-            System.IO.Packaging.PackageStore.AddPackage(new Uri(key), pack);
-            xpsDoc = new XpsDocument(pack, System.IO.Packaging.CompressionOption.SuperFast, key);
-
-            XpsDocumentWriter writer = XpsDocument.CreateXpsDocumentWriter(xpsDoc);
-            writer.WritingProgressChanged += Writer_WritingProgressChanged;
-            writer.WritingCompleted += Writer_WritingCompleted;
-            LoadingVisibleChanged?.Invoke(true);
-            writer.WriteAsync(DocumentPaginator);
-            return pageCount;
-        }
-
         private delegate void PrintCallBack(bool success);
 
         private void PrintTask(PrintCallBack printCallback)
