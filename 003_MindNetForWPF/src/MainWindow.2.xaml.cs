@@ -21,18 +21,15 @@ using Business.BusinessModel.Repository;
 using WPFMindControls.Map;
 using Infrastucture;
 using System.Reflection;
-using WPFMindControls.Float;
 using Business;
 using System.Xml.Serialization;
 using Business.JsonData;
-using WPFMindControls.Shape;
 using MindNetCommon;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using MindNetForWPF.Data;
 using MindNetForWPF.Data.Sync;
 using MindNetForWPF.Sessions;
-using Microsoft.Practices.Prism.Modularity;
 using Microsoft.Practices.Prism.Events;
 using MindNetForWPF.View.TipWindow;
 using MindNetForWPF.View.Print;
@@ -2243,7 +2240,7 @@ namespace MindNetForWPF
                     }
                     if (t.GetDataPresent(DataFormats.Text))
                     {
-                        FormulaCommons.TextClipBoard.DefaultClipBoard().VaildPasteType = FormulaCommons.CurrentVaildPasteType.SystemClipBoard;
+                        FormulaCommons.TextClipBoard.DefaultClipBoard().VaildPasteType = CurrentVaildPasteType.SystemClipBoard;
                     }
                     var message2 = new TrackedMessage("Clipboard load or data changed：" + str2, MessageType.Info);
                     EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>()

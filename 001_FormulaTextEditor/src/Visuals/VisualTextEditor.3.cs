@@ -764,6 +764,7 @@ namespace FormulaTextEditor.Visuals
             {
                 Clipboard.SetText(text);
                 s_copiedText = text;
+                TextClipBoard.DefaultClipBoard().VaildPasteType = CurrentVaildPasteType.None;
             }
             catch (COMException e)
             {
@@ -800,7 +801,8 @@ namespace FormulaTextEditor.Visuals
             {
                 return ClipboardDropDataTypeEnum.None;
             }
-            if (s_copiedContent != null && Clipboard.GetText() == s_copiedText
+            if (s_copiedContent != null && TextClipBoard.DefaultClipBoard().VaildPasteType != CurrentVaildPasteType.SystemClipBoard
+                && Clipboard.GetText() == s_copiedText
                 && (AllowInsertTableData || s_copiedContent.TableAtoms == null))
             {
                 return ClipboardDropDataTypeEnum.EditorContent;

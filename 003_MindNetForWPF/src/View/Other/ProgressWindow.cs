@@ -16,6 +16,8 @@ namespace MindNetForWPF.View.Other
             Foreground = new SolidColorBrush(Color.FromRgb(0x40, 0x40, 0x40))
         };
 
+        private readonly ProgressBar progressBar = new ProgressBar { IsIndeterminate = true, Height = 6, Margin = new Thickness(0, 16, 0, 0) };
+
         public ProgressWindow()
         {
             WindowStyle = WindowStyle.None;
@@ -25,7 +27,7 @@ namespace MindNetForWPF.View.Other
             Height = 110;
             StackPanel panel = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(24, 0, 24, 0) };
             panel.Children.Add(titleTb);
-            panel.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 6, Margin = new Thickness(0, 16, 0, 0) });
+            panel.Children.Add(progressBar);
             Content = new Border
             {
                 BorderBrush = new SolidColorBrush(Color.FromRgb(0xCC, 0xCC, 0xCC)),
@@ -49,6 +51,15 @@ namespace MindNetForWPF.View.Other
         {
             // 可在任意线程调用
             Dispatcher.Invoke(() => titleTb.Text = title);
+        }
+
+        /// <summary>
+        /// 下载进度，0 到 100
+        /// </summary>
+        public void SetValue(double progress)
+        {
+            progressBar.IsIndeterminate = false;
+            progressBar.Value = progress;
         }
     }
 }
