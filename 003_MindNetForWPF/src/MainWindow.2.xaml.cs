@@ -255,6 +255,7 @@ namespace MindNetForWPF
             MainContentView.centerPanel.mindMap.RefreshUndoBtnState += new MindMap.NoArgsMapEventHandle(MindMap_RefreshUndoBtnState);
             //右侧视图折叠状态改变的处理事件
             MainContentView.RightViewFolded += new MindNetForWPF.View.MainContentView.DeleWork(MainContentView_RightViewFolded);
+            RightTabBar.DisplayTypeChanged += new MindNetForWPF.View.RightView.RightTabBar.DisplayTypeChange(RightTabBar_DisplayTypeChanged);
 
             MainContentView.centerPanel.mindMap.MemoryClear += new MindMap.NoArgsMapEventHandle(MindMap_MemoryClear);
 
