@@ -20,7 +20,9 @@ namespace LayoutHelper.ImageHelper
         /// <summary>节点没有图片地址</summary>
         UrlIsNull,
         /// <summary>下载或解码失败</summary>
-        DownloadFailed
+        DownloadFailed,
+        /// <summary>本地已读到图片，无需下载（ImageLoader 以空图报成功，不再重复送出同一张图）</summary>
+        LocalImageExist
     }
 
     /// <summary>
@@ -99,7 +101,7 @@ namespace LayoutHelper.ImageHelper
         }
 
         /// <summary>
-        /// 本地已读到图片时以该图片结束，不再下载；否则下载 ContentImageUrl，解码后存入本地图片目录
+        /// 本地已读到图片时报 LocalImageExist 结束，不再下载；否则下载 ContentImageUrl，解码后存入本地图片目录
         /// </summary>
         public void LoadFromRemoteServer()
         {
@@ -107,7 +109,7 @@ namespace LayoutHelper.ImageHelper
             SynchronizationContext context = SynchronizationContext.Current;
             if (localImage != null)
             {
-                Post(context, () => SucceedCallback?.Invoke(node, localImage, LoadType.Remote));
+                Post(context, () => RemoteLoadFailedCallback?.Invoke(node, RemoteLoadFailedType.LocalImageExist));
                 return;
             }
             if (string.IsNullOrEmpty(node.ContentImageUrl))

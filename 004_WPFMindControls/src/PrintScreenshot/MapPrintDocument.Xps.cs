@@ -21,6 +21,8 @@ namespace WPFMindControls.PrintScreenshot
             loadingNum = 0;
             if (pageCount == 0)
             {
+                // 没有页可写时不会有写完的通知，加载遮罩在这里收起
+                LoadingVisibleChanged?.Invoke(false);
                 return 0;
             }
             LoadingVisibleChanged?.Invoke(true);
