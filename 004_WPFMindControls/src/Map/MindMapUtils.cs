@@ -55,6 +55,8 @@ namespace WPFMindControls.Map
                             // so a failed export never opens a partial file.
                             if(bRe)
                                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<ExportFileSuccessEvent>().Publish(bRe);
+                            else
+                                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<ExportFileErrorEvent>().Publish(bRe);
                     if (bOpenFinish && bRe)
                         Common.Utils.OpenFile(filePath);
                    
