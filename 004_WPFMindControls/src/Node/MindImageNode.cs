@@ -275,7 +275,8 @@ namespace WPFMindControls.Node
                     encoder.Save(stream);
                 }
                 FileInfo info = new FileInfo(path);
-                NodeModel.ImgStorageSize = (int)info.Length;
+                // 以 KB 记（图片信息中显示为“{0} KB”）
+                NodeModel.ImgStorageSize = (int)((info.Length + 1023) / 1024);
             }
             catch (Exception ex)
             {
