@@ -56,33 +56,33 @@ namespace FormulaCommons
         private string borderColor;
         private int alignment;
 
-        public string FontName { get => fontName; set => Set(ref fontName, value, nameof(FontName)); }
+        public string FontName { get => fontName; set => Set(ref fontName, value, nameof(FontName), AttributeChangeType.TextFontName); }
 
-        public double FontSize { get => fontSize; set => Set(ref fontSize, value, nameof(FontSize)); }
+        public double FontSize { get => fontSize; set => Set(ref fontSize, value, nameof(FontSize), AttributeChangeType.TextFontSize); }
 
-        public bool IsBold { get => isBold; set => Set(ref isBold, value, nameof(IsBold)); }
+        public bool IsBold { get => isBold; set => Set(ref isBold, value, nameof(IsBold), AttributeChangeType.TextBold); }
 
-        public bool IsItalic { get => isItalic; set => Set(ref isItalic, value, nameof(IsItalic)); }
+        public bool IsItalic { get => isItalic; set => Set(ref isItalic, value, nameof(IsItalic), AttributeChangeType.TextItalic); }
 
-        public bool IsUnderline { get => isUnderline; set => Set(ref isUnderline, value, nameof(IsUnderline)); }
+        public bool IsUnderline { get => isUnderline; set => Set(ref isUnderline, value, nameof(IsUnderline), AttributeChangeType.TextUnderline); }
 
-        public bool IsStrikeThrough { get => isStrikeThrough; set => Set(ref isStrikeThrough, value, nameof(IsStrikeThrough)); }
+        public bool IsStrikeThrough { get => isStrikeThrough; set => Set(ref isStrikeThrough, value, nameof(IsStrikeThrough), AttributeChangeType.TextStrikeThrough); }
 
-        public string ForegroundColor { get => foregroundColor; set => Set(ref foregroundColor, value, nameof(ForegroundColor)); }
+        public string ForegroundColor { get => foregroundColor; set => Set(ref foregroundColor, value, nameof(ForegroundColor), AttributeChangeType.TextForeground); }
 
-        public string BackgroundColor { get => backgroundColor; set => Set(ref backgroundColor, value, nameof(BackgroundColor)); }
+        public string BackgroundColor { get => backgroundColor; set => Set(ref backgroundColor, value, nameof(BackgroundColor), AttributeChangeType.TextBackground); }
 
         /// <summary>
         /// 节点（或单元格）的填充色
         /// </summary>
-        public string ContentColor { get => contentColor; set => Set(ref contentColor, value, nameof(ContentColor)); }
+        public string ContentColor { get => contentColor; set => Set(ref contentColor, value, nameof(ContentColor), AttributeChangeType.NODE_BACKGROUND_COLOR); }
 
-        public string BorderColor { get => borderColor; set => Set(ref borderColor, value, nameof(BorderColor)); }
+        public string BorderColor { get => borderColor; set => Set(ref borderColor, value, nameof(BorderColor), AttributeChangeType.NODE_BORDER_COLOR); }
 
         /// <summary>
         /// System.Windows.TextAlignment 的整数值
         /// </summary>
-        public int Alignment { get => alignment; set => Set(ref alignment, value, nameof(Alignment)); }
+        public int Alignment { get => alignment; set => Set(ref alignment, value, nameof(Alignment), AttributeChangeType.TextAligment); }
 
         private double rowHeight;
         private double columnWidth;
@@ -111,12 +111,21 @@ namespace FormulaCommons
             FitRowHeight?.Invoke();
         }
 
-        private void Set<T>(ref T field, T value, string name)
+        /// <summary>
+        /// 交给过 CustomAttributeManager 的属性（设置页、弹窗编辑的就是它）：某项被改时把修改发给 AttributeChanged
+        /// </summary>
+        internal bool SendChanges { get; set; }
+
+        private void Set<T>(ref T field, T value, string name, AttributeChangeType changeType = AttributeChangeType.AttributeChangeTypeUnknown)
         {
             if (!EqualityComparer<T>.Default.Equals(field, value))
             {
                 field = value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+                if (SendChanges && changeType != AttributeChangeType.AttributeChangeTypeUnknown)
+                {
+                    CustomAttributeManager.ShareInstance().AttributeChanged?.Invoke(this, changeType);
+                }
             }
         }
 
@@ -132,6 +141,8 @@ namespace FormulaCommons
         /// </summary>
         public void UpdateData(CustomAttribute attribute)
         {
+            bool sendChanges = SendChanges;
+            SendChanges = false;
             FontName = attribute.FontName;
             FontSize = attribute.FontSize;
             IsBold = attribute.IsBold;
@@ -143,6 +154,7 @@ namespace FormulaCommons
             ContentColor = attribute.ContentColor;
             BorderColor = attribute.BorderColor;
             Alignment = attribute.Alignment;
+            SendChanges = sendChanges;
         }
 
         /// <summary>
@@ -208,6 +220,7 @@ namespace FormulaCommons
             set
             {
                 customAttribute = value ?? new CustomAttribute();
+                customAttribute.SendChanges = true;
                 DataSourceChanged?.Invoke(customAttribute, AttributeChangeType.AttributeChangeTypeUnknown);
             }
         }
@@ -221,31 +234,34 @@ namespace FormulaCommons
 
         public void SendLargerFontSize()
         {
-            CustomAttribute.FontSize = System.Math.Min(System.Math.Max(CustomAttribute.FontSize, MinFontSize) + FontSizeStep, MaxFontSize);
-            Send(AttributeChangeType.TextFontSize);
+            Send(() => CustomAttribute.FontSize = System.Math.Min(System.Math.Max(CustomAttribute.FontSize, MinFontSize) + FontSizeStep, MaxFontSize), AttributeChangeType.TextFontSize);
         }
 
         public void SendSmallerFontSize()
         {
-            CustomAttribute.FontSize = System.Math.Max(CustomAttribute.FontSize - FontSizeStep, MinFontSize);
-            Send(AttributeChangeType.TextFontSize);
+            Send(() => CustomAttribute.FontSize = System.Math.Max(CustomAttribute.FontSize - FontSizeStep, MinFontSize), AttributeChangeType.TextFontSize);
         }
 
         public void SendForegroundColor()
         {
-            CustomAttribute.ForegroundColor = CustomAttribute.SelectedForeground;
-            Send(AttributeChangeType.TextForeground);
+            Send(() => CustomAttribute.ForegroundColor = CustomAttribute.SelectedForeground, AttributeChangeType.TextForeground);
         }
 
         public void SendBackgroundColor()
         {
-            CustomAttribute.BackgroundColor = CustomAttribute.SelectedBackground;
-            Send(AttributeChangeType.TextBackground);
+            Send(() => CustomAttribute.BackgroundColor = CustomAttribute.SelectedBackground, AttributeChangeType.TextBackground);
         }
 
-        private void Send(AttributeChangeType changeType)
+        /// <summary>
+        /// 改值（不经属性自己的发送），再发送一次，值未变时也发送
+        /// </summary>
+        private void Send(System.Action change, AttributeChangeType changeType)
         {
-            AttributeChanged?.Invoke(CustomAttribute, changeType);
+            CustomAttribute attribute = CustomAttribute;
+            attribute.SendChanges = false;
+            change();
+            attribute.SendChanges = true;
+            AttributeChanged?.Invoke(attribute, changeType);
         }
     }
 }

@@ -5,6 +5,8 @@ using Business.Enum;
 using DAL;
 using FormulaCommons;
 using FormulaTextEditor.Controls;
+using Infrastucture;
+using MindNetCommon.FormAndCtrls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -241,6 +243,15 @@ namespace WPFMindControls.Map
             MouseMove += MindMap_MouseMove;
             DragToNodeEvent += MindMap_DragToNodeEvent;
             Loaded += MindMap_Loaded;
+            EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<AssociateSelectedEvent>().Subscribe(OnAssociateSelected);
+        }
+
+        /// <summary>
+        /// 公式联想列表选定一项：在编辑中的节点里用它替换输入的关键字
+        /// </summary>
+        private void OnAssociateSelected(Associate item)
+        {
+            CurrentEditNode?.InsertLatex(item.latex, item.movefor, new Range(item.TextRange.Location, item.TextRange.Length), true);
         }
 
         private void MindMap_Loaded(object sender, RoutedEventArgs e)
@@ -924,6 +935,12 @@ namespace WPFMindControls.Map
                 return;
             isMultiSelecting = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control;
             HideTipBtn();
+            // 按住 Ctrl 单击节点文字中的链接：访问链接
+            if (isMultiSelecting && m_tempLinkInfo != null)
+            {
+                OpenLink(m_tempLinkInfo);
+                return;
+            }
 
             if (e.ClickCount >= 2)
             {
@@ -948,6 +965,27 @@ namespace WPFMindControls.Map
             }
             m_dragStartPoint = pt;
             CaptureMouse();
+        }
+
+        /// <summary>
+        /// 节点链接（LinkPath 为“文件名/节点文字”，LinkUri 为目标节点标识）跳到目标节点；网址链接用系统浏览器打开，打不开时标记为失效
+        /// </summary>
+        private void OpenLink(LinkInfo link)
+        {
+            if (!string.IsNullOrEmpty(link.LinkPath))
+            {
+                GotoLinkNode(link.LinkUri);
+                return;
+            }
+            try
+            {
+                System.Diagnostics.Process.Start(link.LinkUri);
+                IsLostCurrentLink(false);
+            }
+            catch (Exception)
+            {
+                IsLostCurrentLink(true);
+            }
         }
 
         private void MindMap_MouseMove(object sender, MouseEventArgs e)

@@ -2321,6 +2321,7 @@ namespace WPFMindControls.Node
         {
 			// The replace range is given as start and end and converted to start and length. For
 			// example, start 4 and end 9 becomes Range(4, 5).
+			replaceRange = replaceRange ?? new Range();
 			LatexInfo info = new LatexInfo(latex, new Range(replaceRange.Start, replaceRange.End - replaceRange.Start), movefor);
             TextEditor.InsertFormulaWithUndo(info, isAssoicate);
         }
