@@ -17,6 +17,11 @@ namespace Business.BusinessModel
 
         public bool isInTransection => transactionDepth > 0;
 
+        /// <summary>
+        /// 能否撤销、重做可能已改变（登记了一步、撤销或重做之后）
+        /// </summary>
+        public event Action StateChanged;
+
         public void beginTransaction()
         {
             if (transactionDepth++ == 0)
@@ -35,6 +40,7 @@ namespace Business.BusinessModel
             {
                 undoStack.Push(transaction);
                 redoStack.Clear();
+                StateChanged?.Invoke();
             }
             transaction = null;
         }
@@ -58,6 +64,7 @@ namespace Business.BusinessModel
             {
                 undoStack.Push(new List<Tuple<Action, Action>> { step });
                 redoStack.Clear();
+                StateChanged?.Invoke();
             }
         }
 
@@ -88,6 +95,7 @@ namespace Business.BusinessModel
                 var steps = undoStack.Pop();
                 Replay(steps.AsEnumerable().Reverse().Select(s => s.Item2));
                 redoStack.Push(steps);
+                StateChanged?.Invoke();
             }
         }
 
@@ -98,6 +106,7 @@ namespace Business.BusinessModel
                 var steps = redoStack.Pop();
                 Replay(steps.Select(s => s.Item1));
                 undoStack.Push(steps);
+                StateChanged?.Invoke();
             }
         }
 

@@ -246,6 +246,12 @@ namespace WPFMindControls.Map
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<AssociateSelectedEvent>().Subscribe(OnAssociateSelected);
         }
 
+        private void UndoMG_StateChanged()
+        {
+            // 撤销步骤也可能在后台线程登记，按钮在界面线程刷新
+            Dispatcher.BeginInvoke(new Action(() => RefreshUndoBtnState?.Invoke()));
+        }
+
         /// <summary>
         /// 公式联想列表选定一项：在编辑中的节点里用它替换输入的关键字
         /// </summary>
@@ -507,6 +513,9 @@ namespace WPFMindControls.Map
                 return;
 
             MapModel = mapModel;
+            // 登记了一步、撤销或重做后刷新撤销、重做按钮
+            mapModel.UndoMG.StateChanged -= UndoMG_StateChanged;
+            mapModel.UndoMG.StateChanged += UndoMG_StateChanged;
             Skin = skin ?? Skin;
             DatabaseType = databaseType;
             m_isFreeLayout = mapModel.isFreelayout || mapModel.ItemType == MMItemType.FlowChart;
