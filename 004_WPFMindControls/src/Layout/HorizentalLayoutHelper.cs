@@ -18,8 +18,6 @@ namespace WPFMindControls.Layout
 
         public HorizentalLayoutHelper()
         {
-            NodeXGap = 30;
-            NodeYGap = 9;
             LayType = LayoutType.HORIZONTAL;
         }
 

@@ -15,12 +15,6 @@ namespace WPFMindControls.Layout
         /// </summary>
         private static readonly Point MeasureOrigin = new Point(50, 50);
 
-        public RadialTidyTreeLayoutHelper()
-        {
-            NodeXGap = 30;
-            NodeYGap = 9;
-        }
-
         /// <summary>
         /// 后序计算每个节点的半径、所需高度及子节点所在圆的半径
         /// </summary>
