@@ -1187,6 +1187,11 @@ namespace MindNetForWPF
                     {
                         WorkSpaceModels = this.workSpaceModels;
                         FileSyncManager.GetInstance().LocalDataLoaded = true;
+                        if (TeacherMgr.IsSwitchingAccount)
+                        {
+                            this.Dispatcher.Invoke(new Action(() => { TeacherMgr.SwitchWindow.Visibility = Visibility.Collapsed; }));
+                            TeacherMgr.IsSwitchingAccount = false;
+                        }
                         if (appType == 0)
                         {
                             FileSyncManager.GetInstance().IsAutoSyncing = false;
