@@ -219,6 +219,10 @@ namespace Tests
             try
             {
                 Assert.Equal("500", LogIn("s6@school.cn"));
+                Assert.False(new ServerHelp().RequestRecycleData(new List<string>(), new List<string> { "m" }));
+                string state = "";
+                Assert.Null(new ServerHelp().GetStudentTfileList(null, "s1@school.cn", ref state));
+                Assert.Equal("500", state);
             }
             finally
             {

@@ -272,17 +272,32 @@ namespace Business.ICloud
 
         public bool RequestRecycleData(List<string> workspaceIds, List<string> fileIds)
         {
-            return State(Post("RequestRecycleData", new { token = User.Instance.token, workspaceIds, fileIds })) == "200";
+            return Succeeded("RequestRecycleData", new { token = User.Instance.token, workspaceIds, fileIds });
         }
 
         public bool RestoreDataRecycle(List<string> workspaceIds, List<string> fileIds)
         {
-            return State(Post("RestoreDataRecycle", new { token = User.Instance.token, workspaceIds, fileIds })) == "200";
+            return Succeeded("RestoreDataRecycle", new { token = User.Instance.token, workspaceIds, fileIds });
         }
 
         public bool DeleteRecycle(List<string> workspaceIds, List<string> fileIds)
         {
-            return State(Post("DeleteRecycle", new { token = User.Instance.token, workspaceIds, fileIds })) == "200";
+            return Succeeded("DeleteRecycle", new { token = User.Instance.token, workspaceIds, fileIds });
+        }
+
+        /// <summary>
+        /// 回收站操作是否成功：调用方只看结果，网络或服务端出错也算失败
+        /// </summary>
+        private static bool Succeeded(string method, object body)
+        {
+            try
+            {
+                return State(Post(method, body)) == "200";
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public List<CloudRecycleItem> RequestCloudRecycleList(ref string state)
@@ -398,11 +413,20 @@ namespace Business.ICloud
         }
 
         /// <summary>
-        /// 学生的工作空间和地图列表；失败时返回 null
+        /// 学生的工作空间和地图列表；失败时（含网络出错，state 为 "500"）返回 null
         /// </summary>
         public DownloadModel GetStudentTfileList(string token, string studentId, ref string state)
         {
-            var model = Post("GetStudentTfileList", new { token, studentId }).ToObject<DownloadModel>();
+            DownloadModel model;
+            try
+            {
+                model = Post("GetStudentTfileList", new { token, studentId }).ToObject<DownloadModel>();
+            }
+            catch (Exception)
+            {
+                state = "500";
+                return null;
+            }
             state = model.state;
             return state == "200" ? model : null;
         }
