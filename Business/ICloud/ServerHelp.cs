@@ -452,12 +452,19 @@ namespace Business.ICloud
         }
 
         /// <summary>
-        /// 产品交流QQ群号及群二维码图片地址；没有时返回 null
+        /// 产品交流QQ群号及群二维码图片地址；没有或云端无应答时返回 null（调用方此时沿用保存的群号）
         /// </summary>
         public QQInfo GetQQInfo()
         {
-            var reply = Post("GetQQInfo", null);
-            return State(reply) == "200" ? reply.ToObject<QQInfo>() : null;
+            try
+            {
+                var reply = Post("GetQQInfo", null);
+                return State(reply) == "200" ? reply.ToObject<QQInfo>() : null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         #endregion

@@ -27,7 +27,7 @@ namespace Business.BusinessModel.Repository
         }
 
         /// <summary>
-        /// 新建导图及其根节点（文字为导图名）
+        /// 新建导图及其根节点（文字为“中心节点”）；流程图总是自由布局（连线端点可拖动）
         /// </summary>
         public MapModel CreateNewMapModel(int skinIndex, PageLayoutType layoutType, MMLineType lineType, MMMapType mapType, bool isFreeLayout, MMItemType itemType)
         {
@@ -38,10 +38,10 @@ namespace Business.BusinessModel.Repository
                 LayoutType = layoutType,
                 LineType = lineType,
                 FileType = mapType,
-                isFreelayout = isFreeLayout,
+                isFreelayout = isFreeLayout || itemType == MMItemType.FlowChart,
                 ItemType = itemType,
             };
-            NodeModel root = new NodeModel { Identifier = Guid.NewGuid().ToString(), NodeType = MMNodeType.Root, NodeString = map.Name, MapModel = map, MapIdentifier = map.Identifier };
+            NodeModel root = new NodeModel { Identifier = Guid.NewGuid().ToString(), NodeType = MMNodeType.Root, NodeString = "中心节点", MapModel = map, MapIdentifier = map.Identifier };
             map.RootNodeModel = root;
             map.RootNodeIdentifier = root.Identifier;
             return map;
