@@ -118,10 +118,14 @@ namespace Business.BusinessModel.Repository
         }
 
         /// <summary>
-        /// 删除项目及其全部导图与节点
+        /// 删除项目及其全部导图与节点；没有项目（如粘贴时尚未放入项目的复制件）时不删除
         /// </summary>
         public void DeleteByRecursion(WorkSpaceModel workSpace)
         {
+            if (workSpace == null)
+            {
+                return;
+            }
             if (workSpace.rootFileModel != null)
             {
                 new MapRepository(databaseType, guest).DeleteByRecursion(workSpace.rootFileModel);
