@@ -77,6 +77,36 @@ namespace Tests
         }
 
         [Fact]
+        public void NewFlowChartIsFreeLayoutWithRootText()
+        {
+            MapModel chart = new MapRepository(DatabaseType.SQLite).CreateNewMapModel(0, PageLayoutType.Vertical, MMLineType.LT_Direct, MMMapType.File, false, MMItemType.FlowChart);
+            Assert.True(chart.isFreelayout);
+            Assert.False(string.IsNullOrEmpty(chart.RootNodeModel.NodeString));
+        }
+
+        [Fact]
+        public void CopyPastedIntoAnotherProjectIsSavedThere()
+        {
+            WorkSpaceModel source = CreateProject();
+            MapModel target = CreateProject().rootFileModel;
+            var mapRepository = new MapRepository(DatabaseType.SQLite);
+            bool? success = null;
+            // 粘贴到另一项目的文件夹：复制件还没有项目，按跨项目移动处理（FileTreeNode.AddTo）
+            DataInstanceManager.DataTransactionChangeAction(() =>
+            {
+                MapModel copy = mapRepository.CopyMapModel(source.rootFileModel, false);
+                new WorkSpaceRepository(DatabaseType.SQLite).DeleteByRecursion(copy.WorkSpaceModel);
+                mapRepository.AddSubModel(copy, true, target);
+                mapRepository.SaveData(copy);
+            }, ok => success = ok, false);
+
+            Assert.True(success);
+            List<WorkSpaceModel> loaded = InitData();
+            Assert.Equal(2, loaded.Count);
+            Assert.Single(loaded.Single(w => w.identifier == target.WorkSpaceIdentifier).rootFileModel.ChildFileModels);
+        }
+
+        [Fact]
         public void FailedTransactionLeavesStoreAsItWas()
         {
             CreateProject();
