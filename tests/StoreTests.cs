@@ -107,6 +107,24 @@ namespace Tests
         }
 
         [Fact]
+        public void DeletedSubFileLeavesItsParent()
+        {
+            MapModel root = CreateProject().rootFileModel;
+            var mapRepository = new MapRepository(DatabaseType.SQLite);
+            MapModel file = mapRepository.CreateNewMapModel(0, PageLayoutType.Vertical, MMLineType.Default, MMMapType.File, false, MMItemType.MindMap);
+            DataInstanceManager.DataTransactionChangeAction(() =>
+            {
+                mapRepository.AddSubModel(file, false, root);
+                mapRepository.SaveData(file);
+            }, null, false);
+            // 文件树删除子文件（FileTreeNodeMgr.DeleteNodes）
+            DataInstanceManager.DataTransactionChangeAction(() => mapRepository.DeleteByRecursion(file), null, false);
+
+            Assert.Empty(root.ChildFileModels);
+            Assert.Empty(InitData().Single().rootFileModel.ChildsIdentifiers);
+        }
+
+        [Fact]
         public void FailedTransactionLeavesStoreAsItWas()
         {
             CreateProject();

@@ -137,10 +137,14 @@ namespace Business.BusinessModel.Repository
         }
 
         /// <summary>
-        /// 删除导图、其子导图及它们的节点
+        /// 删除导图、其子导图及它们的节点；导图还在父导图中时先从父导图移出（删除文件树中的子文件）
         /// </summary>
         public void DeleteByRecursion(MapModel model)
         {
+            if (model.ParentFileModel != null)
+            {
+                RemoveModel(model, false, model.ParentFileModel);
+            }
             var nodeRepository = new NodeRepository(databaseType, guest);
             foreach (MapModel map in model.GetAllMapModel())
             {
