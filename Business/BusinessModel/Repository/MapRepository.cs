@@ -27,7 +27,7 @@ namespace Business.BusinessModel.Repository
         }
 
         /// <summary>
-        /// 新建导图及其根节点（文字为导图名）
+        /// 新建导图及其根节点（文字为“中心节点”）；流程图总是自由布局（连线端点可拖动）
         /// </summary>
         public MapModel CreateNewMapModel(int skinIndex, PageLayoutType layoutType, MMLineType lineType, MMMapType mapType, bool isFreeLayout, MMItemType itemType)
         {
@@ -38,10 +38,10 @@ namespace Business.BusinessModel.Repository
                 LayoutType = layoutType,
                 LineType = lineType,
                 FileType = mapType,
-                isFreelayout = isFreeLayout,
+                isFreelayout = isFreeLayout || itemType == MMItemType.FlowChart,
                 ItemType = itemType,
             };
-            NodeModel root = new NodeModel { Identifier = Guid.NewGuid().ToString(), NodeType = MMNodeType.Root, NodeString = map.Name, MapModel = map, MapIdentifier = map.Identifier };
+            NodeModel root = new NodeModel { Identifier = Guid.NewGuid().ToString(), NodeType = MMNodeType.Root, NodeString = "中心节点", MapModel = map, MapIdentifier = map.Identifier };
             map.RootNodeModel = root;
             map.RootNodeIdentifier = root.Identifier;
             return map;
@@ -137,10 +137,14 @@ namespace Business.BusinessModel.Repository
         }
 
         /// <summary>
-        /// 删除导图、其子导图及它们的节点
+        /// 删除导图、其子导图及它们的节点；导图还在父导图中时先从父导图移出（删除文件树中的子文件）
         /// </summary>
         public void DeleteByRecursion(MapModel model)
         {
+            if (model.ParentFileModel != null)
+            {
+                RemoveModel(model, false, model.ParentFileModel);
+            }
             var nodeRepository = new NodeRepository(databaseType, guest);
             foreach (MapModel map in model.GetAllMapModel())
             {
