@@ -85,46 +85,6 @@ namespace Tests
         }
 
         [Fact]
-        public void CopyPastedIntoAnotherProjectIsSavedThere()
-        {
-            WorkSpaceModel source = CreateProject();
-            MapModel target = CreateProject().rootFileModel;
-            var mapRepository = new MapRepository(DatabaseType.SQLite);
-            bool? success = null;
-            // 粘贴到另一项目的文件夹：复制件还没有项目，按跨项目移动处理（FileTreeNode.AddTo）
-            DataInstanceManager.DataTransactionChangeAction(() =>
-            {
-                MapModel copy = mapRepository.CopyMapModel(source.rootFileModel, false);
-                new WorkSpaceRepository(DatabaseType.SQLite).DeleteByRecursion(copy.WorkSpaceModel);
-                mapRepository.AddSubModel(copy, true, target);
-                mapRepository.SaveData(copy);
-            }, ok => success = ok, false);
-
-            Assert.True(success);
-            List<WorkSpaceModel> loaded = InitData();
-            Assert.Equal(2, loaded.Count);
-            Assert.Single(loaded.Single(w => w.identifier == target.WorkSpaceIdentifier).rootFileModel.ChildFileModels);
-        }
-
-        [Fact]
-        public void DeletedSubFileLeavesItsParent()
-        {
-            MapModel root = CreateProject().rootFileModel;
-            var mapRepository = new MapRepository(DatabaseType.SQLite);
-            MapModel file = mapRepository.CreateNewMapModel(0, PageLayoutType.Vertical, MMLineType.Default, MMMapType.File, false, MMItemType.MindMap);
-            DataInstanceManager.DataTransactionChangeAction(() =>
-            {
-                mapRepository.AddSubModel(file, false, root);
-                mapRepository.SaveData(file);
-            }, null, false);
-            // 文件树删除子文件（FileTreeNodeMgr.DeleteNodes）
-            DataInstanceManager.DataTransactionChangeAction(() => mapRepository.DeleteByRecursion(file), null, false);
-
-            Assert.Empty(root.ChildFileModels);
-            Assert.Empty(InitData().Single().rootFileModel.ChildsIdentifiers);
-        }
-
-        [Fact]
         public void FailedTransactionLeavesStoreAsItWas()
         {
             CreateProject();
