@@ -4,21 +4,20 @@ using System.Windows.Forms;
 
 namespace GraphicsLayoutHelper
 {
+    /// <summary>
+    /// 气泡的图标：Non 不显示图标
+    /// </summary>
     public enum BalloonTipIconType
     {
-        Non,
-        Info,
-        Warning,
-        Error
+        Non
     }
 
     /// <summary>
-    /// 气泡尖角所在的一侧：Left 时气泡在指向点右边展开，Right 时在左边
+    /// 气泡尖角所在的一侧：Left 时气泡在指向点右边展开
     /// </summary>
     public enum BalloonTipExtendDirection
     {
-        Left,
-        Right
+        Left
     }
 
     /// <summary>
@@ -35,8 +34,6 @@ namespace GraphicsLayoutHelper
 
         private string title = "";
         private string text = "";
-        private BalloonTipIconType iconType;
-        private BalloonTipExtendDirection direction;
         private Point anchor;
         private readonly Font titleFont;
 
@@ -74,8 +71,7 @@ namespace GraphicsLayoutHelper
             set
             {
                 anchor = value;
-                int left = direction == BalloonTipExtendDirection.Left ? value.X : value.X - Width;
-                base.Location = new Point(left, value.Y - Height / 2);
+                base.Location = new Point(value.X, value.Y - Height / 2);
             }
         }
 
@@ -86,13 +82,10 @@ namespace GraphicsLayoutHelper
         {
             this.title = title ?? "";
             this.text = text ?? "";
-            this.iconType = iconType;
-            this.direction = direction;
 
             Size textSize = TextRenderer.MeasureText(this.text, Font, new Size(MaxTextWidth, int.MaxValue), TextFormatFlags.WordBreak);
             Size titleSize = this.title.Length > 0 ? TextRenderer.MeasureText(this.title, titleFont) : Size.Empty;
-            int iconWidth = Icon16 == null ? 0 : 16 + 6;
-            int contentWidth = iconWidth + System.Math.Max(textSize.Width, titleSize.Width);
+            int contentWidth = System.Math.Max(textSize.Width, titleSize.Width);
             int contentHeight = titleSize.Height + (titleSize.Height > 0 ? 4 : 0) + textSize.Height;
             Size = new Size(TailWidth + contentWidth + Pad * 2, System.Math.Max(contentHeight, 16) + Pad * 2);
             Region = new Region(BalloonPath(Width, Height));
@@ -104,31 +97,14 @@ namespace GraphicsLayoutHelper
             Invalidate();
         }
 
-        private Icon Icon16
-        {
-            get
-            {
-                switch (iconType)
-                {
-                    case BalloonTipIconType.Info: return SystemIcons.Information;
-                    case BalloonTipIconType.Warning: return SystemIcons.Warning;
-                    case BalloonTipIconType.Error: return SystemIcons.Error;
-                    default: return null;
-                }
-            }
-        }
-
         /// <summary>
-        /// 矩形主体加一侧垂直居中的三角尖角
+        /// 矩形主体加左侧垂直居中的三角尖角
         /// </summary>
         private GraphicsPath BalloonPath(int w, int h)
         {
             int mid = h / 2;
-            Point[] points = direction == BalloonTipExtendDirection.Left
-                ? new[] { new Point(TailWidth, 0), new Point(w, 0), new Point(w, h), new Point(TailWidth, h),
-                          new Point(TailWidth, mid + TailHalfHeight), new Point(0, mid), new Point(TailWidth, mid - TailHalfHeight) }
-                : new[] { new Point(0, 0), new Point(w - TailWidth, 0), new Point(w - TailWidth, mid - TailHalfHeight), new Point(w, mid),
-                          new Point(w - TailWidth, mid + TailHalfHeight), new Point(w - TailWidth, h), new Point(0, h) };
+            Point[] points = { new Point(TailWidth, 0), new Point(w, 0), new Point(w, h), new Point(TailWidth, h),
+                               new Point(TailWidth, mid + TailHalfHeight), new Point(0, mid), new Point(TailWidth, mid - TailHalfHeight) };
             GraphicsPath path = new GraphicsPath();
             path.AddPolygon(points);
             return path;
@@ -141,14 +117,8 @@ namespace GraphicsLayoutHelper
             {
                 e.Graphics.DrawPath(Pens.Gray, border);
             }
-            int x = (direction == BalloonTipExtendDirection.Left ? TailWidth : 0) + Pad;
+            int x = TailWidth + Pad;
             int y = Pad;
-            Icon icon = Icon16;
-            if (icon != null)
-            {
-                e.Graphics.DrawIcon(icon, new Rectangle(x, y, 16, 16));
-                x += 16 + 6;
-            }
             if (title.Length > 0)
             {
                 TextRenderer.DrawText(e.Graphics, title, titleFont, new Point(x, y), ForeColor);

@@ -76,7 +76,7 @@ namespace WPFControls
             get { return items; }
             set
             {
-                items = value ?? new List<Associate>();
+                items = value;
                 pageIndex = 0;
                 ShowPage();
             }

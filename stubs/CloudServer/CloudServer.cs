@@ -76,7 +76,7 @@
 //                      (appended as a JSON line to feedback.txt)
 //   GetQQInfo -> {state, qq, url}  (qq.json; 201 while qq is empty)
 //   GET /config.txt -> version.json as it is, {edition, url, force, content}: the update check of the student version (App.config
-//                      UpdateConfigUrl). GET /update/<name> serves DATADIR/update/<name>, the package a "url" there may name.
+//                      UpdateConfigUrl).
 // version.json, qq.json, web.json and knowledge.json are written with defaults when missing; "{base}" in the first three
 // becomes http://127.0.0.1:PORT. Accounts and their data: DATADIR/accounts/<email>.json.
 using System;
@@ -270,15 +270,6 @@ namespace CloudServer
                         body = Encoding.UTF8.GetBytes(ReadData("version.json").ToString(Formatting.None));
                     }
                     response.ContentType = "application/json; charset=utf-8";
-                }
-                else if (path.StartsWith("/update/"))
-                {
-                    string file = Path.Combine(dataDir, "update", Path.GetFileName(Uri.UnescapeDataString(path)));
-                    if (File.Exists(file))
-                    {
-                        body = File.ReadAllBytes(file);
-                        response.ContentType = "application/octet-stream";
-                    }
                 }
                 else if (path.StartsWith("/api/") && handlers.TryGetValue(path.Substring(5), out var handler))
                 {

@@ -3,7 +3,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 using HandyControl.Data;
 
 namespace HandyControl.Controls
@@ -66,18 +65,6 @@ namespace HandyControl.Controls
             if (GetTemplateChild("PART_ButtonDown") is ButtonBase down)
             {
                 down.Click += (s, e) => Value--;
-            }
-        }
-
-        /// <summary>
-        /// Enter in the text box takes its number as Value (otherwise taken when it loses focus).
-        /// </summary>
-        protected override void OnKeyDown(KeyEventArgs e)
-        {
-            base.OnKeyDown(e);
-            if (e.Key == Key.Enter && e.OriginalSource is TextBox box)
-            {
-                box.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
             }
         }
     }
