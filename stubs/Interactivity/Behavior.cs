@@ -1,8 +1,8 @@
-// Stand-in for the Blend SDK's System.Windows.Interactivity: Behavior<T>, attached and detached in code.
+// Stand-in for the Blend SDK's System.Windows.Interactivity: Behavior<T>, attached in code (the program never detaches one).
 namespace System.Windows.Interactivity
 {
     /// <summary>
-    /// A behaviour for objects of type T: Attach calls OnAttached, Detach calls OnDetaching.
+    /// A behaviour for objects of type T: Attach calls OnAttached.
     /// </summary>
     public abstract class Behavior<T> : DependencyObject where T : DependencyObject
     {
@@ -10,29 +10,15 @@ namespace System.Windows.Interactivity
 
         public void Attach(DependencyObject dependencyObject)
         {
-            if (dependencyObject == AssociatedObject)
-            {
-                return;
-            }
-            Detach();
             AssociatedObject = (T)dependencyObject;
             OnAttached();
-        }
-
-        public void Detach()
-        {
-            if (AssociatedObject == null)
-            {
-                return;
-            }
-            OnDetaching();
-            AssociatedObject = null;
         }
 
         protected virtual void OnAttached()
         {
         }
 
+        // Overridden by behaviours; not called, as nothing detaches.
         protected virtual void OnDetaching()
         {
         }
