@@ -11,31 +11,23 @@ namespace WPFMindControls.Map
     /// </summary>
     public static class WPFUtil
     {
-        private static ResourceDictionary geometries;
-
         /// <summary>
         /// 图标资源，第一次使用时加载
         /// </summary>
-        public static ResourceDictionary Geometries
-        {
-            get
-            {
-                if (geometries == null)
-                {
-                    geometries = new ResourceDictionary
-                    {
-                        Source = new Uri("/WPFMindControls;component/Resource/Geometries.xaml", UriKind.Relative)
-                    };
-                }
-                return geometries;
-            }
-        }
+        private static ResourceDictionary geometries;
 
         public static Geometry GetGeometry(string key)
         {
-            if (string.IsNullOrEmpty(key) || !Geometries.Contains(key))
+            if (geometries == null)
+            {
+                geometries = new ResourceDictionary
+                {
+                    Source = new Uri("/WPFMindControls;component/Resource/Geometries.xaml", UriKind.Relative)
+                };
+            }
+            if (string.IsNullOrEmpty(key) || !geometries.Contains(key))
                 return null;
-            return Geometries[key] as Geometry;
+            return geometries[key] as Geometry;
         }
 
         public static MenuItem CreateMenuItem(string header, RoutedEventHandler click)

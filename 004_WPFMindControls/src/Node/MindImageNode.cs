@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Business.BusinessModel;
-using Business.BusinessModel.Repository;
 using Business.Enum;
 using Business.FileModifyCheck;
 using Common;
@@ -146,18 +145,9 @@ namespace WPFMindControls.Node
         /// </summary>
         public BitmapImage RotateImage(BitmapSource source, int angle)
         {
-            if (source == null)
-                return null;
-            if (angle % 360 == 0)
+            if (source == null || angle % 360 == 0)
                 return ToBitmapImage(source);
-            TransformedBitmap rotated = new TransformedBitmap(source, new RotateTransform(angle));
-            PngBitmapEncoder encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(rotated));
-            using (MemoryStream stream = new MemoryStream())
-            {
-                encoder.Save(stream);
-                return ReadImage(stream.ToArray());
-            }
+            return ToBitmapImage(new TransformedBitmap(source, new RotateTransform(angle)));
         }
 
         /// <summary>
