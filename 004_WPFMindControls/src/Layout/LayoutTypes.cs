@@ -61,10 +61,6 @@ namespace WPFMindControls.Layout
     public enum LineSelectMode
     {
         /// <summary>
-        /// 普通绘制（拖动中的底线）
-        /// </summary>
-        Normal = 0,
-        /// <summary>
         /// 拖动中的预览线，使用选中颜色
         /// </summary>
         LineInDragging = 1,
@@ -126,11 +122,6 @@ namespace WPFMindControls.Layout
 
         internal void Log()
         {
-        }
-
-        public override string ToString()
-        {
-            return string.Format("x={0},[{1},{2}]", XValue, Start, End);
         }
     }
 

@@ -938,7 +938,6 @@ namespace WPFMindControls.Map
             clickPoint = pt;
             mouseMovePoint = pt;
             LastMousePoint = pt;
-            _mapModelWhileMouseDown = MapModel;
             MapMouseDownEvent?.Invoke();
             if (RootNode == null)
                 return;
