@@ -216,14 +216,7 @@ namespace WPFMindControls.Node
                 _contentImage = loader.GetImageLoadingBitmap();
                 Render();
             }
-            IsImageDownloading = true;
-            loader.LoadImage4NodeModel(NodeModel, null, (node, image) =>
-            {
-                Dispatcher.Invoke(() => ApplyLoadedImage(image));
-            }, (node, failedType) =>
-            {
-                Dispatcher.Invoke(() => ApplyFailedImage(failedType));
-            });
+            RequestImage(null);
         }
 
         /// <summary>
@@ -234,17 +227,25 @@ namespace WPFMindControls.Node
             if (m_imageLoaded)
                 return Task.FromResult(true);
             TaskCompletionSource<bool> completion = new TaskCompletionSource<bool>();
+            RequestImage(completion);
+            return completion.Task;
+        }
+
+        /// <summary>
+        /// 交给 ImageLoader 加载，结果在界面线程显示；completion 不为空时在结束时给出是否成功
+        /// </summary>
+        private void RequestImage(TaskCompletionSource<bool> completion)
+        {
             IsImageDownloading = true;
             ImageLoader.GetInstance().LoadImage4NodeModel(NodeModel, null, (node, image) =>
             {
                 Dispatcher.Invoke(() => ApplyLoadedImage(image));
-                completion.TrySetResult(image != null);
+                completion?.TrySetResult(image != null);
             }, (node, failedType) =>
             {
                 Dispatcher.Invoke(() => ApplyFailedImage(failedType));
-                completion.TrySetResult(false);
+                completion?.TrySetResult(false);
             });
-            return completion.Task;
         }
 
         /// <summary>
