@@ -56,7 +56,7 @@ namespace WPFMindControls.FlowChart
         /// </summary>
         public void ConfigChartButtons(MindBaseNode node = null)
         {
-            bool show = node != null && node.ParentNode != null && Map != null && Map.IsFlowChart() && Map.IsEditEnable()
+            bool show = node != null && node.ParentNode != null && Map.IsFlowChart() && Map.IsEditEnable()
                 && (node is FlowChartNode || node is FlowChartImageNode);
             if (!show)
             {
@@ -65,8 +65,7 @@ namespace WPFMindControls.FlowChart
                 foreach (ChartVisualButton button in buttons)
                 {
                     button.ClearHoverState();
-                    if (Map != null && Map.ContainVisual(button))
-                        Map.RemoveVisual(button);
+                    Map.RemoveVisual(button);
                 }
                 return;
             }
@@ -101,8 +100,7 @@ namespace WPFMindControls.FlowChart
                         break;
                 }
                 button.Render();
-                if (!Map.ContainVisual(button))
-                    Map.AddVisual(button, true);
+                Map.AddVisual(button, true);
             }
         }
     }

@@ -290,18 +290,12 @@ namespace WPFMindControls.Node
                 m_resizeAdorner.Tag = this;
             }
             ConfigResizingAdorner();
-            if (!Map.ContainVisual(m_resizeAdorner))
-            {
-                Map.AddVisual(m_resizeAdorner, true);
-            }
+            Map.AddVisual(m_resizeAdorner, true);
         }
 
         public void HideAdorner()
         {
-            if (m_resizeAdorner != null && Map != null && Map.ContainVisual(m_resizeAdorner))
-            {
-                Map.RemoveVisual(m_resizeAdorner);
-            }
+            Map?.RemoveVisual(m_resizeAdorner);
         }
 
         private Rect AdornerRect()
