@@ -336,8 +336,7 @@ namespace WPFMindControls.Map
             if (line is MindLine mindLine)
             {
                 mindLine.Remove();
-                if (CurrentSelectedLines.Contains(mindLine))
-                    CurrentSelectedLines.Remove(mindLine);
+                CurrentSelectedLines.Remove(mindLine);
                 if (CurrentSelectedLine == mindLine)
                     CurrentSelectedLine = null;
                 if (CurrentHoveredLine == mindLine)
