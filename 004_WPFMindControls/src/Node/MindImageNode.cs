@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Business.BusinessModel;
-using Business.BusinessModel.Repository;
 using Business.Enum;
 using Business.FileModifyCheck;
 using Common;
@@ -146,18 +145,9 @@ namespace WPFMindControls.Node
         /// </summary>
         public BitmapImage RotateImage(BitmapSource source, int angle)
         {
-            if (source == null)
-                return null;
-            if (angle % 360 == 0)
+            if (source == null || angle % 360 == 0)
                 return ToBitmapImage(source);
-            TransformedBitmap rotated = new TransformedBitmap(source, new RotateTransform(angle));
-            PngBitmapEncoder encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(rotated));
-            using (MemoryStream stream = new MemoryStream())
-            {
-                encoder.Save(stream);
-                return ReadImage(stream.ToArray());
-            }
+            return ToBitmapImage(new TransformedBitmap(source, new RotateTransform(angle)));
         }
 
         /// <summary>
@@ -226,14 +216,7 @@ namespace WPFMindControls.Node
                 _contentImage = loader.GetImageLoadingBitmap();
                 Render();
             }
-            IsImageDownloading = true;
-            loader.LoadImage4NodeModel(NodeModel, null, (node, image) =>
-            {
-                Dispatcher.Invoke(() => ApplyLoadedImage(image));
-            }, (node, failedType) =>
-            {
-                Dispatcher.Invoke(() => ApplyFailedImage(failedType));
-            });
+            RequestImage(null);
         }
 
         /// <summary>
@@ -244,17 +227,25 @@ namespace WPFMindControls.Node
             if (m_imageLoaded)
                 return Task.FromResult(true);
             TaskCompletionSource<bool> completion = new TaskCompletionSource<bool>();
+            RequestImage(completion);
+            return completion.Task;
+        }
+
+        /// <summary>
+        /// 交给 ImageLoader 加载，结果在界面线程显示；completion 不为空时在结束时给出是否成功
+        /// </summary>
+        private void RequestImage(TaskCompletionSource<bool> completion)
+        {
             IsImageDownloading = true;
             ImageLoader.GetInstance().LoadImage4NodeModel(NodeModel, null, (node, image) =>
             {
                 Dispatcher.Invoke(() => ApplyLoadedImage(image));
-                completion.TrySetResult(image != null);
+                completion?.TrySetResult(image != null);
             }, (node, failedType) =>
             {
                 Dispatcher.Invoke(() => ApplyFailedImage(failedType));
-                completion.TrySetResult(false);
+                completion?.TrySetResult(false);
             });
-            return completion.Task;
         }
 
         /// <summary>
@@ -299,18 +290,12 @@ namespace WPFMindControls.Node
                 m_resizeAdorner.Tag = this;
             }
             ConfigResizingAdorner();
-            if (!Map.ContainVisual(m_resizeAdorner))
-            {
-                Map.AddVisual(m_resizeAdorner, true);
-            }
+            Map.AddVisual(m_resizeAdorner, true);
         }
 
         public void HideAdorner()
         {
-            if (m_resizeAdorner != null && Map != null && Map.ContainVisual(m_resizeAdorner))
-            {
-                Map.RemoveVisual(m_resizeAdorner);
-            }
+            Map?.RemoveVisual(m_resizeAdorner);
         }
 
         private Rect AdornerRect()
