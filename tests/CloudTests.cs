@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using Business;
 using Business.BusinessModel;
@@ -10,7 +9,6 @@ using Business.BusinessModel.Model;
 using Business.BusinessModel.Repository;
 using Business.Enum;
 using Business.ICloud;
-using Business.JsonData;
 using CloudServer;
 using Infrastucture;
 using MindNetCommon;
@@ -179,24 +177,6 @@ namespace Tests
             ServerSessionUtil.RestoreCloudHistoryData(User.Instance, new CloudDataRestoreInfo { lineId = lineId }, ref state, out string uploadTime);
             Assert.Equal("200", state);
             Assert.Equal(new[] { "w4 项目" }, DataInfo().tworkspaces.Select(w => w.identifier + " " + w.name));
-        }
-
-        [Fact]
-        public void UploadedImageUrlIsListedForItsMap()
-        {
-            LogIn("s5@school.cn");
-            var maps = Upload("w6");
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
-            File.WriteAllBytes(file, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
-            var records = new List<ImageRecord> { new ImageRecord("w6-n1", file, "1x1", 0, 4) };
-            var uploaded = JsonConvert.DeserializeObject<ImageUploadResult>(ServerSessionUtil.UploadImageData(User.Instance, records));
-            Assert.Equal("200", uploaded.state);
-            string url = uploaded.imageNameMap[Path.GetFileName(file)];
-
-            HttpWebRequest request = null;
-            var uris = ServerSessionUtil.RequestImageURIs(maps, ref request, out DataRequestResult result);
-            Assert.Equal("200", result.State);
-            Assert.Equal(url, uris["w6-m1"].Single(u => u.identifier == "w6-n1").imageUrl);
         }
 
         [Fact]

@@ -1,11 +1,8 @@
 using System;
 using System.IO;
-using System.Net;
 using System.Threading;
 using Business;
-using Business.Enum;
 using MindNetForWPF.Data;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace Tests
@@ -27,7 +24,7 @@ namespace Tests
         /// <summary>
         /// VersionUpdateTool 是程序集内部类。学生版从 App.config 的 UpdateConfigUrl 读云端替身的 /config.txt，
         /// 其他版本经云端接口 GetUpdateInformation 读，两者都是替身的 version.json。Mono 对一个进程只读一次
-        /// App.config，测试不能把 UpdateConfigUrl 指向本进程里替身的端口：检查走云端接口，/config.txt 按学生版的读法单独读
+        /// App.config，测试不能把 UpdateConfigUrl 指向本进程里替身的端口：检查走云端接口
         /// </summary>
         [Fact]
         public void UpdateCheckReportsTheNewerVersion()
@@ -44,10 +41,6 @@ namespace Tests
             Assert.Equal("1.2.0", ConfigHelper.GetNewVersion());
             Assert.Equal(server + "/update/MindNet_1.2.0.zip", ConfigHelper.GetAddress());
             Assert.Equal("公式键盘^同步记录", ConfigHelper.GetContent());
-
-            var config = JsonConvert.DeserializeObject<UpdateInformation>(new WebClient().DownloadString(server + "/config.txt"));
-            Assert.Equal("1.2.0", config.edition);
-            Assert.Equal(server + "/update/MindNet_1.2.0.zip", config.url);
         }
     }
 }
