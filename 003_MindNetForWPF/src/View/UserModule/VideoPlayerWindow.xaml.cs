@@ -13,7 +13,7 @@ namespace MindNetForWPF.View.UserModule
         /// <summary>
         /// 教程视频路径
         /// </summary>
-        public static readonly string VideoPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resource", "Video", "help.mp4");
+        private static readonly string VideoPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resource", "Video", "help.mp4");
 
         private bool isPlaying = false;
 
@@ -21,7 +21,6 @@ namespace MindNetForWPF.View.UserModule
         {
             InitializeComponent();
             Loaded += VideoPlayerWindow_Loaded;
-            Closed += (sender, e) => mediaElement.Close();
         }
 
         private void VideoPlayerWindow_Loaded(object sender, RoutedEventArgs e)
@@ -63,16 +62,6 @@ namespace MindNetForWPF.View.UserModule
             {
                 Play();
             }
-        }
-
-        private void ReplayBtn_Click(object sender, RoutedEventArgs e)
-        {
-            if (mediaElement.Source == null)
-            {
-                return;
-            }
-            mediaElement.Position = TimeSpan.Zero;
-            Play();
         }
 
         private void MediaElement_MediaEnded(object sender, RoutedEventArgs e)
