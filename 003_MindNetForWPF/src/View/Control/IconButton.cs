@@ -18,8 +18,6 @@ namespace MindNetForWPF.View.Control
 
         public static readonly RoutedEvent CheckedEvent = ToggleButton.CheckedEvent.AddOwner(typeof(IconButton));
 
-        public static readonly RoutedEvent UncheckedEvent = ToggleButton.UncheckedEvent.AddOwner(typeof(IconButton));
-
         private static readonly Brush CheckedBrush = new SolidColorBrush(Color.FromRgb(0xD6, 0xE4, 0xFD));
         private static readonly Brush HoverBrush = new SolidColorBrush(Color.FromRgb(0xE8, 0xEA, 0xED));
 
@@ -51,16 +49,13 @@ namespace MindNetForWPF.View.Control
             remove => RemoveHandler(CheckedEvent, value);
         }
 
-        public event RoutedEventHandler Unchecked
-        {
-            add => AddHandler(UncheckedEvent, value);
-            remove => RemoveHandler(UncheckedEvent, value);
-        }
-
         private static void OnIsCheckedChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            IconButton button = (IconButton)d;
-            button.RaiseEvent(new RoutedEventArgs((bool)e.NewValue ? CheckedEvent : UncheckedEvent, button));
+            if ((bool)e.NewValue)
+            {
+                IconButton button = (IconButton)d;
+                button.RaiseEvent(new RoutedEventArgs(CheckedEvent, button));
+            }
         }
 
         // 边框（圆角）+ 内容；选中、悬停、禁用各有外观
