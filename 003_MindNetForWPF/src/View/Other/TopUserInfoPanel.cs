@@ -22,7 +22,7 @@ namespace MindNetForWPF.View.Other
         public TopUserInfoPanel()
         {
             Content = userTb;
-            UpdateUserInfo(User.Instance != null && !string.IsNullOrEmpty(User.Instance.token));
+            UpdateUserInfo(!string.IsNullOrEmpty(User.Instance.token));
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<LoginNotify>().Subscribe(OnLoginNotify);
         }
 
@@ -34,7 +34,7 @@ namespace MindNetForWPF.View.Other
 
         private void UpdateUserInfo(bool state)
         {
-            if (state && User.Instance != null && !string.IsNullOrEmpty(User.Instance.token))
+            if (state && !string.IsNullOrEmpty(User.Instance.token))
             {
                 userTb.Text = User.Instance.Email;
             }
