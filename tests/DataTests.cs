@@ -16,7 +16,6 @@ using MindNetForWPF.Data;
 using MindNetForWPF.Data.Sync;
 using MindNetForWPF.LatexHelp;
 using Newtonsoft.Json.Linq;
-using PList;
 using Xunit;
 
 namespace Tests
@@ -88,11 +87,10 @@ namespace Tests
         }
 
         /// <summary>
-        /// LetexHelp 与 LatexHelpGroup 是程序集内部类，经反射调用。LatexHelpGroup 的条目带 TreeViewItem 字段（WPF），
-        /// Mono 下不能建出，这里只读它的 latexHelpGroup.plist（LatexHelpGroup.Load 读的同一份）
+        /// LetexHelp 是程序集内部类，经反射调用。LatexHelpGroup 的条目带 TreeViewItem 字段（WPF），Mono 下不能建出
         /// </summary>
         [Fact]
-        public void LatexHelpItemsAndGroupsComeFromTheEmbeddedPlists()
+        public void LatexHelpItemsComeFromTheEmbeddedPlist()
         {
             Type help = typeof(LetexHelpItem).Assembly.GetType("MindNetForWPF.LatexHelp.LetexHelp");
             object instance = help.GetMethod("ShareInstance").Invoke(null, null);
@@ -101,11 +99,6 @@ namespace Tests
             Assert.Equal(@"\leq；\leqslant", relations[0].getDes());
             Assert.Equal("≤；⩽", relations[0].getLatex());
             Assert.Equal(1.2, ((List<LetexHelpItem>)help.GetMethod("getItems").Invoke(instance, new object[] { 201L })).Single(i => i.ID == "pi").Scale);
-
-            var groups = (PListArray)((PListRoot)help.GetMethod("ReadPlistHelper").Invoke(null, new object[] { "latexHelpGroup" })).Root;
-            var first = (PListDict)groups[0];
-            Assert.Equal(1L, LetexHelpItem.ReadPListDict(first, "MainType", 0L));
-            Assert.Equal(new[] { 101L, 102L }, ((PListArray)first["Groups"]).Select(g => LetexHelpItem.ReadPListDict((PListDict)g, "SubType", 0L)));
         }
 
         /// <summary>

@@ -4,7 +4,6 @@ using System.IO;
 using Business;
 using Common;
 using Infrastucture;
-using MindNetCommon;
 using Xunit;
 
 namespace Tests
