@@ -30,7 +30,7 @@ namespace MindNetCommon.FormAndCtrls
         /// </summary>
         public void ClearReplaceChar()
         {
-            int index = latex == null ? -1 : latex.IndexOf(ReplaceChar);
+            int index = latex.IndexOf(ReplaceChar);
             if (index < 0)
             {
                 return;
