@@ -59,7 +59,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "CloudTests" + Guid.NewGuid().ToString("N")));
         }
 
-        private static string LogIn(string email, string password = "pw")
+        internal static string LogIn(string email, string password = "pw")
         {
             User.Instance.Email = email;
             User.Instance.Password = password;

@@ -40,12 +40,8 @@ namespace Tests
         internal static void SignIn(string email)
         {
             UserAccount.Account = email;
-            User.Instance.Email = email;
-            User.Instance.Password = "pw";
-            string state = "";
-            User.Instance.token = ServerSessionUtil.UserLogIn(ref state);
+            Assert.Equal("200", CloudTests.LogIn(email));
             User.Instance.isOnline = true;
-            Assert.Equal("200", state);
         }
 
         /// <summary>
