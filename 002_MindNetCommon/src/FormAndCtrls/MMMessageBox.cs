@@ -30,6 +30,22 @@ namespace MindNetCommon.FormAndCtrls
                     Child = new TextBlock { Text = message, Foreground = Brushes.White, FontSize = 14 },
                 },
             };
+            CenterOnMainWindow(window);
+            var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(duration) };
+            timer.Tick += (s, e) =>
+            {
+                timer.Stop();
+                window.Close();
+            };
+            window.Show();
+            timer.Start();
+        }
+
+        /// <summary>
+        /// 主窗口已显示时以它为 Owner 居中显示，否则在屏幕中央
+        /// </summary>
+        public static void CenterOnMainWindow(Window window)
+        {
             var owner = Application.Current?.MainWindow;
             if (owner != null && owner.IsVisible)
             {
@@ -40,14 +56,6 @@ namespace MindNetCommon.FormAndCtrls
             {
                 window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             }
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(duration) };
-            timer.Tick += (s, e) =>
-            {
-                timer.Stop();
-                window.Close();
-            };
-            window.Show();
-            timer.Start();
         }
     }
 }

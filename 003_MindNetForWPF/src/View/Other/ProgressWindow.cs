@@ -1,3 +1,4 @@
+using MindNetCommon.FormAndCtrls;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -35,16 +36,7 @@ namespace MindNetForWPF.View.Other
                 Background = Brushes.White,
                 Child = panel
             };
-            Window owner = Application.Current?.MainWindow;
-            if (owner != null && owner.IsVisible)
-            {
-                Owner = owner;
-                WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            }
-            else
-            {
-                WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            }
+            MMMessageBox.CenterOnMainWindow(this);
         }
 
         public void SetTitle(string title)

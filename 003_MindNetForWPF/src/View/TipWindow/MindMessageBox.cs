@@ -1,3 +1,4 @@
+using MindNetCommon.FormAndCtrls;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -107,16 +108,7 @@ namespace MindNetForWPF.View.TipWindow
                         window.Close();
                     }
                 };
-                Window owner = Application.Current.MainWindow;
-                if (owner != null && owner.IsVisible)
-                {
-                    window.Owner = owner;
-                    window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                }
-                else
-                {
-                    window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-                }
+                MMMessageBox.CenterOnMainWindow(window);
                 window.ShowDialog();
             });
             return result;
