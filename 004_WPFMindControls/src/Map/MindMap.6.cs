@@ -272,7 +272,7 @@ namespace WPFMindControls.Map
             List<string> listColor = null;
             this.Skin = skin;
             // For a flow chart the background is reset even when custom settings are kept; for
-            // other maps only UseSkin resets it.
+            // other maps only SaveToAllWithSkinStyle resets it.
             if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle || (skinChange == SkinChangeMode.SaveToAllWithAllStyle && IsFlowChart()))
             {
                 var skinBack = "";
@@ -332,7 +332,7 @@ namespace WPFMindControls.Map
                             this.MapModel.LineType != MMLineType.LT_Indirect) reposition = true;
                         this.MapModel.LayoutType = PageLayoutType.Vertical;
                         this.MapModel.LineType = MMLineType.LT_Indirect;
-                        // With UseSkin the root line type is reset to LT_Default, so the map-level
+                        // With SaveToAllWithSkinStyle the root line type is reset to LT_Default, so the map-level
                         // LineType set just above takes effect.
                         if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle) (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new VerticalLayoutHelper();
