@@ -955,7 +955,7 @@ namespace FormulaTextEditor.Visuals
         }
 
         /// <summary>
-        /// 以 str 替换 range 内的文字（可撤销），光标放在新文字之后
+        /// 以 str 替换 range 内的文字（可撤销），光标放在新文字之后；range 为 null 时替换选中的文字（没有选中时在光标处插入）
         /// </summary>
         public void InsertTextWithUndo(string str, Range range)
         {
@@ -1152,7 +1152,7 @@ namespace FormulaTextEditor.Visuals
         /// </summary>
         private void updateFgColorInfoWithSelectedColor(Range range, string color)
         {
-            clearFgColorInfoInRange(range);
+            ClearInfosInRange(FgColorInfos, range);
             if (!string.IsNullOrEmpty(color))
             {
                 FgColorInfos.Add(new FgColorInfo { Range = new Range(range.Start, range.Length), FColor = color });
@@ -1163,7 +1163,7 @@ namespace FormulaTextEditor.Visuals
 
         private void updateBgColorInfoWithSelectedColor(Range range, string color)
         {
-            clearBgColorInfoInRange(range);
+            ClearInfosInRange(BgColorInfos, range);
             if (!string.IsNullOrEmpty(color))
             {
                 BgColorInfos.Add(new BgColorInfo { Range = new Range(range.Start, range.Length), BColor = color });
@@ -1172,20 +1172,15 @@ namespace FormulaTextEditor.Visuals
             UpdateContentRender("");
         }
 
-        private void clearFgColorInfoInRange(Range range)
+        /// <summary>
+        /// 清除列表中范围内的属性（在原列表上修改）
+        /// </summary>
+        private void ClearInfosInRange<T>(List<T> infos, Range range) where T : BaseAttributeInfo
         {
-            List<BaseAttributeInfo> infos = FgColorInfos.Cast<BaseAttributeInfo>().ToList();
-            clearAttributeInfoWithSelectedRange(infos, range);
-            FgColorInfos.Clear();
-            FgColorInfos.AddRange(infos.Cast<FgColorInfo>());
-        }
-
-        private void clearBgColorInfoInRange(Range range)
-        {
-            List<BaseAttributeInfo> infos = BgColorInfos.Cast<BaseAttributeInfo>().ToList();
-            clearAttributeInfoWithSelectedRange(infos, range);
-            BgColorInfos.Clear();
-            BgColorInfos.AddRange(infos.Cast<BgColorInfo>());
+            List<BaseAttributeInfo> baseInfos = infos.Cast<BaseAttributeInfo>().ToList();
+            clearAttributeInfoWithSelectedRange(baseInfos, range);
+            infos.Clear();
+            infos.AddRange(baseInfos.Cast<T>());
         }
 
         /// <summary>
@@ -1270,10 +1265,7 @@ namespace FormulaTextEditor.Visuals
                 gap.Range = Range.NewRange(position, range.End);
                 pieces.Add(gap);
             }
-            List<BaseAttributeInfo> baseInfos = infos.Cast<BaseAttributeInfo>().ToList();
-            clearAttributeInfoWithSelectedRange(baseInfos, range);
-            infos.Clear();
-            infos.AddRange(baseInfos.Cast<T>());
+            ClearInfosInRange(infos, range);
             return pieces;
         }
 

@@ -261,7 +261,7 @@ namespace FormulaTextEditor.Visuals
         {
             Container?.CloseCustomAttributePop();
             Container?.HideToggleTip();
-            InsertTextWithUndo(text, _SelectedRange.Length > 0 ? _SelectedRange : new Range(_EditPlace.Location, 0));
+            InsertTextWithUndo(text, null);
         }
 
         /// <summary>
@@ -902,10 +902,7 @@ namespace FormulaTextEditor.Visuals
             Range range = new Range(location, content.Text.Length);
             void Place<T>(List<T> target, List<T> copied) where T : BaseAttributeInfo
             {
-                List<BaseAttributeInfo> infos = target.Cast<BaseAttributeInfo>().ToList();
-                clearAttributeInfoWithSelectedRange(infos, range);
-                target.Clear();
-                target.AddRange(infos.Cast<T>());
+                ClearInfosInRange(target, range);
                 foreach (T info in copied ?? new List<T>())
                 {
                     T clone = (T)info.Clone();
@@ -941,12 +938,11 @@ namespace FormulaTextEditor.Visuals
         public ContextMenu GetContextMenu()
         {
             ContextMenu menu = new ContextMenu();
-            MenuItem CreateItem(string header, Action action, bool enabled)
+            void CreateItem(string header, Action action, bool enabled)
             {
                 MenuItem item = new MenuItem { Header = header, IsEnabled = enabled };
                 item.Click += (sender, e) => action();
                 menu.Items.Add(item);
-                return item;
             }
             bool hasSelection = _SelectedRange.Length > 0 || ActiveVisual is Formula;
             CreateItem("剪切", Cut, hasSelection);
