@@ -345,10 +345,6 @@ namespace MindMath.Controls
 
         private double GetSourceX(int location)
         {
-            if (box == null)
-            {
-                GenerateFormulaBox();
-            }
             double width = 0;
             if (location > 0)
             {
