@@ -574,11 +574,11 @@ namespace FormulaTextEditor.Visuals
         {
             int start = location;
             int end = location;
-            while (start > 0 && char.IsLetterOrDigit(m_originalText[start - 1]) && m_originalText[start - 1] < '\u2E80')
+            while (start > 0 && GlyphRunTextLayout.IsWordChar(m_originalText[start - 1]))
             {
                 start--;
             }
-            while (end < m_originalText.Length && char.IsLetterOrDigit(m_originalText[end]) && m_originalText[end] < '\u2E80')
+            while (end < m_originalText.Length && GlyphRunTextLayout.IsWordChar(m_originalText[end]))
             {
                 end++;
             }

@@ -380,6 +380,14 @@ namespace FormulaTextEditor.Drawer.TextLayout
         }
 
         /// <summary>
+        /// 英文单词中的字符（字母、数字，中日韩文字除外）：折行与双击选词不从单词中间分开
+        /// </summary>
+        internal static bool IsWordChar(char c)
+        {
+            return char.IsLetterOrDigit(c) && c < '\u2E80';
+        }
+
+        /// <summary>
         /// 折行，返回各行的 [起点, 终点) 以及是否以换行符结束
         /// </summary>
         private static List<Tuple<int, int, bool>> BreakLines(string display, EditorBlock[] blocks, double[] widths, double maxWidth)
@@ -398,7 +406,7 @@ namespace FormulaTextEditor.Drawer.TextLayout
                     width = 0;
                     continue;
                 }
-                bool wordChar = blocks[i] == null && char.IsLetterOrDigit(display[i]) && display[i] < '\u2E80';
+                bool wordChar = blocks[i] == null && IsWordChar(display[i]);
                 if (width + widths[i] > maxWidth && i > lineStart && !(blocks[i] == null && display[i] == ' '))
                 {
                     int breakAt = wordChar && lastBreak > lineStart ? lastBreak : i;
