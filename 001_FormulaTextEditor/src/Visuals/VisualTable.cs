@@ -42,27 +42,15 @@ namespace FormulaTextEditor.Visuals
         private static readonly Brush SelectionBrush = new SolidColorBrush(Color.FromArgb(90, 51, 153, 255));
 
         private readonly List<List<VisualTableCell>> rows = new List<List<VisualTableCell>>();
-        private MMUndoManager undoMG;
         private double fontSize = FontUtil.DefaultFontSize;
         private Size size;
 
         public int Index { get; set; }
 
-        public MMUndoManager UndoMG
-        {
-            get
-            {
-                return undoMG;
-            }
-            set
-            {
-                undoMG = value;
-                foreach (VisualTableCell cell in rows.SelectMany(r => r))
-                {
-                    cell.Editor.UndoMG = value ?? new MMUndoManager();
-                }
-            }
-        }
+        /// <summary>
+        /// 所在编辑器的撤销管理，单元格编辑器与行列修改共用
+        /// </summary>
+        public MMUndoManager UndoMG { get; set; }
 
         /// <summary>
         /// 左上角位置
@@ -151,7 +139,7 @@ namespace FormulaTextEditor.Visuals
                 FormulaProgressEnable = false,
                 BorderRadius = 0,
                 Margin = new Point(4, 3),
-                UndoMG = undoMG ?? new MMUndoManager()
+                UndoMG = UndoMG
             };
             editor.FontSize = fontSize;
             editor.LoadContent(text, null, null, NodeRender.GetInstance().DefaultDrawer, null);
@@ -457,14 +445,7 @@ namespace FormulaTextEditor.Visuals
         private void RunStructureChange(Action action, Action undoAction)
         {
             SetActiveCell(null);
-            if (undoMG != null)
-            {
-                undoMG.RunAndRegisterUndoAction(action, undoAction);
-            }
-            else
-            {
-                action();
-            }
+            UndoMG.RunAndRegisterUndoAction(action, undoAction);
             ParentEditor?.UpdateContentRender("");
         }
 
