@@ -1270,7 +1270,7 @@ namespace FormulaTextEditor.Visuals
         }
 
         /// <summary>
-        /// 按起点排序，合并首尾相接且值相同的片段
+        /// 按起点排序，合并相接或重叠且值相同的片段（在原列表上修改）
         /// </summary>
         private static void MergeAdjacentInfos<T>(List<T> infos, Func<T, T, bool> sameValue) where T : BaseAttributeInfo
         {
@@ -1279,9 +1279,9 @@ namespace FormulaTextEditor.Visuals
             foreach (T info in sorted)
             {
                 T last = merged.LastOrDefault();
-                if (last != null && last.Range.End == info.Range.Start && sameValue(last, info))
+                if (last != null && last.Range.End >= info.Range.Start && sameValue(last, info))
                 {
-                    last.Range = Range.NewRange(last.Range.Start, info.Range.End);
+                    last.Range = Range.NewRange(last.Range.Start, Math.Max(last.Range.End, info.Range.End));
                 }
                 else
                 {
@@ -1319,22 +1319,8 @@ namespace FormulaTextEditor.Visuals
         /// </summary>
         private void valiateCheckAndMergeMarkLineInfo(List<MarkLineInfo> markLineInfos)
         {
-            List<MarkLineInfo> sorted = markLineInfos.Where(i => i != null && i.IsValid() && i.Range.Length > 0).OrderBy(i => i.Range.Start).ToList();
-            List<MarkLineInfo> merged = new List<MarkLineInfo>();
-            foreach (MarkLineInfo info in sorted)
-            {
-                MarkLineInfo last = merged.LastOrDefault();
-                if (last != null && last.Range.End >= info.Range.Start && last.UnderLineExist == info.UnderLineExist && last.StrikeThroughExist == info.StrikeThroughExist)
-                {
-                    last.Range = Range.NewRange(last.Range.Start, Math.Max(last.Range.End, info.Range.End));
-                }
-                else
-                {
-                    merged.Add(info);
-                }
-            }
-            markLineInfos.Clear();
-            markLineInfos.AddRange(merged);
+            markLineInfos.RemoveAll(i => i == null || !i.IsValid());
+            MergeAdjacentInfos(markLineInfos, (a, b) => a.UnderLineExist == b.UnderLineExist && a.StrikeThroughExist == b.StrikeThroughExist);
         }
 
         /// <summary>
