@@ -704,20 +704,11 @@ namespace FormulaTextEditor.Visuals
         }
 
         /// <summary>
-        /// 输入法确定了文字（随后作为文字输入到达）：去掉组字显示
+        /// 输入法确定了文字（随后作为文字输入到达）：与组字结束一样去掉组字显示
         /// </summary>
         public void OnIMEInput()
         {
-            if (ActiveVisual is VisualTable table && table.isCapturedCell())
-            {
-                table.ActiveCell.Editor.OnIMEInput();
-                return;
-            }
-            if (m_insertLocationBeforeIME >= 0)
-            {
-                UpdateContentRender("");
-                m_insertLocationBeforeIME = -1;
-            }
+            OnIMEEndComposition();
         }
 
         #endregion
