@@ -122,11 +122,7 @@ namespace FormulaTextEditor.Visuals
             TableInfo info = new TableInfo { loc = Index };
             foreach (List<VisualTableCell> row in rows)
             {
-                info.Cells.Add(row.Select(cell =>
-                {
-                    cell.Editor.GetFormulaText(out _, out _, out string text, false);
-                    return text;
-                }).ToList());
+                info.Cells.Add(row.Select(GetCellText).ToList());
             }
             return info;
         }
