@@ -17,6 +17,11 @@ namespace FormulaTextEditor.Visuals
     public class EditorVisual : EditorInnerVisual
     {
         /// <summary>
+        /// 选中时覆盖在元素上的颜色
+        /// </summary>
+        protected static readonly Brush SelectionBrush = new SolidColorBrush(Color.FromArgb(90, 51, 153, 255));
+
+        /// <summary>
         /// 是否处于激活（内部编辑）状态
         /// </summary>
         public bool IsActived { get; protected set; }

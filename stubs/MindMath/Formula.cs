@@ -18,7 +18,6 @@ namespace MindMath.Controls
     public class Formula : EditorVisual
     {
         internal static readonly Typeface SourceTypeface = new Typeface(new FontFamily("Cambria Math, Times New Roman"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
-        private static readonly Brush SelectionBrush = new SolidColorBrush(Color.FromArgb(90, 51, 153, 255));
         private static readonly Pen FramePen = new Pen(Brushes.Gray, 0.5) { DashStyle = DashStyles.Dash };
         private const double Padding = 2;
 

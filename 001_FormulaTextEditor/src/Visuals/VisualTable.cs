@@ -39,7 +39,6 @@ namespace FormulaTextEditor.Visuals
     {
         private const int MaxCellWidth = 300;
         private const double MinCellWidth = 40;
-        private static readonly Brush SelectionBrush = new SolidColorBrush(Color.FromArgb(90, 51, 153, 255));
 
         private readonly List<List<VisualTableCell>> rows = new List<List<VisualTableCell>>();
         private double fontSize = FontUtil.DefaultFontSize;
