@@ -39,30 +39,17 @@ namespace FormulaTextEditor.Visuals
     {
         private const int MaxCellWidth = 300;
         private const double MinCellWidth = 40;
-        private static readonly Brush SelectionBrush = new SolidColorBrush(Color.FromArgb(90, 51, 153, 255));
 
         private readonly List<List<VisualTableCell>> rows = new List<List<VisualTableCell>>();
-        private MMUndoManager undoMG;
         private double fontSize = FontUtil.DefaultFontSize;
         private Size size;
 
         public int Index { get; set; }
 
-        public MMUndoManager UndoMG
-        {
-            get
-            {
-                return undoMG;
-            }
-            set
-            {
-                undoMG = value;
-                foreach (VisualTableCell cell in rows.SelectMany(r => r))
-                {
-                    cell.Editor.UndoMG = value ?? new MMUndoManager();
-                }
-            }
-        }
+        /// <summary>
+        /// 所在编辑器的撤销管理，单元格编辑器与行列修改共用
+        /// </summary>
+        public MMUndoManager UndoMG { get; set; }
 
         /// <summary>
         /// 左上角位置
@@ -134,11 +121,7 @@ namespace FormulaTextEditor.Visuals
             TableInfo info = new TableInfo { loc = Index };
             foreach (List<VisualTableCell> row in rows)
             {
-                info.Cells.Add(row.Select(cell =>
-                {
-                    cell.Editor.GetFormulaText(out _, out _, out string text, false);
-                    return text;
-                }).ToList());
+                info.Cells.Add(row.Select(GetCellText).ToList());
             }
             return info;
         }
@@ -151,7 +134,7 @@ namespace FormulaTextEditor.Visuals
                 FormulaProgressEnable = false,
                 BorderRadius = 0,
                 Margin = new Point(4, 3),
-                UndoMG = undoMG ?? new MMUndoManager()
+                UndoMG = UndoMG
             };
             editor.FontSize = fontSize;
             editor.LoadContent(text, null, null, NodeRender.GetInstance().DefaultDrawer, null);
@@ -457,14 +440,7 @@ namespace FormulaTextEditor.Visuals
         private void RunStructureChange(Action action, Action undoAction)
         {
             SetActiveCell(null);
-            if (undoMG != null)
-            {
-                undoMG.RunAndRegisterUndoAction(action, undoAction);
-            }
-            else
-            {
-                action();
-            }
+            UndoMG.RunAndRegisterUndoAction(action, undoAction);
             ParentEditor?.UpdateContentRender("");
         }
 

@@ -955,7 +955,7 @@ namespace FormulaTextEditor.Visuals
         }
 
         /// <summary>
-        /// 以 str 替换 range 内的文字（可撤销），光标放在新文字之后
+        /// 以 str 替换 range 内的文字（可撤销），光标放在新文字之后；range 为 null 时替换选中的文字（没有选中时在光标处插入）
         /// </summary>
         public void InsertTextWithUndo(string str, Range range)
         {
@@ -1152,7 +1152,7 @@ namespace FormulaTextEditor.Visuals
         /// </summary>
         private void updateFgColorInfoWithSelectedColor(Range range, string color)
         {
-            clearFgColorInfoInRange(range);
+            ClearInfosInRange(FgColorInfos, range);
             if (!string.IsNullOrEmpty(color))
             {
                 FgColorInfos.Add(new FgColorInfo { Range = new Range(range.Start, range.Length), FColor = color });
@@ -1163,7 +1163,7 @@ namespace FormulaTextEditor.Visuals
 
         private void updateBgColorInfoWithSelectedColor(Range range, string color)
         {
-            clearBgColorInfoInRange(range);
+            ClearInfosInRange(BgColorInfos, range);
             if (!string.IsNullOrEmpty(color))
             {
                 BgColorInfos.Add(new BgColorInfo { Range = new Range(range.Start, range.Length), BColor = color });
@@ -1172,20 +1172,15 @@ namespace FormulaTextEditor.Visuals
             UpdateContentRender("");
         }
 
-        private void clearFgColorInfoInRange(Range range)
+        /// <summary>
+        /// 清除列表中范围内的属性（在原列表上修改）
+        /// </summary>
+        private void ClearInfosInRange<T>(List<T> infos, Range range) where T : BaseAttributeInfo
         {
-            List<BaseAttributeInfo> infos = FgColorInfos.Cast<BaseAttributeInfo>().ToList();
-            clearAttributeInfoWithSelectedRange(infos, range);
-            FgColorInfos.Clear();
-            FgColorInfos.AddRange(infos.Cast<FgColorInfo>());
-        }
-
-        private void clearBgColorInfoInRange(Range range)
-        {
-            List<BaseAttributeInfo> infos = BgColorInfos.Cast<BaseAttributeInfo>().ToList();
-            clearAttributeInfoWithSelectedRange(infos, range);
-            BgColorInfos.Clear();
-            BgColorInfos.AddRange(infos.Cast<BgColorInfo>());
+            List<BaseAttributeInfo> baseInfos = infos.Cast<BaseAttributeInfo>().ToList();
+            clearAttributeInfoWithSelectedRange(baseInfos, range);
+            infos.Clear();
+            infos.AddRange(baseInfos.Cast<T>());
         }
 
         /// <summary>
@@ -1270,15 +1265,12 @@ namespace FormulaTextEditor.Visuals
                 gap.Range = Range.NewRange(position, range.End);
                 pieces.Add(gap);
             }
-            List<BaseAttributeInfo> baseInfos = infos.Cast<BaseAttributeInfo>().ToList();
-            clearAttributeInfoWithSelectedRange(baseInfos, range);
-            infos.Clear();
-            infos.AddRange(baseInfos.Cast<T>());
+            ClearInfosInRange(infos, range);
             return pieces;
         }
 
         /// <summary>
-        /// 按起点排序，合并首尾相接且值相同的片段
+        /// 按起点排序，合并相接或重叠且值相同的片段（在原列表上修改）
         /// </summary>
         private static void MergeAdjacentInfos<T>(List<T> infos, Func<T, T, bool> sameValue) where T : BaseAttributeInfo
         {
@@ -1287,9 +1279,9 @@ namespace FormulaTextEditor.Visuals
             foreach (T info in sorted)
             {
                 T last = merged.LastOrDefault();
-                if (last != null && last.Range.End == info.Range.Start && sameValue(last, info))
+                if (last != null && last.Range.End >= info.Range.Start && sameValue(last, info))
                 {
-                    last.Range = Range.NewRange(last.Range.Start, info.Range.End);
+                    last.Range = Range.NewRange(last.Range.Start, Math.Max(last.Range.End, info.Range.End));
                 }
                 else
                 {
@@ -1327,22 +1319,8 @@ namespace FormulaTextEditor.Visuals
         /// </summary>
         private void valiateCheckAndMergeMarkLineInfo(List<MarkLineInfo> markLineInfos)
         {
-            List<MarkLineInfo> sorted = markLineInfos.Where(i => i != null && i.IsValid() && i.Range.Length > 0).OrderBy(i => i.Range.Start).ToList();
-            List<MarkLineInfo> merged = new List<MarkLineInfo>();
-            foreach (MarkLineInfo info in sorted)
-            {
-                MarkLineInfo last = merged.LastOrDefault();
-                if (last != null && last.Range.End >= info.Range.Start && last.UnderLineExist == info.UnderLineExist && last.StrikeThroughExist == info.StrikeThroughExist)
-                {
-                    last.Range = Range.NewRange(last.Range.Start, Math.Max(last.Range.End, info.Range.End));
-                }
-                else
-                {
-                    merged.Add(info);
-                }
-            }
-            markLineInfos.Clear();
-            markLineInfos.AddRange(merged);
+            markLineInfos.RemoveAll(i => i == null || !i.IsValid());
+            MergeAdjacentInfos(markLineInfos, (a, b) => a.UnderLineExist == b.UnderLineExist && a.StrikeThroughExist == b.StrikeThroughExist);
         }
 
         /// <summary>

@@ -261,7 +261,7 @@ namespace FormulaTextEditor.Visuals
         {
             Container?.CloseCustomAttributePop();
             Container?.HideToggleTip();
-            InsertTextWithUndo(text, _SelectedRange.Length > 0 ? _SelectedRange : new Range(_EditPlace.Location, 0));
+            InsertTextWithUndo(text, null);
         }
 
         /// <summary>
@@ -574,11 +574,11 @@ namespace FormulaTextEditor.Visuals
         {
             int start = location;
             int end = location;
-            while (start > 0 && char.IsLetterOrDigit(m_originalText[start - 1]) && m_originalText[start - 1] < '\u2E80')
+            while (start > 0 && GlyphRunTextLayout.IsWordChar(m_originalText[start - 1]))
             {
                 start--;
             }
-            while (end < m_originalText.Length && char.IsLetterOrDigit(m_originalText[end]) && m_originalText[end] < '\u2E80')
+            while (end < m_originalText.Length && GlyphRunTextLayout.IsWordChar(m_originalText[end]))
             {
                 end++;
             }
@@ -704,20 +704,11 @@ namespace FormulaTextEditor.Visuals
         }
 
         /// <summary>
-        /// 输入法确定了文字（随后作为文字输入到达）：去掉组字显示
+        /// 输入法确定了文字（随后作为文字输入到达）：与组字结束一样去掉组字显示
         /// </summary>
         public void OnIMEInput()
         {
-            if (ActiveVisual is VisualTable table && table.isCapturedCell())
-            {
-                table.ActiveCell.Editor.OnIMEInput();
-                return;
-            }
-            if (m_insertLocationBeforeIME >= 0)
-            {
-                UpdateContentRender("");
-                m_insertLocationBeforeIME = -1;
-            }
+            OnIMEEndComposition();
         }
 
         #endregion
@@ -902,10 +893,7 @@ namespace FormulaTextEditor.Visuals
             Range range = new Range(location, content.Text.Length);
             void Place<T>(List<T> target, List<T> copied) where T : BaseAttributeInfo
             {
-                List<BaseAttributeInfo> infos = target.Cast<BaseAttributeInfo>().ToList();
-                clearAttributeInfoWithSelectedRange(infos, range);
-                target.Clear();
-                target.AddRange(infos.Cast<T>());
+                ClearInfosInRange(target, range);
                 foreach (T info in copied ?? new List<T>())
                 {
                     T clone = (T)info.Clone();
@@ -941,12 +929,11 @@ namespace FormulaTextEditor.Visuals
         public ContextMenu GetContextMenu()
         {
             ContextMenu menu = new ContextMenu();
-            MenuItem CreateItem(string header, Action action, bool enabled)
+            void CreateItem(string header, Action action, bool enabled)
             {
                 MenuItem item = new MenuItem { Header = header, IsEnabled = enabled };
                 item.Click += (sender, e) => action();
                 menu.Items.Add(item);
-                return item;
             }
             bool hasSelection = _SelectedRange.Length > 0 || ActiveVisual is Formula;
             CreateItem("剪切", Cut, hasSelection);
