@@ -122,6 +122,18 @@ namespace Tests
         }
 
         [Fact]
+        public void AutoConnectKeepsTheSignedInUser()
+        {
+            LogIn("s5@school.cn");
+            ConfigHelper.UpdateUserLog();
+            // 改密码只改内存中的用户，不保存日志
+            User.Instance.Password = "changed";
+            Util.UserLog();
+            Assert.Equal("changed", User.Instance.Password);
+            Assert.True(User.Instance.isOnline);
+        }
+
+        [Fact]
         public void UploadedWorkspaceComesBackIntoTheLocalStore()
         {
             UserAccount.Account = "s1@school.cn";

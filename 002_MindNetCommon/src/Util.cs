@@ -20,11 +20,11 @@ namespace MindNetCommon
         }
 
         /// <summary>
-        /// 读取用户日志，用保存的 token 自动登录，并保存登录状态
+        /// 内存中没有用户时读取用户日志（已登录或正在注册、改密码的用户保持不变），用 token 自动登录，并保存登录状态
         /// </summary>
         public static void UserLog()
         {
-            User user = GetUserInfo();
+            User user = string.IsNullOrEmpty(User.Instance.Email) ? GetUserInfo() : User.Instance;
             if (user == null)
             {
                 return;
