@@ -244,6 +244,31 @@ namespace WPFMindControls.Map
             DragToNodeEvent += MindMap_DragToNodeEvent;
             Loaded += MindMap_Loaded;
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<AssociateSelectedEvent>().Subscribe(OnAssociateSelected);
+            EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SetFocusEvent>().Subscribe(OnSetFocus);
+            EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<NodeImageURIUpdated>().Subscribe(OnNodeImageURIUpdated);
+        }
+
+        /// <summary>
+        /// 设置页选完颜色、关闭下拉框后：正在编辑节点时把键盘焦点交回导图
+        /// </summary>
+        private void OnSetFocus(bool focus)
+        {
+            if (focus && CurrentEditNode != null)
+                SetFocus();
+        }
+
+        /// <summary>
+        /// 重新取得了图片地址的节点（可能在后台线程发布）：显示中的导图里对应的图片节点重新加载图片
+        /// </summary>
+        private void OnNodeImageURIUpdated(List<NodeModel> nodeModels)
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                foreach (NodeModel nodeModel in nodeModels)
+                {
+                    (RootNode?.GetNodeByModelIdentifier(nodeModel.Identifier) as MindImageNode)?.LoadImageAsync(true);
+                }
+            }));
         }
 
         private void UndoMG_StateChanged()
@@ -933,6 +958,7 @@ namespace WPFMindControls.Map
         #region 鼠标
         private void MindMap_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            SetFocus();
             Point pt = e.GetPosition(this);
             clickPoint = pt;
             mouseMovePoint = pt;
