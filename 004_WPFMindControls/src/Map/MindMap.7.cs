@@ -507,8 +507,8 @@ namespace WPFMindControls.Map
         }
         public bool PasteSystemClipBoradImage(MindBaseNode targetNode)
         {
-            //粘贴导图自建的节点
-            if (PasteBoard.DefaultPasteBoard().VaildPasteType == CurrentVaildPasteType.PasteMapNode)
+            //系统剪贴板最近一次放入的是图片或文件时粘贴它，否则留给导图自建的节点
+            if (PasteBoard.DefaultPasteBoard().VaildPasteType == CurrentVaildPasteType.SystemClipBoard)
             {
                 try
                 {
