@@ -15,11 +15,19 @@ namespace Business.Export
     }
 
     /// <summary>
-    /// .mindnet 文件导出、导入时的临时目录，其中有 json 文件和 image 目录
+    /// 存放zip文件路径
     /// </summary>
-    public static class ZipPath
+    public class ZipPath
     {
-        public static string tempFilePath => System.Windows.Forms.Application.UserAppDataPath + "\\temp";
+        /// <summary>
+        /// zip文件地址
+        /// </summary>
+        public static string filePath;
+
+        public static string tempFilePath
+        {
+            get { return System.Windows.Forms.Application.UserAppDataPath + "\\temp"; }
+        }
     }
 
     /// <summary>

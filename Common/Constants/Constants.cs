@@ -1,9 +1,0 @@
-namespace Common.Constants
-{
-    /// <summary>
-    /// 公共常量
-    /// </summary>
-    public static class Constants
-    {
-    }
-}
