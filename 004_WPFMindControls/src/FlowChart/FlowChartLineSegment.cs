@@ -174,7 +174,7 @@ namespace WPFMindControls.FlowChart
             if (Direction.Y > 0 && isStart || (Direction.Y < 0 && !isStart))
                 return PointInNodeType.eBottom;
 
-            // Omit is returned only when Direction is zero, which the constructor never produces.
+            // eNone is returned only when Direction is zero, which the constructor never produces.
             return PointInNodeType.eNone;
         }
 

@@ -377,7 +377,7 @@ namespace WPFMindControls.Map
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
             if (_currentRightClickNode != null)
             {
-                // Label nodes are typed TEXT here; nothing can be pasted into them.
+                // Nothing can be pasted into Label nodes.
                 if (_currentRightClickNode.NodeModel.NodeType == MMNodeType.Label)
                 {
                     ShowWarning("操作失败", "无法粘贴至标注节点");

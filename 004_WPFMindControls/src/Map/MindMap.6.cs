@@ -49,12 +49,12 @@ namespace WPFMindControls.Map
             }, true, true);
             var listNodes = new List<MindBaseNode>();
             // Collects descendants whose own LineThickness overrides the root; they are reset to
-            // LT1 so they inherit the new root value (GetLineThickness treats LT1 as "use the
+            // Default so they inherit the new root value (GetLineThickness treats Default as "use the
             // root").
             RootNode.AllChildHasCustomType("LineThickness", listNodes);
             if (listNodes.Any())
             {
-                // LT1 is the inherit marker here, not a literal thickness choice.
+                // Default is the inherit marker here, not a literal thickness choice.
                 var defType = MMLineThickness.Default;
                 RunUndoTransection(() =>
                 {
@@ -132,7 +132,7 @@ namespace WPFMindControls.Map
         {
             if (node == null) node = RootNode;
             if (null == node) return this.MapModel.LineType;
-            // LT_Default on the node means the map-wide line type applies.
+            // MMLineType.Default on the node means the map-wide line type applies.
             if ((int)node.NodeModel.LineType == (int)MMLineType.Default) return this.MapModel.LineType;
 
             return node.NodeModel.LineType;
@@ -155,8 +155,8 @@ namespace WPFMindControls.Map
                     if (lineModel.thickness >= 0) return (MMLineThickness)lineModel.thickness;
             }
             var lineThickness = node.NodeModel.LineThickness;
-            // LT1 on a node means unset, so the root thickness is used instead; a node cannot keep
-            // LT1 while the root differs.
+            // Default on a node means unset, so the root thickness is used instead; a node cannot keep
+            // Default while the root differs.
             if (lineThickness == MMLineThickness.Default)
                 if (null != this.RootNode)
                     lineThickness = this.RootNode.NodeModel.LineThickness;
@@ -167,7 +167,7 @@ namespace WPFMindControls.Map
         public Business.Enum.LineCapType[] GetLineCaps(MindBaseNode node = null, MindLine line = null)
         {
             if (node == null) node = RootNode;
-            // Both ends default to LC_arrow_1 when there is no node or no root value to use.
+            // Both ends default to Arrow when there is no node or no root value to use.
             var resType = new LineCapType[2] { LineCapType.Arrow, LineCapType.Arrow };
             if (null == node) return resType;
             if (null != line && line.LineID != MindLine.NormalID)
@@ -308,10 +308,10 @@ namespace WPFMindControls.Map
             this.MapModel.SkinIndex = skin.SkinIndex;
             var oldPageLayoutType = this.MapModel.LayoutType;
             // For tab indexes outside 0 to 3 the layout is left as it is, and newPageLayoutType
-            // stays Horizental.
+            // stays Vertical.
             var newPageLayoutType = PageLayoutType.Vertical;
             var reposition = false;
-            // Flow charts always use a horizontal layout with direct lines, whatever tab is
+            // Flow charts always use the Vertical layout with direct lines, whatever tab is
             // chosen.
             if (this.MapModel.ItemType == MMItemType.FlowChart)
             {
@@ -332,7 +332,7 @@ namespace WPFMindControls.Map
                             this.MapModel.LineType != MMLineType.LT_Indirect) reposition = true;
                         this.MapModel.LayoutType = PageLayoutType.Vertical;
                         this.MapModel.LineType = MMLineType.LT_Indirect;
-                        // With SaveToAllWithSkinStyle the root line type is reset to LT_Default, so the map-level
+                        // With SaveToAllWithSkinStyle the root line type is reset to MMLineType.Default, so the map-level
                         // LineType set just above takes effect.
                         if (skinChange == SkinChangeMode.SaveToAllWithSkinStyle) (this.RootNode as MindNormalNode).SetLineType(MMLineType.Default, true, false, true);
                         this._layoutHelper = new VerticalLayoutHelper();
@@ -500,7 +500,7 @@ namespace WPFMindControls.Map
         {
             // In a flow chart every new node is attached to the root, whatever parent was passed.
             if (this.MapModel.ItemType == MMItemType.FlowChart) parentNode = this.RootNode;
-            // Returns null under a MiniWord parent or while stopNewNode is set; callers must
+            // Returns null under a Label parent or while stopNewNode is set; callers must
             // handle null.
             if (parentNode.NodeModel.NodeType == MMNodeType.Label || stopNewNode) return null;
             var nodeType = MMNodeType.Normal;
@@ -510,7 +510,7 @@ namespace WPFMindControls.Map
             }
             else if ((MMNodeType)parentNode.GetNodeType() == MMNodeType.Root)
             {
-                // A direct child of the root gets CommentedWord type unless it is a label.
+                // A direct child of the root gets Head1 type unless it is a label.
                 nodeType = MMNodeType.Head1;
             }
             MindNormalNode newNode = null;

@@ -47,7 +47,7 @@ namespace MindNetForWPF.Data.Sync.ConflictHandle
             this.AllowDrag = false;
             this.AllowInsert = false;
             this.AllowDrop = false;
-            // FileType values other than Group and Map set no icon and leave IsMap at its default
+            // FileType values other than Folder and File set no icon and leave IsMap at its default
             // of Visible and IsGroup at Collapsed.
             if (syncMapModel.FileType == MMMapType.Folder)
             {
