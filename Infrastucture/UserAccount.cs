@@ -8,9 +8,3 @@ namespace Infrastucture
         public static string Account { get; set; } = "guest";
     }
 }
-
-namespace Infrastucture.RuntimeExtension
-{
-    // FlowChartLayoutHelper 以 using static 引入，未用其成员
-    public static class LocalParaHelper { }
-}

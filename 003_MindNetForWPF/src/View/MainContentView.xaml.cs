@@ -24,7 +24,6 @@ using WPFMindControls.Line;
 using WPFMindControls.Map;
 using WPFMindControls.Node;
 using static Business.BusinessModel.DataInstanceManager;
-using static Business.BusinessModel.Repository.SystemSettingRepository;
 using static MindNetForWPF.Data.SkinManager;
 using static MindNetForWPF.View.RightView.FontStylePage;
 using static MindNetForWPF.View.RightView.NodeSettingPage;

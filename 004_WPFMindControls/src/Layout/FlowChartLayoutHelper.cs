@@ -10,7 +10,6 @@ using System.Runtime;
 using Business.BusinessModel;
 using Business.BusinessModel.Model;
 using WPFMindControls.Map;
-using static Infrastucture.RuntimeExtension.LocalParaHelper;
 using Infrastucture;
 using Infrastucture.EventNames;
 

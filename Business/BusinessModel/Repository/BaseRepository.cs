@@ -111,11 +111,4 @@ namespace Business.BusinessModel.Repository
 
         public static EntityTable Of(Type type) => tables[type];
     }
-
-    /// <summary>
-    /// 系统设置（MainContentView 以 using static 引入）
-    /// </summary>
-    public static class SystemSettingRepository
-    {
-    }
 }

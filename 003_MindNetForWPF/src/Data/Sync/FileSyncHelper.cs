@@ -5,8 +5,6 @@ using Business.BusinessModel;
 using System.Windows.Forms;
 using Business.Enum;
 using System.Windows;
-using Common.Constants;
-using static Common.Constants.Constants;
 
 namespace MindNetForWPF.Data.Sync
 {
