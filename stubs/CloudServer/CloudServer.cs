@@ -41,7 +41,7 @@
 // Recycle bin (a workspace goes with its maps, a map with its sub-maps, each with their nodes)
 //   RequestRecycleData / RestoreDataRecycle / DeleteRecycle [T] {workspaceIds, fileIds} -> {state}  201 when an id was not
 //                      found. Recycling a workspace records its deletion, restoring drops the record.
-//   RequestDataRecycleList / RequestCloudRecycleList [T] -> {state, data: [{type: 1 workspace | 2 file, identifier,
+//   RequestCloudRecycleList [T] -> {state, data: [{type: 1 workspace | 2 file, identifier,
 //                      recycleTime, tworkspace, tfiles}]}
 //   RequestDataRecycleDownload / DownloadCloudRecycleFile [T] {workspaceIds, fileIds, identifiers} -> {state, tworkspaces,
 //                      tfiles, tnodes}: a recycled item whole, or a single map (with its nodes) found inside one.
@@ -119,7 +119,7 @@ namespace CloudServer
         public CloudService()
         {
             Func<JObject, JObject> version = r => R("200", ReadData("version.json"));
-            Func<JObject, JObject> recycleList = A(RecycleList), recycleDownload = A(RecycleDownload);
+            Func<JObject, JObject> recycleDownload = A(RecycleDownload);
             Func<JObject, JObject> tokenLogin = A((a, r) => R("200", "name", a["name"]));
             handlers = new Dictionary<string, Func<JObject, JObject>>(StringComparer.OrdinalIgnoreCase)
             {
@@ -147,8 +147,7 @@ namespace CloudServer
                 ["RequestRecycleData"] = A(Recycle, true),
                 ["RestoreDataRecycle"] = A(RestoreRecycle, true),
                 ["DeleteRecycle"] = A(DeleteRecycle, true),
-                ["RequestDataRecycleList"] = recycleList,
-                ["RequestCloudRecycleList"] = recycleList,
+                ["RequestCloudRecycleList"] = A(RecycleList),
                 ["RequestDataRecycleDownload"] = recycleDownload,
                 ["DownloadCloudRecycleFile"] = recycleDownload,
                 ["BackupCloudData"] = A(Backup, true),
