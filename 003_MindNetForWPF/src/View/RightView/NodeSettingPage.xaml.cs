@@ -439,6 +439,15 @@ namespace MindNetForWPF.View.RightView
             PopColorPick?.Invoke(btn, ColorPickType.Border, BorderColor);
         }
         /// <summary>
+        /// 对齐按钮点击事件, 按钮的 Tag 为它的对齐方式
+        /// </summary>
+        /// <param name="sender">事件触发者</param>
+        /// <param name="e"></param>
+        private void AligmentBtn_Click(object sender, RoutedEventArgs e)
+        {
+            CustomAttribute.Alignment = (int)(TextAlignment)((FrameworkElement)sender).Tag;
+        }
+        /// <summary>
         /// 设置边框为圆角矩形
         /// </summary>
         /// <param name="sender">事件触发者</param>
