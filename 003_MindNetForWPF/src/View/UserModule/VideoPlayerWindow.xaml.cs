@@ -15,8 +15,6 @@ namespace MindNetForWPF.View.UserModule
         /// </summary>
         private static readonly string VideoPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resource", "Video", "help.mp4");
 
-        private bool isPlaying = false;
-
         public VideoPlayerWindow()
         {
             InitializeComponent();
@@ -31,44 +29,7 @@ namespace MindNetForWPF.View.UserModule
                 return;
             }
             mediaElement.Source = new Uri(VideoPath, UriKind.Absolute);
-            Play();
-        }
-
-        private void Play()
-        {
             mediaElement.Play();
-            isPlaying = true;
-            playBtn.Content = "暂停";
-        }
-
-        private void Pause()
-        {
-            mediaElement.Pause();
-            isPlaying = false;
-            playBtn.Content = "播放";
-        }
-
-        private void PlayBtn_Click(object sender, RoutedEventArgs e)
-        {
-            if (mediaElement.Source == null)
-            {
-                return;
-            }
-            if (isPlaying)
-            {
-                Pause();
-            }
-            else
-            {
-                Play();
-            }
-        }
-
-        private void MediaElement_MediaEnded(object sender, RoutedEventArgs e)
-        {
-            mediaElement.Stop();
-            isPlaying = false;
-            playBtn.Content = "播放";
         }
 
         private void MediaElement_MediaFailed(object sender, ExceptionRoutedEventArgs e)
@@ -78,7 +39,6 @@ namespace MindNetForWPF.View.UserModule
 
         private void ShowTips(string tips)
         {
-            isPlaying = false;
             tipsTb.Text = tips;
             tipsTb.Visibility = Visibility.Visible;
         }
