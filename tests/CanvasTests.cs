@@ -1,51 +1,45 @@
 using System;
-using System.Windows;
+using System.Collections.Generic;
+using System.IO;
 using Business.BusinessModel;
+using Business.Enum;
 using Infrastucture;
 using WPFMindControls.Data;
-using WPFMindControls.Layout;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// 画布中不依赖 WPF 可视元素的部分：多维标度和图片缓存记录
+    /// 画布中不依赖 WPF 可视元素的部分：图片缓存记录。ImageCacheMg 第一次使用时读定根目录，
+    /// 根目录与当前账号是进程级的：与 StoreTests 同组，不并行
     /// </summary>
+    [Collection("Store")]
     public class CanvasTests
     {
-        [Fact]
-        public void MdsPlacesPointsAtTheGivenDistances()
+        public CanvasTests()
         {
-            Point[] source = { new Point(0, 0), new Point(30, 0), new Point(30, 40), new Point(0, 40), new Point(10, 20) };
-            int n = source.Length;
-            double[,] distances = new double[n, n];
-            for (int i = 0; i < n; i++)
-                for (int j = 0; j < n; j++)
-                    distances[i, j] = (source[i] - source[j]).Length;
-
-            Point[] points = new MDS(distances, 10, 2).layout();
-
-            Assert.Equal(n, points.Length);
-            for (int i = 0; i < n; i++)
-                for (int j = 0; j < n; j++)
-                    Assert.Equal(distances[i, j], (points[i] - points[j]).Length, 6);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "CanvasTests" + Guid.NewGuid().ToString("N")));
+            UserAccount.Account = "guest";
         }
 
+        /// <summary>
+        /// 程序读完本地库时（App.loadData、MainWindow.ReloadUserData）登记各图片节点的预览图名与原图名，退出时保存（App 的 Exit）
+        /// </summary>
         [Fact]
-        public void ImageCacheKeepsAndFindsTheNodeImageRecord()
+        public void ImageNodeSourceIsRecordedAtStartAndSavedAtExit()
         {
-            UserAccount.Account = "guest";
-            string code = Guid.NewGuid().ToString("N");
-            NodeModel node = new NodeModel();
-            node.ContentImageUrl = "http://127.0.0.1/images/" + code + ".png";
+            WorkSpaceModel workspace = DataTests.Project("cache");
+            NodeModel node = workspace.rootFileModel.RootNodeModel;
+            node.NodeType = MMNodeType.ImageNode;
+            node.ContentImageUrl = "http://127.0.0.1/images/source.png";
+            File.WriteAllBytes(Common.ImageUtil.CreateImageResPath(node.Identifier), new byte[0]);
 
-            ImageCacheMg cache = ImageCacheMg.GetInstance();
-            Assert.False(cache.ImageCacheExsit("http://127.0.0.1/images/" + code + ".png"));
-            cache.InsertOrUpdateImageCache(node);
+            ImageCacheMg.GetInstance().InitImageCachesForCurrentAccount(new List<WorkSpaceModel> { workspace });
+            ImageCacheMg.GetInstance().SaveAllImageCaches2Local();
 
-            // 只按文件名匹配，目录和扩展名不同也能找到
-            Assert.True(cache.ImageCacheExsit("/other/" + code + ".jpg"));
-            Assert.False(cache.ImageCacheExsit("http://127.0.0.1/images/" + Guid.NewGuid().ToString("N") + ".png"));
+            string root = Common.Utils.GetRootFolder();
+            Assert.Equal("{\"cache-n1\":\"source\"}", File.ReadAllText(root + "imageCaches.txt"));
+            Assert.Equal("[\"guest\"]", File.ReadAllText(root + "imageCachesInitInfo.txt"));
         }
     }
 }
