@@ -1,22 +1,42 @@
 using System;
 using System.IO;
+using Business;
+using Business.ICloud;
+using CloudServer;
 using Infrastucture;
-using Infrastucture.EventNames;
+using MindNetCommon;
 using Xunit;
 
 namespace Tests
 {
+    // 云端地址与日志目录是进程级的：与 StoreTests、CloudTests 同组，不并行
+    [Collection("Store")]
     public class EventBusTests
     {
+        /// <summary>
+        /// ServerSessionUtil 出错时发布 SendMessageEvent，Logger 把它写进当天的日志文件
+        /// </summary>
         [Fact]
-        public void SendMessageEventIsWrittenToTheDatedLogFile()
+        public void FailedCloudCallIsWrittenToTheDatedLogFile()
         {
             Logger.LogFolder = Path.Combine(Path.GetTempPath(), "MindNetLogs_" + Guid.NewGuid().ToString("N"));
-            var message = new TrackedMessage("用户事件-帮助-打开应用日志", MessageType.userEvent);
-            EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
+            var stopped = new CloudService();
+            stopped.Start(0, Path.Combine(Path.GetTempPath(), "EventBusTests" + Guid.NewGuid().ToString("N")));
+            stopped.Stop();
+            string server = ServerHelp.ServerUrl;
+            ServerHelp.ServerUrl = "http://127.0.0.1:" + stopped.Port + "/";
+            try
+            {
+                string state = "";
+                ServerSessionUtil.RequestCloudRecycleFileList(User.Instance, ref state);
+            }
+            finally
+            {
+                ServerHelp.ServerUrl = server;
+            }
 
             string text = File.ReadAllText(Path.Combine(Logger.LogFolder, DateTime.Now.ToString("yyyy-MM-dd") + ".log"));
-            Assert.Contains("[userEvent] 用户事件-帮助-打开应用日志", text);
+            Assert.Contains("[Error] 加载云端回收站文件列表时出错！", text);
         }
     }
 }
