@@ -71,19 +71,15 @@ namespace Tests
         /// <summary>
         /// 上传一个项目：根文件 id-m1（根节点 id-n1）和它的子图 id-m2（节点 id-n2），子图不带项目编号
         /// </summary>
-        private static List<MapModel> Upload(string id, string name = "项目")
+        private static void Upload(string id, string name = "项目")
         {
-            var root = new MapModel { Identifier = id + "-m1", Name = "中心", WorkSpaceIdentifier = id, RootNodeIdentifier = id + "-n1" };
-            var sub = new MapModel { Identifier = id + "-m2", Name = "子图", ParentIdentifier = root.Identifier, RootNodeIdentifier = id + "-n2" };
-            root.ChildsIdentifiers.Add(sub.Identifier);
-            var info = new UploadDataInfo();
-            info.WorkspaceModels.Add(new WorkSpaceModel { identifier = id, name = name, rootFileIdentifier = root.Identifier });
-            info.MapModels.AddRange(new[] { root, sub });
-            info.NodeModels.Add(new NodeModel { Identifier = id + "-n1", MapIdentifier = root.Identifier, NodeString = "中心主题" });
-            info.NodeModels.Add(new NodeModel { Identifier = id + "-n2", MapIdentifier = sub.Identifier, NodeString = "子主题" });
-            ServerSessionUtil.UploadFileData(User.Instance, info, out DataUploadResult result);
-            Assert.True(result.Success);
-            return new List<MapModel> { root, sub };
+            var workspace = DataTests.Project(id);
+            workspace.name = name;
+            var sub = new MapModel { Identifier = id + "-m2", Name = "子图", ParentIdentifier = id + "-m1", RootNodeIdentifier = id + "-n2" };
+            sub.RootNodeModel = new NodeModel { Identifier = id + "-n2", MapIdentifier = sub.Identifier, NodeString = "子主题" };
+            workspace.rootFileModel.ChildsIdentifiers.Add(sub.Identifier);
+            workspace.rootFileModel.ChildFileModels.Add(sub);
+            DataTests.UploadToCloud(workspace);
         }
 
         private static CloudDataInfo DataInfo()
