@@ -50,11 +50,8 @@ namespace Tests
     [Collection("Store")]
     public class CloudTests : IClassFixture<CloudFixture>
     {
-        private readonly CloudFixture fixture;
-
-        public CloudTests(CloudFixture fixture)
+        public CloudTests()
         {
-            this.fixture = fixture;
             // Mono 的 ApplicationData 取自 XDG_CONFIG_HOME：本地库放到临时目录
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "CloudTests" + Guid.NewGuid().ToString("N")));
         }
@@ -197,25 +194,37 @@ namespace Tests
             Assert.Equal(Enumerable.Range(1, 6).Select(i => "s" + i + "@school.cn"), schools[0].classInfo.Single().students.Select(s => s.userId));
         }
 
-        [Fact]
-        public void CallGives500WhenTheServerIsDown()
+        /// <summary>
+        /// 云端地址指向一个已停止的替身（连接被拒绝）时运行 action，之后换回原地址
+        /// </summary>
+        internal static void WithServerDown(Action action)
         {
             var stopped = new CloudService();
             stopped.Start(0, Path.Combine(Path.GetTempPath(), "CloudTests" + Guid.NewGuid().ToString("N")));
             stopped.Stop();
+            string server = ServerHelp.ServerUrl;
             ServerHelp.ServerUrl = "http://127.0.0.1:" + stopped.Port + "/";
             try
+            {
+                action();
+            }
+            finally
+            {
+                ServerHelp.ServerUrl = server;
+            }
+        }
+
+        [Fact]
+        public void CallGives500WhenTheServerIsDown()
+        {
+            WithServerDown(() =>
             {
                 Assert.Equal("500", LogIn("s6@school.cn"));
                 Assert.False(new ServerHelp().RequestRecycleData(new List<string>(), new List<string> { "m" }));
                 string state = "";
                 Assert.Null(new ServerHelp().GetStudentTfileList(null, "s1@school.cn", ref state));
                 Assert.Equal("500", state);
-            }
-            finally
-            {
-                ServerHelp.ServerUrl = "http://127.0.0.1:" + fixture.Server.Port + "/";
-            }
+            });
         }
     }
 }

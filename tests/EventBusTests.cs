@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using Business;
-using Business.ICloud;
-using CloudServer;
 using Infrastucture;
 using MindNetCommon;
 using Xunit;
@@ -20,20 +18,11 @@ namespace Tests
         public void FailedCloudCallIsWrittenToTheDatedLogFile()
         {
             Logger.LogFolder = Path.Combine(Path.GetTempPath(), "MindNetLogs_" + Guid.NewGuid().ToString("N"));
-            var stopped = new CloudService();
-            stopped.Start(0, Path.Combine(Path.GetTempPath(), "EventBusTests" + Guid.NewGuid().ToString("N")));
-            stopped.Stop();
-            string server = ServerHelp.ServerUrl;
-            ServerHelp.ServerUrl = "http://127.0.0.1:" + stopped.Port + "/";
-            try
+            CloudTests.WithServerDown(() =>
             {
                 string state = "";
                 ServerSessionUtil.RequestCloudRecycleFileList(User.Instance, ref state);
-            }
-            finally
-            {
-                ServerHelp.ServerUrl = server;
-            }
+            });
 
             string text = File.ReadAllText(Path.Combine(Logger.LogFolder, DateTime.Now.ToString("yyyy-MM-dd") + ".log"));
             Assert.Contains("[Error] 加载云端回收站文件列表时出错！", text);
