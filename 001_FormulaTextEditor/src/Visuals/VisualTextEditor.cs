@@ -92,7 +92,7 @@ namespace FormulaTextEditor.Visuals
                 {
                     var secondMarkLineRange = nearestSecondMarkLineInfo.Range;
                     var newDividedMarkLineInfo = nearestSecondMarkLineInfo.Clone() as MarkLineInfo;
-                    var newDividedRange = Range.NewRange(secondMarkLineRange.Start, range.Start);
+                    var newDividedRange = Range.NewRange(Math.Max(secondMarkLineRange.Start, range.Start), range.End);
                     newDividedMarkLineInfo.Range = newDividedRange;
                     switch (marklineType)
                     {
