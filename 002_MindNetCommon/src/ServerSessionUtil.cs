@@ -466,11 +466,8 @@ namespace MindNetCommon
             catch (Exception e)
             {
                 // Inside this catch, state refers to the static field, not the local declared in
-                // the try block, so the returned tuple carries the shared static value.
-                if (!String.IsNullOrEmpty(e.Message) && e.Message.Equals("500"))
-                {
-                    state = "500";
-                }
+                // the try block, so it is set here before it is returned.
+                state = "500";
                 return new Tuple<List<WorkSpaceModel>, string>(new List<WorkSpaceModel>(), state);
             }
         }
@@ -519,7 +516,17 @@ namespace MindNetCommon
                             downloadCallback?.Invoke(100, false, state);
                             return;
                         }
-                        await downloadModel.SaveToDatabase(clientType);
+                        try
+                        {
+                            await downloadModel.SaveToDatabase(clientType);
+                        }
+                        catch (Exception ex)
+                        {
+                            var message = new TrackedMessage("保存下载数据至本地时出错！", MessageType.Error, ex);
+                            EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
+                            downloadCallback?.Invoke(100, false, "500");
+                            return;
+                        }
 
                         // shouldReload is true only when the download held at least one workspace
                         // or file. An empty result finishes with false so the caller does not
@@ -542,13 +549,9 @@ namespace MindNetCommon
             }
             catch (Exception e)
             {
-                if (!String.IsNullOrEmpty(e.Message) && e.Message.Equals("500"))
-                {
-                    state = "500";
-                }
+                state = "500";
                 // Because the caller may be waiting for completion, a failure is also reported as
-                // 100. The state passed here is the static field, which may still hold a value
-                // from an earlier call.
+                // 100.
                 downloadCallback?.Invoke(100, false, state);
             }
         }
@@ -902,10 +905,8 @@ namespace MindNetCommon
             }
             catch (Exception e)
             {
-                if (!String.IsNullOrEmpty(e.Message) && e.Message.Equals("500"))
-                {
-                    state = "500";
-                }
+                LogUtil.RecordException("", e);
+                state = "500";
             }
             callback(nodeList, state);
         }
