@@ -227,7 +227,7 @@ namespace MindNetForWPF.Data
             List<FileTreeNode> list = new List<FileTreeNode>();
             foreach(var item in maps)
             {
-                var node =GetTreeNode(item.identifier);
+                var node =GetTreeNode(item.Identifier);
                 if(node != null)
                 {
                     list.Add(node);
