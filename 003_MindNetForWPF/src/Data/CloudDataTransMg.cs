@@ -141,10 +141,9 @@ namespace MindNetForWPF.Data
         //请求回收站地图数据
         public void RequestCloudRecycleMapData(MapModel mapModel, RequestCloudMapCallback callback)
         {
-            try
+            Task.Run(() =>
             {
-                Task.Run(() =>
-
+                try
                 {
                     if (httpWebRequest != null)
                     {
@@ -181,15 +180,15 @@ namespace MindNetForWPF.Data
                         var dataRequestResult = new DataRequestResult();
                         callback?.Invoke(false, dataRequestResult);
                     }
-                });
-            }
-            catch (Exception e)
-            {
-                TrackedMessage message = new TrackedMessage("加载云端文件节点数据时出错！", MessageType.Exception, e);
-                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
-                DataRequestResult dataRequestResult = new DataRequestResult { State = "500" };
-                callback?.Invoke(false, dataRequestResult);
-            }
+                }
+                catch (Exception e)
+                {
+                    TrackedMessage message = new TrackedMessage("加载云端文件节点数据时出错！", MessageType.Exception, e);
+                    EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
+                    DataRequestResult dataRequestResult = new DataRequestResult { State = "500" };
+                    callback?.Invoke(false, dataRequestResult);
+                }
+            });
         }
 
         //重建节点地图关系（WorkSpaceModel -> MapModel -> NodeModel-> MapModel）
@@ -399,9 +398,9 @@ namespace MindNetForWPF.Data
                     updateTime2 = (obj2 as MapModel).UploadTime;
                 }
                 // UploadTime strings are compared as text, so the order follows time only when
-                // their format sorts lexically. desc = true keeps CompareTo's sign and false
-                // reverses it. List.Sort is unstable, so items with equal times may swap.
-                return updateTime1.CompareTo(updateTime2) * (desc ? 1 : -1);
+                // their format sorts lexically. desc = true reverses CompareTo's sign and false
+                // keeps it. List.Sort is unstable, so items with equal times may swap.
+                return updateTime1.CompareTo(updateTime2) * (desc ? -1 : 1);
             });
             return UnionList;
         }
