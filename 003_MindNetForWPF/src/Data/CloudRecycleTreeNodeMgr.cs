@@ -173,7 +173,7 @@ namespace MindNetForWPF.Data
             // Non-root nodes leave the view immediately, whether or not the server call succeeds.
             if (!mapModel.IsRootMap)
             {
-                node.Parent.Children.Remove(node);
+                if (node.Parent != null) { node.Parent.Children.Remove(node); } else { Nodes.Remove(node); }
                 OperateMapModel(mapModel, CommandType.RestoreData);//恢复节点
             }
             else
@@ -191,7 +191,7 @@ namespace MindNetForWPF.Data
             var mapModel = node.MapModel;
             if (!mapModel.IsRootMap)
             {
-                node.Parent.Children.Remove(node);
+                if (node.Parent != null) { node.Parent.Children.Remove(node); } else { Nodes.Remove(node); }
                 OperateMapModel(mapModel, CommandType.DeleteRecycle);//删除节点
             }
             else
