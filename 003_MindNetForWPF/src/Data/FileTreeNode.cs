@@ -1375,10 +1375,10 @@ namespace MindNetForWPF.Data
                     FileTreeNode fileTree = Parent;
                     if (fileTree.Parent != null)
                     {
-                        // The check covers Parent and its siblings. Any of them at Modified or
-                        // above stops the walk. A parent that has no parent of its own is never
-                        // reset by this branch.
-                        ObservableCollection<FileTreeNode> childNodes = fileTree.Parent.Children;
+                        // The check covers Parent's children, this node included. Any of them at
+                        // Modified or above stops the walk. A parent that has no parent of its own
+                        // is never reset by this branch.
+                        ObservableCollection<FileTreeNode> childNodes = fileTree.Children;
                         foreach (var item in childNodes)
                         {
                             if (item.FileState >= FileMarkState.Modified)
