@@ -703,7 +703,7 @@ namespace MindNetForWPF.Data
                                 }
                             }));
 
-                        deleteCallback?.Invoke(success);
+                        deleteCallback?.Invoke(success1);
                     });
 
                 }
@@ -981,7 +981,10 @@ namespace MindNetForWPF.Data
                         }
                     }
 
-                    NextFileIDs.Pop();
+                    if (NextFileIDs.Count > 0)
+                    {
+                        NextFileIDs.Pop();
+                    }
                 }
             }
 
@@ -1131,7 +1134,7 @@ namespace MindNetForWPF.Data
         {
             while (PreFileIDs.Count > 0)
             {
-                string key = PreFileIDs.Last();
+                string key = PreFileIDs.Peek();
                 FileTreeNode node = GetTreeNode(key);
                 if (node != null)
                 {
@@ -1148,7 +1151,7 @@ namespace MindNetForWPF.Data
         {
             while (NextFileIDs.Count > 0)
             {
-                string key = NextFileIDs.Last();
+                string key = NextFileIDs.Peek();
                 FileTreeNode node = GetTreeNode(key);
                 if (node != null)
                 {
