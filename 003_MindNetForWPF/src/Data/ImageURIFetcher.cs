@@ -155,6 +155,7 @@ namespace MindNetForWPF.Data
                         fetchingTask.Cancel();
                     }
                     FetchingTaskPool.Clear();
+                    isFetchingNonRenderingImageURIs = false;
                 }
                 isClearing = false;
             }
@@ -319,8 +320,8 @@ namespace MindNetForWPF.Data
                 UpdateNodesImageURIInfo(imageURIInfo);
             };
             if (FetchingTaskPool.Count == 0) {
-                imageURIFetchTask.FetchImageURIFromRemoteServer();
                 FetchingTaskPool.Add(imageURIFetchTask);
+                imageURIFetchTask.FetchImageURIFromRemoteServer();
             }
             else {
                 ImageURIFetchTaskQueue.Add(imageURIFetchTask);
@@ -363,7 +364,7 @@ namespace MindNetForWPF.Data
                     MapModel renderingMap = FileSyncManager.GetInstance().RenderingMap;
                     // Only nodes of the active map are announced to the editor; all changed nodes
                     // are saved.
-                    if (updatedMapModel.Identifier.Equals(renderingMap.Identifier)) {
+                    if (renderingMap != null && updatedMapModel.Identifier.Equals(renderingMap.Identifier)) {
                         renderingNodeModels.AddRange(updatedNodes);
                     }
                 }
