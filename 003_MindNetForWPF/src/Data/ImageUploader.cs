@@ -397,6 +397,10 @@ namespace MindNetForWPF.Data
 
                 {
 
+                lock (locker)
+
+                {
+
                     if (failedImages != null && failedImages.Count > 0)
 
                     {
@@ -431,6 +435,8 @@ namespace MindNetForWPF.Data
                     // Must stay last. The Remove notification calls StartNewUploadingTask, which
                     // should already see the re-queued retries.
                     UploadingTaskPool.Remove(imageUploadTask);
+
+                }
 
                 };
 
@@ -894,6 +900,10 @@ namespace MindNetForWPF.Data
 
 
 
+            lock (locker)
+
+            {
+
             // Still saved when nothing is queued, so the record file is rewritten to match.
             if (ImageUploadModels.Count == 0)
 
@@ -941,6 +951,8 @@ namespace MindNetForWPF.Data
                     imageUploadTask.StartUpload();
 
                 }
+
+            }
 
             }
 
@@ -1034,6 +1046,10 @@ namespace MindNetForWPF.Data
         public void SaveAllImageUploadTask2Local()
 
         {
+
+            lock (locker)
+
+            {
 
             try
 
@@ -1150,6 +1166,8 @@ namespace MindNetForWPF.Data
                 TrackedMessage trackedMessage = new TrackedMessage("保存待保存节点图片信息至本地时出错！", MessageType.Error, ex);
 
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
+
+            }
 
             }
 

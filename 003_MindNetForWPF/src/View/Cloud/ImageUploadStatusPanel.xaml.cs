@@ -29,8 +29,8 @@ namespace MindNetForWPF.View.Cloud
         private void ImageUploadingEevent(Dictionary<string, int> uploadInfo)
         {
             // Marshalled to the UI thread, because the labels and images can only be changed
-            // there.
-            Application.Current.Dispatcher.Invoke(() =>
+            // there; queued without waiting, because ImageUploader publishes while it holds its lock.
+            Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 UpdateUploadingState(UploadState.Uploading, uploadInfo);
             });
@@ -38,7 +38,7 @@ namespace MindNetForWPF.View.Cloud
 
         private void ImageUploadSuccessEvent(Dictionary<string, int> uploadInfo)
         {
-            Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 UpdateUploadingState(UploadState.Success, uploadInfo);
             });
@@ -49,7 +49,7 @@ namespace MindNetForWPF.View.Cloud
         /// </summary>
         private void ImageUploadErrorEvent(bool state)
         {
-            Application.Current.Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 UpdateUploadingState(UploadState.Failed);
             });
