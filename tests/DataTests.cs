@@ -147,6 +147,13 @@ namespace Tests
                 .Single(u => (string)u["identifier"] == "know-m1");
             Assert.Equal(folder, (string)upload["directory"]);
             Assert.Equal("函数的单调性", (string)upload["tnodes"][0]["nodeString"]);
+
+            // 本地记录里目录为空的地图，再次标记时记下新目录
+            var tool = KnowledgeUploadTool.ShareTool();
+            tool.CancelKnowledgeMarkForMapIDs(new List<string> { "know-m1" });
+            tool.AddknowledgeMapID2Local(new Dictionary<string, string> { { "know-m1", "" } });
+            tool.AddknowledgeMapID2Local(new Dictionary<string, string> { { "know-m1", folder } });
+            Assert.Equal(folder, tool.GetKnowledgeMapIDList()["know-m1"]);
         }
     }
 }

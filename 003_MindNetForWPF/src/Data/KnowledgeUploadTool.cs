@@ -98,13 +98,13 @@ namespace MindNetForWPF.Data
                     else
                     {
                         // An existing entry with a non-empty account is kept, and the incoming
-                        // account does not replace it. An entry with an empty account is dropped
-                        // and not re-added in this call; a later call would add it as new.
+                        // account does not replace it. An entry with an empty account is replaced
+                        // by the incoming entry.
                         var localRecord = localMapDics.FirstOrDefault(p => p.Key == mapDic.Key);
                         if (string.IsNullOrEmpty(localRecord.Key) || string.IsNullOrEmpty(localRecord.Value))
                         {
                             localMapDics.Remove(localRecord.Key);
-                            continue;
+                            localMapDics.Add(mapDic.Key, mapDic.Value);
                         }
                         else if (localRecord.Key != mapDic.Key)
                         {
