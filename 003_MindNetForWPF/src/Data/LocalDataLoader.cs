@@ -115,28 +115,28 @@ namespace MindNetForWPF.Data
         private LocalLoadTask GetLocalLoadTask()
         {
             // 如果没有项目加载任务，等待下一个任务（任务的加载在CollectionChanged事件里添加）
-            LocalLoadTask task = loadQueue1.FirstOrDefault();
-
-            if (task != null)
+            LocalLoadTask task;
+            lock (loadQueueLock1)
             {
-                lock (loadPoolLock1)
-                {
-                    // The Contains checks make a second call with the same task leave a single
-                    // pool entry.
-                    if (!loadPool1.Contains(task))
-                    {
-                        loadPool1.Add(task);
-                    }
-                }
+                task = loadQueue1.FirstOrDefault();
 
-                lock (loadQueueLock1)
+                if (task != null)
                 {
+                    lock (loadPoolLock1)
+                    {
+                        // The Contains checks make a second call with the same task leave a single
+                        // pool entry.
+                        if (!loadPool1.Contains(task))
+                        {
+                            loadPool1.Add(task);
+                        }
+                    }
+
                     if (loadQueue1.Contains(task))
                     {
                         loadQueue1.Remove(task);
                     }
                 }
-
             }
             return task;
         }
@@ -291,8 +291,7 @@ namespace MindNetForWPF.Data
                                     if (findTask != null)
                                     {
                                         // 项目已经存在加载任务中，不再添加重复的加载任务
-                                        workspaceCount--;
-                                        if (workspaceCount <= 0)
+                                        if (Interlocked.Decrement(ref workspaceCount) <= 0)
                                         {
                                             completion?.Invoke(new List<WorkSpaceModel>());
                                         }
@@ -315,9 +314,6 @@ namespace MindNetForWPF.Data
                         loadTask.IgnoreNodes = ignoreNodes;
                         loadTask.SucceedCallback = obj =>
                         {
-                            // The task callbacks run on thread-pool threads, and this decrement is
-                            // not atomic.
-                            workspaceCount--;
                             // 加载任务完成后清理执行池
                             try
                             {
@@ -343,8 +339,14 @@ namespace MindNetForWPF.Data
 
                             // Only successful loads are added, so a failed workspace is missing
                             // from the list passed to completion.
-                            workSpaceModels.Add(obj);
-                            if (workspaceCount <= 0)
+                            lock (loadPoolLock1)
+                            {
+                                workSpaceModels.Add(obj);
+                            }
+                            // The task callbacks run on thread-pool threads, so this decrement is
+                            // atomic; it follows the add, so the task that reaches 0 sees every
+                            // loaded workspace.
+                            if (Interlocked.Decrement(ref workspaceCount) <= 0)
                             {
                                 if (needSaveWorkspaces != null && needSaveWorkspaces.Count > 0)
                                 {
@@ -357,7 +359,7 @@ namespace MindNetForWPF.Data
                         };
                         loadTask.FailedCallback = obj =>
                         {
-                            workspaceCount--;
+                            int remaining = Interlocked.Decrement(ref workspaceCount);
                             // 加载任务失败后清理执行池
                             try
                             {
@@ -381,7 +383,7 @@ namespace MindNetForWPF.Data
                                 }
                             }
 
-                            if (workspaceCount <= 0)
+                            if (remaining <= 0)
                             {
                                     if (needSaveWorkspaces != null && needSaveWorkspaces.Count > 0)
                                     {
@@ -392,6 +394,7 @@ namespace MindNetForWPF.Data
                                     completion?.Invoke(workSpaceModels);
                             }
                         };
+                        bool queued = false;
                         try
                         {
                             if (Monitor.TryEnter(loadQueueLock1, 50000))
@@ -402,6 +405,7 @@ namespace MindNetForWPF.Data
                                     // which may start this task at once, even before the loop
                                     // ends.
                                     loadQueue1.Add(loadTask);
+                                    queued = true;
                                 }
                             }
                         }
@@ -414,9 +418,9 @@ namespace MindNetForWPF.Data
                             }
                         }
 
-                        // This check only fires when every remaining workspace was skipped as a
-                        // duplicate; normally the task callbacks handle completion.
-                        if (workspaceCount <= 0)
+                        // This check is skipped once the task is queued, since the task callbacks
+                        // handle completion.
+                        if (!queued && workspaceCount <= 0)
                         {
                                 completion?.Invoke(workSpaceModels);
                         }
@@ -454,7 +458,7 @@ namespace MindNetForWPF.Data
                     // 添加加载项目任务
                     foreach (var workSpaceModel in workSpaces)
                     {
-                        lock (loadPoolLock1)
+                        lock (loadQueueLock1)
                         {
                             LocalLoadTask findTask = loadQueue1.FirstOrDefault(p => p != null && p.WorkSpaceModel == workSpaceModel);
                             if (findTask != null)
@@ -484,10 +488,10 @@ namespace MindNetForWPF.Data
                                     loadPool1.Remove(loadTask);
                                 }
                             }
-                            // This adds the queued model, not the loaded obj, so the details
-                            // loaded by the task are not passed to resultCallback.
-                            workSpaceModels.Add(workSpaceModel);
-                            resultCallback?.Invoke(workSpaceModel, finished);
+                            // This adds the loaded obj, so the details loaded by the task are
+                            // passed to resultCallback.
+                            workSpaceModels.Add(obj);
+                            resultCallback?.Invoke(obj, finished);
                         };
                         loadTask.FailedCallback = obj =>
                         {
@@ -539,8 +543,8 @@ namespace MindNetForWPF.Data
                 {
                     foreach(var task in loadPool1)
                     {
-                        // Cancel only affects a task that has not started yet. A task that is
-                        // already running still calls its callback later.
+                        // Cancel stops a task that has not started yet; a task already running
+                        // does not call its success callback.
                         task.Cancel();
                     }
                     loadPool1.Clear();
