@@ -72,7 +72,10 @@ namespace MindNetForWPF.Data
                             workSpaceModel.ModifyTime = "2018-1-1 0:0:0";
                         }
                     }
+                    if (!cancelToken.IsCancellationRequested)
+                    {
                         SucceedCallback?.Invoke(workSpaceModel);
+                    }
                 }
                 catch (Exception ex)
                 {
