@@ -247,6 +247,11 @@ namespace MindNetForWPF.Data
 
         private static void DownloadFileCompleted(Object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            if (e.Error != null || e.Cancelled)
+            {
+                try { System.IO.File.Delete(savefile); } catch { }
+                return;
+            }
             TrackedMessage inM = new TrackedMessage("更新包下载完成! 保存路径为：" + savefile);
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(inM);
             if (System.IO.File.Exists(savefile))
