@@ -390,7 +390,7 @@ namespace MindNetForWPF.Data
         {
             // Recurses up to the root. It marks each ancestor's model expanded and also its
             // container when one is returned.
-            if (node.Parent != null)
+            if (node?.Parent != null)
             {
                 TreeViewEx treeView = this.TargetListView.treeView;
                 RecycleTreeNode parentNode = node.Parent;
