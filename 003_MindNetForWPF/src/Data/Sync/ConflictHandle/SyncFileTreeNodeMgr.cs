@@ -243,9 +243,9 @@ namespace MindNetForWPF.Data.Sync.ConflictHandle
             System.Collections.IList _selectItems = TargetTreeView.SelectedItems;
             foreach (object obj in _selectItems)
             {
-                if (obj is FileTreeNode)
+                if (obj is SyncFileTreeNode)
                 {
-                    var selectNode = obj as FileTreeNode;
+                    var selectNode = obj as SyncFileTreeNode;
                     selectNode.FontColor = Colors.White.ToString();
                 }
             }
