@@ -58,6 +58,8 @@ namespace MindNetForWPF.Data.Sync
             InitSyncTime();
             Task.Run(() =>
             {
+                try
+                {
                     MapModel targetMapModel = downloadModel;
 
                     List<WorkSpaceModel> localWorkspaces;
@@ -265,6 +267,12 @@ namespace MindNetForWPF.Data.Sync
 
                         });
                     }
+                }
+                catch (Exception ex)
+                {
+                    callback?.Invoke(TaskStatusCode.Exception, null, null, false, "下载失败！");
+                    Infrastucture.Logger.LogException("下载项目时出错！", ex);
+                }
                 
             });
         }
