@@ -350,7 +350,7 @@ namespace MindNetForWPF.Data.Sync
                         localMap.ConflictFileId = String.Empty;
                         cloudMap.ConflictOriginalFile = null;
                         localMap.IsConflictFile = false;
-                        conflictMaps.Remove(localMap);
+                        conflictMaps.Remove(cloudMap);
                     }
                 }
             }
@@ -467,7 +467,7 @@ namespace MindNetForWPF.Data.Sync
                         localMap.ConflictFileId = String.Empty;
                         cloudMap.ConflictOriginalFile = null;
                         localMap.IsConflictFile = false;
-                        conflictMaps.Remove(localMap);
+                        conflictMaps.Remove(cloudMap);
                     }
                 }
             }
