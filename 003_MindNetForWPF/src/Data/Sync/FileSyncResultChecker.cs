@@ -379,12 +379,12 @@ namespace MindNetForWPF.Data.Sync
         #endregion
 
         /// <summary>
-        /// Every collection except WorkspacesForRootFileIdEmptyOrNull is created here; that list
-        /// stays null, so adding to it in CheckSyncedFiles would throw.
+        /// Every collection is created here, so CheckSyncedFiles can add to any of them.
         /// </summary>
         public SyncedResultCheckModel()
         {
             #region 工作空间与根地图检测
+            this.WorkspacesForRootFileIdEmptyOrNull = new List<WorkSpaceModel>();
             this.RootMapsForRootFileIdDiff = new Dictionary<MapModel, WorkSpaceModel>();
             this.RootMapsForWorkspaceDiff = new Dictionary<MapModel, WorkSpaceModel>();
             this.RootMapsForWorkspaceIdDiff = new Dictionary<MapModel, WorkSpaceModel>();
