@@ -73,6 +73,12 @@ namespace MindNetForWPF.Data.Sync
             {
                 // Remove this task first so the counts below exclude it.
                 RunningTaskQueue.Remove(fileUploadTask);
+                if (WaitingTaskQueue.Count > 0)
+                {
+                    FileUploadTask nextTask = WaitingTaskQueue.Dequeue();
+                    RunningTaskQueue.Add(nextTask);
+                    StartTask(nextTask, callback);
+                }
                 bool finished = false;
                 // 如果最后一个线程结束了，则完成整个工作任务。
                 if (RunningTaskQueue.Count == 0 && WaitingTaskQueue.Count == 0)
