@@ -246,6 +246,10 @@ namespace MindNetForWPF.Data.Sync
                 // is judged on the updated count.
                 uploadTask.UploadCallback = (success, succeedModels, failedModels) =>
                 {
+                    if (!this.UploadingTaskPool.Contains(uploadTask))
+                    {
+                        return;
+                    }
                     if (failedModels != null && failedModels.Count > 0)
                     {
                         this.UpdateErrorInfo(failedModels);
