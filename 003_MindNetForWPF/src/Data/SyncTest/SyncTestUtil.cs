@@ -101,10 +101,9 @@ namespace MindNetForWPF.Data.SyncTest
                     {
                         Directory.CreateDirectory(path);
                     }
-                    // The timestamp only goes down to the minute, and the writer opens in append
-                    // mode, so two recordings in the same minute end up in one file, e.g.
-                    // 202401011230 used twice.
-                    path = path + "同步测试数据" + DateTime.Now.ToString("yyyyMMddHHmm") + ".txt";
+                    // The timestamp goes down to the millisecond, so each recording gets its own
+                    // file, e.g. 20240101123045123.
+                    path = path + "同步测试数据" + DateTime.Now.ToString("yyyyMMddHHmmssfff") + ".txt";
                     StreamWriter sw = new StreamWriter(path, true);
                     sw.Write(json);
                     sw.Close();
