@@ -34,9 +34,9 @@ namespace MindNetForWPF.Data.SyncTest
         private List<SyncTestDataInfo> testDatas = new List<SyncTestDataInfo>();
 
         /// <summary>
-        /// The value is -1 until a test case is selected.
+        /// The test case whose preview is shown in the compared pane; null until a case is selected.
         /// </summary>
-        private int _currentTestIndex = -1;
+        private SyncTestDataInfo _currentTestData;
 
         /// <summary>
         /// 构造
@@ -66,8 +66,8 @@ namespace MindNetForWPF.Data.SyncTest
             {
                 handleType = FileSyncConflictHandleType.UseCloud;
             }
-            // This assumes a case is selected: with the index at -1 the indexer throws.
-            SyncTestDataInfo dataInfo = testDatas[_currentTestIndex];
+            // The case shown in the compared pane; it stays the same when the list is reloaded.
+            SyncTestDataInfo dataInfo = _currentTestData;
             // The copies are regenerated so each trial sync starts from the recorded data, not
             // from what an earlier run left behind.
             dataInfo.GenerateCopyData();
@@ -106,8 +106,8 @@ namespace MindNetForWPF.Data.SyncTest
             {
                 return;
             }
-            _currentTestIndex = index;
             SyncTestDataInfo dataInfo = testDatas[index];
+            _currentTestData = dataInfo;
             if (dataInfo != null)
             {
                 ProgressTestData(dataInfo);
