@@ -82,6 +82,7 @@ namespace MindNetForWPF.LatexHelp
             // and the handler checks this marker to skip re-scrolling.
             this.TreeView_Selected_From = strFrom;
             item.IsSelected = true;
+            this.TreeView_Selected_From = null;
             item.BringIntoView();
         }
         // 导航响应函数
