@@ -65,7 +65,7 @@ namespace MindNetForWPF.LatexHelp
                 this.Math.ChangeTitleMargin(strText);
             }
             this.Input.AddToGrid(grid, row, 2 * column + 1, 2, VerticalAlignment.Center);
-            return 1;
+            return 2;
         }
     }
 
