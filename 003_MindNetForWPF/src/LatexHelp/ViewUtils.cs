@@ -95,7 +95,10 @@ namespace MindNetForWPF.LatexHelp
             }
             textBlock.Text = Text;
             textBlock.SrcText = Text;
-            textBlock.FontSize = FontSize;
+            if (FontSize > 0)
+            {
+                textBlock.FontSize = FontSize;
+            }
             textBlock.HorizontalAlignment = ((HorizontalAlignment)Alignment);
             textBlock.VerticalAlignment = VerticalAlignment.Center;
             if (bBold)
