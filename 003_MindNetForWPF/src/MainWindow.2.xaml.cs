@@ -1220,10 +1220,11 @@ namespace MindNetForWPF
                             {
                                 // The loading window is created through a dispatcher call that may
                                 // not have finished yet, so it can still be null here.
-                                if (loadingWindow != null && loadingWindow.Visibility == Visibility.Visible)
+                                this.Dispatcher.Invoke(() =>
                                 {
-                                    this.Dispatcher.Invoke(() => { loadingWindow.Close(); });
-                                }
+                                    if (loadingWindow != null && loadingWindow.Visibility == Visibility.Visible)
+                                        loadingWindow.Close();
+                                });
                                 if (success)
                                 {
                                     this.Dispatcher.Invoke(new Action(() =>
