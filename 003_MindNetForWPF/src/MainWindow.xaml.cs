@@ -143,9 +143,9 @@ namespace MindNetForWPF
             // 公式202401011230.txt for 12:30.
             sfd.FileName = "公式" + DateTime.Now.ToString("yyyyMMddHHmm") + ".txt";
             if (sfd.ShowDialog() == System.Windows.Forms.DialogResult.OK) {
-                // The true argument opens in append mode, so choosing an existing file adds the
-                // formula text to its end instead of replacing it.
-                StreamWriter sw = new StreamWriter(sfd.FileName, true);
+                // The false argument opens in overwrite mode, so choosing an existing file
+                // replaces its contents with the formula text.
+                StreamWriter sw = new StreamWriter(sfd.FileName, false);
                 sw.Write(Business.Model.FormulaExtractor.GetInstance().formulaStr);
                 sw.Close();
             }
