@@ -172,10 +172,14 @@ namespace MindNetForWPF.Sessions
                     TrackedMessage trackedMessage = new TrackedMessage("用户登录时出错！", MessageType.Error, ex);
                     EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
                     MessageBox.Show(ex.Message);
+                    Business.User.Instance.Email = oldAccount;
+                    Business.User.Instance.Password = oldPassword;
+                    Business.User.Instance.token = oldToken;
+                    Business.User.Instance.isOnline = oldOnline;
+                    return;
                 }
-                // If the inner call threw, loginResult is still empty, so state becomes null. The
-                // Equals call below then throws, and the outer catch reports the error a second
-                // time.
+                // If the inner call threw, the previous identity was restored and the method
+                // returned above.
                 state = loginResult.FirstOrDefault();
                 var token = loginResult.LastOrDefault();
                 if (state.Equals("200"))
@@ -226,10 +230,12 @@ namespace MindNetForWPF.Sessions
                 }
                 else
                 {
-                    // On failure, this restores the remembered personal account rather than
-                    // oldAccount, and leaves the token cleared by LogOut.
-                    Business.User.Instance.Email = Business.User.Instance.LastEmail;
-                    Business.User.Instance.Password = Business.User.Instance.LastPassword;
+                    // On failure, this restores the previous identity, including token and online
+                    // flag.
+                    Business.User.Instance.Email = oldAccount;
+                    Business.User.Instance.Password = oldPassword;
+                    Business.User.Instance.token = oldToken;
+                    Business.User.Instance.isOnline = oldOnline;
                     if (state.Equals("201"))
                     {
                         MessageBox.Show("用户不存在!");
@@ -267,6 +273,9 @@ namespace MindNetForWPF.Sessions
             {
                 FileSyncManager.GetInstance().LocalDataLoaded = false;
                 var oldAccount = Business.User.Instance.Email;
+                var oldPassword = Business.User.Instance.Password;
+                var oldToken = Business.User.Instance.token;
+                var oldOnline = Business.User.Instance.isOnline;
                 Business.User.Instance.LogOut();
                 if (!string.IsNullOrEmpty(Business.User.Instance.LastEmail))
                 {
@@ -288,6 +297,11 @@ namespace MindNetForWPF.Sessions
                     TrackedMessage trackedMessage = new TrackedMessage("用户登录时出错！", MessageType.Error, ex);
                     EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
                     MessageBox.Show(ex.Message);
+                    Business.User.Instance.Email = oldAccount;
+                    Business.User.Instance.Password = oldPassword;
+                    Business.User.Instance.token = oldToken;
+                    Business.User.Instance.isOnline = oldOnline;
+                    return;
                 }
 
                 state = loginResult.FirstOrDefault();
