@@ -544,7 +544,10 @@ namespace MindNetForWPF.View.Cloud
                         else if(message.Equals("204") || message.Equals("205") || message.Equals("206"))
                         {
                             System.Windows.MessageBox.Show("登录信息已过期，请重新登录后在试");
-                            EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<LoginNotify>().Publish(false);                           
+                            Application.Current.Dispatcher.Invoke(() =>
+                            {
+                                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<LoginNotify>().Publish(false);
+                            });
                         }
                         else
                         {
