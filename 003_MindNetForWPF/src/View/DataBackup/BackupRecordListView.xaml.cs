@@ -117,6 +117,8 @@ namespace MindNetForWPF.View.DataBackup
                 // reach it.
                 System.Threading.Tasks.Task.Run(() =>
                 {
+                    try
+                    {
                     CloudBackupInfo cloudBackupInfo =
                         MindNetCommon.ServerSessionUtil.RequestCloudBackupInfo(Business.User.Instance);
                     // Only the string state "200" counts as success. Any other value, including
@@ -129,6 +131,13 @@ namespace MindNetForWPF.View.DataBackup
                     }
                     else
                     {
+                        UpdateLoadingState(Enum.LoadState.Error);
+                        UpdateCloudBackupList(null);
+                    }
+                    }
+                    catch (Exception ex)
+                    {
+                        Infrastucture.Logger.LogException("加载云端备份记录列表时出错！", ex);
                         UpdateLoadingState(Enum.LoadState.Error);
                         UpdateCloudBackupList(null);
                     }
@@ -147,7 +156,14 @@ namespace MindNetForWPF.View.DataBackup
             System.Threading.Tasks.Task.Run(() =>
             {
                 string state = string.Empty;
-                MindNetCommon.ServerSessionUtil.BackupCloudData(Business.User.Instance, ref state);
+                try
+                {
+                    MindNetCommon.ServerSessionUtil.BackupCloudData(Business.User.Instance, ref state);
+                }
+                catch (Exception ex)
+                {
+                    Infrastucture.Logger.LogException("备份云端数据时出错！", ex);
+                }
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     if (!string.IsNullOrEmpty(state) && state.Equals("200"))
