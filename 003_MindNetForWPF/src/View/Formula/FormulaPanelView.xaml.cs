@@ -149,7 +149,7 @@ namespace MindNetForWPF.View.Formula
             ListBoxItem item = sender as ListBoxItem;
             FormulaItemModel destinationData = item.DataContext as FormulaItemModel;
 
-            if (destinationData.Latex == null || destinationData.Identifier == null)
+            if (data == null || destinationData.Latex == null || destinationData.Identifier == null)
             {
                 return;
             }
