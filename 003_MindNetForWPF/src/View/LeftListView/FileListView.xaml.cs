@@ -994,14 +994,6 @@ namespace MindNetForWPF.View.LeftListView
             // Decided before deleting, while the current map's parent chain still exists.
             bool needSetDefaultFile = needSetDefaultFileAfterDelete(selectedMaps);
             List<FileTreeNode> deleteNodes = new List<FileTreeNode>();
-            foreach (MapModel map in selectedMaps)
-            {
-                FileTreeNode node = fileMG.GetTreeNode(map.identifier);
-                if (node != null)
-                {
-                    deleteNodes.Add(node);
-                }
-            }
             string question = "";
             if (selectedMaps.Count > 1)
             {
@@ -1017,6 +1009,14 @@ namespace MindNetForWPF.View.LeftListView
                 // Leaving search reloads the tree and re-resolves _rightClickNode to the node in
                 // the full tree.
                 ExitSearchState(ref _rightClickNode);
+                foreach (MapModel map in selectedMaps)
+                {
+                    FileTreeNode node = fileMG.GetTreeNode(map.identifier);
+                    if (node != null)
+                    {
+                        deleteNodes.Add(node);
+                    }
+                }
                 bool needShowLoadingHud = true;
                 ImportLoadingWindow loadingWindow = new ImportLoadingWindow();
                 loadingWindow.SetTitle("正在删除，请稍候...");
@@ -2002,6 +2002,7 @@ namespace MindNetForWPF.View.LeftListView
                     }
                     List<string> files = ZipHelper.GetInstance().UnZip(path, tempPath);
                     string fileName = Path.GetFileNameWithoutExtension(path);
+                    bool called = false;
                     foreach (string file in files)
                     {
                         // Every unzipped file whose path contains "json" is parsed; each parsed
@@ -2025,6 +2026,7 @@ namespace MindNetForWPF.View.LeftListView
                                             exportModel.name = fileName;
                                         }
                                         reader.Dispose();
+                                        called = true;
                                         callback?.Invoke(true, exportModel);
                                     }
                                 }
@@ -2032,6 +2034,7 @@ namespace MindNetForWPF.View.LeftListView
                                 {
                                     TrackedMessage message = new TrackedMessage(this.GetType().FullName, MessageType.Error, ex);
                                     EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(message);
+                                    called = true;
                                     callback?.Invoke(false, null);
                                 }
                                 finally
@@ -2040,6 +2043,10 @@ namespace MindNetForWPF.View.LeftListView
                                 }
                             }
                         }
+                    }
+                    if (!called)
+                    {
+                        callback?.Invoke(false, null);
                     }
                 }
                 catch (Exception ex)
@@ -2303,7 +2310,8 @@ namespace MindNetForWPF.View.LeftListView
                             User loginUser = User.Instance;
                             if (loginUser != null && !string.IsNullOrEmpty(loginUser.token))
                             {
-                                Task.Run(waitAndUpload);
+                                _rightClickNode = treeNode;
+                                item_UploadFileToKnowledgeLib_Click(sender, e);
                             }
                         }));
                     }));
