@@ -32,6 +32,8 @@ namespace MindNetForWPF.View.LeftListView
         /// </summary>
         private BackgroundWorker backgroundWorker;
 
+        private bool reloadPending = false;
+
         private RecycleTreeNode _rightClickNode;
 
         private ImportLoadingWindow loadingWindow = null;
@@ -74,12 +76,15 @@ namespace MindNetForWPF.View.LeftListView
                 //cancel then run
                 backgroundWorker.CancelAsync();
             }
-            // When a load is already running, CancelAsync only sets the flag and no new run
-            // starts. DoWork checks the flag only at its start, so a run past that check still
-            // finishes and its result is shown.
+            // When a load is already running, CancelAsync only sets the flag and a new run is
+            // started once that run completes.
             if (backgroundWorker.IsBusy == false)
             {
                 backgroundWorker.RunWorkerAsync();
+            }
+            else
+            {
+                reloadPending = true;
             }
         }
 
@@ -90,6 +95,12 @@ namespace MindNetForWPF.View.LeftListView
         /// <param name="e"></param>
         private void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (reloadPending)
+            {
+                reloadPending = false;
+                backgroundWorker.RunWorkerAsync();
+                return;
+            }
             if (e.Cancelled == false)
             {
                 // An empty result leaves ItemsSource as it was. The header count is still set, so
