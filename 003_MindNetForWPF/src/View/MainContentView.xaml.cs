@@ -42,7 +42,7 @@ namespace MindNetForWPF.View
         /// <summary>
         /// Builds a fresh list on every read by taking the workspace of each top-level file-tree
         /// node, so callers may change the result without touching the tree. It reads UI tree
-        /// state, yet startSearch calls it from a background thread.
+        /// state, so startSearch calls it through the dispatcher.
         /// </summary>
         public List<Business.BusinessModel.WorkSpaceModel> WorkSpaceModels
         {
@@ -1046,7 +1046,8 @@ namespace MindNetForWPF.View
             {
                 //过滤掉文本内容为空的节点
                 List<Business.BusinessModel.NodeModel> nodeModels =
-                    GetAllMapModels().SelectMany(m => m.GetNodeModels()).Where(c =>
+                    this.Dispatcher.Invoke(new Func<List<Business.BusinessModel.NodeModel>>(() =>
+                        GetAllMapModels().SelectMany(m => m.GetNodeModels()).ToList())).Where(c =>
                     {
                         if (!string.IsNullOrEmpty(c.NodeString))
                         {
