@@ -375,9 +375,8 @@ namespace MindNetForWPF.View.Other
                         {
                             if (!success1)
                             {
-                                // On any save failure the retry button is shown, but
-                                // UpdateControlState(true) is not called on these paths. Only
-                                // retry or a full success re-enables the account buttons.
+                                // On any save failure the retry button is shown and the
+                                // account buttons are re-enabled.
                                 workSpaceRepository.RollBack();
 
                                 Application.Current.Dispatcher.Invoke(() =>
@@ -385,6 +384,7 @@ namespace MindNetForWPF.View.Other
                                     this.userInfoPanel.UpdateDescription("下载失败，请重试！", Utils.ConvertColorFromRGBHexString("#FE6756"));
                                     this.userInfoPanel.UpdateProgress(0, false);
                                     this.userInfoPanel.retryBtn.Visibility = Visibility.Visible;
+                                    this.UpdateControlState(true);
                                 });
 
                                 return;
@@ -405,6 +405,7 @@ namespace MindNetForWPF.View.Other
                                             this.userInfoPanel.UpdateDescription("下载失败，请重试！", Utils.ConvertColorFromRGBHexString("#FE6756"));
                                             this.userInfoPanel.UpdateProgress(0, false);
                                             this.userInfoPanel.retryBtn.Visibility = Visibility.Visible;
+                                            this.UpdateControlState(true);
                                         });
 
                                         return;
@@ -425,6 +426,7 @@ namespace MindNetForWPF.View.Other
                                                     this.userInfoPanel.UpdateDescription("下载失败，请重试！", Utils.ConvertColorFromRGBHexString("#FE6756"));
                                                     this.userInfoPanel.UpdateProgress(0, false);
                                                     this.userInfoPanel.retryBtn.Visibility = Visibility.Visible;
+                                                    this.UpdateControlState(true);
                                                 });
 
                                                 return;
@@ -486,6 +488,16 @@ namespace MindNetForWPF.View.Other
                         this.userInfoPanel.UpdateProgress(progress, true);
                     });
                 }, true);
+            }
+            else if (!string.IsNullOrEmpty(result) && !result.Equals("200"))
+            {
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    this.userInfoPanel.UpdateDescription("下载失败，请重试！", Utils.ConvertColorFromRGBHexString("#FE6756"));
+                    this.userInfoPanel.UpdateProgress(0, false);
+                    this.userInfoPanel.retryBtn.Visibility = Visibility.Visible;
+                    this.UpdateControlState(true);
+                });
             }
             else
             {
