@@ -399,7 +399,7 @@ namespace MindNetForWPF.View.Print
                     if (_bitmaps != null)
                     {
                         textPageCount = _bitmaps.Count;
-                        printDialog.PrintTicket.CopyCount = textPageCount;
+                        printDialog.PrintTicket.CopyCount = printDialog.PrintTicket.CopyCount ?? textPageCount;
                         pageCounter.Text = $"共打印{textPageCount}页";
                     }
                     else
@@ -928,7 +928,7 @@ namespace MindNetForWPF.View.Print
             {
                 return;
             }
-            var currentSize = cbPageSize.SelectedItem.ToString();
+            var currentSize = cbPageSize.SelectedItem?.ToString();
             if (string.IsNullOrEmpty(currentSize))
             {
                 return;
