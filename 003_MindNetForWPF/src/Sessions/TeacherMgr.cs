@@ -545,8 +545,8 @@ namespace MindNetForWPF.Sessions
         /// <param name="Id"></param>
         public static async void LoadFileDataByStudentId(string Id, LoadingFileCallBack callBack)
         {
-            // Returns null if the request fails. In that case no callback is raised and
-            // CurrentStudentId is left unchanged.
+            // Returns null if the request fails. The failure is then reported through the
+            // callback on the UI thread, and CurrentStudentId is left unchanged.
             var serverMap = await GetAllFiles(Id);
             if (serverMap != null)
             {
@@ -594,6 +594,13 @@ namespace MindNetForWPF.Sessions
                 // student's id in CurrentStudentId.
                 CurrentStudentId = Id;
         }
+            else
+            {
+                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    callBack(false, null, Id);
+                }));
+            }
         }
 
         public static async System.Threading.Tasks.Task<Business.JsonData.DownloadModel> GetAllFiles(string studentid)

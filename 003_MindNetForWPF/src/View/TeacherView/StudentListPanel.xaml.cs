@@ -88,6 +88,7 @@ namespace MindNetForWPF.View.TeacherView
                         else
                         {
                             fileTreeMgr.ClearAllNodes();
+                            ChangeLoadingState?.Invoke(false);
                         }
 
                     }));
