@@ -18,13 +18,13 @@ namespace MindNetForWPF.View.TeacherView
         }
 
         /// <summary>
-        /// Every mouse button is marked handled and starts a window drag, so child elements of this
+        /// Every mouse button is marked handled and the left button starts a window drag, so child elements of this
         /// menu do not receive mouse-down.
         /// </summary>
         protected override void OnMouseDown(MouseButtonEventArgs e)
         {
             e.Handled = true;
-            if (OnDragMoveEvent != null)
+            if (OnDragMoveEvent != null && e.ChangedButton == MouseButton.Left)
             {
                 this.OnDragMoveEvent();
             }
