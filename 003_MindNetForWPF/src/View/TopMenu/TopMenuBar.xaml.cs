@@ -488,8 +488,15 @@ namespace MindNetForWPF.View.TopMenu
                     }
                     else
                     {
-                        serverHelp.DownloadImage(qqInfo.url, GraphicsLayoutHelper.Util.CreateImageResPath(qqInfo.qq));
-                        qqBitmap = System.Drawing.Bitmap.FromFile(GraphicsLayoutHelper.Util.CreateImageResPath(qqInfo.qq));
+                        try
+                        {
+                            serverHelp.DownloadImage(qqInfo.url, GraphicsLayoutHelper.Util.CreateImageResPath(qqInfo.qq));
+                            qqBitmap = System.Drawing.Bitmap.FromFile(GraphicsLayoutHelper.Util.CreateImageResPath(qqInfo.qq));
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.LogException("下载QQ群图片时出错！", ex);
+                        }
                         qqGroupTitle = "产品交流QQ群:" + qqInfo.qq;
                     }
                 }
@@ -497,8 +504,15 @@ namespace MindNetForWPF.View.TopMenu
                 {
                     // If the server reports a different group, the image is downloaded and the
                     // saved number is replaced.
-                    serverHelp.DownloadImage(qqInfo.url, GraphicsLayoutHelper.Util.CreateImageResPath(qq));
-                    qqBitmap = System.Drawing.Bitmap.FromFile(GraphicsLayoutHelper.Util.CreateImageResPath(qq));
+                    try
+                    {
+                        serverHelp.DownloadImage(qqInfo.url, GraphicsLayoutHelper.Util.CreateImageResPath(qq));
+                        qqBitmap = System.Drawing.Bitmap.FromFile(GraphicsLayoutHelper.Util.CreateImageResPath(qq));
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.LogException("下载QQ群图片时出错！", ex);
+                    }
                     qqGroupTitle = "产品交流QQ群:" + qqInfo.qq;
                     qq = qqInfo.qq;
                 }
@@ -506,7 +520,7 @@ namespace MindNetForWPF.View.TopMenu
             else if (string.IsNullOrEmpty(qq))
             {
                 string qqpath = "";
-                qqBitmapImage = new BitmapImage(new Uri(qqpath, UriKind.Relative));
+                qqBitmapImage = null;
                 qqGroupTitle = "产品交流QQ群:123456789";
             }
             else
@@ -520,7 +534,7 @@ namespace MindNetForWPF.View.TopMenu
                 else
                 {
                     string qqpath = "";
-                    qqBitmapImage = new BitmapImage(new Uri(qqpath, UriKind.Relative));
+                    qqBitmapImage = null;
                     qqGroupTitle = "产品交流QQ群:123456789";
                 }
             }
