@@ -168,7 +168,7 @@ namespace MindNetForWPF.View.Updater
                     {
                         if (theEntry.CompressedSize == 0)
                         {
-                            break;
+                            continue;
                         }
                         string targetPath = System.IO.Path.GetFullPath(unzippath + theEntry.Name);
                         if (!targetPath.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
