@@ -115,14 +115,27 @@ namespace MindNetForWPF.View.UserModule
                 return;
             }
             // The old and new passwords are written to the shared user object before the request,
-            // and they stay there even when the server rejects the change.
+            // and the previous values are put back when the change does not succeed.
+            var prevOldPassword = Business.User.Instance.oldPassword;
+            var prevPassword = Business.User.Instance.Password;
             Business.User.Instance.oldPassword = oldPwd;
             Business.User.Instance.Password = newPwd1;
             Business.ICloud.ServerHelp serverHelp = new Business.ICloud.ServerHelp();
             string state = string.Empty;
             // The call is synchronous on the UI thread, so the panel does not respond until it
             // returns. An empty state is treated as a failure.
-            serverHelp.ChangePassword(ref state);
+            try
+            {
+                serverHelp.ChangePassword(ref state);
+            }
+            finally
+            {
+                if (!"200".Equals(state))
+                {
+                    Business.User.Instance.oldPassword = prevOldPassword;
+                    Business.User.Instance.Password = prevPassword;
+                }
+            }
             if (!string.IsNullOrEmpty(state))
             {
                 if (state.Equals("200")) // 修改成功
