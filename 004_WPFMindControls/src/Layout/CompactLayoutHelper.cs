@@ -212,13 +212,13 @@ namespace WPFMindControls.Layout
                 else
                 {
                     newTotalWidth = width;
-                    newTotalHeight = currentHeight;
+                    newTotalHeight = totalHeight;
                 }
             }
             else
             {
                 newTotalWidth = width;
-                newTotalHeight = currentHeight;
+                newTotalHeight = totalHeight;
             }
             node.LayoutPosiUtil.TotalNeedsSize = new Size(newTotalWidth, newTotalHeight);
             // needHeight keeps the node's bare height, and LayoutNodeAndSubnodes uses it to centre
