@@ -92,6 +92,7 @@ namespace WPFMindControls.Layout
             this.InitData(node);
 
             //每个level初始窗口长度为0
+            levelROffset.Clear();
             for (int i = 0; i < m_maxDepth + 1; i++)
             {
                 levelROffset.Add(0);
@@ -230,7 +231,7 @@ namespace WPFMindControls.Layout
             //此方法用于计算布局的范围
             this.GetLayoutBorder(node);
             //递归
-            if (node.ChildNodes != null && node.ChildNodes.Count > 0 && node.Folded == false)
+            if (node.ChildNodes != null && node.ChildNodes.Count > 0 && node.Folded == false && (node.NeedCut == false || node.ParentNode == null))
             {
                 double innerStartRadial = 0; //子树在起始弧度上的偏移量
                 //从下到上
@@ -487,7 +488,7 @@ namespace WPFMindControls.Layout
                 needChange = true;
             }
 
-            if (node.ChildNodes != null && node.ChildNodes.Count > 0 && node.Folded == false)
+            if (node.ChildNodes != null && node.ChildNodes.Count > 0 && node.Folded == false && (node.NeedCut == false || node.ParentNode == null))
             {
                 for (int i = (node.ChildNodes.Count - 1); i >= 0; i--)
                 {
