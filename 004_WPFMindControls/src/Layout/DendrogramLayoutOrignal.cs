@@ -189,6 +189,8 @@ namespace WPFMindControls.Layout
             // These are reset on every layout so that leaf stacking and the bounds do not carry
             // over from an earlier run.
             preLeaf = null;
+            minPosition = new Point(Double.PositiveInfinity, Double.PositiveInfinity);
+            maxPosition = new Point(Double.NegativeInfinity, Double.NegativeInfinity);
             count = 0;
             avgRad = 0;
             radDiff = 0;
