@@ -336,8 +336,12 @@ namespace WPFMindControls.Layout
 
 
             // RelativePostion must be set by this point. The origin argument is replaced by it, so
-            // the passed value only serves the root check above.
-            origin = node.RelativePostion.Value;
+            // the passed value only serves the root check above; while a root without a stored
+            // location places its branch, every descendant keeps the root's position as origin.
+            if (!needSettingLocation || node.ParentNode == null)
+            {
+                origin = node.RelativePostion.Value;
+            }
             node.DefaultPosition = new Point();
 
             if (ShouldConsiderChild(node) || node.ParentNode == null)
@@ -347,14 +351,14 @@ namespace WPFMindControls.Layout
                     if (item == null) continue;
                     item.FoldBtnPosition = FoldBtnPosition.Bottom;
 
-                    // In this mode the current node's position is shifted by its own value for
-                    // each placed child.
+                    // In this mode each placed descendant's position is offset by the root's
+                    // position.
                     if (needSettingLocation)//如果是没有相对位置的
                     {
                         if (item.RelativePostion.HasValue)
                         {
-                            Point rt = node.RelativePostion.Value;
-                            node.RelativePostion = MathUtils.Add(origin, rt);
+                            Point rt = item.RelativePostion.Value;
+                            item.RelativePostion = MathUtils.Add(origin, rt);
                         }
                     }
 
