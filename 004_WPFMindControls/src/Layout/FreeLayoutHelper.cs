@@ -210,8 +210,12 @@ namespace WPFMindControls.Layout
             }
 
             // RelativePostion must already be set by the earlier positioning steps. Nullable.Value
-            // throws otherwise.
-            origin = node.RelativePostion.Value;
+            // throws otherwise. While a root without a stored location places its branch, every
+            // descendant keeps the root's position as origin.
+            if (!needSettingLocation || node.ParentNode == null)
+            {
+                origin = node.RelativePostion.Value;
+            }
             node.DefaultPosition = new Point();
             if (BaseLayoutHelper.ShouldConsiderChild(node) || node.ParentNode == null)
             {
@@ -229,8 +233,8 @@ namespace WPFMindControls.Layout
                     {
                         if (childNode.RelativePostion.HasValue)
                         {
-                            Point parentPoint = node.RelativePostion.Value;
-                            node.RelativePostion = new Point(origin.X + parentPoint.X, origin.Y + parentPoint.Y);
+                            Point childPoint = childNode.RelativePostion.Value;
+                            childNode.RelativePostion = new Point(origin.X + childPoint.X, origin.Y + childPoint.Y);
                         }
                     }
 
