@@ -595,7 +595,7 @@ namespace WPFMindControls.Layout
         /// <returns></returns>
         public double[] Sqrt(double[] vector)
         {
-            for (int i = 0; i < Rows; i++)
+            for (int i = 0; i < vector.Length; i++)
             {
                 vector[i] = Math.Sqrt(vector[i]);
             }
@@ -801,9 +801,9 @@ namespace WPFMindControls.Layout
             {
                 return value;
             }
-            // For right-side sectors the difference is taken as its complement to 180. For
-            // example, 170 and 190 give |diff| 20, and the result is 160.
-            return 180 - value;
+            // For right-side sectors both angles lie on either side of 180, so the difference is
+            // already the wedge angle. For example, 170 and 190 give 20.
+            return value;
         }
         public override string ToString()
         {
