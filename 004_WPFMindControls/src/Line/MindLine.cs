@@ -702,7 +702,6 @@ namespace WPFMindControls.Line
             if (model.offSet.Count < 3)
             {
                 model.offSet = null;
-                return;
             }
             else
             {
