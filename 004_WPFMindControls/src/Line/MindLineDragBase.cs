@@ -170,12 +170,12 @@ namespace WPFMindControls.Line
 
 		public virtual void DragEnd(Point pt)
 		{
-			IsDarging = true;
+			IsDarging = false;
 		}
 
 		public virtual void DragCancel()
 		{
-			IsDarging = true;
+			IsDarging = false;
 		}
 
 		public virtual NearestPointInNode GetNearestPointInNode(Point pt)
