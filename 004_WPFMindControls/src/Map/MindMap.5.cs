@@ -444,7 +444,7 @@ namespace WPFMindControls.Map {
             newMapModel.RootNodeIdentifier = newNodeModel.Identifier;
 
             newNodeModel.MapIdentifier = newMapModel.Identifier;
-            newNodeModel.MapModel = this.MapModel;
+            newNodeModel.MapModel = newMapModel;
             return newMapModel;
         }
 
