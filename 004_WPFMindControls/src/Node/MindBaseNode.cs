@@ -2429,6 +2429,7 @@ namespace WPFMindControls.Node
             // The bitmap is re-encoded as PNG so WPF can decode it from the stream.
             MemoryStream stream = new MemoryStream();
             bitmap.Save(stream, ImageFormat.Png);
+            stream.Position = 0;
             BitmapImage bitmapImage = new BitmapImage();
             bitmapImage.BeginInit();
             bitmapImage.StreamSource = stream;
