@@ -415,7 +415,7 @@ namespace WPFMindControls.Other.Customize
                 else
                 {
                     bgColorPreview.Background = brush;
-                    CustomAttribute.SelectedForeground = hexColor;
+                    CustomAttribute.SelectedBackground = hexColor;
                     CustomAttribute.SelectedBackground = hexColor;
                     CustomAttribute.BackgroundColor = hexColor;
                 }
