@@ -220,8 +220,9 @@ namespace WPFMindControls.PrintScreenshot
                         ms.Dispose();
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Logger.LogWarn("打印异常终止", ex);
                     printCallback?.Invoke(false);
                     return;
                 }
@@ -241,10 +242,7 @@ namespace WPFMindControls.PrintScreenshot
                 PrintStateChanged?.Invoke(true);
                 PrintTask(success =>
                 {
-                    if (success)
-                    {
-                        PrintStateChanged?.Invoke(false);
-                    }
+                    PrintStateChanged?.Invoke(false);
                 }); //打印文档
             }
         }
@@ -395,9 +393,11 @@ namespace WPFMindControls.PrintScreenshot
             backgroundList = node.NodeModel.BgColorModels;
             markLineList = node.NodeModel.MarkLineModels;
             int textIndex = 0;
-            // Every object is keyed by its location, so a formula, table or link that shares a
-            // location with another makes Dictionary.Add throw an ArgumentException.
+            // Every object is keyed by its location, so a formula and a table that share a
+            // location make Dictionary.Add throw an ArgumentException. A link that starts where a
+            // formula or table sits is kept in sharedLinks instead.
             Dictionary<int, Object> addDic = new Dictionary<int, object>();
+            Dictionary<int, LinkModel> sharedLinks = new Dictionary<int, LinkModel>();
             if (formulaList?.Count > 0)
             {
                 foreach (var fm in formulaList)
@@ -418,7 +418,14 @@ namespace WPFMindControls.PrintScreenshot
             {
                 foreach (var link in linkList)
                 {
-                    addDic.Add(link.LinkRange.Location, link);
+                    if (addDic.ContainsKey(link.LinkRange.Location))
+                    {
+                        sharedLinks[link.LinkRange.Location] = link;
+                    }
+                    else
+                    {
+                        addDic.Add(link.LinkRange.Location, link);
+                    }
                 }
             }
 
@@ -436,6 +443,7 @@ namespace WPFMindControls.PrintScreenshot
                     FormulaModel formula;
                     TableInfo tableInfo;
                     LinkModel link;
+                    LinkModel sharedLink;
                     if ((formula = o as FormulaModel) != null)
                     {
                         // An object positioned at or past the end of the text stops processing of
@@ -470,6 +478,11 @@ namespace WPFMindControls.PrintScreenshot
                                 string nonFormulaText = nodeString.Substring(curLoc, length);
                                 AddText(paragraph, nonFormulaText, false, new Range(curLoc, length));
                             }
+                        }
+
+                        if (sharedLinks.TryGetValue(form, out sharedLink))
+                        {
+                            tempLinkMaxLoc = sharedLink.LinkRange.maxRange();
                         }
 
                         bool isLink = tempLinkMaxLoc > form;
@@ -510,6 +523,11 @@ namespace WPFMindControls.PrintScreenshot
                         string enterStr = "\n";
                         AddText(paragraph, enterStr, false, new Range(form, 1)); //加一个换行符防止表格和文字在一行
 
+                        if (sharedLinks.TryGetValue(form, out sharedLink))
+                        {
+                            tempLinkMaxLoc = sharedLink.LinkRange.maxRange();
+                        }
+
                         AddTable(paragraph, tableInfo);
                         textIndex = form + 1;
                         // A second newline is added only when more text follows the table.
@@ -521,6 +539,7 @@ namespace WPFMindControls.PrintScreenshot
                     }
                     else if ((link = o as LinkModel) != null)
                     {
+                        var prevLinkMaxLoc = tempLinkMaxLoc;
                         // The link end is recorded before the bounds check so that later formulas
                         // and tables can see it.
                         tempLinkMaxLoc = link.LinkRange.maxRange();
@@ -531,6 +550,14 @@ namespace WPFMindControls.PrintScreenshot
 
                         if (form > textIndex)
                         {
+                            if (prevLinkMaxLoc > textIndex && prevLinkMaxLoc <= nodeString.Length)
+                            {
+                                var prevLength = Math.Min(prevLinkMaxLoc, form) - textIndex;
+                                AddText(paragraph, nodeString.Substring(textIndex, prevLength), true,
+                                    new Range(textIndex, prevLength));
+                                textIndex += prevLength;
+                            }
+
                             var length = form - textIndex;
                             string nonFormulaText = nodeString.Substring(textIndex, length);
                             AddText(paragraph, nonFormulaText, false, new Range(textIndex, length));
@@ -541,6 +568,15 @@ namespace WPFMindControls.PrintScreenshot
 
                         //到这一定是链接
                         var linkLength = link.LinkRange.Length;
+                        // The link text stops at the first formula or table inside the link; the
+                        // rest of it is emitted after that object.
+                        var linkStop = Math.Min(tempLinkMaxLoc,
+                            keyList.Where(k => k > form).DefaultIfEmpty(tempLinkMaxLoc).Min());
+                        if (linkStop < tempLinkMaxLoc)
+                        {
+                            linkLength = linkStop - textIndex;
+                        }
+
                         // A link that runs past the end of the text is not emitted, and textIndex
                         // stays at its start, so the loop after the objects adds that text as
                         // plain text.
@@ -550,7 +586,7 @@ namespace WPFMindControls.PrintScreenshot
 
 
                             AddText(paragraph, formulaText, true, new Range(textIndex, linkLength));
-                            textIndex = tempLinkMaxLoc;
+                            textIndex = linkStop;
                         }
                     }
                 }
@@ -560,6 +596,12 @@ namespace WPFMindControls.PrintScreenshot
                 {
                     int start = textIndex;
                     int end = nodeString.Length;
+                    if (tempLinkMaxLoc > start && tempLinkMaxLoc <= end)
+                    {
+                        AddText(paragraph, nodeString.Substring(start, tempLinkMaxLoc - start), true,
+                            new Range(start, tempLinkMaxLoc - start));
+                        start = tempLinkMaxLoc;
+                    }
                     if (end > start)
                     {
                         string nonFormulaText = nodeString.Substring(start, end - start);
@@ -669,6 +711,11 @@ namespace WPFMindControls.PrintScreenshot
 
                             if (block.MarkLine.StrikeThroughExist)
                             {
+                                if (inline.TextDecorations.IsFrozen)
+                                {
+                                    inline.TextDecorations = inline.TextDecorations.Clone();
+                                }
+
                                 inline.TextDecorations.Add(TextDecorations.Strikethrough);
                             }
                         }
