@@ -113,14 +113,28 @@ namespace MindNetForWPF.View.UserModule
             }
 
             // ChangePassword takes no arguments and reads the passwords from the shared
-            // User.Instance, so they must be set before the call.
+            // User.Instance, so they must be set before the call; the previous values are put
+            // back when the change does not succeed.
             User user = User.Instance;
+            string prevOldPassword = user.oldPassword;
+            string prevPassword = user.Password;
             user.oldPassword = oldPwd;
             user.Password = newPwd1;
 
             ServerHelp serverHelp = new ServerHelp();
             string statusCode = string.Empty;
-            serverHelp.ChangePassword(ref statusCode);
+            try
+            {
+                serverHelp.ChangePassword(ref statusCode);
+            }
+            finally
+            {
+                if (statusCode != "200")
+                {
+                    user.oldPassword = prevOldPassword;
+                    user.Password = prevPassword;
+                }
+            }
             // An empty status code and any code outside the listed cases both show the same
             // generic failure message.
             if (!string.IsNullOrEmpty(statusCode))
