@@ -387,7 +387,16 @@ namespace MindNetForWPF.View.Cloud
                                 var dataRequestState = dataRequestResult1.State;
                                 if (downloadModel != null && "200".Equals(dataRequestState))
                                 {
-                                    await downloadModel.SaveToDatabase(ClientType.CLOUD);
+                                    try
+                                    {
+                                        await downloadModel.SaveToDatabase(ClientType.CLOUD);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        TrackedMessage trackedMessage = new TrackedMessage("保存下载数据至本地时出错！", MessageType.Error, ex);
+                                        EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(trackedMessage);
+                                        return;
+                                    }
                                     UpdateFileTreeView();
                                 }
                             });
