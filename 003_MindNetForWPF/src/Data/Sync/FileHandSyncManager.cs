@@ -622,9 +622,9 @@ namespace MindNetForWPF.Data.Sync
                     }, (bool success1) =>
                       {
                           // Listeners close the workspace if it is open. The callback reports the
-                          // recycle result, not success1, so a failed delete still reports true.
+                          // delete's own result.
                           EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<CheckAndClearCurrentSpace>().Publish(workSpaceModel);
-                          deleteCallback?.Invoke(success);
+                          deleteCallback?.Invoke(success1);
 
                       }, saveHistory: false);
                 }
