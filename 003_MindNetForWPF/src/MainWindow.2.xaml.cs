@@ -678,7 +678,7 @@ namespace MindNetForWPF
                     {
                         MindNetForWPF.View.TipWindow.MessageBox.Show("登录信息已过期，请重新登录后在试");
                         UserLogin();
-                        EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<LoginNotify>().Publish(false);
+                        this.Dispatcher.Invoke(() => { EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<LoginNotify>().Publish(false); });
                     }
                     else if (state.Equals("500"))
                     {
@@ -758,7 +758,7 @@ namespace MindNetForWPF
                                 this.Dispatcher.Invoke(() => {
                                     progressView?.Close();
                                 });
-                                EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<LoginNotify>().Publish(false);
+                                this.Dispatcher.Invoke(() => { EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<LoginNotify>().Publish(false); });
                             }
                             else if (state.Equals("500"))
                             {
@@ -954,7 +954,7 @@ namespace MindNetForWPF
                         if (state.Equals("204") || state.Equals("205") || state.Equals("206"))
                         {
                             MindNetForWPF.View.TipWindow.MessageBox.Show("登录信息已过期，请重新登录后在试");
-                            EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<LoginNotify>().Publish(false);
+                            this.Dispatcher.Invoke(() => { EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<LoginNotify>().Publish(false); });
                         }
                         else if (state.Equals("500"))
                         {
