@@ -201,12 +201,12 @@ namespace MindNetForWPF.View.DataBackup
                 return;
             }
 
-            try
+            // Any earlier request is aborted before the new one starts. The field is handed
+            // over by ref so CancelMapDataRequest can abort the new request too. The field is
+            // read and written from both the worker and the UI thread.
+            System.Threading.Tasks.Task.Run(() =>
             {
-                // Any earlier request is aborted before the new one starts. The field is handed
-                // over by ref so CancelMapDataRequest can abort the new request too. The field is
-                // read and written from both the worker and the UI thread.
-                System.Threading.Tasks.Task.Run(() =>
+                try
                 {
                     if (httpWebRequest2 != null)
                     {
@@ -218,15 +218,15 @@ namespace MindNetForWPF.View.DataBackup
                         ServerSessionUtil.RequestDataBackupFileInfo(User.Instance, ref httpWebRequest2,
                             mapModel.Identifier);
                     callback?.Invoke(cloudBackupFileInfo);
-                });
-            }
-            catch (Exception e)
-            {
-                Logger.LogException("请求指定备份文件节点信息时出错！", e);
-                CloudBackupFileInfo errorCloudBackupFileInfo = new CloudBackupFileInfo();
-                errorCloudBackupFileInfo.state = "500";
-                callback?.Invoke(errorCloudBackupFileInfo);
-            }
+                }
+                catch (Exception e)
+                {
+                    Logger.LogException("请求指定备份文件节点信息时出错！", e);
+                    CloudBackupFileInfo errorCloudBackupFileInfo = new CloudBackupFileInfo();
+                    errorCloudBackupFileInfo.state = "500";
+                    callback?.Invoke(errorCloudBackupFileInfo);
+                }
+            });
         }
         
         /// <summary>
@@ -287,9 +287,9 @@ namespace MindNetForWPF.View.DataBackup
                 }
                 loadingWindow.SetTitle("正在恢复备份数据，请稍后...");
             });
-            try
+            System.Threading.Tasks.Task.Run(() =>
             {
-                System.Threading.Tasks.Task.Run(() =>
+                try
                 {
                     CloudDataRestoreInfo cloudDataRestoreInfo = new CloudDataRestoreInfo();
                     cloudDataRestoreInfo.lineId = lineId;
@@ -365,24 +365,24 @@ namespace MindNetForWPF.View.DataBackup
                             Data.Sync.FileSyncManager.GetInstance().IsAutoSyncing = false;
                         });
                     }
-                });
-            }
-            catch (Exception e)
-            {
-                Application.Current.Dispatcher.Invoke(() =>
+                }
+                catch (Exception e)
                 {
-                    if (loadingWindow != null && !loadingWindow.IsClosed)
+                    Application.Current.Dispatcher.Invoke(() =>
                     {
-                        loadingWindow.Close();
-                    }
-                });
-                Logger.LogException("恢复备份数据时出错！", e);
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    MMMessageBox.Show("备份数据恢复失败！");
-                    Data.Sync.FileSyncManager.GetInstance().IsAutoSyncing = false;
-                });
-            }
+                        if (loadingWindow != null && !loadingWindow.IsClosed)
+                        {
+                            loadingWindow.Close();
+                        }
+                    });
+                    Logger.LogException("恢复备份数据时出错！", e);
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        MMMessageBox.Show("备份数据恢复失败！");
+                        Data.Sync.FileSyncManager.GetInstance().IsAutoSyncing = false;
+                    });
+                }
+            });
         }
 
         /// <summary>
