@@ -118,9 +118,9 @@ namespace CloudServer
 
         public CloudService()
         {
-            Func<JObject, JObject> version = r => R("200", ReadData("version.json"));
-            Func<JObject, JObject> recycleDownload = A(RecycleDownload);
-            Func<JObject, JObject> tokenLogin = A((a, r) => R("200", "name", a["name"]));
+            Func<JObject, JObject> version = r => Reply("200", ReadData("version.json"));
+            Func<JObject, JObject> recycleDownload = WithAccount(RecycleDownload);
+            Func<JObject, JObject> tokenLogin = WithAccount((a, r) => Reply("200", "name", a["name"]));
             handlers = new Dictionary<string, Func<JObject, JObject>>(StringComparer.OrdinalIgnoreCase)
             {
                 ["GetVerifyCode"] = GetVerifyCode,
@@ -132,45 +132,45 @@ namespace CloudServer
                 ["UserTokenLogin"] = tokenLogin,
                 ["SharedTokenLogin"] = tokenLogin,
                 ["ChangePassword"] = ChangePassword,
-                ["GetSchoolInfo"] = A((a, r) => R("200", "data", SchoolInfo(a))),
-                ["GetSpecialWebUrl"] = A((a, r) => R("200", "url", Str(ReadData("web.json"), "url"))),
-                ["RequestProjectList"] = A((a, r) => R("200", "data", new JArray(P(Store(a), "workspaces").Properties()
+                ["GetSchoolInfo"] = WithAccount((a, r) => Reply("200", "data", SchoolInfo(a))),
+                ["GetSpecialWebUrl"] = WithAccount((a, r) => Reply("200", "url", Str(ReadData("web.json"), "url"))),
+                ["RequestProjectList"] = WithAccount((a, r) => Reply("200", "data", new JArray(Section(Store(a), "workspaces").Properties()
                     .Select(p => new JObject { ["name"] = Str(p.Value, "name"), ["identifier"] = p.Name })))),
-                ["RequestProjectData"] = A((a, r) => Flat(Take(Store(a), Ids(r, "identifiers"), null, false), true, R("200"))),
-                ["RequestDataInfoList"] = A((a, r) => Flat(Ids(r, "workspaceIds").Count == 0 ? Store(a) : Take(Store(a), Ids(r, "workspaceIds"), null, false),
-                    false, R("200", "weights", a["weights"].ToString()))),
-                ["UploadFileData"] = A(Upload, true),
-                ["DownloadCloudFile"] = A((a, r) => Flat(Take(Store(a), null, Ids(r, "identifiers"), false, false), true, R("200"))),
-                ["RequestUsersCloudDataInfo"] = A((a, r) => Flat(Store(a), true, R("200"))),
-                ["RequestWorkspaceDelRecords"] = A((a, r) => R("200", "data", a["delRecords"])),
-                ["DeleteCloudData"] = A(DeleteCloudData, true),
-                ["RequestRecycleData"] = A(Recycle, true),
-                ["RestoreDataRecycle"] = A(RestoreRecycle, true),
-                ["DeleteRecycle"] = A(DeleteRecycle, true),
-                ["RequestCloudRecycleList"] = A(RecycleList),
+                ["RequestProjectData"] = WithAccount((a, r) => Flat(Take(Store(a), Ids(r, "identifiers"), null, false), true, Reply("200"))),
+                ["RequestDataInfoList"] = WithAccount((a, r) => Flat(Ids(r, "workspaceIds").Count == 0 ? Store(a) : Take(Store(a), Ids(r, "workspaceIds"), null, false),
+                    false, Reply("200", "weights", a["weights"].ToString()))),
+                ["UploadFileData"] = WithAccount(Upload, true),
+                ["DownloadCloudFile"] = WithAccount((a, r) => Flat(Take(Store(a), null, Ids(r, "identifiers"), false, false), true, Reply("200"))),
+                ["RequestUsersCloudDataInfo"] = WithAccount((a, r) => Flat(Store(a), true, Reply("200"))),
+                ["RequestWorkspaceDelRecords"] = WithAccount((a, r) => Reply("200", "data", a["delRecords"])),
+                ["DeleteCloudData"] = WithAccount(DeleteCloudData, true),
+                ["RequestRecycleData"] = WithAccount(Recycle, true),
+                ["RestoreDataRecycle"] = WithAccount(RestoreRecycle, true),
+                ["DeleteRecycle"] = WithAccount(DeleteRecycle, true),
+                ["RequestCloudRecycleList"] = WithAccount(RecycleList),
                 ["RequestDataRecycleDownload"] = recycleDownload,
                 ["DownloadCloudRecycleFile"] = recycleDownload,
-                ["BackupCloudData"] = A(Backup, true),
-                ["RequestCloudBackupInfo"] = A((a, r) => R("200", "userDataBackups", new JArray(((JArray)a["backups"]).Reverse()
+                ["BackupCloudData"] = WithAccount(Backup, true),
+                ["RequestCloudBackupInfo"] = WithAccount((a, r) => Reply("200", "userDataBackups", new JArray(((JArray)a["backups"]).Reverse()
                     .Select(b => new JObject { ["lineId"] = b["lineId"], ["backupTime"] = b["backupTime"] })))),
-                ["RestoreCloudHistoryData"] = A(RestoreBackup, true),
-                ["RequestDataBackupProjectList"] = A(BackupProjectList, true),
-                ["RequestDataBackupFileInfo"] = A(BackupFileInfo),
-                ["UploadImageData"] = A(UploadImages, true),
-                ["UploadImageDataWithoutBinary"] = A(CloneImages, true),
-                ["RequestImageURIs"] = A(ImageURIs),
-                ["TeacherLogin"] = A((a, r) => IsTeacher(a) ? R("200", "token", Str(r, "token")) : R("201")),
-                ["GetStudentList"] = A(StudentList),
-                ["GetStudentTfileList"] = A((a, r) => Student(a, r) is JObject s ? Flat(Store(s), false, R("200")) : R("201")),
-                ["DownloadStudentTfile"] = A((a, r) => Student(a, r) is JObject s
-                    ? R("200", "tnodes", P(Store(s), "nodes")[Str(r, "mapId") ?? ""] ?? new JArray()) : R("201")),
-                ["KnowledgeSnycRightVerify"] = A((a, r) => R(KnowledgeRight(a) ? "200" : "201")),
-                ["RequestKnowledgeLibDirectory"] = A((a, r) => R("200", "data", knowledge["directories"])),
-                ["UploadKnowledgeLib"] = A(UploadKnowledge),
+                ["RestoreCloudHistoryData"] = WithAccount(RestoreBackup, true),
+                ["RequestDataBackupProjectList"] = WithAccount(BackupProjectList, true),
+                ["RequestDataBackupFileInfo"] = WithAccount(BackupFileInfo),
+                ["UploadImageData"] = WithAccount(UploadImages, true),
+                ["UploadImageDataWithoutBinary"] = WithAccount(CloneImages, true),
+                ["RequestImageURIs"] = WithAccount(ImageURIs),
+                ["TeacherLogin"] = WithAccount((a, r) => IsTeacher(a) ? Reply("200", "token", Str(r, "token")) : Reply("201")),
+                ["GetStudentList"] = WithAccount(StudentList),
+                ["GetStudentTfileList"] = WithAccount((a, r) => Student(a, r) is JObject s ? Flat(Store(s), false, Reply("200")) : Reply("201")),
+                ["DownloadStudentTfile"] = WithAccount((a, r) => Student(a, r) is JObject s
+                    ? Reply("200", "tnodes", Section(Store(s), "nodes")[Str(r, "mapId") ?? ""] ?? new JArray()) : Reply("201")),
+                ["KnowledgeSnycRightVerify"] = WithAccount((a, r) => Reply(KnowledgeRight(a) ? "200" : "201")),
+                ["RequestKnowledgeLibDirectory"] = WithAccount((a, r) => Reply("200", "data", knowledge["directories"])),
+                ["UploadKnowledgeLib"] = WithAccount(UploadKnowledge),
                 ["GetServerVersion"] = version,
                 ["GetUpdateInformation"] = version,
                 ["SendFeedBack2Server"] = Feedback,
-                ["GetQQInfo"] = r => { var q = ReadData("qq.json"); return string.IsNullOrEmpty(Str(q, "qq")) ? R("201") : R("200", q); },
+                ["GetQQInfo"] = r => { var q = ReadData("qq.json"); return string.IsNullOrEmpty(Str(q, "qq")) ? Reply("201") : Reply("200", q); },
             };
         }
 
@@ -297,7 +297,7 @@ namespace CloudServer
                 try
                 {
                     response.StatusCode = 500;
-                    byte[] body = Encoding.UTF8.GetBytes(R("500").ToString(Formatting.None));
+                    byte[] body = Encoding.UTF8.GetBytes(Reply("500").ToString(Formatting.None));
                     response.OutputStream.Write(body, 0, body.Length);
                 }
                 catch (Exception)
@@ -321,14 +321,14 @@ namespace CloudServer
         /// <summary>
         /// 需要登录的接口：按 token 找到账号，找不到时返回 204（登录已过期）
         /// </summary>
-        private Func<JObject, JObject> A(Func<JObject, JObject, JObject> handler, bool save = false)
+        private Func<JObject, JObject> WithAccount(Func<JObject, JObject, JObject> handler, bool save = false)
         {
             return request =>
             {
                 string email;
                 if (!tokens.TryGetValue(Str(request, "token") ?? "", out email))
                 {
-                    return R(Expired);
+                    return Reply(Expired);
                 }
                 var account = accounts[email];
                 var result = handler(account, request);
@@ -340,7 +340,7 @@ namespace CloudServer
             };
         }
 
-        private static JObject R(string state, params object[] pairs)
+        private static JObject Reply(string state, params object[] pairs)
         {
             var result = new JObject { ["state"] = state };
             for (int i = 0; i < pairs.Length; i += 2)
@@ -353,9 +353,9 @@ namespace CloudServer
         /// <summary>
         /// 状态加上一个数据文件的全部字段
         /// </summary>
-        private static JObject R(string state, JObject fields)
+        private static JObject Reply(string state, JObject fields)
         {
-            var result = R(state);
+            var result = Reply(state);
             result.Merge(fields);
             return result;
         }
@@ -446,16 +446,16 @@ namespace CloudServer
             bool registered = email != null && accounts.ContainsKey(email);
             if (!IsEmail(email) || (type != 1 && type != 2) || (type == 2 && !registered))
             {
-                return R("201");
+                return Reply("201");
             }
             if (type == 1 && registered)
             {
-                return R("202");
+                return Reply("202");
             }
             string code = random.Next(0, 1000000).ToString("D6");
             codes[email] = Tuple.Create(code, type, DateTime.Now.AddMinutes(5));
             Console.WriteLine("验证码 / verify code for {0} (type {1}): {2}", email, type, code);
-            return R("200");
+            return Reply("200");
         }
 
         private JObject CheckVerifyCode(JObject request)
@@ -463,25 +463,25 @@ namespace CloudServer
             string email = Str(request, "email");
             if (!IsEmail(email))
             {
-                return R("201");
+                return Reply("201");
             }
             if (!codes.TryGetValue(email, out var code))
             {
-                return R("202");
+                return Reply("202");
             }
             if (code.Item3 < DateTime.Now)
             {
                 codes.Remove(email);
-                return R("203");
+                return Reply("203");
             }
             if (code.Item1 != Str(request, "code"))
             {
-                return R("205");
+                return Reply("205");
             }
             codes.Remove(email);
             string tempToken = Guid.NewGuid().ToString("N");
             tempTokens[tempToken] = Tuple.Create(email, code.Item2, DateTime.Now.AddMinutes(30));
-            return R("200", "tempToken", tempToken);
+            return Reply("200", "tempToken", tempToken);
         }
 
         /// <summary>
@@ -493,29 +493,29 @@ namespace CloudServer
             bool registered = email != null && accounts.ContainsKey(email);
             if (!IsEmail(email) || string.IsNullOrEmpty(password) || (type == 2 && !registered))
             {
-                return R("201");
+                return Reply("201");
             }
             if (type == 1 && registered)
             {
-                return R("204");
+                return Reply("204");
             }
             string tempToken = Str(request, "tempToken") ?? "";
             if (!tempTokens.TryGetValue(tempToken, out var temp) || temp.Item3 < DateTime.Now)
             {
-                return R("301");
+                return Reply("301");
             }
             if (!string.Equals(temp.Item1, email, StringComparison.OrdinalIgnoreCase))
             {
-                return R("302");
+                return Reply("302");
             }
             if (temp.Item2 != type)
             {
-                return R("303");
+                return Reply("303");
             }
             tempTokens.Remove(tempToken);
             var account = registered ? accounts[email] : NewAccount(email, password, null);
             account["password"] = password;
-            return R("200", "token", NewToken(account));
+            return Reply("200", "token", NewToken(account));
         }
 
         private JObject LogIn(JObject request, bool share)
@@ -530,13 +530,13 @@ namespace CloudServer
             // 个人账号不能以共享账号登录
             if (account == null || (share && !(bool)account["shared"]))
             {
-                return R("201");
+                return Reply("201");
             }
             if ((string)account["password"] != Str(request, "password"))
             {
-                return R("202");
+                return Reply("202");
             }
-            return R("200", "token", NewToken(account), "name", account["name"]);
+            return Reply("200", "token", NewToken(account), "name", account["name"]);
         }
 
         private JObject ChangePassword(JObject request)
@@ -544,19 +544,19 @@ namespace CloudServer
             string email = Str(request, "email");
             if (!IsEmail(email))
             {
-                return R("201");
+                return Reply("201");
             }
             if (!accounts.TryGetValue(email, out var account))
             {
-                return R("203");
+                return Reply("203");
             }
             if ((string)account["password"] != Str(request, "oldPassword"))
             {
-                return R("202");
+                return Reply("202");
             }
             account["password"] = Str(request, "password");
             Save(account);
-            return R("200");
+            return Reply("200");
         }
 
         #endregion
@@ -567,7 +567,7 @@ namespace CloudServer
         // recycled item, a backup.
         private static JObject NewStore() => new JObject { ["workspaces"] = new JObject(), ["maps"] = new JObject(), ["nodes"] = new JObject() };
 
-        private static JObject P(JObject store, string kind) => (JObject)store[kind];
+        private static JObject Section(JObject store, string kind) => (JObject)store[kind];
 
         private static JObject Store(JObject account) => (JObject)account["data"];
 
@@ -579,7 +579,7 @@ namespace CloudServer
             var part = NewStore();
             var workspaces = new HashSet<string>(workspaceIds ?? new string[0]);
             var maps = new HashSet<string>(mapIds ?? new string[0]);
-            foreach (var map in P(store, "maps").Properties())
+            foreach (var map in Section(store, "maps").Properties())
             {
                 if (workspaces.Contains(Str(map.Value, "workSpaceIdentifier")))
                 {
@@ -589,7 +589,7 @@ namespace CloudServer
             for (bool more = descend; more;)
             {
                 more = false;
-                foreach (var map in P(store, "maps").Properties())
+                foreach (var map in Section(store, "maps").Properties())
                 {
                     if (!maps.Contains(map.Name) && maps.Contains(Str(map.Value, "parentIdentifier")))
                     {
@@ -611,13 +611,13 @@ namespace CloudServer
 
         private static void Move(JObject from, JObject to, string kind, string id, bool remove)
         {
-            var value = P(from, kind)[id];
+            var value = Section(from, kind)[id];
             if (value != null)
             {
-                P(to, kind)[id] = value.DeepClone();
+                Section(to, kind)[id] = value.DeepClone();
                 if (remove)
                 {
-                    P(from, kind).Remove(id);
+                    Section(from, kind).Remove(id);
                 }
             }
         }
@@ -629,25 +629,25 @@ namespace CloudServer
         {
             foreach (var kind in new[] { "workspaces", "maps", "nodes" })
             {
-                foreach (var property in P(part, kind).Properties())
+                foreach (var property in Section(part, kind).Properties())
                 {
                     var value = property.Value.DeepClone();
                     if (time != null && kind != "nodes")
                     {
                         Set((JObject)value, "uploadTime", time);
                     }
-                    P(store, kind)[property.Name] = value;
+                    Section(store, kind)[property.Name] = value;
                 }
             }
         }
 
         private static JObject Flat(JObject store, bool nodes, JObject result)
         {
-            result["tworkspaces"] = new JArray(P(store, "workspaces").Properties().Select(p => p.Value));
-            result["tfiles"] = new JArray(P(store, "maps").Properties().Select(p => p.Value));
+            result["tworkspaces"] = new JArray(Section(store, "workspaces").Properties().Select(p => p.Value));
+            result["tfiles"] = new JArray(Section(store, "maps").Properties().Select(p => p.Value));
             if (nodes)
             {
-                result["tnodes"] = new JArray(P(store, "nodes").Properties().SelectMany(p => p.Value));
+                result["tnodes"] = new JArray(Section(store, "nodes").Properties().SelectMany(p => p.Value));
             }
             return result;
         }
@@ -677,21 +677,21 @@ namespace CloudServer
             var part = NewStore();
             foreach (var workspace in Arr(request, "tworkspaces"))
             {
-                P(part, "workspaces")[Str(workspace, "identifier")] = workspace;
+                Section(part, "workspaces")[Str(workspace, "identifier")] = workspace;
             }
             foreach (var map in Arr(request, "tfiles"))
             {
-                P(part, "maps")[Str(map, "identifier")] = map;
+                Section(part, "maps")[Str(map, "identifier")] = map;
             }
             foreach (var group in Arr(request, "tnodes").GroupBy(n => Str(n, "mapIdentifier") ?? ""))
             {
-                P(part, "nodes")[group.Key] = new JArray(group);
+                Section(part, "nodes")[group.Key] = new JArray(group);
             }
             string time = Now();
             Put(Store(account), part, time);
-            Undelete(account, P(part, "workspaces").Properties().Select(p => p.Name));
+            Undelete(account, Section(part, "workspaces").Properties().Select(p => p.Name));
             Changed(account);
-            return R("200", "uploadTime", time, "email", account["email"], "weights", account["weights"].ToString());
+            return Reply("200", "uploadTime", time, "email", account["email"], "weights", account["weights"].ToString());
         }
 
         private JObject DeleteCloudData(JObject account, JObject request)
@@ -699,7 +699,7 @@ namespace CloudServer
             string time = Now();
             foreach (var id in Ids(request, "workspaceIds"))
             {
-                var workspace = P(Store(account), "workspaces")[id];
+                var workspace = Section(Store(account), "workspaces")[id];
                 if (workspace != null)
                 {
                     DelRecord(account, id, workspace, time);
@@ -707,7 +707,7 @@ namespace CloudServer
                 }
             }
             Changed(account);
-            return R("200");
+            return Reply("200");
         }
 
         #endregion
@@ -726,7 +726,7 @@ namespace CloudServer
             {
                 foreach (var id in ids)
                 {
-                    var item = P(Store(account), type == 1 ? "workspaces" : "maps")[id];
+                    var item = Section(Store(account), type == 1 ? "workspaces" : "maps")[id];
                     if (item == null)
                     {
                         all = false;
@@ -741,7 +741,7 @@ namespace CloudServer
                 }
             }
             Changed(account);
-            return R(all ? "200" : "201");
+            return Reply(all ? "200" : "201");
         }
 
         private JObject RestoreRecycle(JObject account, JObject request)
@@ -761,7 +761,7 @@ namespace CloudServer
                 Undelete(account, new[] { id });
             }
             Changed(account);
-            return R(all ? "200" : "201");
+            return Reply(all ? "200" : "201");
         }
 
         private JObject DeleteRecycle(JObject account, JObject request)
@@ -773,16 +773,16 @@ namespace CloudServer
                 all &= entry != null;
                 entry?.Remove();
             }
-            return R(all ? "200" : "201");
+            return Reply(all ? "200" : "201");
         }
 
         private JObject RecycleList(JObject account, JObject request)
         {
-            return R("200", "data", new JArray(Recycled(account).Select(e => new JObject
+            return Reply("200", "data", new JArray(Recycled(account).Select(e => new JObject
             {
                 ["type"] = e["type"], ["identifier"] = e["identifier"], ["recycleTime"] = e["recycleTime"],
-                ["tworkspace"] = P((JObject)e["data"], "workspaces").Properties().Select(p => p.Value).FirstOrDefault(),
-                ["tfiles"] = new JArray(P((JObject)e["data"], "maps").Properties().Select(p => p.Value)),
+                ["tworkspace"] = Section((JObject)e["data"], "workspaces").Properties().Select(p => p.Value).FirstOrDefault(),
+                ["tfiles"] = new JArray(Section((JObject)e["data"], "maps").Properties().Select(p => p.Value)),
             })));
         }
 
@@ -791,13 +791,13 @@ namespace CloudServer
             var result = NewStore();
             foreach (var id in Ids(request, "workspaceIds").Concat(Ids(request, "fileIds")).Concat(Ids(request, "identifiers")))
             {
-                var entry = Entry(account, id) ?? Recycled(account).FirstOrDefault(e => P((JObject)e["data"], "maps")[id] != null);
+                var entry = Entry(account, id) ?? Recycled(account).FirstOrDefault(e => Section((JObject)e["data"], "maps")[id] != null);
                 if (entry != null)
                 {
                     Put(result, (string)entry["identifier"] == id ? (JObject)entry["data"] : Take((JObject)entry["data"], null, new[] { id }, false, false), null);
                 }
             }
-            return Flat(result, true, R("200"));
+            return Flat(result, true, Reply("200"));
         }
 
         #endregion
@@ -810,7 +810,7 @@ namespace CloudServer
         {
             string lineId = Guid.NewGuid().ToString("N");
             ((JArray)account["backups"]).Add(new JObject { ["lineId"] = lineId, ["backupTime"] = Now(), ["data"] = Store(account).DeepClone() });
-            return R("200", "lineId", lineId);
+            return Reply("200", "lineId", lineId);
         }
 
         private JObject RestoreBackup(JObject account, JObject request)
@@ -818,23 +818,23 @@ namespace CloudServer
             var backup = BackupOf(account, Str(request, "lineId"));
             if (backup == null)
             {
-                return R("201");
+                return Reply("201");
             }
             string time = Now();
             var ids = Ids(request, "identifiers");
             var part = ids.Count == 0 ? (JObject)backup["data"] : Take((JObject)backup["data"], ids, ids, false);
             if (ids.Count == 0)
             {
-                foreach (var workspace in P(Store(account), "workspaces").Properties().Where(p => P(part, "workspaces")[p.Name] == null).ToList())
+                foreach (var workspace in Section(Store(account), "workspaces").Properties().Where(p => Section(part, "workspaces")[p.Name] == null).ToList())
                 {
                     DelRecord(account, workspace.Name, workspace.Value, time);
                 }
                 account["data"] = NewStore();
             }
             Put(Store(account), part, time);
-            Undelete(account, P(part, "workspaces").Properties().Select(p => p.Name));
+            Undelete(account, Section(part, "workspaces").Properties().Select(p => p.Name));
             Changed(account);
-            return R("200", "uploadTime", time);
+            return Reply("200", "uploadTime", time);
         }
 
         private JObject BackupProjectList(JObject account, JObject request)
@@ -842,10 +842,10 @@ namespace CloudServer
             var backup = BackupOf(account, Str(request, "lineId"));
             if (backup == null)
             {
-                return R("201");
+                return Reply("201");
             }
             account["lastLineId"] = backup["lineId"];
-            return Flat((JObject)backup["data"], false, R("200"));
+            return Flat((JObject)backup["data"], false, Reply("200"));
         }
 
         private JObject BackupFileInfo(JObject account, JObject request)
@@ -853,9 +853,9 @@ namespace CloudServer
             var backup = BackupOf(account, Str(request, "lineId") ?? Str(account, "lastLineId"));
             if (backup == null)
             {
-                return R("201");
+                return Reply("201");
             }
-            return R("200", "tnodes", P((JObject)backup["data"], "nodes")[Str(request, "fileId") ?? ""] ?? new JArray());
+            return Reply("200", "tnodes", Section((JObject)backup["data"], "nodes")[Str(request, "fileId") ?? ""] ?? new JArray());
         }
 
         #endregion
@@ -885,7 +885,7 @@ namespace CloudServer
                 File.WriteAllBytes(file, Convert.FromBase64String(Str(image, "data") ?? ""));
                 nameMap[fileName] = url;
             }
-            return R("200", "token", Str(request, "token"), "imageNameMap", nameMap);
+            return Reply("200", "token", Str(request, "token"), "imageNameMap", nameMap);
         }
 
         private JObject CloneImages(JObject account, JObject request)
@@ -905,7 +905,7 @@ namespace CloudServer
                 Set(record, "srcImageUrl", url);
                 imageMap[nodeId] = record;
             }
-            return R("200", "token", Str(request, "token"), "imageMap", imageMap);
+            return Reply("200", "token", Str(request, "token"), "imageMap", imageMap);
         }
 
         private JObject ImageURIs(JObject account, JObject request)
@@ -914,11 +914,11 @@ namespace CloudServer
             var result = new JObject();
             foreach (var mapId in Ids(request, "mapIdentifiers"))
             {
-                var nodes = P(Store(account), "nodes")[mapId] ?? new JArray();
+                var nodes = Section(Store(account), "nodes")[mapId] ?? new JArray();
                 result[mapId] = new JArray(nodes.Select(n => Str(n, "identifier")).Where(id => id != null && images[id] != null)
                     .Select(id => new JObject { ["identifier"] = id, ["imageUrl"] = baseUrl + (string)images[id] }));
             }
-            return R("200", "data", result);
+            return Reply("200", "data", result);
         }
 
         #endregion
@@ -956,14 +956,14 @@ namespace CloudServer
         {
             if (!IsTeacher(account))
             {
-                return R("201");
+                return Reply("201");
             }
             var classInfo = new JArray(Classes().Select(c => new JObject
             {
                 ["className"] = Str(c, "name"), ["entranceYear"] = Str(c, "entranceYear"),
                 ["students"] = new JArray(Arr(c, "students").Select(s => new JObject { ["userId"] = Str(s, "email"), ["name"] = Str(s, "name") })),
             }));
-            return R("200", "data", new JArray(new JObject { ["schoolName"] = Str(teacher, "school"), ["classInfo"] = classInfo }));
+            return Reply("200", "data", new JArray(new JObject { ["schoolName"] = Str(teacher, "school"), ["classInfo"] = classInfo }));
         }
 
         /// <summary>
@@ -980,7 +980,7 @@ namespace CloudServer
         {
             if (!KnowledgeRight(account))
             {
-                return R("201");
+                return Reply("201");
             }
             string directory = Str(request, "directory");
             bool known = knowledge["directories"].Any(d => (string)d == directory);
@@ -999,13 +999,13 @@ namespace CloudServer
                     uploads.Add(new JObject
                     {
                         ["directory"] = directory, ["source"] = Str(request, "source"), ["identifier"] = id, ["rootNodeIdentifier"] = Str(map, "rootNodeIdentifier"),
-                        ["name"] = Str(map, "name"), ["email"] = account["email"], ["uploadTime"] = Now(), ["tnodes"] = P(Store(account), "nodes")[id] ?? new JArray(),
+                        ["name"] = Str(map, "name"), ["email"] = account["email"], ["uploadTime"] = Now(), ["tnodes"] = Section(Store(account), "nodes")[id] ?? new JArray(),
                     });
                 }
                 results.Add(new JObject { ["identifier"] = id, ["state"] = ok ? "200" : "201" });
             }
             File.WriteAllText(Path.Combine(dataDir, "knowledge.json"), knowledge.ToString());
-            return R("200", "data", results);
+            return Reply("200", "data", results);
         }
 
         #endregion
@@ -1014,7 +1014,7 @@ namespace CloudServer
         {
             request["time"] = Now();
             File.AppendAllText(Path.Combine(dataDir, "feedback.txt"), request.ToString(Formatting.None) + Environment.NewLine);
-            return R("200");
+            return Reply("200");
         }
     }
 }
