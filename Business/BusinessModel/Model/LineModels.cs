@@ -99,7 +99,7 @@ namespace Business.BusinessModel.Model
         /// <summary>
         /// 端点未吸附在节点上
         /// </summary>
-        NoStick = (int)PointInNodeType.DRAG_POINT
+        NoStick = PointInNodeType.DRAG_POINT
     }
 
     /// <summary>
