@@ -143,7 +143,7 @@ namespace Business
         public static System.Windows.Point? GetPageScrollPos(string mapId)
         {
             JArray pos = Read(AccountFile, "PageScrollPos", new JObject())[mapId] as JArray;
-            return pos == null || pos.Count < 2 ? (System.Windows.Point?)null : new System.Windows.Point((int)pos[0], (int)pos[1]);
+            return pos == null || pos.Count < 2 ? null : new System.Windows.Point((int)pos[0], (int)pos[1]);
         }
 
         public static bool GetAssociateState(MapModel map) => Read(AccountFile, "MapAssociateState", new JObject()).Value<bool?>(map.Identifier) ?? true;
