@@ -23,7 +23,7 @@ namespace Business
             get
             {
                 string account = UserAccount.Account;
-                string folder = string.IsNullOrEmpty(account) || account == "guest" ? Utils.GetRootFolder() : Path.Combine(Utils.GetRootFolder(), account);
+                string folder = string.IsNullOrEmpty(account) || account == DAL.DataBase.GuestAccount ? Utils.GetRootFolder() : Path.Combine(Utils.GetRootFolder(), account);
                 return Path.Combine(folder, "config.json");
             }
         }

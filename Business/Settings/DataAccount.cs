@@ -13,7 +13,7 @@ namespace Business
         public static void UpdateAccount()
         {
             string email = User.Instance.Email;
-            UserAccount.Account = string.IsNullOrEmpty(email) ? "guest" : email;
+            UserAccount.Account = string.IsNullOrEmpty(email) ? DAL.DataBase.GuestAccount : email;
         }
     }
 }
