@@ -46,8 +46,7 @@ namespace PList
             var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore };
             using (var reader = XmlReader.Create(stream, settings))
             {
-                XElement plist = XDocument.Load(reader).Root;
-                return new PListRoot { Root = ReadElement(plist.Elements().First()) };
+                return new PListRoot { Root = ReadElement(XDocument.Load(reader).Root.Elements().First()) };
             }
         }
 
