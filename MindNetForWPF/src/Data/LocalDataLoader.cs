@@ -32,11 +32,11 @@ namespace MindNetForWPF.Data
         /// EnableCollectionSynchronization, so code that changes a collection must hold the
         /// matching lock.
         /// </summary>
-        object loadQueueLock1 = new object();
-        private readonly ObservableCollection<LocalLoadTask> loadQueue1 = new ObservableCollection<LocalLoadTask>();
+        object loadQueueLock = new object();
+        private readonly ObservableCollection<LocalLoadTask> loadQueue = new ObservableCollection<LocalLoadTask>();
 
-        object loadPoolLock1 = new object();
-        private readonly ObservableCollection<LocalLoadTask> loadPool1 = new ObservableCollection<LocalLoadTask>();
+        object loadPoolLock = new object();
+        private readonly ObservableCollection<LocalLoadTask> loadPool = new ObservableCollection<LocalLoadTask>();
 
         /// <summary>
         /// Set while ClearAllTasks empties the collections, so the Remove and Clear events it
@@ -45,7 +45,7 @@ namespace MindNetForWPF.Data
         bool isClearing = false;
 
         /// <summary>
-        /// Upper bound on tasks in loadPool1; the handlers only start a task when the pool count is
+        /// Upper bound on tasks in loadPool; the handlers only start a task when the pool count is
         /// below this value.
         /// </summary>
         const int MaxConcurrentTasks = 4;
@@ -53,17 +53,17 @@ namespace MindNetForWPF.Data
         private LocalDataLoader()
         {
             // 允许其他线程访问集合
-            BindingOperations.EnableCollectionSynchronization(loadQueue1, loadQueueLock1);
-            BindingOperations.EnableCollectionSynchronization(loadPool1, loadPoolLock1);
+            BindingOperations.EnableCollectionSynchronization(loadQueue, loadQueueLock);
+            BindingOperations.EnableCollectionSynchronization(loadPool, loadPoolLock);
 
-            loadQueue1.CollectionChanged += LoadQueue1_CollectionChanged;
-            loadPool1.CollectionChanged += LoadPool1_CollectionChanged;
+            loadQueue.CollectionChanged += LoadQueue_CollectionChanged;
+            loadPool.CollectionChanged += LoadPool_CollectionChanged;
         }
         /// <summary>
         /// Called when a task leaves the pool. The pool then has one free slot, so the next queued
         /// task is started, which keeps the pool full until the queue is empty.
         /// </summary>
-        private void LoadPool1_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        private void LoadPool_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if (isClearing)
             {
@@ -72,7 +72,7 @@ namespace MindNetForWPF.Data
             if (e.Action == NotifyCollectionChangedAction.Remove)
             {
                 // 如果正在执行的任务数量少于最大并发限制，继续执行下一个任务
-                if (loadPool1.Count < MaxConcurrentTasks)
+                if (loadPool.Count < MaxConcurrentTasks)
                 {
                     var task = GetLocalLoadTask();
                     if (task != null)
@@ -88,7 +88,7 @@ namespace MindNetForWPF.Data
         /// example, with 10 workspaces the first 4 adds start 4 tasks and the other 6 wait until a
         /// pool removal.
         /// </summary>
-        private void LoadQueue1_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
+        private void LoadQueue_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if (isClearing)
             {
@@ -97,7 +97,7 @@ namespace MindNetForWPF.Data
             if (e.Action == NotifyCollectionChangedAction.Add)
             {
                 // 如果正在执行的任务数量少于最大并发限制，启动下一个任务
-                if (loadPool1.Count < MaxConcurrentTasks)
+                if (loadPool.Count < MaxConcurrentTasks)
                 {
                     var task = GetLocalLoadTask();
                     if (task != null)
@@ -116,25 +116,25 @@ namespace MindNetForWPF.Data
         {
             // 如果没有项目加载任务，等待下一个任务（任务的加载在CollectionChanged事件里添加）
             LocalLoadTask task;
-            lock (loadQueueLock1)
+            lock (loadQueueLock)
             {
-                task = loadQueue1.FirstOrDefault();
+                task = loadQueue.FirstOrDefault();
 
                 if (task != null)
                 {
-                    lock (loadPoolLock1)
+                    lock (loadPoolLock)
                     {
                         // The Contains checks make a second call with the same task leave a single
                         // pool entry.
-                        if (!loadPool1.Contains(task))
+                        if (!loadPool.Contains(task))
                         {
-                            loadPool1.Add(task);
+                            loadPool.Add(task);
                         }
                     }
 
-                    if (loadQueue1.Contains(task))
+                    if (loadQueue.Contains(task))
                     {
-                        loadQueue1.Remove(task);
+                        loadQueue.Remove(task);
                     }
                 }
             }
@@ -259,7 +259,7 @@ namespace MindNetForWPF.Data
         {
             try
             {
-                loadPool1.Clear();
+                loadPool.Clear();
                 workSpaceModels.Clear();
 
                 var workSpaceRepository = new WorkSpaceRepository(DatabaseType.SQLite);
@@ -280,14 +280,14 @@ namespace MindNetForWPF.Data
                     {
                         try
                         {
-                            if (Monitor.TryEnter(loadPoolLock1, 50000))
+                            if (Monitor.TryEnter(loadPoolLock, 50000))
                             {
-                                lock (loadPoolLock1)
+                                lock (loadPoolLock)
                                 {
                                     // A workspace that is still waiting in the queue from an
                                     // earlier call is not queued again, and it counts as already
                                     // done for this call.
-                                    LocalLoadTask findTask = loadQueue1.FirstOrDefault(p => p != null && p.WorkSpaceModel == workSpaceModel);
+                                    LocalLoadTask findTask = loadQueue.FirstOrDefault(p => p != null && p.WorkSpaceModel == workSpaceModel);
                                     if (findTask != null)
                                     {
                                         // 项目已经存在加载任务中，不再添加重复的加载任务
@@ -303,9 +303,9 @@ namespace MindNetForWPF.Data
                         catch (Exception){}
                         finally
                         {
-                            if (Monitor.IsEntered(loadPoolLock1))
+                            if (Monitor.IsEntered(loadPoolLock))
                             {
-                                Monitor.Exit(loadPoolLock1);
+                                Monitor.Exit(loadPoolLock);
                             }
                         }
 
@@ -317,13 +317,13 @@ namespace MindNetForWPF.Data
                             // 加载任务完成后清理执行池
                             try
                             {
-                                if (Monitor.TryEnter(loadPoolLock1, 50000))
+                                if (Monitor.TryEnter(loadPoolLock, 50000))
                                 {
-                                    lock (loadPoolLock1)
+                                    lock (loadPoolLock)
                                     {
-                                        if (loadPool1.Contains(loadTask))
+                                        if (loadPool.Contains(loadTask))
                                         {
-                                            loadPool1.Remove(loadTask);
+                                            loadPool.Remove(loadTask);
                                         }
                                     }
                                 }
@@ -331,15 +331,15 @@ namespace MindNetForWPF.Data
                             catch (Exception){}
                             finally
                             {
-                                if (Monitor.IsEntered(loadPoolLock1))
+                                if (Monitor.IsEntered(loadPoolLock))
                                 {
-                                    Monitor.Exit(loadPoolLock1);
+                                    Monitor.Exit(loadPoolLock);
                                 }
                             }
 
                             // Only successful loads are added, so a failed workspace is missing
                             // from the list passed to completion.
-                            lock (loadPoolLock1)
+                            lock (loadPoolLock)
                             {
                                 workSpaceModels.Add(obj);
                             }
@@ -363,13 +363,13 @@ namespace MindNetForWPF.Data
                             // 加载任务失败后清理执行池
                             try
                             {
-                                if (Monitor.TryEnter(loadPoolLock1, 50000))
+                                if (Monitor.TryEnter(loadPoolLock, 50000))
                                 {
-                                    lock (loadPoolLock1)
+                                    lock (loadPoolLock)
                                     {
-                                        if (loadPool1.Contains(loadTask))
+                                        if (loadPool.Contains(loadTask))
                                         {
-                                            loadPool1.Remove(loadTask);
+                                            loadPool.Remove(loadTask);
                                         }
                                     }
                                 }
@@ -377,9 +377,9 @@ namespace MindNetForWPF.Data
                             catch (Exception){}
                             finally
                             {
-                                if (Monitor.IsEntered(loadPoolLock1))
+                                if (Monitor.IsEntered(loadPoolLock))
                                 {
-                                    Monitor.Exit(loadPoolLock1);
+                                    Monitor.Exit(loadPoolLock);
                                 }
                             }
 
@@ -397,14 +397,14 @@ namespace MindNetForWPF.Data
                         bool queued = false;
                         try
                         {
-                            if (Monitor.TryEnter(loadQueueLock1, 50000))
+                            if (Monitor.TryEnter(loadQueueLock, 50000))
                             {
-                                lock (loadQueueLock1)
+                                lock (loadQueueLock)
                                 {
-                                    // Adding to the queue fires LoadQueue1_CollectionChanged,
+                                    // Adding to the queue fires LoadQueue_CollectionChanged,
                                     // which may start this task at once, even before the loop
                                     // ends.
-                                    loadQueue1.Add(loadTask);
+                                    loadQueue.Add(loadTask);
                                     queued = true;
                                 }
                             }
@@ -412,9 +412,9 @@ namespace MindNetForWPF.Data
                         catch (Exception){}
                         finally
                         {
-                            if (Monitor.IsEntered(loadQueueLock1))
+                            if (Monitor.IsEntered(loadQueueLock))
                             {
-                                Monitor.Exit(loadQueueLock1);
+                                Monitor.Exit(loadQueueLock);
                             }
                         }
 
@@ -458,9 +458,9 @@ namespace MindNetForWPF.Data
                     // 添加加载项目任务
                     foreach (var workSpaceModel in workSpaces)
                     {
-                        lock (loadQueueLock1)
+                        lock (loadQueueLock)
                         {
-                            LocalLoadTask findTask = loadQueue1.FirstOrDefault(p => p != null && p.WorkSpaceModel == workSpaceModel);
+                            LocalLoadTask findTask = loadQueue.FirstOrDefault(p => p != null && p.WorkSpaceModel == workSpaceModel);
                             if (findTask != null)
                             {
                                 // 项目已经存在加载任务中，不再添加重复的加载任务
@@ -481,11 +481,11 @@ namespace MindNetForWPF.Data
                             workspaceCount--;
                             bool finished = workspaceCount <= 0 ? true : false;
                             // 加载任务完成后清理执行池
-                            lock (loadPoolLock1)
+                            lock (loadPoolLock)
                             {
-                                if (loadPool1.Contains(loadTask))
+                                if (loadPool.Contains(loadTask))
                                 {
-                                    loadPool1.Remove(loadTask);
+                                    loadPool.Remove(loadTask);
                                 }
                             }
                             // This adds the loaded obj, so the details loaded by the task are
@@ -498,18 +498,18 @@ namespace MindNetForWPF.Data
                             workspaceCount--;
                             bool finished = workspaceCount <= 0 ? true : false;
                             // 加载任务失败后清理执行池
-                            lock (loadPoolLock1)
+                            lock (loadPoolLock)
                             {
-                                if (loadPool1.Contains(loadTask))
+                                if (loadPool.Contains(loadTask))
                                 {
-                                    loadPool1.Remove(loadTask);
+                                    loadPool.Remove(loadTask);
                                 }
                             }
                             resultCallback?.Invoke(null, finished);
                         };
-                        lock (loadQueueLock1)
+                        lock (loadQueueLock)
                         {
-                            loadQueue1.Add(loadTask);
+                            loadQueue.Add(loadTask);
                         }
                     }
                 }
@@ -535,19 +535,19 @@ namespace MindNetForWPF.Data
             {
                 workSpaceModels.Clear();
 
-                lock(loadQueueLock1)
+                lock(loadQueueLock)
                 {
-                    loadQueue1.Clear();
+                    loadQueue.Clear();
                 }
-                lock(loadPoolLock1)
+                lock(loadPoolLock)
                 {
-                    foreach(var task in loadPool1)
+                    foreach(var task in loadPool)
                     {
                         // Cancel stops a task that has not started yet; a task already running
                         // does not call its success callback.
                         task.Cancel();
                     }
-                    loadPool1.Clear();
+                    loadPool.Clear();
                 }
                 isClearing = false;
             }
