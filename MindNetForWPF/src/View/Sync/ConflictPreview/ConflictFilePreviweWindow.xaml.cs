@@ -45,15 +45,15 @@ namespace MindNetForWPF.View.Sync.ConflictPreview
 
             // The preview panels show only the mind map; tabs, fold buttons and map tools are
             // hidden.
-            centerPanel1.tabControl.Visibility = Visibility.Collapsed;
-            centerPanel1.fileListFoldBtn.Visibility = Visibility.Collapsed;
-            centerPanel1.rightViewFoldBtn.Visibility = Visibility.Collapsed;
-            centerPanel1.mapTool.Visibility = Visibility.Collapsed;
+            localCenterPanel.tabControl.Visibility = Visibility.Collapsed;
+            localCenterPanel.fileListFoldBtn.Visibility = Visibility.Collapsed;
+            localCenterPanel.rightViewFoldBtn.Visibility = Visibility.Collapsed;
+            localCenterPanel.mapTool.Visibility = Visibility.Collapsed;
 
-            centerPanel2.tabControl.Visibility = Visibility.Collapsed;
-            centerPanel2.fileListFoldBtn.Visibility = Visibility.Collapsed;
-            centerPanel2.rightViewFoldBtn.Visibility = Visibility.Collapsed;
-            centerPanel2.mapTool.Visibility = Visibility.Collapsed;
+            cloudCenterPanel.tabControl.Visibility = Visibility.Collapsed;
+            cloudCenterPanel.fileListFoldBtn.Visibility = Visibility.Collapsed;
+            cloudCenterPanel.rightViewFoldBtn.Visibility = Visibility.Collapsed;
+            cloudCenterPanel.mapTool.Visibility = Visibility.Collapsed;
             this.Closed += ConflictFilePreviweWindow_Closed;
 
             this.Loaded += ConflictFilePreviweWindow_Loaded;
@@ -118,8 +118,8 @@ namespace MindNetForWPF.View.Sync.ConflictPreview
             // earlier map remains on screen.
             if (mapModel.FileType != Business.Enum.MMMapType.Folder)
             {
-                centerPanel1.mindMap.Clear();
-                centerPanel2.mindMap.Clear();
+                localCenterPanel.mindMap.Clear();
+                cloudCenterPanel.mindMap.Clear();
                 ShowLocalFile(localRenderMap);
                 ShowCloudFile(cloudRenderMap);
             }
@@ -412,16 +412,16 @@ namespace MindNetForWPF.View.Sync.ConflictPreview
             {
                 Application.Current.Dispatcher.Invoke(delegate ()
                 {
-                    conflictFilePreviweWindow.centerPanel1.Visibility = Visibility.Hidden;
-                    conflictFilePreviweWindow.tipsTextBlock1.Visibility = Visibility.Visible;
-                    conflictFilePreviweWindow.tipsTextBlock1.Text = "文件不存在";
+                    conflictFilePreviweWindow.localCenterPanel.Visibility = Visibility.Hidden;
+                    conflictFilePreviweWindow.localTipsTextBlock.Visibility = Visibility.Visible;
+                    conflictFilePreviweWindow.localTipsTextBlock.Text = "文件不存在";
                 });
                 return;
             }
             Application.Current.Dispatcher.Invoke(delegate ()
             {
-                conflictFilePreviweWindow.centerPanel1.Visibility = Visibility.Visible;
-                conflictFilePreviweWindow.tipsTextBlock1.Visibility = Visibility.Hidden; ;
+                conflictFilePreviweWindow.localCenterPanel.Visibility = Visibility.Visible;
+                conflictFilePreviweWindow.localTipsTextBlock.Visibility = Visibility.Hidden; ;
             });
 
             //获取结点数据
@@ -435,17 +435,17 @@ namespace MindNetForWPF.View.Sync.ConflictPreview
             {
                 if (mapModel.RootNodeModel == null)
                 {
-                    conflictFilePreviweWindow.centerPanel1.Visibility = Visibility.Hidden;
-                    conflictFilePreviweWindow.tipsTextBlock1.Visibility = Visibility.Visible;
-                    conflictFilePreviweWindow.tipsTextBlock1.Text = "文件无法打开";
+                    conflictFilePreviweWindow.localCenterPanel.Visibility = Visibility.Hidden;
+                    conflictFilePreviweWindow.localTipsTextBlock.Visibility = Visibility.Visible;
+                    conflictFilePreviweWindow.localTipsTextBlock.Text = "文件无法打开";
                     return;
                 }
 
 
-                conflictFilePreviweWindow.centerPanel1.Visibility = Visibility.Visible;
-                conflictFilePreviweWindow.tipsTextBlock1.Visibility = Visibility.Hidden;
+                conflictFilePreviweWindow.localCenterPanel.Visibility = Visibility.Visible;
+                conflictFilePreviweWindow.localTipsTextBlock.Visibility = Visibility.Hidden;
                 WPFMindControls.Data.SkinInfo skinInfo = SkinManager.GetSkinInfo(mapModel);
-                await conflictFilePreviweWindow.centerPanel1.mindMap.LoadData(mapModel, skinInfo, DatabaseType.Tmp, false);
+                await conflictFilePreviweWindow.localCenterPanel.mindMap.LoadData(mapModel, skinInfo, DatabaseType.Tmp, false);
             });
         }
 
@@ -459,40 +459,40 @@ namespace MindNetForWPF.View.Sync.ConflictPreview
             {
                 Application.Current.Dispatcher.Invoke(delegate ()
                 {
-                    conflictFilePreviweWindow.centerPanel2.Visibility = Visibility.Hidden;
-                    conflictFilePreviweWindow.tipsTextBlock2.Visibility = Visibility.Visible;
-                    conflictFilePreviweWindow.tipsTextBlock2.Text = "文件不存在";
+                    conflictFilePreviweWindow.cloudCenterPanel.Visibility = Visibility.Hidden;
+                    conflictFilePreviweWindow.cloudTipsTextBlock.Visibility = Visibility.Visible;
+                    conflictFilePreviweWindow.cloudTipsTextBlock.Text = "文件不存在";
                 });
                 return;
             }
             Application.Current.Dispatcher.Invoke(delegate ()
             {
-                conflictFilePreviweWindow.centerPanel2.Visibility = Visibility.Visible;
-                conflictFilePreviweWindow.tipsTextBlock2.Visibility = Visibility.Hidden; ;
+                conflictFilePreviweWindow.cloudCenterPanel.Visibility = Visibility.Visible;
+                conflictFilePreviweWindow.cloudTipsTextBlock.Visibility = Visibility.Hidden; ;
             });
 
             Action renderCloudMap = async delegate ()
             {
                 if (mapModel.RootNodeModel == null)
                 {
-                    conflictFilePreviweWindow.centerPanel2.Visibility = Visibility.Hidden;
-                    conflictFilePreviweWindow.tipsTextBlock2.Visibility = Visibility.Visible;
-                    conflictFilePreviweWindow.tipsTextBlock2.Text = "文件无法打开";
+                    conflictFilePreviweWindow.cloudCenterPanel.Visibility = Visibility.Hidden;
+                    conflictFilePreviweWindow.cloudTipsTextBlock.Visibility = Visibility.Visible;
+                    conflictFilePreviweWindow.cloudTipsTextBlock.Text = "文件无法打开";
                     return;
                 }
 
-                conflictFilePreviweWindow.centerPanel2.Visibility = Visibility.Visible;
-                conflictFilePreviweWindow.tipsTextBlock2.Visibility = Visibility.Hidden;
+                conflictFilePreviweWindow.cloudCenterPanel.Visibility = Visibility.Visible;
+                conflictFilePreviweWindow.cloudTipsTextBlock.Visibility = Visibility.Hidden;
 
 
                 WPFMindControls.Data.SkinInfo skinInfo = SkinManager.GetSkinInfo(mapModel);
-                await conflictFilePreviweWindow.centerPanel2.mindMap.LoadData(mapModel, skinInfo, DatabaseType.Tmp, false);
+                await conflictFilePreviweWindow.cloudCenterPanel.mindMap.LoadData(mapModel, skinInfo, DatabaseType.Tmp, false);
             };
 
             //获取结点数据
             if (mapModel.RootNodeModel == null)
             {
-                conflictFilePreviweWindow.centerPanel2.mindMap.ShowLoadingHud(true);
+                conflictFilePreviweWindow.cloudCenterPanel.mindMap.ShowLoadingHud(true);
                 CloudDataTransMg.GetInstance().RequestCloudMapData(mapModel, delegate (bool success, Business.BusinessModel.Model.DataRequestResult dataRequestResult)
                 {
                     Application.Current.Dispatcher.Invoke(delegate ()
@@ -505,7 +505,7 @@ namespace MindNetForWPF.View.Sync.ConflictPreview
                         {
                             // On a failed fetch only the loading indicator is hidden; the panel
                             // stays visible and empty, with no tip.
-                            conflictFilePreviweWindow.centerPanel2.mindMap.ShowLoadingHud(false);
+                            conflictFilePreviweWindow.cloudCenterPanel.mindMap.ShowLoadingHud(false);
                         }
                     });
                 });
