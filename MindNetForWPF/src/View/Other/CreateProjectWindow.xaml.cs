@@ -36,7 +36,7 @@ namespace MindNetForWPF.View.Other
             SetCurrentSkinLayout(MapLayoutType.Vertical1);
 
             homeUserPanel.DataSyncCompleteEvent += HomeUserPanel_DataSyncCompleteEvent;
-            homeUserPanel.ControlStateChangedEvent += HomeUserPanel_ControlStateChangedEvent1;
+            homeUserPanel.ControlStateChangedEvent += HomeUserPanel_ControlStateChangedEvent;
 
             this.MouseLeftButtonDown += CreateProjectWindow_MouseLeftButtonDown;
         }
@@ -49,7 +49,7 @@ namespace MindNetForWPF.View.Other
         /// <summary>
         /// While the user panel is busy, skin and layout picking is disabled.
         /// </summary>
-        private void HomeUserPanel_ControlStateChangedEvent1(bool enabled)
+        private void HomeUserPanel_ControlStateChangedEvent(bool enabled)
         {
             this.mListBox.IsEnabled = enabled;
             this.segmentGrid.IsEnabled = enabled;
@@ -115,16 +115,16 @@ namespace MindNetForWPF.View.Other
             switch (layoutType)
             {
                 case MapLayoutType.Vertical1:
-                    this.Label1.Text = "幂宝图：用于归纳整理学习笔记，建立知识结构和连接";
+                    this.layoutDescriptionText.Text = "幂宝图：用于归纳整理学习笔记，建立知识结构和连接";
                     break;
                 case MapLayoutType.Vertical2:
-                    this.Label1.Text = "组织架构图：用于描述组织架构形式";
+                    this.layoutDescriptionText.Text = "组织架构图：用于描述组织架构形式";
                     break;
                 case MapLayoutType.Classical:
-                    this.Label1.Text = "经典思维导图：用于头脑风暴，发散思维";
+                    this.layoutDescriptionText.Text = "经典思维导图：用于头脑风暴，发散思维";
                     break;
                 case MapLayoutType.Horizental:
-                    this.Label1.Text = "横向幂宝图：用于归纳、演绎知识";
+                    this.layoutDescriptionText.Text = "横向幂宝图：用于归纳、演绎知识";
                     break;
             }
             // Setting the index to -1 raises SelectionChanged with no skin chosen.
@@ -143,28 +143,28 @@ namespace MindNetForWPF.View.Other
                     Vertial2SkinBtn.IsChecked = false;
                     HorizentalSkinBtn.IsChecked = false;
                     MindSkinBtn.IsChecked = false;
-                    this.Label1.Text = "幂宝图：用于归纳整理学习笔记，建立知识结构和连接";
+                    this.layoutDescriptionText.Text = "幂宝图：用于归纳整理学习笔记，建立知识结构和连接";
                     break;
                 case MapLayoutType.Vertical2:
                     Vertial1SkinBtn.IsChecked = false;
                     Vertial2SkinBtn.IsChecked = true;
                     HorizentalSkinBtn.IsChecked = false;
                     MindSkinBtn.IsChecked = false;
-                    this.Label1.Text = "组织架构图：用于描述组织架构形式";
+                    this.layoutDescriptionText.Text = "组织架构图：用于描述组织架构形式";
                     break;
                 case MapLayoutType.Classical:
                     Vertial1SkinBtn.IsChecked = false;
                     Vertial2SkinBtn.IsChecked = false;
                     HorizentalSkinBtn.IsChecked = false;
                     MindSkinBtn.IsChecked = true;
-                    this.Label1.Text = "经典思维导图：用于头脑风暴，发散思维";
+                    this.layoutDescriptionText.Text = "经典思维导图：用于头脑风暴，发散思维";
                     break;
                 case MapLayoutType.Horizental:
                     Vertial1SkinBtn.IsChecked = false;
                     Vertial2SkinBtn.IsChecked = false;
                     HorizentalSkinBtn.IsChecked = true;
                     MindSkinBtn.IsChecked = false;
-                    this.Label1.Text = "横向幂宝图：用于归纳、演绎知识";
+                    this.layoutDescriptionText.Text = "横向幂宝图：用于归纳、演绎知识";
                     break;
             }
         }
