@@ -1081,7 +1081,7 @@ namespace MindNetForWPF.View.CenterPanel
             EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<FormulaModeChangeEvent>().Publish(true);
         }
 
-        private void Checker1_Checked(object sender, RoutedEventArgs e) 
+        private void FormulaSwitchButton_Checked(object sender, RoutedEventArgs e) 
         {
             if (FormulaConfiger.GetInstance().FormulaMode == false)
             {
@@ -1090,7 +1090,7 @@ namespace MindNetForWPF.View.CenterPanel
             }
         }
 
-        private void Checker1_Unchecked(object sender, RoutedEventArgs e)
+        private void FormulaSwitchButton_Unchecked(object sender, RoutedEventArgs e)
         {
             if (FormulaConfiger.GetInstance().FormulaMode == true)
             {
