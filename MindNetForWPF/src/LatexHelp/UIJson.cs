@@ -124,7 +124,7 @@ namespace MindNetForWPF.LatexHelp
             this.Kind = (int)jObject["Kind"];
             // Kind is cast straight to UriKind (0 RelativeOrAbsolute, 1 Absolute, 2 Relative), so
             // the default 1 expects absolute pack URIs.
-            this.Scale = (double)(double)jObject["Scale"];
+            this.Scale = (double)jObject["Scale"];
             this.Margin = (string)jObject["Margin"];
             return true;
         }

@@ -1143,7 +1143,7 @@ namespace MindNetForWPF.View
                 {
                     if (item is MindTabItem)
                     {
-                        var tabItem = item as MindTabItem;
+                        var tabItem = item;
                         if (tabItem.Tag is FileTreeNode)
                         {
                             var treeNode = tabItem.Tag as FileTreeNode;
@@ -1174,7 +1174,7 @@ namespace MindNetForWPF.View
                 var item = tabControl.Items[index];
                 if (item is MindTabItem)
                 {
-                    var tabItem = item as MindTabItem;
+                    var tabItem = item;
                     if (tabItem.Tag is FileTreeNode)
                     {
                         var treeNode = tabItem.Tag as FileTreeNode;
@@ -1268,7 +1268,7 @@ namespace MindNetForWPF.View
             this.RightContentView.FontStylePage.globalSetting.LineThickness = mapModel.RootNodeModel.LineThickness;
             var map = this.centerPanel.mindMap;
             this.RightContentView.FontStylePage.globalSetting.LineType
-                = (Business.Enum.MMLineType)map.GetLineType(null);
+                = map.GetLineType(null);
             this.RightContentView.FontStylePage.globalSetting.LineColor = map.GetLineColor(null);
             this.RightContentView.FontStylePage.globalSetting.LineCapTypes = map.GetLineCaps(null);
             var tempSkin = this.centerPanel.mindMap.Skin;
@@ -1336,7 +1336,7 @@ namespace MindNetForWPF.View
                 {
                     if (item is MindTabItem)
                     {
-                        var tabItem = item as MindTabItem;
+                        var tabItem = item;
                         if (tabItem.Tag is FileTreeNode)
                         {
                             var treeNode = tabItem.Tag as FileTreeNode;
@@ -1390,7 +1390,7 @@ namespace MindNetForWPF.View
                 {
                     map.ConfigSkinInfo(selectedSkinInfo, skinPage.SkinsListBox.SelectedIndex, skinPage.CurrentTabIndex, skinChange);
 
-                    this.RightContentView.FontStylePage.globalSetting.LineType = (Business.Enum.MMLineType)map.GetLineType(null);
+                    this.RightContentView.FontStylePage.globalSetting.LineType = map.GetLineType(null);
                     string backColor = map.GetLineColor(null);
                     this.RightContentView.FontStylePage.globalSetting.LineColor = backColor;
                     this.RightContentView.FontStylePage.globalSetting.LineThickness = map.GetLineThickness(null);

@@ -231,7 +231,7 @@ namespace MindNetForWPF.View.CenterPanel
                 {
                     return;
                 }
-                Point mousePoint = e.GetPosition((IInputElement)mindMap);
+                Point mousePoint = e.GetPosition(mindMap);
                 mindMap.NewFlowChartNode(mousePoint, borderType);
             }
         }
@@ -477,7 +477,7 @@ namespace MindNetForWPF.View.CenterPanel
                 var oldImageWidth = grid.ActualWidth;
                 var oldImageHeight = grid.ActualHeight;
                 var oldImageRatio = oldImageWidth / oldImageHeight;
-                Rect rect = (Rect)value;
+                Rect rect = value;
                 if (rect.Width.Equals(0) || oldImageWidth.Equals(0) || oldScrollWidth.Equals(0))
                 {
                     viewArea = rect;
@@ -842,7 +842,7 @@ namespace MindNetForWPF.View.CenterPanel
             if (node is MindNormalNode normalNode)
             {
                 Point location = node.Location;
-                var relative_pos = normalNode as MindNormalNode;
+                var relative_pos = normalNode;
                 var tHasTable = relative_pos.NodeModel.TableInfos?.Count > 0;
                 node.Map.EditNode(relative_pos, tHasTable);
             }

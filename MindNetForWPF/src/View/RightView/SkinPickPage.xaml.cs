@@ -95,11 +95,11 @@ namespace MindNetForWPF.View.RightView
                 MapLayoutType type = SkinManager.GetInstance().GetMapLayoutType(this.mindMap.MapModel);
                 if (type == layoutType)
                 {
-                    this.CurrentMapLayoutIndex = (int)this._currentTabIndex;
+                    this.CurrentMapLayoutIndex = this._currentTabIndex;
                     this.CurrentMapSkinIndex = this.mindMap.Skin.ListIndex;
                 }
             }
-            if (this.CurrentMapLayoutIndex == (int)this._currentTabIndex)
+            if (this.CurrentMapLayoutIndex == this._currentTabIndex)
                 this.SetCurrentSelectedIndex(this.CurrentMapSkinIndex, bSaveSkinData);
             else
                 this.SetCurrentSelectedIndex(-1, bSaveSkinData);

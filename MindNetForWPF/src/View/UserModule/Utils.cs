@@ -163,7 +163,7 @@ namespace MindNetForWPF.View.UserModule
         public static string ColorToRGBAHexString(System.Windows.Media.Color color)
         {
             string hexStr = "#00000000";
-            var colorString = ((Color)color).ToString();
+            var colorString = color.ToString();
             hexStr = string.Format("#{0}{1}", colorString.Substring(3, 6), colorString.Substring(1, 2));
  
 
@@ -173,7 +173,7 @@ namespace MindNetForWPF.View.UserModule
         public static string ColorToARGBHexString(System.Windows.Media.Color color)
         {
             string hexStr = "#00000000";
-            var colorString = ((Color)color).ToString();
+            var colorString = color.ToString();
             hexStr = colorString;
 
 

@@ -203,7 +203,7 @@ namespace MindNetForWPF.Data.Sync.ConflictHandle
             {
                 if (value != null)
                 {
-                    SyncFileTreeNode value1 = value as SyncFileTreeNode;
+                    SyncFileTreeNode value1 = value;
                     value1.FontColor = value1.DefaultFontColor;
                     var coll = value1.Children;
                     SetTreeViewColor(coll, color);
