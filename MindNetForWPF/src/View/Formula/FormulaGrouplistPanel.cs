@@ -126,8 +126,7 @@ namespace MindNetForWPF.View.Formula
                         VerticalAlignment = VerticalAlignment.Center,
                         TextTrimming = TextTrimming.CharacterEllipsis
                     };
-                    FormulaGroupModel model = groupModel;
-                    row.MouseLeftButtonUp += (s, e) => Row_MouseLeftButtonUp(model);
+                    row.MouseLeftButtonUp += (s, e) => Row_MouseLeftButtonUp(groupModel);
                 }
                 groupPanel.Children.Add(row);
             }
