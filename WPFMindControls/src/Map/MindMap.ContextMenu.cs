@@ -202,9 +202,9 @@ namespace WPFMindControls.Map
                 _currentRightClickNode = RootNode;
 
                 menu.MaxHeight = 600;
-                MenuItem item1 = WPFUtil.CreateMenuItem("展开所有子节点", Item_ExpandSubNodesRecursively_Click);
-                MenuItem item2 = WPFUtil.CreateMenuItem("收起所有子节点", Item_CollapseAllNodesRecursively_Click);
-                MenuItem item9 = WPFUtil.CreateMenuItem("全选", Item_SelectAll_Click);
+                MenuItem itemExpandAll = WPFUtil.CreateMenuItem("展开所有子节点", Item_ExpandSubNodesRecursively_Click);
+                MenuItem itemCollapseAll = WPFUtil.CreateMenuItem("收起所有子节点", Item_CollapseAllNodesRecursively_Click);
+                MenuItem itemSelectAll = WPFUtil.CreateMenuItem("全选", Item_SelectAll_Click);
 
                 MenuItem itemReDownloadImage = WPFUtil.CreateMenuItem("重新载入图片", Item_ReFetchImage_Click);
 
@@ -216,8 +216,8 @@ namespace WPFMindControls.Map
                 // canvas-level paste.
                 if (isFlowChart == false)
                 {
-                    menu.Items.Add(item1);
-                    menu.Items.Add(item2);
+                    menu.Items.Add(itemExpandAll);
+                    menu.Items.Add(itemCollapseAll);
                     menu.Items.Add(new Separator());
                 }
                 else if (isAliYunDB == true)
@@ -229,19 +229,19 @@ namespace WPFMindControls.Map
 
                 if (isAliYunDB == true)
                 {
-                    MenuItem item3 = WPFUtil.CreateMenuItem("导出", null);
-                    item3.Items.Add(WPFUtil.CreateMenuItem("导出成mindnet文件", Map_ExportFile));
-                    item3.Items.Add(WPFUtil.CreateMenuItem("导出成PDF", Map_ExportPDF));
-                    item3.Items.Add(WPFUtil.CreateMenuItem("导出成图片", Map_ExportImage));
+                    MenuItem itemExport = WPFUtil.CreateMenuItem("导出", null);
+                    itemExport.Items.Add(WPFUtil.CreateMenuItem("导出成mindnet文件", Map_ExportFile));
+                    itemExport.Items.Add(WPFUtil.CreateMenuItem("导出成PDF", Map_ExportPDF));
+                    itemExport.Items.Add(WPFUtil.CreateMenuItem("导出成图片", Map_ExportImage));
 
-                    menu.Items.Add(item3);
+                    menu.Items.Add(itemExport);
 
-                    MenuItem item5 = WPFUtil.CreateMenuItem("打印", Item_PrintNode_Click);
-                    menu.Items.Add(item5);
+                    MenuItem itemPrint = WPFUtil.CreateMenuItem("打印", Item_PrintNode_Click);
+                    menu.Items.Add(itemPrint);
                     menu.Items.Add(new Separator());
 
                     menu.Items.Add(itemReDownloadImage);
-                    menu.Items.Add(item9);
+                    menu.Items.Add(itemSelectAll);
                 }
 
                 // Converting label nodes is offered only in the student version, on AliYun, and
@@ -258,20 +258,20 @@ namespace WPFMindControls.Map
             {
                 _currentRightClickNode = node;
                 menu.MaxHeight = 600;
-                MenuItem item1 = WPFUtil.CreateMenuItem("展开所有子节点", Item_ExpandSubNodesRecursively_Click);
-                MenuItem item2 = WPFUtil.CreateMenuItem("收起所有子节点", Item_CollapseAllNodesRecursively_Click);
+                MenuItem itemExpandAll = WPFUtil.CreateMenuItem("展开所有子节点", Item_ExpandSubNodesRecursively_Click);
+                MenuItem itemCollapseAll = WPFUtil.CreateMenuItem("收起所有子节点", Item_CollapseAllNodesRecursively_Click);
 
                 if (node.NodeModel.NodeType == MMNodeType.ImageNode)
                 {
                     menu.Items.Add(new Separator());
-                    MenuItem smallItem = WPFUtil.CreateMenuItem("图片信息", Item_ImageInfo);
-                    menu.Items.Add(smallItem);
+                    MenuItem itemImageInfo = WPFUtil.CreateMenuItem("图片信息", Item_ImageInfo);
+                    menu.Items.Add(itemImageInfo);
                 }
 
                 if (isFlowChart == false)
                 {
-                    menu.Items.Add(item1);
-                    menu.Items.Add(item2);
+                    menu.Items.Add(itemExpandAll);
+                    menu.Items.Add(itemCollapseAll);
                 }
             }
             else
@@ -288,11 +288,11 @@ namespace WPFMindControls.Map
                         item_addContentMap.Header = "添加子图";
                     }
 
-                    MenuItem item1 = WPFUtil.CreateMenuItem("本地创建图片节点", Item_CreateImageNode_Click);
-                    MenuItem item_localImage = WPFUtil.CreateMenuItem("摄像头拍照创建图片节点", Item_Photograph_Click);
-                    MenuItem item3 = WPFUtil.CreateMenuItem("手机拍照创建图片节点", Phone_Photograph_Click);
-                    MenuItem item6 = WPFUtil.CreateMenuItem("新建表格节点", Item_NewTableNode_Click);
-                    item6.InputGestureText = "Ctrl+Tab";
+                    MenuItem itemLocalImage = WPFUtil.CreateMenuItem("本地创建图片节点", Item_CreateImageNode_Click);
+                    MenuItem itemCameraImage = WPFUtil.CreateMenuItem("摄像头拍照创建图片节点", Item_Photograph_Click);
+                    MenuItem itemPhoneImage = WPFUtil.CreateMenuItem("手机拍照创建图片节点", Phone_Photograph_Click);
+                    MenuItem itemNewTableNode = WPFUtil.CreateMenuItem("新建表格节点", Item_NewTableNode_Click);
+                    itemNewTableNode.InputGestureText = "Ctrl+Tab";
                     MenuItem item_createLableNode = WPFUtil.CreateMenuItem("新建标注节点", Item_CreateLabelNode_Click);
                     item_createLableNode.InputGestureText = "Shift+Tab";
                     MenuItem itemInsertFormula = WPFUtil.CreateMenuItem("插入公式", Item_InsertFormulaItem_Click);
@@ -300,8 +300,8 @@ namespace WPFMindControls.Map
                     MenuItem itemMarkImport = WPFUtil.CreateMenuItem("添加重要标记", Item_AddMark_Click);
                     MenuItem itemRemoveMark = WPFUtil.CreateMenuItem("移除重要标记", Item_RemoveMark_Click);
 
-                    MenuItem item7 = WPFUtil.CreateMenuItem("复制", Item_Copy_Click);
-                    item7.InputGestureText = "Ctrl+C";
+                    MenuItem itemCopy = WPFUtil.CreateMenuItem("复制", Item_Copy_Click);
+                    itemCopy.InputGestureText = "Ctrl+C";
                     MenuItem itemCut = WPFUtil.CreateMenuItem("剪切", Item_Cut_Click);
                     itemCut.InputGestureText = "Ctrl+X";
                     MenuItem itemPaste = WPFUtil.CreateMenuItem("粘贴", Item_Paste_Click);
@@ -313,8 +313,8 @@ namespace WPFMindControls.Map
                     MenuItem itemReDownloadImage = WPFUtil.CreateMenuItem("重新下载图片", Item_ReDownloadImage_Click);
 
                     MenuItem item_createParent = WPFUtil.CreateMenuItem("创建父节点", Item_CreateParentNode_Click);
-                    MenuItem item4 = WPFUtil.CreateMenuItem("展开所有子节点", Item_ExpandSubNodesRecursively_Click);
-                    MenuItem item5 = WPFUtil.CreateMenuItem("收起所有子节点", Item_CollapseAllNodesRecursively_Click);
+                    MenuItem itemExpandAll = WPFUtil.CreateMenuItem("展开所有子节点", Item_ExpandSubNodesRecursively_Click);
+                    MenuItem itemCollapseAll = WPFUtil.CreateMenuItem("收起所有子节点", Item_CollapseAllNodesRecursively_Click);
 
 
                     MenuItem item_nodesPosAlign = null;        //节点对齐
@@ -357,20 +357,20 @@ namespace WPFMindControls.Map
                         item_nodesSpaceSame.IsEnabled = this.IsNodesSpaceSameEnable();
                     }
 
-                    MenuItem item8 = WPFUtil.CreateMenuItem("全选所有子节点", Item_SelectAllChildren_Click);
+                    MenuItem itemSelectAllChildren = WPFUtil.CreateMenuItem("全选所有子节点", Item_SelectAllChildren_Click);
 
-                    MenuItem item9 = WPFUtil.CreateMenuItem("导出", null);
-                    item9.Items.Add(WPFUtil.CreateMenuItem("导出成mindnet文件", Item_ExportNodeRecursively_Click));
-                    item9.Items.Add(WPFUtil.CreateMenuItem("导出成PDF", Item_ExportPDF));
-                    item9.Items.Add(WPFUtil.CreateMenuItem("导出成图片", Item_ScreenShotToLocal_Click));
+                    MenuItem itemExport = WPFUtil.CreateMenuItem("导出", null);
+                    itemExport.Items.Add(WPFUtil.CreateMenuItem("导出成mindnet文件", Item_ExportNodeRecursively_Click));
+                    itemExport.Items.Add(WPFUtil.CreateMenuItem("导出成PDF", Item_ExportPDF));
+                    itemExport.Items.Add(WPFUtil.CreateMenuItem("导出成图片", Item_ScreenShotToLocal_Click));
 
-                    MenuItem item10 = WPFUtil.CreateMenuItem("截图", null);
+                    MenuItem itemScreenshot = WPFUtil.CreateMenuItem("截图", null);
                     MenuItem item_screenshotToLocal = WPFUtil.CreateMenuItem("截图到本地", Item_ScreenShotToLocal_Click);
-                    MenuItem item10_1 = WPFUtil.CreateMenuItem("截图到剪切板", Item_ScreenShotToClipBoard_Click);
-                    item10.Items.Add(item_screenshotToLocal);
-                    item10.Items.Add(item10_1);
+                    MenuItem itemScreenshotToClipboard = WPFUtil.CreateMenuItem("截图到剪切板", Item_ScreenShotToClipBoard_Click);
+                    itemScreenshot.Items.Add(item_screenshotToLocal);
+                    itemScreenshot.Items.Add(itemScreenshotToClipboard);
 
-                    MenuItem item7_1 = WPFUtil.CreateMenuItem("打印", Item_PrintNode_Click);
+                    MenuItem itemPrint = WPFUtil.CreateMenuItem("打印", Item_PrintNode_Click);
 
                     itemReSelectImage.IsEnabled = false;
 
@@ -402,7 +402,7 @@ namespace WPFMindControls.Map
                         // exported as a subtree.
                         itemInsertFormula.IsEnabled = false;
                         itemInsertTable.IsEnabled = false;
-                        item9.IsEnabled = false;
+                        itemExport.IsEnabled = false;
                     }
 
                     // Label nodes lose every item that would add children, images, submaps or
@@ -412,16 +412,16 @@ namespace WPFMindControls.Map
                         item_createSubMap.IsEnabled = false;
                         item_moveSubNodeToSubMap.IsEnabled = false;
                         item_addContentMap.IsEnabled = false;
-                        item5.IsEnabled = false;
-                        item4.IsEnabled = false;
+                        itemCollapseAll.IsEnabled = false;
+                        itemExpandAll.IsEnabled = false;
 
-                        item9.IsEnabled = false;
-                        item_localImage.IsEnabled = false;
-                        item3.IsEnabled = false;
-                        item6.IsEnabled = false;
+                        itemExport.IsEnabled = false;
+                        itemCameraImage.IsEnabled = false;
+                        itemPhoneImage.IsEnabled = false;
+                        itemNewTableNode.IsEnabled = false;
                         item_createLableNode.IsEnabled = false;
                         itemPaste.IsEnabled = false;
-                        item1.IsEnabled = false;
+                        itemLocalImage.IsEnabled = false;
                     }
                     else if (isFlowChart == false)
                     {
@@ -478,9 +478,9 @@ namespace WPFMindControls.Map
                     // Every node that is not a normal node gets the image reselect and redownload
                     // items.
                     bool isNormalNode = node is WPFMindControls.Node.MindNormalNode;
-                    menu.Items.Add(item_localImage);
-                    menu.Items.Add(item3);
-                    menu.Items.Add(item1);
+                    menu.Items.Add(itemCameraImage);
+                    menu.Items.Add(itemPhoneImage);
+                    menu.Items.Add(itemLocalImage);
                     if (isNormalNode == false)
                     {
                         menu.Items.Add(itemReSelectImage);
@@ -493,7 +493,7 @@ namespace WPFMindControls.Map
                     // The submap group is left out for the student version and for flow charts.
                     if (node.NodeModel.NodeType != MMNodeType.Label)
                     {
-                        menu.Items.Add(item6);
+                        menu.Items.Add(itemNewTableNode);
 
                         if (isFlowChart == false)
                         {
@@ -528,16 +528,16 @@ namespace WPFMindControls.Map
                         menu.Items.Add(new Separator());
                     }
 
-                    menu.Items.Add(item7);
+                    menu.Items.Add(itemCopy);
                     menu.Items.Add(itemCut);
                     menu.Items.Add(itemPaste);
                     menu.Items.Add(new Separator());
 
                     if (isFlowChart == false)
                     {
-                        menu.Items.Add(item4);
-                        menu.Items.Add(item5);
-                        menu.Items.Add(item8);
+                        menu.Items.Add(itemExpandAll);
+                        menu.Items.Add(itemCollapseAll);
+                        menu.Items.Add(itemSelectAllChildren);
                     }
 
                     if (item_nodesPosAlign != null)
@@ -554,9 +554,9 @@ namespace WPFMindControls.Map
 
                     if (isFlowChart == false)
                     {
-                        menu.Items.Add(item9);
-                        menu.Items.Add(item10);
-                        menu.Items.Add(item7_1);
+                        menu.Items.Add(itemExport);
+                        menu.Items.Add(itemScreenshot);
+                        menu.Items.Add(itemPrint);
                         menu.Items.Add(new Separator());
                     }
 
@@ -583,8 +583,8 @@ namespace WPFMindControls.Map
                         menu.Items.Add(itemImageRight);
 
                         menu.Items.Add(new Separator());
-                        MenuItem smallItem = WPFUtil.CreateMenuItem("图片信息", Item_ImageInfo);
-                        menu.Items.Add(smallItem);
+                        MenuItem itemImageInfo = WPFUtil.CreateMenuItem("图片信息", Item_ImageInfo);
+                        menu.Items.Add(itemImageInfo);
                     }
 
                     //添加恢复丢失节点的右键菜单
