@@ -813,9 +813,9 @@ namespace WPFMindControls.Map
             if (m_isFreeLayout)
                 WarningInfoShow?.Invoke("智能分页打印无效", "自由布局暂不支持智能分页打印。\n已为您提供整体打印结果");
 
-            MindNetForWPF.PrintScreenshot.MapScreenShot mapEditor = new MindNetForWPF.PrintScreenshot.MapScreenShot(this,
+            MindNetForWPF.PrintScreenshot.MapScreenShot screenShot = new MindNetForWPF.PrintScreenshot.MapScreenShot(this,
                 backBrush, ScrollView, m_isFreeLayout, _layoutHelper);
-            return mapEditor.GetPrintImages();
+            return screenShot.GetPrintImages();
         }
 
         //根据某个节点获取一张截图
@@ -827,9 +827,9 @@ namespace WPFMindControls.Map
         /// <returns></returns>
         public RenderTargetBitmap GetImageFromNode(MindBaseNode node, bool needRefreshMap = true, bool A4PageScale = false, bool needPageCount = false)
         {
-            MindNetForWPF.PrintScreenshot.MapScreenShot mapEditor = new MindNetForWPF.PrintScreenshot.MapScreenShot(this,
+            MindNetForWPF.PrintScreenshot.MapScreenShot screenShot = new MindNetForWPF.PrintScreenshot.MapScreenShot(this,
                 backBrush, ScrollView, m_isFreeLayout, _layoutHelper);
-            return mapEditor.GetImageFromNode(node, needRefreshMap, A4PageScale, needPageCount);
+            return screenShot.GetImageFromNode(node, needRefreshMap, A4PageScale, needPageCount);
         }
 
         /// <summary>
@@ -840,9 +840,9 @@ namespace WPFMindControls.Map
         /// <returns></returns>
         public DrawingVisual GetVisualFromNode(MindBaseNode node, bool needRefreshMap = true)
         {
-            MindNetForWPF.PrintScreenshot.MapScreenShot mapEditor = new MindNetForWPF.PrintScreenshot.MapScreenShot(this,
+            MindNetForWPF.PrintScreenshot.MapScreenShot screenShot = new MindNetForWPF.PrintScreenshot.MapScreenShot(this,
                 backBrush, ScrollView, m_isFreeLayout, _layoutHelper);
-            return mapEditor.GetDrawingVisualFromNode(node, null, needRefreshMap);
+            return screenShot.GetDrawingVisualFromNode(node, null, needRefreshMap);
         }
 
         /// <summary>
@@ -854,9 +854,9 @@ namespace WPFMindControls.Map
             if (m_isFreeLayout)
                 WarningInfoShow?.Invoke("智能分页打印无效", "自由布局暂不支持智能分页打印。\n已为您提供整体打印结果");
 
-            MindNetForWPF.PrintScreenshot.MapScreenShot mapEditor = new MindNetForWPF.PrintScreenshot.MapScreenShot(this,
+            MindNetForWPF.PrintScreenshot.MapScreenShot screenShot = new MindNetForWPF.PrintScreenshot.MapScreenShot(this,
                 backBrush, ScrollView, m_isFreeLayout, _layoutHelper);
-            return mapEditor.GetPrintVisual();
+            return screenShot.GetPrintVisual();
         }
 
         public GuidelineSet GenerateGuidelines(Point location, Size size)
