@@ -448,7 +448,7 @@ namespace MindNetForWPF.PrintScreenshot
                 foreach (var node in fitNodeArr)
                 {
                     //A4-饱和
-                    var visual = GetImageFromNode2(node, false, true, true);
+                    var visual = GetPageVisualFromNode(node, false, true, true);
 
                     if (visual != null)
                     {
@@ -464,7 +464,7 @@ namespace MindNetForWPF.PrintScreenshot
             }
             else
             {
-                var visual = GetImageFromNode2(RootNode, true, true);
+                var visual = GetPageVisualFromNode(RootNode, true, true);
                 if (visual != null)
                 {
                     ret.Add(visual);
@@ -481,7 +481,7 @@ namespace MindNetForWPF.PrintScreenshot
         /// 从节点获取图片
         /// </summary>
         /// <returns></returns>
-        public DrawingVisual GetImageFromNode2(MindBaseNode node, bool needRefreshMap = true, bool A4PageScale = false, bool needPageCount = false)
+        public DrawingVisual GetPageVisualFromNode(MindBaseNode node, bool needRefreshMap = true, bool A4PageScale = false, bool needPageCount = false)
         {
             _layoutHelper.IsPrintMode = true;
 
@@ -570,7 +570,7 @@ namespace MindNetForWPF.PrintScreenshot
             }
             catch (Exception ex)
             {
-                Logger.LogException("GetImageFromNode2异常", ex);
+                Logger.LogException("GetPageVisualFromNode异常", ex);
             }
 
             if (m_isFreeLayout)
