@@ -130,9 +130,6 @@ namespace MindNetForWPF.PrintScreenshot
         {
             Size size = new Size();
             Rect layoutRect = new Rect();
-            //A4 大小 (宽:210 高:297)
-            const int A4_Width = 827; //210*3.93701
-            const int A4_Height = 1169; //297*3.93701
                                         //调整图片内容位置
             if (m_isFreeLayout)
             {
