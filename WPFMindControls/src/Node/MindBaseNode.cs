@@ -972,8 +972,8 @@ namespace WPFMindControls.Node
         {
            
             var lineType = this.Map.GetLineType(null, null);
-            bool lineIsLeftAlign  = BaseLineHelper.ShareInstance().getItem(lineType).isCenter;
-            return lineIsLeftAlign;
+            bool isCenter  = BaseLineHelper.ShareInstance().getItem(lineType).isCenter;
+            return isCenter;
 
         }
 
