@@ -1904,7 +1904,7 @@ namespace WPFMindControls.Node
             if (97 <= number && number <= 122)
             {
                 ASCIIEncoding asciiEncoding = new ASCIIEncoding();
-                byte[] byteArray = new byte[] { (byte)(int)number };
+                byte[] byteArray = new byte[] { (byte)number };
                 return asciiEncoding.GetString(byteArray);
             }
             else
