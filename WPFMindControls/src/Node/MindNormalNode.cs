@@ -1322,25 +1322,25 @@ namespace WPFMindControls.Node
 			// Horizontal drag distance is measured from the point captured in StartResize, not
 			// from the previous move, so every call recomputes the width from the starting width.
 			var dx = point.X - startResizingPoint.X;
-			var xxx = _x;
-			var www = _width;
+			var newX = _x;
+			var newWidth = _width;
 
 			// A left-edge drag moves the origin by dx and shrinks the width by the same amount. A
 			// right-edge drag only grows the width.
 			if (!rightResizing)
 			{
-				www -= dx;
-				xxx += dx;
+				newWidth -= dx;
+				newX += dx;
 			}
 			else
 			{
-				www += dx;
+				newWidth += dx;
 			}
 
 			// The new width must stay between the minimum content width plus both side margins and
 			// the maximum node width. A drag outside that range leaves the node unchanged; only a
 			// widening past the maximum shows a warning.
-			if (www >= _minWidth + margin.X * 2 && www <= _MaxNodeWidth)
+			if (newWidth >= _minWidth + margin.X * 2 && newWidth <= _MaxNodeWidth)
 			{
 				if (!rightResizing)
 				{
@@ -1348,11 +1348,11 @@ namespace WPFMindControls.Node
 					// Otherwise the default position's X is set directly and Y is kept.
 					if (Map.MapModel.isFreelayout)
 					{
-						UpdateRelativePositionWithDrag(new System.Windows.Point(xxx - _x, 0), new System.Windows.Point(_x, _y));
+						UpdateRelativePositionWithDrag(new System.Windows.Point(newX - _x, 0), new System.Windows.Point(_x, _y));
 					}
 					else 
 					{
-						DefaultPosition = new System.Windows.Point(xxx, DefaultPosition.Y);
+						DefaultPosition = new System.Windows.Point(newX, DefaultPosition.Y);
 					}
 				}
 
@@ -1360,7 +1360,7 @@ namespace WPFMindControls.Node
 				// ellipse's inscribed box is its width divided by √2, so a 300 wide ellipse lays
 				// out text in about 212. A diamond's is half its width, so a 300 wide diamond gets
 				// 150.
-				var onewidth = www;
+				var onewidth = newWidth;
 				var sqrt2 = Math.Sqrt(2);
 				if (NodeModel.BorderType == MMBorderType.Ellipes)
 				{
@@ -1377,8 +1377,8 @@ namespace WPFMindControls.Node
 				// gained. This keeps the right edge fixed while the left edge follows the pointer.
 				if (!rightResizing)
 				{
-					var hhh = ContentRect.Width - www;
-					ContentRect = new Rect(ContentRect.X - hhh, ContentRect.Y, ContentRect.Width, ContentRect.Height);
+					var widthDelta = ContentRect.Width - newWidth;
+					ContentRect = new Rect(ContentRect.X - widthDelta, ContentRect.Y, ContentRect.Width, ContentRect.Height);
 				}
 
 				// This is the width EndResize compares against the node's minimum width to decide
@@ -1386,7 +1386,7 @@ namespace WPFMindControls.Node
 				currentWidth = (int)onewidth;
 				Render();
 			}
-			else if(dx > 0 && www > _MaxNodeWidth)
+			else if(dx > 0 && newWidth > _MaxNodeWidth)
             {
 				MindNetCommon.FormAndCtrls.MMMessageBox.Show("宽度已达上限");
 			}
