@@ -211,37 +211,37 @@ namespace WPFMindControls.Layout
             // the other axis. For a child on the left, the line runs from the parent's left edge
             // to the child's right edge at each node's own middle height.
             var nodeParent = node.ParentNode;
-            var Start1 = LinePointUtils.Center(nodeParent.ContentRect);
-            var End1 = LinePointUtils.Center(node.ContentRect);
+            var parentCenter = LinePointUtils.Center(nodeParent.ContentRect);
+            var nodeCenter = LinePointUtils.Center(node.ContentRect);
             switch (dirInParent)
             {                
                 case  DirectionInParent.Left:
-                    Start = MindBaseNode.MakePoint(nodeParent.ContentRect.Left, Start1.Y);
-                    End = MindBaseNode.MakePoint(node.ContentRect.Right, End1.Y);
+                    Start = MindBaseNode.MakePoint(nodeParent.ContentRect.Left, parentCenter.Y);
+                    End = MindBaseNode.MakePoint(node.ContentRect.Right, nodeCenter.Y);
                     if (HasLog)
                     {
                         LogNodeLine(node,Start,End, "LinePointUtils", "GetDrawLinePointAuto");
                     }
                     return true;
                 case DirectionInParent.Top:
-                    Start = MindBaseNode.MakePoint(Start1.X, nodeParent.ContentRect.Top);
-                    End = MindBaseNode.MakePoint(End1.X, node.ContentRect.Bottom);
+                    Start = MindBaseNode.MakePoint(parentCenter.X, nodeParent.ContentRect.Top);
+                    End = MindBaseNode.MakePoint(nodeCenter.X, node.ContentRect.Bottom);
                     if (HasLog)
                     {
                         LogNodeLine(node,Start,End, "LinePointUtils", "GetDrawLinePointAuto");
                     }
                     return true;
                 case DirectionInParent.Right:
-                    Start = MindBaseNode.MakePoint(nodeParent.ContentRect.Right, Start1.Y);
-                    End = MindBaseNode.MakePoint(node.ContentRect.Left, End1.Y);
+                    Start = MindBaseNode.MakePoint(nodeParent.ContentRect.Right, parentCenter.Y);
+                    End = MindBaseNode.MakePoint(node.ContentRect.Left, nodeCenter.Y);
                     if (HasLog)
                     {
                         LogNodeLine(node,Start,End, "LinePointUtils", "GetDrawLinePointAuto");
                     }
                     return true;
                 case DirectionInParent.Bottom:
-                    Start = MindBaseNode.MakePoint(Start1.X, nodeParent.ContentRect.Bottom);
-                    End = MindBaseNode.MakePoint(End1.X, node.ContentRect.Top);
+                    Start = MindBaseNode.MakePoint(parentCenter.X, nodeParent.ContentRect.Bottom);
+                    End = MindBaseNode.MakePoint(nodeCenter.X, node.ContentRect.Top);
                     if (HasLog)
                     {
                         LogNodeLine(node,Start,End, "LinePointUtils", "GetDrawLinePointAuto");
