@@ -201,7 +201,7 @@ namespace WPFMindControls.Data
                 // An empty account list is never written; an earlier file stays as it was.
                 if (infoAccounts.Count > 0)
                 {
-                    var json = JsonConvert.SerializeObject(infoAccounts) as string;
+                    var json = JsonConvert.SerializeObject(infoAccounts);
                     File.WriteAllText(GetImageCacheInitInfoFilePath(), json);
                 }
             }
@@ -311,7 +311,7 @@ namespace WPFMindControls.Data
                 // unchanged.
                 if (ImageCaches.Count > 0)
                 {
-                    var json = JsonConvert.SerializeObject(ImageCaches) as string;
+                    var json = JsonConvert.SerializeObject(ImageCaches);
                     File.WriteAllText(GetImageCachesFilePath(account), json);
                 }
             }

@@ -229,7 +229,7 @@ namespace WPFMindControls.Map
             Size btnSize = GetNewBtnSize();
             newNodeVisualBtn = new VisualButton(new Rect(btnSize), Enlarge_icon_geometry, null, VisualButtonBrush) { CornerRadius = btnSize.Width / 2 };
             newLabelVisualBtn = new VisualButton(new Rect(btnSize), WPFUtil.GetGeometry("icon_more"), null, VisualButtonBrush) { CornerRadius = btnSize.Width / 2 };
-            toolTipBtn = new VisualButton(new Rect(), (Brush)null);
+            toolTipBtn = new VisualButton(new Rect(), null);
 
             FlowChartManager = new FlowChartCtrlManager(this);
             _layoutHelper = new VerticalLayoutHelper();

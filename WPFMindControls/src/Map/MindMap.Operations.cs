@@ -487,7 +487,7 @@ namespace WPFMindControls.Map
                         //把新的节点添加到节点树
                         foreach (var node in newNodes)
                         {
-                            MindBaseNode targetNode1 = node as MindBaseNode;
+                            MindBaseNode targetNode1 = node;
                             if (targetNode1 != null)
                             {
                                 MapModel.UndoMG.RunAndRegisterUndoAction(() =>

@@ -133,7 +133,7 @@ namespace WPFMindControls.Map
             if (node == null) node = RootNode;
             if (null == node) return this.MapModel.LineType;
             // MMLineType.Default on the node means the map-wide line type applies.
-            if ((int)node.NodeModel.LineType == (int)MMLineType.Default) return this.MapModel.LineType;
+            if (node.NodeModel.LineType == MMLineType.Default) return this.MapModel.LineType;
 
             return node.NodeModel.LineType;
         }

@@ -257,7 +257,7 @@ namespace WPFMindControls.Node
                 return;
             try
             {
-                BitmapSource original = NodeModel.ImgRotateAngle == 0 ? (BitmapSource)_contentImage : RotateImage(_contentImage, -NodeModel.ImgRotateAngle);
+                BitmapSource original = NodeModel.ImgRotateAngle == 0 ? _contentImage : RotateImage(_contentImage, -NodeModel.ImgRotateAngle);
                 PngBitmapEncoder encoder = new PngBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(original));
                 string path = ImageUtil.CreateImageResPath(NodeModel.Identifier);
