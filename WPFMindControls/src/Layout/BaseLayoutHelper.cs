@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Media;
 using Business.BusinessModel.Model;
 using Business.Enum;
+using MindNetForWPF.PrintScreenshot;
 using WPFMindControls.Line;
 using WPFMindControls.Node;
 
@@ -31,8 +32,8 @@ namespace WPFMindControls.Layout
         /// <summary>
         /// 打印时一页能容纳的分支大小（A4 横版，最多缩小一半）
         /// </summary>
-        private const double PageLongSide = 1169 * 1.5;
-        private const double PageShortSide = 827 * 1.5;
+        private const double PageLongSide = MapScreenShot.A4_Height * 1.5;
+        private const double PageShortSide = MapScreenShot.A4_Width * 1.5;
 
         #region 尺寸
         public int RootLabelTopGap { get; set; }
