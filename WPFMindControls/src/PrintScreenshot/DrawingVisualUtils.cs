@@ -91,7 +91,7 @@ namespace WPFMindControls.PrintScreenshot
         /// <param name="src"></param>
         /// <param name="dpi"></param>
         /// <returns></returns>
-        public static BitmapSource CropDrawVisual(DrawingVisual drawingVisual, System.Windows.Rect src, double dpi = 96.0)
+        public static BitmapSource CropDrawVisual(DrawingVisual drawingVisual, System.Windows.Rect src, double dpi = dpiConst)
         {
             // The bitmap covers the whole content size even though only src is kept, so memory per
             // tile grows with the full drawing.

@@ -345,7 +345,7 @@ namespace WPFMindControls.PrintScreenshot
                 {
                     // The dpi is chosen so the page fills the requested pixels. For example, 1600
                     // px over an 800 DIP side gives 1600/800*96 = 192 dpi.
-                    dpi = requiredSize / pageSize * 96.0;
+                    dpi = requiredSize / pageSize * DrawingVisualUtils.dpiConst;
                 }
             };
             try
@@ -368,7 +368,7 @@ namespace WPFMindControls.PrintScreenshot
                     }
 
                     // Pixel size = DIP × dpi/96. For example, 800 DIP at 192 dpi gives 1600 px.
-                    double scaleDpi = dpi / 96.0;
+                    double scaleDpi = dpi / DrawingVisualUtils.dpiConst;
                     RenderTargetBitmap result = new RenderTargetBitmap((int)Math.Round(page.Size.Width * scaleDpi), (int)Math.Round(page.Size.Height * scaleDpi), dpi, dpi, System.Windows.Media.PixelFormats.Pbgra32);
                     result.Render(page.Visual);
                     ((System.Windows.Documents.FixedPage)page.Visual).UpdateLayout();
