@@ -265,9 +265,8 @@ namespace WPFMindControls.Node
                 {
                     encoder.Save(stream);
                 }
-                FileInfo info = new FileInfo(path);
                 // 以 KB 记，与上传队列（ImageUploader）的换算相同，图片信息中显示为“{0} KB”
-                NodeModel.ImgStorageSize = (int)(info.Length / 1024);
+                NodeModel.ImgStorageSize = (int)(new FileInfo(path).Length / 1024);
             }
             catch (Exception ex)
             {
