@@ -972,8 +972,8 @@ namespace WPFMindControls.Node
         {
            
             var lineType = this.Map.GetLineType(null, null);
-            bool lineIsLeftAlign  = BaseLineHelper.ShareInstance().getItem(lineType).isCenter;
-            return lineIsLeftAlign;
+            bool isCenter  = BaseLineHelper.ShareInstance().getItem(lineType).isCenter;
+            return isCenter;
 
         }
 
@@ -1904,7 +1904,7 @@ namespace WPFMindControls.Node
             if (97 <= number && number <= 122)
             {
                 ASCIIEncoding asciiEncoding = new ASCIIEncoding();
-                byte[] byteArray = new byte[] { (byte)(int)number };
+                byte[] byteArray = new byte[] { (byte)number };
                 return asciiEncoding.GetString(byteArray);
             }
             else
