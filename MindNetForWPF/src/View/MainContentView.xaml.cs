@@ -1143,7 +1143,7 @@ namespace MindNetForWPF.View
                 {
                     if (item is MindTabItem)
                     {
-                        var tabItem = item;
+                        var tabItem = item as MindTabItem;
                         if (tabItem.Tag is FileTreeNode)
                         {
                             var treeNode = tabItem.Tag as FileTreeNode;
@@ -1174,7 +1174,7 @@ namespace MindNetForWPF.View
                 var item = tabControl.Items[index];
                 if (item is MindTabItem)
                 {
-                    var tabItem = item;
+                    var tabItem = item as MindTabItem;
                     if (tabItem.Tag is FileTreeNode)
                     {
                         var treeNode = tabItem.Tag as FileTreeNode;
@@ -1336,7 +1336,7 @@ namespace MindNetForWPF.View
                 {
                     if (item is MindTabItem)
                     {
-                        var tabItem = item;
+                        var tabItem = item as MindTabItem;
                         if (tabItem.Tag is FileTreeNode)
                         {
                             var treeNode = tabItem.Tag as FileTreeNode;

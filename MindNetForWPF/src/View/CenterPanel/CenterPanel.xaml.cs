@@ -477,7 +477,7 @@ namespace MindNetForWPF.View.CenterPanel
                 var oldImageWidth = grid.ActualWidth;
                 var oldImageHeight = grid.ActualHeight;
                 var oldImageRatio = oldImageWidth / oldImageHeight;
-                Rect rect = value;
+                Rect rect = (Rect)value;
                 if (rect.Width.Equals(0) || oldImageWidth.Equals(0) || oldScrollWidth.Equals(0))
                 {
                     viewArea = rect;
@@ -842,7 +842,7 @@ namespace MindNetForWPF.View.CenterPanel
             if (node is MindNormalNode normalNode)
             {
                 Point location = node.Location;
-                var relative_pos = normalNode;
+                var relative_pos = normalNode as MindNormalNode;
                 var tHasTable = relative_pos.NodeModel.TableInfos?.Count > 0;
                 node.Map.EditNode(relative_pos, tHasTable);
             }

@@ -126,7 +126,7 @@ namespace MindNetForWPF.View.TeacherView
                 {
                     if (item is MindTabItem)
                     {
-                        MindTabItem tabItem = item;
+                        MindTabItem tabItem = item as MindTabItem;
                         if (tabItem.Tag is FileTreeNode)
                         {
                             FileTreeNode treeNote = tabItem.Tag as FileTreeNode;
@@ -175,7 +175,7 @@ namespace MindNetForWPF.View.TeacherView
                 var item = mindTabControl.Items[index];
                 if (item is MindTabItem)
                 {
-                    MindTabItem tabItem = item;
+                    MindTabItem tabItem = item as MindTabItem;
                     if (tabItem.Tag is FileTreeNode)
                     {
                         FileTreeNode treeNote = tabItem.Tag as FileTreeNode;
@@ -210,7 +210,7 @@ namespace MindNetForWPF.View.TeacherView
                 {
                     if (item is MindTabItem)
                     {
-                        MindTabItem tabItem = item;
+                        MindTabItem tabItem = item as MindTabItem;
                         if (tabItem.Tag is FileTreeNode)
                         {
                             FileTreeNode treeItem = tabItem.Tag as FileTreeNode;

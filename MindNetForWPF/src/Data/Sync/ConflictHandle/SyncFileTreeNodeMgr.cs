@@ -203,7 +203,7 @@ namespace MindNetForWPF.Data.Sync.ConflictHandle
             {
                 if (value != null)
                 {
-                    SyncFileTreeNode value1 = value;
+                    SyncFileTreeNode value1 = value as SyncFileTreeNode;
                     value1.FontColor = value1.DefaultFontColor;
                     var coll = value1.Children;
                     SetTreeViewColor(coll, color);
