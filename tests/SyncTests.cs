@@ -93,6 +93,15 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void MapIsModifiedOnlyWhenEditedAfterItsUpload()
+        {
+            var map = new MapModel { UploadTime = "2024-03-02 10:00:00", ModifyTime = "2024-03-01 10:00:00" };
+            Assert.False(SyncUtils.IsFileModifyed(map));
+            map.ModifyTime = "2024-03-03 10:00:00";
+            Assert.True(SyncUtils.IsFileModifyed(map));
+        }
+
         /// <summary>
         /// 记录路径用“\”拼接（Windows）。Linux 上“\”是文件名的一部分，写出的文件不在 LoadLocalSyncRecords
         /// 列出的文件夹里，测试把它移进去，就像在 Windows 上一样

@@ -39,9 +39,12 @@ namespace MindNetForWPF.Data.Sync
                 return string.Empty;
             }
         }
+        /// <summary>
+        /// A map counts as modified when it was edited after its last upload.
+        /// </summary>
         public static bool IsFileModifyed(MapModel mapModel)
         {
-            if(mapModel.UploadTime.Equals(mapModel.UploadTime))
+            if(Common.Utils.CompareDateTime(mapModel.ModifyTime, mapModel.UploadTime) > 0)
             {
                 return true;
             }
