@@ -188,7 +188,7 @@ namespace WPFMindControls.Data
                     infoAccounts.AddRange(savedItems);
                 }
             }
-            catch (IOException ex)
+            catch (Exception ex)
             {
                 TrackedMessage tm = new TrackedMessage("读取本地图片缓存账户初始化信息时出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
@@ -267,6 +267,9 @@ namespace WPFMindControls.Data
             }
             try
             {
+                // Whatever is held in memory for the previous account is dropped first, so an
+                // account without a cache file starts empty.
+                ImageCaches.Clear();
                 string json = string.Empty;
                 if (!File.Exists(filePath))
                 {
@@ -279,9 +282,6 @@ namespace WPFMindControls.Data
                 if (!string.IsNullOrEmpty(json))
                 {
                     var items = JsonConvert.DeserializeObject<Dictionary<string, string>>(json);
-                    // The file contents replace whatever is held in memory for the previous
-                    // account.
-                    ImageCaches.Clear();
                     foreach (var item in items.Keys)
                     {
                         if (items.TryGetValue(item, out string content))
@@ -295,7 +295,7 @@ namespace WPFMindControls.Data
                     }
                 }
             }
-            catch (IOException ex)
+            catch (Exception ex)
             {
                 TrackedMessage tm = new TrackedMessage("读取本地保存的缓存记录信息出错！", MessageType.Error, ex);
                 EventAggregatorRepository.GetInstance().eventAggregator.GetEvent<SendMessageEvent>().Publish(tm);
