@@ -30,16 +30,16 @@ namespace WPFMindControls.Line
             switch (this.Type)
             {
                 case PointInNodeType.eTop:
-                    vector = new Vector(-1,0);
+                    vector = new Vector(0,-1);
                     break;
                 case PointInNodeType.eBottom:
-                    vector = new Vector(-1,0);
+                    vector = new Vector(0,1);
                     break;
                 case PointInNodeType.eLeft:
                     vector = new Vector(-1,0);
                     break;
                 case PointInNodeType.eRight:
-                    vector = new Vector(-1,0);
+                    vector = new Vector(1,0);
                     break;
                 case PointInNodeType.eNone:
                 default:
