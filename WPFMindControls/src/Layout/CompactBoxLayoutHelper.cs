@@ -103,6 +103,15 @@ namespace WPFMindControls.Layout
             {
                 minPosition.Y = node.DefaultPosition.Y;
             }
+            // Runs once the whole tree is placed, so the bounds take in every subtree's later
+            // translations.
+            if (!node.Folded)
+            {
+                foreach (MindBaseNode childNode in node.ChildNodes)
+                {
+                    GetLayoutBorder(childNode);
+                }
+            }
         }
 
         public override NodeIndex GetNodeInsertIndexWithMousePosition(MindBaseNode node, Point currentPosition, Point sourcePosition)
@@ -134,6 +143,7 @@ namespace WPFMindControls.Layout
             minPosition = new Point(Double.PositiveInfinity, Double.PositiveInfinity);
             maxPosition = new Point(Double.NegativeInfinity, Double.NegativeInfinity);
             PositionNode(node);
+            GetLayoutBorder(node);
         }
 
         public override void LayoutNodeAndSubnodes(MindBaseNode node, Point origin, bool animated)
@@ -222,7 +232,6 @@ namespace WPFMindControls.Layout
                 // its children's outlines have been merged.
                 node.LayoutPosiUtil.LeftBorder.AddBorderLine(LayoutLine.NewLine(new Point(node.Location.X, node.Location.Y - 2), new Point(node.Location.X, node.Location.Y + node.Height + 2)));
                 node.LayoutPosiUtil.RightBorder.AddBorderLine(LayoutLine.NewLine(new Point(node.Location.X + node.Width, node.Location.Y - 2), new Point(node.Location.X + node.Width, node.Location.Y + node.Height + 2)));
-                GetLayoutBorder(node);
             }
             catch (Exception ex)
             {
