@@ -8,6 +8,8 @@ namespace MindNetForWPF.View.TeacherView
     /// </summary>
     public partial class TeacherTopPanel : UserControl
     {
+        private TeacherMainWindow window;
+
         public TeacherTopPanel()
         {
             InitializeComponent();
@@ -15,10 +17,14 @@ namespace MindNetForWPF.View.TeacherView
 
         private void TeacherButton_Click(object sender, RoutedEventArgs e)
         {
-            // Opens a new window on every click, each bound to the shared default teacher data.
+            // Closing the window only hides it, so one window is made and shown again on later
+            // clicks, bound to the shared default teacher data.
             Data.TeacherData teacherData = Data.TeacherDataMgr.DefaultTeacherData();
 
-            TeacherMainWindow window = new TeacherMainWindow();
+            if (window == null)
+            {
+                window = new TeacherMainWindow();
+            }
             window.DataContext = teacherData;
             Sessions.TeacherMgr.LoadStudentData();
             window.Show();
