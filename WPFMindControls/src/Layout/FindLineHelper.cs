@@ -33,8 +33,8 @@ namespace WPFMindControls.Layout
             PointInNodeType endType = ResolveType(conn.EndPoint.Type, end, start);
 
             List<List<Point>> candidates = new List<List<Point>>();
-            Point startStub = start + Direction(startType) * StubLength;
-            Point endStub = end + Direction(endType) * StubLength;
+            Point startStub = start + new ConnectPoint(start.X, start.Y, startType).GetDirectionVector() * StubLength;
+            Point endStub = end + new ConnectPoint(end.X, end.Y, endType).GetDirectionVector() * StubLength;
             // 两种拐法：先横后竖、先竖后横，以及从中线拐两次
             candidates.Add(Route(start, startStub, new Point(endStub.X, startStub.Y), endStub, end));
             candidates.Add(Route(start, startStub, new Point(startStub.X, endStub.Y), endStub, end));
@@ -79,17 +79,6 @@ namespace WPFMindControls.Layout
             if (Math.Abs(v.X) >= Math.Abs(v.Y))
                 return v.X >= 0 ? PointInNodeType.eRight : PointInNodeType.eLeft;
             return v.Y >= 0 ? PointInNodeType.eBottom : PointInNodeType.eTop;
-        }
-
-        private static Vector Direction(PointInNodeType type)
-        {
-            switch (type)
-            {
-                case PointInNodeType.eLeft: return new Vector(-1, 0);
-                case PointInNodeType.eRight: return new Vector(1, 0);
-                case PointInNodeType.eTop: return new Vector(0, -1);
-                default: return new Vector(0, 1);
-            }
         }
 
         private static List<Point> Route(params Point[] points)
